@@ -52,7 +52,7 @@ namespace Simple
             // The map path is relative to the working directory, so it resolves only when run from
             // a build output folder two levels below the solution.
             VisTool.Parser.OpenMapFile("..\\..\\VisToolDemo\\EHR_05\\EHR.vism");
-            f = VisTool.VisEngine.OpenForm("Patient_List", null, ref handle);
+            f = VisTool.VisEngine.OpenForm("Patient_List", null, out handle);
           
             Debug.Print("Form opened");
           }

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Drawing;
 using System.Drawing.Design;
-using Database;
 using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 

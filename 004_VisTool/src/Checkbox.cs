@@ -3,7 +3,6 @@ using System.Drawing.Design;
 using System.Linq;
 using System.Windows.Forms;
 using System.Data;
-using Database;
 
 namespace VisTool {
 /// <summary>

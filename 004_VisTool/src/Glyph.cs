@@ -41,9 +41,9 @@ namespace VisTool
                 CmpProp cp = propertyValues[ShapeID];
                 // Once the property has reached MadeDependent or later, the cached field is
                 // returned without re-evaluating the formula.
-                if (cp.state >= EvaluationState.MadeDependent) return shape;
+                if (cp.state >= State.Updated) return shape;
                 // Goes through the setter so the property slot is marked updated after evaluation.
-                Shape = toPosInt32(EvalProp(ShapeID));
+                Shape = toPosInt32(EvalProp(ShapeID, 0), 0);
                 return shape;
             }
             set { shape = value; SetUpdated(ref propertyValues[ShapeID]); }

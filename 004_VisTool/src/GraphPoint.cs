@@ -73,14 +73,14 @@ public class GraphPoint:VisComponent {
     get {
       // A position or size that is not yet valid records a cross reference in ExitNow and returns
       // a placeholder. The caller must retry once the referenced value is computed.
-      if (propertyValues[VPosID].state < PropertyState.Valid) {
+      if (propertyValues[VPosID].state < State.Updated) {
         VisEngine.ExitNow = 
-            new VisEngine.CrossRef (this, propertyValues[VPosID]);
+            new VisEngine.CrossRef (this, propertyValues[VPosID], -1, null);
         return 30;
         }
-      if (propertyValues[PointSizeID].state < PropertyState.Valid) {
+      if (propertyValues[PointSizeID].state < State.Updated) {
         VisEngine.ExitNow = 
-            new VisEngine.CrossRef (this, propertyValues[PointSizeID]);
+            new VisEngine.CrossRef (this, propertyValues[PointSizeID], -1, null);
         return 30;
         }
       // The box covers this circle and extends toward the next point by the line up to a third of
@@ -121,14 +121,14 @@ public class GraphPoint:VisComponent {
     )]
   public override int Bottom {
     get {
-      if (propertyValues[VPosID].state < PropertyState.Valid) {
+      if (propertyValues[VPosID].state < State.Updated) {
         VisEngine.ExitNow = 
-            new VisEngine.CrossRef (this, propertyValues[VPosID]);
+            new VisEngine.CrossRef (this, propertyValues[VPosID], -1, null);
         return 50;
         }
-      if (propertyValues[PointSizeID].state < PropertyState.Valid) {
+      if (propertyValues[PointSizeID].state < State.Updated) {
         VisEngine.ExitNow = 
-            new VisEngine.CrossRef (this, propertyValues[PointSizeID]);
+            new VisEngine.CrossRef (this, propertyValues[PointSizeID], -1, null);
         return 50;
         }
       // Written as minus half plus full, not plus half, so odd sizes round the same way as Top.
@@ -151,14 +151,14 @@ public class GraphPoint:VisComponent {
     )]
   public override int Left {
     get {
-      if (propertyValues[HPosID].state < PropertyState.Valid) {
+      if (propertyValues[HPosID].state < State.Updated) {
         VisEngine.ExitNow = 
-            new VisEngine.CrossRef (this, propertyValues[HPosID]);
+            new VisEngine.CrossRef (this, propertyValues[HPosID], -1, null);
         return 10;
         }
-      if (propertyValues[PointSizeID].state < PropertyState.Valid) {
+      if (propertyValues[PointSizeID].state < State.Updated) {
         VisEngine.ExitNow = 
-            new VisEngine.CrossRef (this, propertyValues[PointSizeID]);
+            new VisEngine.CrossRef (this, propertyValues[PointSizeID], -1, null);
         return 10;
         }
       left = hPos - pointSize / 2;
@@ -191,14 +191,14 @@ public class GraphPoint:VisComponent {
     )]
   public override int Right {
     get {
-      if (propertyValues[HPosID].state < PropertyState.Valid) {
+      if (propertyValues[HPosID].state < State.Updated) {
         VisEngine.ExitNow = 
-            new VisEngine.CrossRef (this, propertyValues[HPosID]);
+            new VisEngine.CrossRef (this, propertyValues[HPosID], -1, null);
         return 60;
         }
-      if (propertyValues[PointSizeID].state < PropertyState.Valid) {
+      if (propertyValues[PointSizeID].state < State.Updated) {
         VisEngine.ExitNow = 
-            new VisEngine.CrossRef (this, propertyValues[PointSizeID]);
+            new VisEngine.CrossRef (this, propertyValues[PointSizeID], -1, null);
         return 60;
         }
       right = hPos - pointSize / 2 + pointSize;
@@ -402,7 +402,7 @@ public class GraphPoint:VisComponent {
     public BundleRef Root {
       get {
         CmpProp cp = propertyValues[RootID];
-        if (cp.state >= PropertyState.Valid)
+        if (cp.state >= State.Updated)
           return root;
         // With no Root formula, the Rows bundle serves as the root, giving a single graph.
         TplProperty tplP = tpl.valPropArray[RootID];
@@ -430,7 +430,7 @@ public class GraphPoint:VisComponent {
     public virtual int VPos {
       get { 
         CmpProp cp = propertyValues[VPosID];
-        if (cp.state >= PropertyState.Valid)
+        if (cp.state >= State.Updated)
           return vPos;
           // Root is evaluated before the property, probably so that ordering within the bundle is
           // in place. The literal fallback (20 here, 30, 1, 5, black for the others) is returned
@@ -448,7 +448,7 @@ public class GraphPoint:VisComponent {
     public virtual int HPos {
       get { 
         CmpProp cp = propertyValues[HPosID];
-        if (cp.state >= PropertyState.Valid)
+        if (cp.state >= State.Updated)
           return hPos;
           object obj = Root;
           if (VisEngine.ExitNow != null) return 30;
@@ -463,7 +463,7 @@ public class GraphPoint:VisComponent {
     public virtual Color LineColor {
       get { 
         CmpProp cp = propertyValues[LineColorID];
-        if (cp.state >= PropertyState.Valid)
+        if (cp.state >= State.Updated)
           return lineColor;
           object obj = Root;
           if (VisEngine.ExitNow != null) return Color.Black;
@@ -478,7 +478,7 @@ public class GraphPoint:VisComponent {
     public virtual int LineWeight {
       get { 
         CmpProp cp = propertyValues[LineWeightID];
-        if (cp.state >= PropertyState.Valid)
+        if (cp.state >= State.Updated)
           return lineWeight;
           object obj = Root;
           if (VisEngine.ExitNow != null) return 1;
@@ -494,7 +494,7 @@ public class GraphPoint:VisComponent {
     public virtual Color PointColor {
       get { 
         CmpProp cp = propertyValues[PointColorID];
-        if (cp.state >= PropertyState.Valid)
+        if (cp.state >= State.Updated)
           return pointColor;
           object obj = Root;
           if (VisEngine.ExitNow != null) return Color.Black;
@@ -509,7 +509,7 @@ public class GraphPoint:VisComponent {
     public virtual int PointSize {
       get { 
         CmpProp cp = propertyValues[PointSizeID];
-        if (cp.state >= PropertyState.Valid)
+        if (cp.state >= State.Updated)
           return pointSize;
           object obj = Root;
           if (VisEngine.ExitNow != null) return 5;

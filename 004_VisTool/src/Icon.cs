@@ -38,7 +38,7 @@ public string FileName {
         // This changes the process-wide current directory so the relative default path resolves
         // against the program folder.
         Directory.SetCurrentDirectory( VisEngine.ProgramDirectory);
-        image = Image.FromFile( "Icons\\picturebox.bmp");
+        image = Image.FromFile( Path.Combine("Icons","picturebox.bmp"));
         // The stored file name becomes a readable note that the default picture is shown.
         fileName = VisEngine.ProgramDirectory+"\\Icons\\picturebox.bmp ' (default picture)"; //a diagnostic message
       } else {

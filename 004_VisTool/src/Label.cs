@@ -4,7 +4,6 @@ using System.Drawing.Design;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using System.Data;
-using Database;
 
 namespace VisTool{
 /// <summary>

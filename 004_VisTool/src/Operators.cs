@@ -268,7 +268,7 @@ namespace VisTool
             // If the property is not yet evaluated, a cross-reference is recorded in ExitNow and
             // null is returned. The engine can compute the dependency and then re-run this
             // expression.
-            if (cp.state < CmpProp.State.Evaluated)
+            if (cp.state < State.Updated)
             { // generate a request
                 VisEngine.ExitNow = new VisEngine.CrossRef(targetCmp, cp, -1, token);
                 return null;
@@ -329,7 +329,7 @@ namespace VisTool
             CmpProp cp = targetCmp.designerPropValues[propIndex];
             // The value is returned once it is evaluated or is an array. Otherwise evaluation
             // pauses with a cross-reference request, as in ValPropertyRef.
-            if (cp.state >= CmpProp.State.Evaluated || cp.Value is CmpProp[])
+            if (cp.state >= State.Updated || cp.Value is CmpProp[])
             {
                 return cp.Value;
             }

@@ -35,7 +35,7 @@ namespace VisTool
                 CmpProp cpX = propertyValues[XpositionsID];
                 CmpProp cpY = propertyValues[YpositionsID];
                 // Returns the cached array once evaluation has reached MadeDependent.
-                if (cpX.state >= EvaluationState.MadeDependent) return xpositions;
+                if (cpX.state >= State.Updated) return xpositions;
                 TplProperty tp = tpl.valPropArray[XpositionsID];
                 object[] objs = toArray(EvalListProp(tp, cpX));
                 // Returns a dummy array of one element so callers can index [0] while the engine
@@ -50,7 +50,7 @@ namespace VisTool
                     objs = new object[] { 30, 10, 10 };
                 }
                 else if (objs.Length != xpositions.Length) xpositions = new int[objs.Length];
-                if (cpY.state >= EvaluationState.MadeDependent)
+                if (cpY.state >= State.Updated)
                 {
                     // Only reached when Y is already evaluated; if the counts differ, painting
                     // uses the shorter list.
@@ -93,7 +93,7 @@ namespace VisTool
             {
                 CmpProp cpX = propertyValues[XpositionsID];
                 CmpProp cpY = propertyValues[YpositionsID];
-                if (cpY.state >= EvaluationState.MadeDependent) return ypositions;
+                if (cpY.state >= State.Updated) return ypositions;
                 TplProperty tp = tpl.valPropArray[YpositionsID];
                 object[] objs = toArray(EvalListProp(tp, cpY));
                 if (VisEngine.ExitNow != null) return new int[1];      // Re-evaluation located a circularity
@@ -104,7 +104,7 @@ namespace VisTool
                     objs = new object[] { 30, 15, -15 };
                 }
                 else if (objs.Length != ypositions.Length) ypositions = new int[objs.Length];
-                if (cpX.state >= EvaluationState.MadeDependent)
+                if (cpX.state >= State.Updated)
                 {
                     PointCount = Math.Min(xpositions.Length, ypositions.Length);
                     if (xpositions.Length != ypositions.Length)
@@ -138,10 +138,10 @@ namespace VisTool
             get 
             {
                 CmpProp cp = propertyValues[FillID];
-                if (cp.state >= EvaluationState.MadeDependent) return fill;
+                if (cp.state >= State.Updated) return fill;
                 // Defaults to false when the formula is empty; this goes through the setter to
                 // mark the slot updated.
-                Fill = toBool(EvalProp(FillID, false));
+                Fill = toBool(EvalProp(FillID, false), false);
                 return fill;                
             }
             set

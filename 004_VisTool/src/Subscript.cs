@@ -116,7 +116,7 @@ namespace VisTool
             // A list property element can only be read once its state has reached I; otherwise
             // ExitNow records a cross reference and null is returned so the caller can stop and
             // evaluate later.
-            if (cls_array[i].state >= CmpProp.State.I)
+            if (cls_array[i].state >= State.Updated)
                 return cls_array[i].Value;
             VisEngine.ExitNow = new VisEngine.CrossRef(cls_array[0].cmp, cls_array[i], i, token);
             return null;

@@ -404,7 +404,7 @@ namespace VisTool
 
             // If the target template is not laid out yet, a cross-reference is recorded in ExitNow
             // and null is returned; the caller is expected to finish the target first.
-            if (targetTpl.cmpProp.state < TemplateState.Layed)
+            if (targetTpl.cmpProp.state < State.Updated)
             {
                 VisEngine.ExitNow = new VisEngine.CrossRef(null, targetTpl.cmpProp, -1, token);
                 return null;
@@ -461,7 +461,7 @@ namespace VisTool
 
                 // Same deferral as in TemplateRefExpr: an unlaid target leaves a cross-reference
                 // and null.
-                if (t.cmpProp.state < TemplateState.Layed)
+                if (t.cmpProp.state < State.Updated)
                 {
                     VisEngine.ExitNow = new VisEngine.CrossRef(null, t.cmpProp, -1, token);
                     return null;
@@ -622,7 +622,7 @@ namespace VisTool
         {
             if (tplProp.FindBundles == null)
             {
-                if (targetTpl.cmpProp.state < TemplateState.Layed)
+                if (targetTpl.cmpProp.state < State.Updated)
                 {
                     VisEngine.ExitNow = new VisEngine.CrossRef(null, targetTpl.cmpProp, -1, token);
                     return;

@@ -270,7 +270,7 @@ public class Textbox : VisComponent {
 		try {
 			SystemItems.Handled= false;
 			// Validate may replace System.NewValue, or set Handled to block storing.
-			ExecuteHandler("Validate"); // may be modified
+			ExecuteHandler("Validate", false); // may be modified
 			if (!SystemItems.Handled) { // last validate
 				TplPropValue TPV= tpl.valPropArray[SourceID];
 				if (TPV.expr != null) {
@@ -280,7 +280,7 @@ public class Textbox : VisComponent {
 		            if (OK) {
 		                SystemItems.NewValue= NewValue;
 						Source= NewValue;
-						ExecuteHandler("Updated");
+						ExecuteHandler("Updated", false);
 					}
 				}
 			} else {

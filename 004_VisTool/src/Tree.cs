@@ -33,9 +33,9 @@ public class Tree:VisComponent
 	public static int IndentFirstID;
 	private int indentFirst=5;
 	/// <summary>Expand/collapse graph</summary>
-	public static Image ExpandImage=Image.FromFile(VisEngine.ProgramDirectory+"\\Icons\\treeview_expand.png");
+	public static Image ExpandImage=Image.FromFile(System.IO.Path.Combine(VisEngine.ProgramDirectory,"Icons","treeview_expand.png"));
 	/// <summary>Collapse graph</summary>
-	public static Image CollapseImage=Image.FromFile(VisEngine.ProgramDirectory+"\\Icons\\treeview_collapse.png");
+	public static Image CollapseImage=Image.FromFile(System.IO.Path.Combine(VisEngine.ProgramDirectory,"Icons","treeview_collapse.png"));
 
 	public Tree(int targetCount,DataRow row,Template tpl):base(targetCount,row,tpl)
 		{

@@ -1175,7 +1175,6 @@ that refer to me through their staff property. Select the Last in the bundle")]
             CmpProp savCmpProp = VisEngine.curCmpProp;
             VisComponent savCmp = VisEngine.curCmp;
             Token savToken = VisEngine.curExprToken;
-            bool savHandled = SystemItems.Handled;
             SystemItems.Handled = false;
 
             #region Traverse up the chain of canvases until a handler is found or SystemItems.Handled is set
@@ -1217,7 +1216,6 @@ that refer to me through their staff property. Select the Last in the bundle")]
                 }
             }
             #endregion
-            SystemItems.Handled = savHandled;
             VisEngine.curCmp = savCmp;
             VisEngine.curCmpProp = savCmpProp;
             VisEngine.curTemplate = savCmpProp.tplProp.tpl;

@@ -1456,7 +1456,7 @@ namespace VisTool
                 newP = new Parser(tpl, new StringReader(formula), prop, false);
                 newP.Get();
             }
-            if (formula == null || newP.token.kind != Parser.TkKind.StrNam)
+            if (formula == null || newP.token.kind != Parser.TkKind.Ident)
             {
                 MessageBox.Show("The name formula must start with the template name. You can add comments after the name.");
                 return false;

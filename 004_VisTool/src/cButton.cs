@@ -37,7 +37,7 @@ using static SystemItems;
 			get { CmpProp prop = propertyValues[TextID];
 				// Re-evaluates on every read until the property is overridden; the setter then
 				// marks it updated and refreshes the control.
-				if (prop.state < CmpProp.State.Overridden) Text = toString(EvalProp(TextID,textDefault ),textDefault );
+				if (prop.state < State.Updated) Text = toString(EvalProp(TextID,textDefault ),textDefault );
 				return text;
 			}
 			set {
@@ -54,7 +54,7 @@ using static SystemItems;
 		public float FontSize {
 			get { CmpProp prop = propertyValues[FontSizeID];
 				// Default is 8.2 points when the template gives no value.
-				if (prop.state < CmpProp.State.Overridden) FontSize = (float)toDouble(EvalProp(FontSizeID,8.2 ),8.2);
+				if (prop.state < State.Updated) FontSize = (float)toDouble(EvalProp(FontSizeID,8.2 ),8.2);
 				return fontSize;
 			}
 			set {

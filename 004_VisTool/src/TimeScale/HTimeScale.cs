@@ -88,7 +88,7 @@ namespace TimeScale
 			{   CmpProp cp = propertyValues[BorderValuesID];
 				// Once the property is marked updated, the cached array is returned as is. This is
 				// why drags that change borderValues directly stay visible.
-				if (cp.state >= CmpProp.State.Updated) return (borderValues); 
+				if (cp.state >= State.Updated) return (borderValues); 
                 TplProperty tp = tpl.valPropArray[BorderValuesID];
 				object[] tempObjs = toArray (EvalListProp (tp, cp));
                 if (VisEngine.ExitNow != null) return null;
@@ -139,7 +139,7 @@ namespace TimeScale
 		public int[] BorderPixels
 		{	get 
 			{   CmpProp cp = propertyValues[BorderPixelsID];
-				if (cp.state >= CmpProp.State.Updated) return (borderPixels); 
+				if (cp.state >= State.Updated) return (borderPixels); 
                 TplProperty tp = tpl.valPropArray[BorderPixelsID];
 				object[] tempObjs = toArray (EvalListProp (tp, cp));
                 if (VisEngine.ExitNow != null) return new int[1];
@@ -173,7 +173,7 @@ namespace TimeScale
 		public Color[] BackColors
 		{	get 
 			{   CmpProp cp = propertyValues[BackColorsID];
-				if (cp.state >= CmpProp.State.Updated) return (backColors); 
+				if (cp.state >= State.Updated) return (backColors); 
                 TplProperty tp = tpl.valPropArray[BackColorsID];
 				object[] tempObjs = toArray (EvalListProp (tp, cp));
                 if (VisEngine.ExitNow != null) return new Color[1];
@@ -195,7 +195,7 @@ namespace TimeScale
             get
             {
                 CmpProp cp = propertyValues[LargeTagColorID];
-                if (cp.state >= CmpProp.State.Updated) return (largeTagColor);
+                if (cp.state >= State.Updated) return (largeTagColor);
                 LargeTagColor = toColor(EvalProp(LargeTagColorID, Color.Black), Color.Black);
                 return (largeTagColor);
             }
@@ -213,7 +213,7 @@ namespace TimeScale
             get
             {
                 CmpProp cp = propertyValues[SmallTagColorID];
-                if (cp.state >= CmpProp.State.Updated) return (smallTagColor);
+                if (cp.state >= State.Updated) return (smallTagColor);
                 SmallTagColor = toColor(EvalProp(SmallTagColorID, Color.Black), Color.Black);
                 return (smallTagColor);
              }
@@ -243,7 +243,7 @@ namespace TimeScale
             get
             {
                 CmpProp cp = propertyValues[ExtTagCanvasesID];
-                if (cp.state >= CmpProp.State.Updated) return (extTagCanvases);
+                if (cp.state >= State.Updated) return (extTagCanvases);
                 TplProperty tp = tpl.valPropArray[ExtTagCanvasesID];
                 object[] tempObjs = toArray(EvalListProp(tp, cp));
                 if (VisEngine.ExitNow != null) return null;
@@ -264,7 +264,7 @@ namespace TimeScale
             get
             {
                 CmpProp cp = propertyValues[ExtLargeTagColorID];
-                if (cp.state >= CmpProp.State.Updated) return (extLargeTagColor);
+                if (cp.state >= State.Updated) return (extLargeTagColor);
                 ExtLargeTagColor = toColor(EvalProp(ExtLargeTagColorID, Color.Gray), Color.Gray);
                 return (extLargeTagColor);
             }
@@ -282,7 +282,7 @@ namespace TimeScale
             get
             {
                 CmpProp cp = propertyValues[ExtLargeTagWeightID];
-                if (cp.state >= CmpProp.State.Updated) return (extLargeTagWeight);
+                if (cp.state >= State.Updated) return (extLargeTagWeight);
                 ExtLargeTagWeight = toPosInt32(EvalProp(ExtLargeTagWeightID, 1), 1);
                 return (extLargeTagWeight);
             }
@@ -300,7 +300,7 @@ namespace TimeScale
             get
             {
                 CmpProp cp = propertyValues[ExtLargeTagStyleID];
-                if (cp.state < CmpProp.State.Updated)
+                if (cp.state < State.Updated)
                     ExtLargeTagStyle = toString(EvalProp(ExtLargeTagStyleID, "Solid"), "Solid");
                 return (extLargeTagStyle.ToString());
             }
@@ -326,7 +326,7 @@ namespace TimeScale
             get
             {
                 CmpProp cp = propertyValues[ExtSmallTagColorID];
-                if (cp.state >= CmpProp.State.Updated) return (extSmallTagColor);
+                if (cp.state >= State.Updated) return (extSmallTagColor);
                 ExtSmallTagColor = toColor(EvalProp(ExtSmallTagColorID, Color.LightGray), Color.LightGray);
                 return (extSmallTagColor);
             }
@@ -344,7 +344,7 @@ namespace TimeScale
             get
             {
                 CmpProp cp = propertyValues[ExtSmallTagWeightID];
-                if (cp.state >= CmpProp.State.Updated) return (extSmallTagWeight);
+                if (cp.state >= State.Updated) return (extSmallTagWeight);
                 ExtSmallTagWeight = toPosInt32(EvalProp(ExtSmallTagWeightID, 1), 1);
                 return (extSmallTagWeight);
             }
@@ -362,7 +362,7 @@ namespace TimeScale
             get
             {
                 CmpProp cp = propertyValues[ExtSmallTagStyleID];
-                if (cp.state < CmpProp.State.Updated)
+                if (cp.state < State.Updated)
                     ExtSmallTagStyle = toString(EvalProp(ExtSmallTagStyleID, "Solid"), "Solid");
                 return (extSmallTagStyle.ToString());
             }

@@ -186,7 +186,7 @@ namespace VisTool.UserConsole
             try
             {
                 Stream iconStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("VisTool.VisIcon.ico");
-                nIcon.Icon = new Icon(iconStream);
+                nIcon.Icon = new System.Drawing.Icon(iconStream);
             }
             catch (Exception e)
             {

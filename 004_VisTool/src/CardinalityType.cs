@@ -1,9 +1,9 @@
-namespace uVisStudio.VisDatamap
+namespace VisTool
 {
     /// <summary>
     /// Fixed numbers: each cardinality keeps its explicit value, with 4 for unknown.
     /// </summary>
-    public enum RelationType
+    public enum CardinalityType
     {
         oneone = 0,
         manymany = 1,
