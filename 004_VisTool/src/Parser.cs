@@ -2483,9 +2483,9 @@ namespace VisTool
                 Parser vp = new Parser(rd, false);
 
                 // For example, "C:\app\demo.map" gives ApplicationDirectory "C:\app\" and MapFile
-                // "demo". The path must contain a backslash and a dot after it.
-                int ind = path.LastIndexOf("\\") + 1;
-                VisEngine.ApplicationDirectory = path.Substring(0, ind - 1) + "\\";
+                // "demo". The folder ends at the last backslash or slash; a dot must follow it.
+                int ind = path.LastIndexOfAny(new[] { '\\', '/' }) + 1;
+                VisEngine.ApplicationDirectory = path.Substring(0, ind);
                 VisEngine.MapFile = path.Substring(ind, path.LastIndexOf(".") - ind);
 
                 vp.ReadAllExceptRelations();
