@@ -976,7 +976,7 @@ namespace uVisStudio
             if (exten.ToUpper().Equals(".VIS"))
             {
                 // Form templates array
-                FormTemplate formTemplate = VisEngine.OpenForm(fileName, new Expression[0], out tplCount);
+                FormTemplate formTemplate = VisEngine.OpenForm(fileName, new VisTool.Expression[0], out tplCount);
             }
             else if (exten.ToUpper().Equals(".VISM"))
             {
@@ -1027,7 +1027,7 @@ namespace uVisStudio
         {
             string exten = System.IO.Path.GetExtension(file);
             // Default content for new files are saved in these files
-            string defaultFile = VisEngine.ProgramDirectory + "\\default." + exten;
+            string defaultFile = VisEngine.ProgramDirectory + "\\default" + exten;
             string destinationFile = VisEngine.ApplicationDirectory + "\\" + file;
 
             // File.Copy throws if the destination already exists.

@@ -39,9 +39,6 @@ namespace uVisStudio {
 		}
 		
 		public virtual string GetVisComponentValue(){
-			// Checked before any null test, so attr must be set before this is called; custom user
-			// types return null so the grid opens their editor instead of a text.
-			if(attr.PropType == VisPropAtt.PropertyType.VisCustomUserType) return null;   // GetValue will invoke a custom type editor
 			if(visComponent == null || TemplateProperty == null) return "No component selected";
 			// Re-resolves the live control from its address, since the cached instance may have
 			// been replaced after a refresh; a failed lookup reads as no selection.

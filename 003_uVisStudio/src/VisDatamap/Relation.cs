@@ -1,3 +1,5 @@
+using VisTool;
+
 namespace uVisStudio.VisDatamap
 {
     /// <summary>
@@ -21,8 +23,8 @@ namespace uVisStudio.VisDatamap
         /// <summary>
         /// The type of the relation
         /// </summary>
-        private RelationType relationType;
-        public RelationType RelationType { get { return relationType; } }
+        private CardinalityType relationType;
+        public CardinalityType RelationType { get { return relationType; } }
 
         /// <summary>
         /// Constructor which initializes all members
@@ -30,7 +32,7 @@ namespace uVisStudio.VisDatamap
         /// <param name="sink">The sink of the relation</param>
         /// <param name="source">The source of the relation</param>
         /// <param name="relationType">The type of the relation</param>
-        public Relation(BoxEntity sink, BoxEntity source, RelationType relationType)
+        public Relation(BoxEntity sink, BoxEntity source, CardinalityType relationType)
         {
             this.sink = sink;
             this.source = source;
@@ -65,14 +67,14 @@ namespace uVisStudio.VisDatamap
             if ( (this.source == relation.sink) && (this.sink == relation.source) )
             {
                 if (this.relationType == relation.relationType && 
-                    ( this.relationType == RelationType.oneone || this.relationType == RelationType.manymany ) )
+                    ( this.relationType == CardinalityType.oneone || this.relationType == CardinalityType.manymany ) )
                     return true;
 
                 if (this.relationType != relation.relationType)
                 {
-                    if (this.relationType == RelationType.manyone && relation.relationType == RelationType.onemany)
+                    if (this.relationType == CardinalityType.manyone && relation.relationType == CardinalityType.onemany)
                         return true;
-                    if (this.relationType == RelationType.onemany && relation.relationType == RelationType.manyone)
+                    if (this.relationType == CardinalityType.onemany && relation.relationType == CardinalityType.manyone)
                         return true;
                 }
             }

@@ -15,6 +15,8 @@ namespace uVisStudio.VisDatamap
     using uVisStudio.Properties;
     using VisTool;
     using Path = System.Windows.Shapes.Path;
+    using Canvas = System.Windows.Controls.Canvas;
+    using Label = System.Windows.Controls.Label;
     using System.Windows.Threading;
     using System.Windows.Media.Animation;
     using System.Windows.Media.Imaging;
@@ -310,32 +312,32 @@ namespace uVisStudio.VisDatamap
                     {
                         Relationship r = VisEngine.DataMaps[0].GetRelations(tableName, otherTable)[0];
                         BoxEntity other = nonditem[otherTable];
-                        if (r.Cardinality == CardinalityType.OneToMany)
+                        if (r.Cardinality == CardinalityType.onemany)
                         {
                             // The other table is the source and the current table the sink. The
                             // cardinality name is copied directly across, so the type is read from
                             // the other table toward this one.
-                            Relation rel = new Relation(other, be, RelationType.onemany);
+                            Relation rel = new Relation(other, be, CardinalityType.onemany);
                             relations.Add(rel);
                         }
-                        else if (r.Cardinality == CardinalityType.ManyToOne)
+                        else if (r.Cardinality == CardinalityType.manyone)
                         {
-                            Relation rel = new Relation(other, be, RelationType.manyone);
+                            Relation rel = new Relation(other, be, CardinalityType.manyone);
                             relations.Add(rel);
                         }
-                        else if (r.Cardinality == CardinalityType.OneToOne)
+                        else if (r.Cardinality == CardinalityType.oneone)
                         {
-                            Relation rel = new Relation(other, be, RelationType.oneone);
+                            Relation rel = new Relation(other, be, CardinalityType.oneone);
                             relations.Add(rel);
                         }
-                        else if (r.Cardinality == CardinalityType.ManyToMany)
+                        else if (r.Cardinality == CardinalityType.manymany)
                         {
-                            Relation rel = new Relation(other, be, RelationType.manymany);
+                            Relation rel = new Relation(other, be, CardinalityType.manymany);
                             relations.Add(rel);
                         }
                         else
                         {
-                            Relation rel = new Relation(other, be, RelationType.unknown);
+                            Relation rel = new Relation(other, be, CardinalityType.unknown);
                             relations.Add(rel);
                         }
 
@@ -1102,13 +1104,13 @@ namespace uVisStudio.VisDatamap
             int offset = circleSize / 2;
             // The line end is pulled off the box edge by 10 under a crow's foot and by the circle
             // radius under a dot, so the marker sits between the line and the box.
-            if (relation.RelationType == RelationType.manyone || relation.RelationType == RelationType.manymany) offset = 10; else offset = circleSize / 2;
+            if (relation.RelationType == CardinalityType.manyone || relation.RelationType == CardinalityType.manymany) offset = 10; else offset = circleSize / 2;
             if (sourcePoint.PointPosition == PointPosition.Left) X1 -= offset;
             if (sourcePoint.PointPosition == PointPosition.Top) Y1 -= offset;
             if (sourcePoint.PointPosition == PointPosition.Right) X1 += offset;
             if (sourcePoint.PointPosition == PointPosition.Bottom) Y1 += offset;
 
-            if (relation.RelationType == RelationType.onemany || relation.RelationType == RelationType.manymany) offset = 10; else offset = circleSize / 2;
+            if (relation.RelationType == CardinalityType.onemany || relation.RelationType == CardinalityType.manymany) offset = 10; else offset = circleSize / 2;
             if (sinkPoint.PointPosition == PointPosition.Left) X2 -= offset;
             if (sinkPoint.PointPosition == PointPosition.Top) Y2 -= offset;
             if (sinkPoint.PointPosition == PointPosition.Right) X2 += offset;
@@ -1162,9 +1164,9 @@ namespace uVisStudio.VisDatamap
                 }
             }
             bool many = false;
-            if (relation.RelationType == RelationType.manymany || relation.RelationType == RelationType.manyone) many = true;
+            if (relation.RelationType == CardinalityType.manymany || relation.RelationType == CardinalityType.manyone) many = true;
             DrawPoint(sourcePoint, many);
-            if (relation.RelationType == RelationType.onemany || relation.RelationType == RelationType.manymany) many = true; else many = false;
+            if (relation.RelationType == CardinalityType.onemany || relation.RelationType == CardinalityType.manymany) many = true; else many = false;
             DrawPoint(sinkPoint, many);
             sourceEntity.ConnectionPoints.Remove(sourcePoint);
             sinkEntity.ConnectionPoints.Remove(sinkPoint);

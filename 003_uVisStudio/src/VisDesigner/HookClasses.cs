@@ -26,7 +26,7 @@ namespace uVisStudio.VisDesigner
         /// </summary>
         public static Boolean IsDesignMode()
         {
-            return VisEngine.InteractionMode != VisEngine.interactionMode.none;
+            return VisEngine.InteractionMode != VisEngine.interactionMode.AsEndUser;
         }
 
         /// <summary>
@@ -35,9 +35,9 @@ namespace uVisStudio.VisDesigner
         /// </summary>
         public static Boolean IsDesignClick()
         {
-            return (Hook.IsKeyPressed(Keys.ControlKey) && VisEngine.InteractionMode == VisEngine.interactionMode.single)
-                || (Hook.IsKeyPressed(Keys.Alt) && VisEngine.InteractionMode == VisEngine.interactionMode.childs)
-                || VisEngine.InteractionMode == VisEngine.interactionMode.deepchilds;
+            return (Hook.IsKeyPressed(Keys.ControlKey) && VisEngine.InteractionMode == VisEngine.interactionMode.DesignWithControl)
+                || (Hook.IsKeyPressed(Keys.Alt) && VisEngine.InteractionMode == VisEngine.interactionMode.DesignWithAlt)
+                || VisEngine.InteractionMode == VisEngine.interactionMode.AsDesigner;
         }
 
         /// <summary>
@@ -307,7 +307,7 @@ namespace uVisStudio.VisDesigner
 
         public override void MouseLeftButtonDown(Point point)
         {
-            if (VisEngine.InteractionMode == VisEngine.interactionMode.none) // no Format load yet
+            if (VisEngine.InteractionMode == VisEngine.interactionMode.AsEndUser) // no Format load yet
             {
                 Hook.Handled = false;
                 return;
@@ -374,7 +374,7 @@ namespace uVisStudio.VisDesigner
         }
         public override void MouseMove(Point point)
         {
-            if (VisEngine.InteractionMode == VisEngine.interactionMode.none)
+            if (VisEngine.InteractionMode == VisEngine.interactionMode.AsEndUser)
             {
                 Hook.Handled = false;
                 return;
@@ -439,7 +439,7 @@ namespace uVisStudio.VisDesigner
         }
         public override void MouseLeftButtonUp(Point point)
         {
-            if (VisEngine.InteractionMode != VisEngine.interactionMode.none)
+            if (VisEngine.InteractionMode != VisEngine.interactionMode.AsEndUser)
             {
                 clicked = SelectionBox.SelectionClicked(point);
                 // A click on a selected form, without dragging, clears the selection.

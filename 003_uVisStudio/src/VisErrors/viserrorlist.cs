@@ -5,10 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using VisTool;
 using uVisStudio.VisPropertyBox;
-using NotificationBoxDemo;
-using VisTool.WpfForm;
 using System.Windows.Media;
-using VisTool.Grammar;
 using System.Windows.Input;
 
 namespace uVisStudio.VisErrors
@@ -52,10 +49,10 @@ namespace uVisStudio.VisErrors
             foreach (Error error in filteredErrors)
             {
                 string message = error.formName + ": " + error.templateName;
-                if (error.mode == ErrorMode.UPDATEPROPERTIES)
+                if (error.mode == ErrorMode.CompileTime)
                     message += " " + error.propertyName + ", line " + error.token.line + " " + error.token.val + ": " + error.ErrorMessage;
                 else
-                    message += (error.mode == ErrorMode.UPDATEINSTANCES && error.Index>=0?"["+error.Index+"]":"")
+                    message += (error.mode == ErrorMode.RunTime && error.Index>=0?"["+error.Index+"]":"")
                                 +"! " +error.propertyName +(error.tplProp!=null && string.IsNullOrWhiteSpace(error.tplProp.Formula)? " (internal formula)" : "")
                                 + ": " + error.ErrorMessage;
                 ErrorItem item = new ErrorItem(error, message, Brushes.Red);

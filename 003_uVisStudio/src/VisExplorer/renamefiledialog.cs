@@ -41,7 +41,7 @@ namespace uVisStudio.VisExplorer
 
         private void Rename()
         {
-            int count;
+            int count = 0;
             VisTool.FormTemplate formtmp = null;
             string form = null;
             // A form's name is the file name without its four-character ".vis" suffix: "Main.vis"
@@ -50,7 +50,7 @@ namespace uVisStudio.VisExplorer
             if (fileNameWithExtension.EndsWith(".vis", StringComparison.InvariantCultureIgnoreCase))
             {
                 form = fileNameWithExtension.Remove(fileNameWithExtension.Length - 4);
-                formtmp = VisTool.VisEngine.GetFormTemplate(form, out count);
+                formtmp = VisTool.VisEngine.GetFormTemplate(form, ref count);
             }
             string newFileName = textBox.Text.Trim();
             // This comparison is exact and case-sensitive, so "main.vis" against "Main.vis" counts

@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using VisTool;
 using System.Security;
-using VisTool.Grammar;
+using TreeNode = System.Windows.Forms.TreeNode;
 using System.Windows.Forms;
 using System.Windows.Media;
 using System.IO;
@@ -59,6 +59,7 @@ namespace uVisStudio.VisExplorer
             treeView.MouseDown += TreeViewMouseDown;
             // This is a static event. Every explorer instance created subscribes to it.
             VisExplorerMenu.DirectoryOpened += OnDirectoryOpened;
+            VisEngine.ShowForm += OnShowForm;
         }
 
         public void UpdateExplorer()

@@ -319,7 +319,7 @@ namespace uVisStudio.VisPropertyBox
             foreach (var prop in cmpInfo.PropertyByName)
             {
                 // Only exposed, non-trigger properties are offered.
-                if (prop.Value.VisAttribute.Exposed && prop.Value.VisAttribute.PropType != VisPropAtt.PropertyType.Trigger)
+                if (prop.Value.VisAttribute.Exposed && prop.Value.VisAttribute.PropType != VisPropAtt.PropertyType.Method)
                 {
                     string catName = prop.Value.VisAttribute.PropertyCategory;
                     var cat = categories.Find(delegate (CategoryData i) { return i.Name == catName; });

@@ -486,7 +486,7 @@ namespace uVisStudio.VisPropertyBox
         if (pi.dot != null)
         {
           som += pi.dot.val.Length;
-          if (pi.dot.next.kind == Parser.TkKind.EOF)
+          if (pi.dot.next.EOF)
             prefix = insertDotOperator;
           else
             pi.dot.val = insertDotOperator;
@@ -573,21 +573,9 @@ namespace uVisStudio.VisPropertyBox
 
     private TextRange FindTokenRange(TextPointer position, Token token)
     {
-      // tokens beginning with @ or # are treated specially
-      TextPointer startTP;
-      TextPointer endTP;
-      if (token.kind == Parser.TkKind.tag)
-      {
-        // Tag tokens are located from the start of their leading space rather than their own
-        // position, and only the single symbol after the skipped space and marker is highlighted.
-        startTP = position.GetPositionAtOffset(token.pos - token.space.Length + 2);
-        endTP = position.GetPositionAtOffset(token.pos - token.space.Length + 3);
-      }
-      else
-      {
-        startTP = position.GetPositionAtOffset(token.pos + 1);
-        endTP = position.GetPositionAtOffset(token.pos + 1 + token.val.Length);
-      }
+      // The engine's scanner has no tag tokens: every token is highlighted over its own text.
+      TextPointer startTP = position.GetPositionAtOffset(token.pos + 1);
+      TextPointer endTP = position.GetPositionAtOffset(token.pos + 1 + token.val.Length);
       // Either offset can run past the document end, for example when the error token is the
       // end-of-formula token; such errors get no highlight and are skipped by HighlightErrors.
       if (startTP == null || endTP == null)
@@ -649,7 +637,7 @@ namespace uVisStudio.VisPropertyBox
         {
           // With a parse error the path state is widened so operators and tokens after lists or
           // arrays are still offered.
-          pi.state = PathState.OK | PathState.tokenAfterListOrArray | PathState.opCodePossible;
+          pi.state = PathState.Value;
         }
 
         // startChainBeforeCursor: first token in sequence that is connected to the cursor (without space between)
@@ -658,7 +646,7 @@ namespace uVisStudio.VisPropertyBox
 
         // startChainBeforeCursor is only used for formula insertion, not for suggestions =>
         // match should be filled properly (pistate contains expected items)
-        VisIntelliSense.match = (pi.la.cutToken && pi.la.kind == Parser.TkKind.EOF) ? pi.la.val : "";
+        VisIntelliSense.match = (pi.la.cutToken && pi.la.EOF) ? pi.la.val : "";
         VisIntelliSense.match = VisIntelliSense.match.ToLower();
         possibleEntities = VisIntelliSense.GetSuggestions(pi, Property.Template, Property.TemplateProperty, formulaBeforeCursor);
 
