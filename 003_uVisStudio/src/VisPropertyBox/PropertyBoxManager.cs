@@ -30,7 +30,7 @@ namespace uVisStudio.VisPropertyBox
                     Close(old);
                 grid = new StudioGrid();
                 StudioGrids.Add(grid);
-                StudioBase.Studio.propertyBoxArea.Children.Insert(0, grid);
+                StudioBase.Studio.propertyBoxArea.Children.Insert(0, grid.Frame);
             }
             grid.Show(template, instance ?? grid.Grid.Instance);
         }
@@ -38,7 +38,7 @@ namespace uVisStudio.VisPropertyBox
         static void Close(StudioGrid grid)
         {
             StudioGrids.Remove(grid);
-            StudioBase.Studio.propertyBoxArea.Children.Remove(grid);
+            StudioBase.Studio.propertyBoxArea.Children.Remove(grid.Frame);
         }
 
         /// <summary>

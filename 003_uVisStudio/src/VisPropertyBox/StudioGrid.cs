@@ -3,21 +3,23 @@ using System.Windows.Controls;
 namespace uVisStudio.VisPropertyBox
 {
     /// <summary>
-    /// The frame of one property box in the studio's property area: a title (form and template
-    /// name) over its PropertyBoxTemplate.
+    /// One property box of the studio's property area: its PropertyBoxTemplate in a frame titled
+    /// with the form and template name. A plain class, so that the selection events that carry it
+    /// (InstanceEventArgs) load without WPF.
     /// </summary>
-    public class StudioGrid : GroupBox
+    public class StudioGrid
     {
         public PropertyBoxTemplate Grid = new PropertyBoxTemplate();
+        public GroupBox Frame = new GroupBox();
 
         public StudioGrid()
         {
-            Content = Grid;
+            Frame.Content = Grid;
         }
 
         public void Show(VisTool.Template template, VisTool.VisComponent instance)
         {
-            Header = template.FormTpl.Name + (template is VisTool.FormTemplate ? "" : "." + template.Name);
+            Frame.Header = template.FormTpl.Name + (template is VisTool.FormTemplate ? "" : "." + template.Name);
             Grid.Show(template, instance);
         }
     }
