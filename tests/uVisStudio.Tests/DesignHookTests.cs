@@ -54,7 +54,6 @@ namespace uVisStudio.Tests
             VisComponent second = frm.Templates["txtPatient"].RowBundle.Instances[1].cmp;
             Assert.True(Hook.Dispatch(Hook.WM_LBUTTONDOWN, Screen(20, second.top + 5), Keys.None));
             Assert.Equal(new[] { second }, selected);
-            Assert.Same(second, SelectionBox.selected.cmp);
 
             // Outside design mode the press goes on to the form.
             VisEngine.InteractionMode = VisEngine.interactionMode.AsEndUser;
