@@ -42,7 +42,6 @@ namespace VisTool
                 case PathState.ExpectStatement:
                 case PathState.ExpectPrimary:
                 case PathState.Unknown:
-                    if (tplProp == tpl.propRows && !pi.inTailExpr) goto case PathState.Rows;
                     if (pi.state == PathState.ExpectStatement)
                     {
                         foreach (string s in new[] { "If", "For" }) Add(s, "Keyword", null);

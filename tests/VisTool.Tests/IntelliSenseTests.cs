@@ -87,7 +87,7 @@ namespace VisTool.Tests
         }
 
         [Fact]
-        public void RowsOfferTablesThenTheRelationsOfTheLastTable()
+        public void RowsOfferTablesThenRelationsOfTheLastTableThenFields()
         {
             Assert.Equal(new[] { "customer" }, Suggest("lblTotal", "Rows", "Cu"));
             List<string> relations = Suggest("txtOrder", "Rows", "Customer -< ");
@@ -95,6 +95,8 @@ namespace VisTool.Tests
             List<string> after = Suggest("txtOrder", "Rows", "Orders ");
             Assert.Contains("buyer", after);
             Assert.Contains("where", after);
+            // In the query's clauses, the fields of its tables.
+            Assert.Equal(new[] { "amount" }, Suggest("txtOrder", "Rows", "Orders Where Am"));
         }
 
         [Fact]
