@@ -21,6 +21,9 @@ namespace uVisStudio
         {
             StudioBase.Studio = this;
             InitializeComponent();
+            // The engine's forms are WinForms windows run by this WPF message loop: their keys
+            // (Tab, arrows, accelerators) need the interop filter.
+            System.Windows.Forms.Integration.WindowsFormsHost.EnableWindowsFormsInterop();
             formInteraction = new FormInteraction();
             // TemplateHandler raises its events without a null check: they are subscribed before
             // anything can be selected.

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace uVisStudio.Tests
 {
-    [Collection("UndoManager")]
+    [Collection("Engine")]
     public class UndoTests : IDisposable
     {
         /// <summary>
