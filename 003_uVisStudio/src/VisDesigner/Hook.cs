@@ -34,7 +34,9 @@ namespace uVisStudio.VisDesigner
         static void FilterMessage(ref MSG msg, ref bool handled)
         {
             // Only the windows of WinForms controls: the studio's own windows are WPF.
-            Control control = handled ? null : Control.FromChildHandle(msg.hwnd);
+            int m = msg.message;
+            bool input = (m >= WM_KEYDOWN && m <= WM_SYSKEYUP) || (m >= WM_MOUSEMOVE && m <= WM_LBUTTONUP);
+            Control control = handled || !input ? null : Control.FromChildHandle(msg.hwnd);
             if (control == null) return;
             long lParam = msg.lParam.ToInt64();
             Point screen = control.PointToScreen(new Point((short)(lParam & 0xFFFF), (short)((lParam >> 16) & 0xFFFF)));

@@ -18,8 +18,9 @@ namespace uVisStudio.VisPropertyBox
         }
 
         /// <summary>
-        /// Shows the template (and the instance, when one is given) in the given box, else in its
-        /// own box; a new box replaces those of the templates that are no longer selected.
+        /// Shows the template (and the instance, when one is given, else the one the box showed of
+        /// it) in the given box, else in its own box; a new box replaces those of the templates
+        /// that are no longer selected.
         /// </summary>
         public static void ShowPropertyBox(Template template, VisComponent instance, StudioGrid grid)
         {
@@ -32,7 +33,8 @@ namespace uVisStudio.VisPropertyBox
                 StudioGrids.Add(grid);
                 StudioBase.Studio.propertyBoxArea.Children.Insert(0, grid.Frame);
             }
-            grid.Show(template, instance ?? grid.Grid.Instance);
+            VisComponent shown = grid.Grid.Instance;
+            grid.Show(template, instance ?? (shown != null && shown.tpl == template ? shown : null));
         }
 
         static void Close(StudioGrid grid)

@@ -17,6 +17,7 @@ namespace uVisStudio.VisToolbox
     public class ToolboxView : StackPanel
     {
         Point dragStart;
+        static readonly System.Windows.Forms.Control dragSource = new System.Windows.Forms.Control();
 
         public ToolboxView()
         {
@@ -55,7 +56,9 @@ namespace uVisStudio.VisToolbox
                 return;
             VisToolboxItem item = (VisToolboxItem)((FrameworkElement)sender).Tag;
             VisToolboxItem.Deselect();
-            DragDrop.DoDragDrop((DependencyObject)sender, new System.Windows.Forms.DataObject(typeof(ComponentInfo).FullName, item.ComponentInfo), DragDropEffects.Copy);
+            // The drag runs through WinForms, as the forms it drops on are WinForms: their
+            // DragEnter and DragDrop then get the ComponentInfo itself.
+            dragSource.DoDragDrop(new System.Windows.Forms.DataObject(typeof(ComponentInfo).FullName, item.ComponentInfo), System.Windows.Forms.DragDropEffects.Copy);
         }
     }
 }
