@@ -77,6 +77,7 @@ namespace VisTool
                 case PathState.Control:
                     if (pi.foreignForm != null) { Templates(OpenForm(pi.foreignForm), dot); break; }
                     Template target = pi.leftNode is TemplateRefExpr ? (pi.leftNode as TemplateRefExpr).targetTpl : pi.Tpl;
+                    if (target == null) break;
                     Properties(target, dot);
                     if (target is FormTemplate) Templates((FormTemplate)target, dot);
                     Fields(target.RowTpl == null ? null : target.RowTpl.RowsExpr);
