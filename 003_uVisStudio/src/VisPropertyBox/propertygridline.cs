@@ -646,7 +646,7 @@ namespace uVisStudio.VisPropertyBox
 
         // startChainBeforeCursor is only used for formula insertion, not for suggestions =>
         // match should be filled properly (pistate contains expected items)
-        VisIntelliSense.match = (pi.la.cutToken && pi.la.EOF) ? pi.la.val : "";
+        VisIntelliSense.match = (pi.la.cutToken && pi.la.kind == Parser.TkKind.Ident) ? pi.la.val : "";
         VisIntelliSense.match = VisIntelliSense.match.ToLower();
         possibleEntities = VisIntelliSense.GetSuggestions(pi, Property.Template, Property.TemplateProperty, formulaBeforeCursor);
 
