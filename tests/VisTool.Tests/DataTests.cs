@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using Mono.Data.Sqlite;
+using VisTool;
+using Xunit;
+
+namespace VisTool.Tests
+{
+    /// <summary>
+    /// The database stand-in (stubs/OleDb.cs) as the engine uses it, and the demo application.
+    /// The engine's state is static: every test that opens a map is in the "Engine" collection, so
+    /// they never run at the same time.
+    /// </summary>
+    [Collection("Engine")]
+    public class DataTests : IDisposable
+    {
+        // Full paths: opening a map moves the working folder to the map's folder.
+        static readonly string Output = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
+        static readonly string Demo = Path.GetFullPath(Output + "../../VisToolDemo/EHR_05") + "/";
+
+        string folder;
+
+        /// <summary>A fresh copy of Data/Clinic in a temporary folder: its database is made from Clinic.sql.</summary>
+        string ClinicCopy()
+        {
+            folder = Path.Combine(Path.GetTempPath(), "vistool-" + Guid.NewGuid().ToString("N")) + "/";
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(Output + "Data/Clinic"))
+                File.Copy(file, folder + Path.GetFileName(file));
+            return folder;
+        }
+
+        /// <summary>Closes the forms, and goes back to the output folder, which opening a map left.</summary>
+        public void Dispose()
+        {
+            VisEngine.CloseAllForms();
+            Directory.SetCurrentDirectory(Output);
+            if (folder != null) Directory.Delete(folder, true);
+        }
+
+        static List<object[]> Query(string db, string sql)
+        {
+            using (SqliteConnection c = new SqliteConnection("Data Source=" + db))
+            {
+                c.Open();
+                using (SqliteDataReader r = new SqliteCommand(sql, c).ExecuteReader())
+                {
+                    List<object[]> rows = new List<object[]>();
+                    while (r.Read()) { object[] row = new object[r.FieldCount]; r.GetValues(row); rows.Add(row); }
+                    return rows;
+                }
+            }
+        }
+
+        static List<Textbox> Open(string form, string template)
+        {
+            int clone;
+            FormTemplate f = VisEngine.OpenForm(form, null, out clone);
+            Assert.NotNull(f);
+            return f.Templates[template].RowBundle.Instances.Select(i => (Textbox)i.cmp).ToList();
+        }
+
+        /// <summary>The errors logged for the named maps and forms (ErrorLog is read only after the engine has started).</summary>
+        static IEnumerable<Error> ErrorsOf(params string[] names)
+        {
+            return ErrorLog.Errors.Where(e => names.Contains(e.formName));
+        }
+
+        [Fact]
+        public void DemoPatientListShowsOnePatientARowWithItsWard()
+        {
+            // Forward slashes, as the console passes them.
+            Assert.True(Parser.OpenMapFile(Demo + "EHR.vism"));
+            List<Textbox> rows = Open("Patient_List", "txtPatient");
+            List<object[]> db = Query(Demo + "EHR.db",
+                "SELECT P.Name || ' - ' || W.WardName FROM Patient P LEFT JOIN Ward W ON P.WardID = W.WardID ORDER BY P.Name");
+            Assert.Equal(db.Select(r => (string)r[0]), rows.Select(t => t.Text));
+            Assert.Equal(db.Select((r, i) => 10 + i * 24), rows.Select(t => t.Top));
+            Assert.All(rows, t => Assert.Equal(10, t.Left));
+            Assert.Empty(ErrorsOf("EHR", "Patient_List"));
+        }
+
+        [Fact]
+        public void SchemaGivesTablesColumnTypesAndKeys()
+        {
+            Assert.True(Parser.OpenMapFile(ClinicCopy() + "Clinic.vism"));
+            DataMap map = VisEngine.DataMaps[0];
+            Assert.Equal(new[] { "Patient", "Ward" }, map.getTableNames().OrderBy(n => n));
+            Table patient = map.getTable("Patient");
+            Assert.Equal(new[] { "PatientID", "Name", "Born", "Weight", "WardID" }, patient.getColumns());
+            Assert.Equal(new[] { "Integer", "String", "Date", "Double" },
+                new[] { "PatientID", "Name", "Born", "Weight" }.Select(c => patient.Columns[c].ReadableType));
+            Assert.Equal(new[] { "PatientID" }, patient.Keys.Keys);
+            Assert.Equal("WardID", DataMap.PKList["Ward"]);
+            Relationship ward = map.GetRelation("Patient", "Ward");
+            Assert.Same(map.getTable("Ward"), ward.ToTable);
+            Assert.Equal("WardID", ward.ToKeys.Single().Name);
+        }
+
+        [Fact]
+        public void AccessQueryWithTopLikeDateAndRelationFieldRunsOnSqlite()
+        {
+            Assert.True(Parser.OpenMapFile(ClinicCopy() + "Clinic.vism"));
+            List<Textbox> rows = Open("Cardiology", "txtPatient");
+            // Born after 1950 in a ward like "?ardio*", by name, the first two of Anna, Bo, Eva.
+            Assert.Equal(new[] { "Anna Cardiology", "Bo Cardiology" }, rows.Select(t => t.Text));
+            Assert.Equal(new[] { 0, 20 }, rows.Select(t => t.Top));
+            Assert.Empty(ErrorsOf("Clinic", "Cardiology"));
+        }
+
+        [Fact]
+        public void UpdateWritesChangedFieldsWithPositionalParameters()
+        {
+            ClinicCopy();
+            Assert.True(Parser.OpenMapFile(folder + "Clinic.vism"));
+            Template tpl = VisEngine.OpenForm("Cardiology", null, out int clone).Templates["txtPatient"];
+            RecordSetExpr rs = tpl.RowsExpr;
+            Func<string, int> at = name => rs.fields.FindIndex(f => f.prefix == "Patient" && f.fieldName == name);
+            DataRow bo = rs.RecordSet.Rows[1];
+            bo[at("Name")] = "Bo O'Neil";
+            bo[at("Born")] = new DateTime(1986, 2, 3, 4, 5, 6);
+            VisEngine.DataMaps[0].getTable("Patient").FireUpdateCommand(bo, tpl, "Patient");
+
+            Assert.Equal(new object[] { "Bo O'Neil", "1986-02-03 04:05:06" },
+                Query(folder + "Clinic.db", "SELECT Name, Born || '' FROM Patient WHERE PatientID = 4").Single());
+            Assert.Equal("Anna", Query(folder + "Clinic.db", "SELECT Name FROM Patient WHERE PatientID = 2").Single()[0]);
+        }
+
+        [Fact]
+        public void MapNamingATableTheDatabaseLacksIsLogged()
+        {
+            Assert.True(Parser.OpenMapFile(ClinicCopy() + "Missing.vism"));
+            Error error = ErrorsOf("Missing").Single();
+            Assert.Equal("table Nurse", error.propertyName);
+            Assert.Equal("The table does not exist in the database", error.ErrorMessage);
+            Assert.True(VisEngine.DataMaps[0].TableExists("Patient"));
+            Assert.False(VisEngine.DataMaps[0].TableExists("Nurse"));
+        }
+    }
+}
