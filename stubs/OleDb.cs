@@ -80,15 +80,14 @@ namespace System.Data.OleDb
 		}
 
 		/// <summary>
-		/// The OLE DB type of a declared SQLite type, as Mono.Data.Sqlite delivers its values:
-		/// INT gives Int32 (an Access Long), INTEGER Int64.
+		/// The OLE DB type of a declared SQLite type. Integers are Access Longs (Int32, see
+		/// OleDbDataAdapter.Fill); an INTEGER PRIMARY KEY is numbered by SQLite, as an AutoNumber.
 		/// </summary>
 		private static OleDbType TypeOf(string declared)
 		{
 			switch (declared.ToUpperInvariant().Split('(')[0].Trim())
 			{
-				case "INT": return OleDbType.Integer;
-				case "INTEGER": case "BIGINT": case "LONG": case "COUNTER": return OleDbType.BigInt;
+				case "INT": case "INTEGER": case "BIGINT": case "LONG": case "COUNTER": return OleDbType.Integer;
 				case "SMALLINT": return OleDbType.SmallInt;
 				case "REAL": case "FLOAT": case "DOUBLE": return OleDbType.Double;
 				case "CURRENCY": case "MONEY": case "DECIMAL": case "NUMERIC": return OleDbType.Currency;
@@ -151,8 +150,28 @@ namespace System.Data.OleDb
 				SelectCommand = new OleDbCommand(selectCommandText, connection);
 		}
 
-		public int Fill(DataSet dataSet) { return new SqliteDataAdapter(SelectCommand.sqlite).Fill(dataSet); }
-		public int Fill(DataSet dataSet, string srcTable) { return new SqliteDataAdapter(SelectCommand.sqlite).Fill(dataSet, srcTable); }
+		public int Fill(DataSet dataSet) { return Fill(dataSet, "Table"); }
+
+		/// <summary>
+		/// A table that the fill creates gets Int32 columns where SQLite gives Int64, as the Access
+		/// provider gives a Long; later fills into it convert their values.
+		/// </summary>
+		public int Fill(DataSet dataSet, string srcTable)
+		{
+			bool created = !dataSet.Tables.Contains(srcTable);
+			int count = new SqliteDataAdapter(SelectCommand.sqlite).Fill(dataSet, srcTable);
+			if (!created)
+				return count;
+			DataTable table = dataSet.Tables[srcTable], copy = table.Clone();
+			foreach (DataColumn column in copy.Columns)
+				if (column.DataType == typeof(long))
+					column.DataType = typeof(int);
+			foreach (DataRow row in table.Rows)
+				copy.ImportRow(row);
+			dataSet.Tables.Remove(table);
+			dataSet.Tables.Add(copy);
+			return count;
+		}
 	}
 
 	/// <summary>

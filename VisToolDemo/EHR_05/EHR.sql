@@ -1,7 +1,7 @@
 -- The demo's database. The OleDb stand-in (stubs/OleDb.cs) makes EHR.db from this script when
 -- EHR.db is missing.
-CREATE TABLE Ward (WardID INT PRIMARY KEY, WardName TEXT);
-CREATE TABLE Patient (PatientID INT PRIMARY KEY, Name TEXT, Born DATETIME, WardID INT);
+CREATE TABLE Ward (WardID INTEGER PRIMARY KEY, WardName TEXT);
+CREATE TABLE Patient (PatientID INTEGER PRIMARY KEY, Name TEXT, Born DATETIME, WardID INT);
 
 INSERT INTO Ward VALUES (1, 'Cardiology');
 INSERT INTO Ward VALUES (2, 'Oncology');

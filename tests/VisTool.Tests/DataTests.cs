@@ -108,6 +108,8 @@ namespace VisTool.Tests
             // Born after 1950 in a ward like "?ardio*", by name, the first two of Anna, Bo, Eva.
             Assert.Equal(new[] { "Anna Cardiology", "Bo Cardiology" }, rows.Select(t => t.Text));
             Assert.Equal(new[] { 0, 20 }, rows.Select(t => t.Top));
+            // Anna's key equals her ward's: integer keys come as Int32, which the engine compares.
+            Assert.Equal(new[] { 50, 10 }, rows.Select(t => t.Left));
             Assert.Empty(ErrorsOf("Clinic", "Cardiology"));
         }
 
