@@ -11,10 +11,7 @@ namespace VisTool.Tests
 {
     /// <summary>
     /// The database stand-in (stubs/OleDb.cs) as the engine uses it, and the demo application.
-    /// The engine's state is static: every test that opens a map is in the "Engine" collection, so
-    /// they never run at the same time.
     /// </summary>
-    [Collection("Engine")]
     public class DataTests : IDisposable
     {
         // Full paths: opening a map moves the working folder to the map's folder.
