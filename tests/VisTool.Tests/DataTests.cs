@@ -15,7 +15,7 @@ namespace VisTool.Tests
     public class DataTests : IDisposable
     {
         // Full paths: opening a map moves the working folder to the map's folder.
-        static readonly string Output = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
+        static readonly string Output = Path.GetDirectoryName(typeof(DataTests).Assembly.Location) + "/";
         static readonly string Demo = Path.GetFullPath(Output + "../../VisToolDemo/EHR_05") + "/";
 
         string folder;
