@@ -5,17 +5,24 @@ namespace VisTool
 		public Expression count;
 
 		public CreateRows(Expression count, Template tpl)
-         :base(null,tpl)
+         :base(tpl.FormTpl.Name + "_" + tpl.FormTpl.cloneID.ToString() + "_" + tpl.Name, tpl)
 		{
 			this.count = count;
 		}
 
+		/// <summary>
+		/// There is no query: Load gives the empty table of this name createCount new rows.
+		/// </summary>
 		public override object Eval(VisComponent context, Template tpl)
 		{
-         VisEngine.curExprToken = token;
-
          object o = count.Eval(context, tpl);
-			return (int)o;
+         VisEngine.curExprToken = token;
+         if (VisEngine.ExitNow != null)
+            return null;
+         createCount = context.toPosInt32(o, 0);
+         if (!VisEngine.DataMaps[0].DataSet.Tables.Contains(Name))
+            VisEngine.DataMaps[0].DataSet.Tables.Add(Name);
+			return null;
 		}
 	}
 }

@@ -110,6 +110,9 @@ namespace VisTool
                     bool t = Convert.ToBoolean(valLeft);
                     if (t) return true;
                     return Convert.ToBoolean(eRight.Eval(context, tpl));
+                case Operator.Xor:
+                    if (valLeft == null || valRight == null) return null;
+                    return Convert.ToBoolean(valLeft) ^ Convert.ToBoolean(valRight);
                 case Operator.Div: // real division
                     if (valLeft == null || valRight == null) return null;
                     // Only real division guards zero. Integer division and Mod by zero raise

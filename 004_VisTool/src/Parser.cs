@@ -325,6 +325,7 @@ namespace VisTool
                 if (La.val.ToUpper() == "CREATE")
                 {
                     Expression eCreate = null;
+                    Get();
                     defaultExpr(ref eCreate);
                     tplProp.expr = tpl.RowsExpr = new CreateRows(eCreate, tpl);
                 }
@@ -1898,7 +1899,7 @@ namespace VisTool
                     throw new LoggedException();
                 }
 
-                if (m.attr.itemType == VisSystemAtt.ItemType.UvisEnum || m.attr.itemType == VisSystemAtt.ItemType.Statement)
+                if (m.attr.itemType == VisSystemAtt.ItemType.SystemMethod || m.attr.itemType == VisSystemAtt.ItemType.Statement)
                 {
                     MethodInfo mi = typeof(SystemItems).GetMethod(m.Name);
 

@@ -424,7 +424,7 @@ namespace VisTool
                     curCmpProp.state = State.Updated;
                     Token tk1 = curExprToken;
                     ErrorLog.Log(ErrorMode.RunTime, Priority.Error, curTplProp.tpl, curTplProp, ex.Message, tk1,
-                        curCmp.Index());
+                        curCmp == null ? -1 : curCmp.Index());
                     return;  // cannot have put anything on the stack
                 }
                 // ExitNow is set while a formula is evaluated, when a needed value is not ready
