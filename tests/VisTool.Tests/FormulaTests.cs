@@ -103,6 +103,10 @@ namespace VisTool.Tests
             Assert.Equal(Query("SELECT Amount FROM Orders ORDER BY Amount DESC LIMIT 2"), Values(f, "lblTop"));
             // Orders >- Customer: the m:1 relation joins one customer to each order.
             Assert.Equal(Query("SELECT C.Name || '#' || O.OrderID FROM Orders O LEFT JOIN Customer C ON O.CustID = C.CustID ORDER BY O.OrderID"), Values(f, "lblOne"));
+            // =< and >= are the inner joins: Cai, who has no orders, is left out.
+            Assert.Equal(Query("SELECT C.Name || '#' || O.OrderID FROM Customer C JOIN Orders O ON C.CustID = O.CustID ORDER BY O.OrderID"), Values(f, "lblInner"));
+            Assert.Equal(Query("SELECT O.OrderID || '@' || C.City FROM Orders O JOIN Customer C ON O.CustID = C.CustID WHERE C.City = 'Odense' ORDER BY O.OrderID"),
+                Values(f, "lblInnerOne"));
             Assert.Equal(Query("SELECT Name FROM Customer ORDER BY Name DESC"), Values(f, "lblShared"));
             Assert.Equal(new object[] { "0", "1", "2" }, Values(f, "lblCreate"));
             Assert.Empty(Errors("Queries"));
