@@ -225,12 +225,15 @@ namespace VisTool.Tests
         public void TextboxEditIsInTheDatabaseAfterCommitForm()
         {
             FormTemplate f = Open("Updates");
+            // Validate blocks "no" with System.Handled, and turns other text to upper case.
+            Edit(Rows(f, "txtNote")[1], "no");
+            Assert.False(SystemItems.IsDirty(f));
             Edit(Rows(f, "txtNote")[1], "edited");
             Assert.True(SystemItems.IsDirty(f));
             Assert.Equal(new[] { "" }, Query("SELECT Note FROM Orders WHERE OrderID = 2"));
             Rows(f, "btnSave")[0].Click(null, EventArgs.Empty);
             Assert.False(SystemItems.IsDirty(f));
-            Assert.Equal(new[] { "edited" }, Query("SELECT Note FROM Orders WHERE OrderID = 2"));
+            Assert.Equal(new[] { "EDITED" }, Query("SELECT Note FROM Orders WHERE OrderID = 2"));
             Assert.Empty(Errors("Updates"));
         }
 
