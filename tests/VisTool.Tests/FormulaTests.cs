@@ -19,12 +19,13 @@ namespace VisTool.Tests
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "vistool6-" + Guid.NewGuid().ToString("N")) + "/";
 
-        /// <summary>A fresh copy of Data/Formulas: its database is made from Shop.sql.</summary>
+        /// <summary>A fresh copy of Data/Formulas (.vis, .vism, .sql): its database is made from Shop.sql.</summary>
         public FormulaTests()
         {
             Directory.CreateDirectory(folder);
-            // Absolute: opening a form makes the map's folder the working folder.
-            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(typeof(FormulaTests).Assembly.Location) + "/Data/Formulas"))
+            // Absolute: opening a form makes the map's folder the working folder. A Shop.db left
+            // there by a run is not copied.
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(typeof(FormulaTests).Assembly.Location) + "/Data/Formulas").Where(f => !f.EndsWith(".db")))
                 File.Copy(file, folder + Path.GetFileName(file));
             Assert.True(Parser.OpenMapFile(folder + "Shop.vism"));
         }
