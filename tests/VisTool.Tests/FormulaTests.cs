@@ -30,7 +30,11 @@ namespace VisTool.Tests
             Assert.True(Parser.OpenMapFile(folder + "Shop.vism"));
         }
 
-        public void Dispose() { VisEngine.CloseAllForms(); }
+        public void Dispose()
+        {
+            VisEngine.CloseAllForms();
+            Directory.Delete(folder, true);
+        }
 
         static FormTemplate Open(string form, params Expression[] parameters)
         {
