@@ -15,7 +15,7 @@ namespace VisTool.Tests
     [Collection("Engine")]
     public class IntelliSenseTests
     {
-        static readonly string workDir = Directory.GetCurrentDirectory();
+        static readonly string workDir = Path.GetDirectoryName(typeof(IntelliSenseTests).Assembly.Location);
         static FormTemplate form;
 
         static FormTemplate Form()
