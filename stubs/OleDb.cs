@@ -22,6 +22,12 @@ namespace System.Data.OleDb
 	{
 		internal readonly SqliteConnection sqlite;
 
+		static OleDbConnection()
+		{
+			foreach (Type aggregate in new[] { typeof(First), typeof(Var), typeof(VarP), typeof(StDev), typeof(StDevP) })
+				SqliteFunction.RegisterFunction(aggregate);
+		}
+
 		public OleDbConnection(string connectionString)
 		{
 			DbConnectionStringBuilder builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
@@ -214,4 +220,59 @@ namespace System.Data.OleDb
 			return m.Groups["like"].Value + "'" + text.Replace("'", "''") + "'";
 		}
 	}
+
+	/// <summary>Access's First aggregate, which SQLite lacks: the first value of the group.</summary>
+	[SqliteFunction(Name = "First", Arguments = 1, FuncType = FunctionType.Aggregate)]
+	public class First : SqliteFunction
+	{
+		public override void Step(object[] args, int stepNumber, ref object contextData)
+		{
+			if (stepNumber == 1) contextData = args[0];
+		}
+
+		public override object Final(object contextData) { return contextData; }
+	}
+
+	/// <summary>
+	/// Access's Var, VarP, StDev and StDevP aggregates, which SQLite lacks: the sample or
+	/// population variance of the group's non-Null values, or its square root; Null when there are
+	/// too few values.
+	/// </summary>
+	public abstract class Spread : SqliteFunction
+	{
+		protected abstract bool Population { get; }
+		protected abstract bool Root { get; }
+
+		public override void Step(object[] args, int stepNumber, ref object contextData)
+		{
+			double[] sums = contextData as double[] ?? new double[3];
+			if (args[0] != null && args[0] != DBNull.Value)
+			{
+				double x = Convert.ToDouble(args[0], CultureInfo.InvariantCulture);
+				sums[0]++; sums[1] += x; sums[2] += x * x;
+			}
+			contextData = sums;
+		}
+
+		public override object Final(object contextData)
+		{
+			double[] sums = contextData as double[];
+			double n = sums == null ? 0 : sums[0];
+			if (n < (Population ? 1 : 2)) return DBNull.Value;
+			double variance = Math.Max(0, (sums[2] - sums[1] * sums[1] / n) / (Population ? n : n - 1));
+			return Root ? Math.Sqrt(variance) : variance;
+		}
+	}
+
+	[SqliteFunction(Name = "Var", Arguments = 1, FuncType = FunctionType.Aggregate)]
+	public class Var : Spread { protected override bool Population { get { return false; } } protected override bool Root { get { return false; } } }
+
+	[SqliteFunction(Name = "VarP", Arguments = 1, FuncType = FunctionType.Aggregate)]
+	public class VarP : Spread { protected override bool Population { get { return true; } } protected override bool Root { get { return false; } } }
+
+	[SqliteFunction(Name = "StDev", Arguments = 1, FuncType = FunctionType.Aggregate)]
+	public class StDev : Spread { protected override bool Population { get { return false; } } protected override bool Root { get { return true; } } }
+
+	[SqliteFunction(Name = "StDevP", Arguments = 1, FuncType = FunctionType.Aggregate)]
+	public class StDevP : Spread { protected override bool Population { get { return true; } } protected override bool Root { get { return true; } } }
 }

@@ -126,6 +126,8 @@ namespace VisTool.Tests
                 "FROM Customer C LEFT JOIN Orders O ON C.CustID = O.CustID GROUP BY C.Name ORDER BY C.Name"), Values(f, "lblGroup"));
             Assert.Equal(Query("SELECT C.City, Sum(O.Amount) FROM Customer C LEFT JOIN Orders O ON C.CustID = O.CustID " +
                 "GROUP BY C.City HAVING Sum(O.Amount) > 20 ORDER BY C.City"), Values(f, "lblHaving"));
+            // Access's First, Var and StDevP, which SQLite lacks: Aarhus has 10.5 and 20 (and a Null).
+            Assert.Equal(new object[] { "Aarhus 45.125 4.75" }, Values(f, "lblSpread"));
             Assert.Empty(Errors("Aggregates"));
         }
 
