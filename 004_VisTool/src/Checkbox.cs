@@ -33,14 +33,14 @@ public Checkbox( int targetCount, DataRow row, Template tpl) : base( targetCount
 /// Initially: False </summary>
 [VisPropAtt( VisPropAtt.PropertyType.Property, null, Position = 0, ReadOnly=false, ShowInitially = true, ShortHelp="True when the check mark is shown.")]
 public bool Check {
-  // The formula is evaluated on demand. A property with no formula is marked initialized at once.
-  // A formula without Init is marked only as updated by the setter, so it is evaluated again on a
-  // later read.
+  // The formula is evaluated once per refresh. A property with no formula is marked initialized at
+  // once, so the user's check survives refreshes; a formula without Init is evaluated again on the
+  // next refresh.
   get {
     CmpProp x = propertyValues[ CheckID];
-    // Once initialized, the native control's Checked state is the value, whatever was stored in
+    // Once computed, the native control's Checked state is the value, whatever was stored in
     // the field.
-    if ( x.state >= State.Initialized) return checkBox.Checked;
+    if ( x.state >= State.Updated) return checkBox.Checked;
     if ( x.tplProp.expr == null) {
       x.state = State.Initialized;
     } else {

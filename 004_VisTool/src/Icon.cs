@@ -27,7 +27,7 @@ public string FileName {
   // Reading FileName evaluates the formula, loads the image and may set Width and Height.
   get {
     CmpProp x = propertyValues[ FileNameID];
-    if ( x.state >= State.Initialized) return fileName;
+    if ( x.state >= State.Updated) return fileName;
     // The setter marks FileName updated before the image is loaded. Width and Height read
     // FileName, so reading them during the load below returns at once instead of loading again.
     FileName = toString( EvalProp( FileNameID, null), null);
@@ -45,7 +45,7 @@ public string FileName {
         // A relative user path resolves against the application folder, as promised in the help
         // text.
         Directory.SetCurrentDirectory( VisEngine.ApplicationDirectory);
-        image = Image.FromFile( fileName);
+        image = Image.FromFile( fileName.Replace( '\\', Path.DirectorySeparatorChar));
       }
     } catch( Exception e) { // file name not found or invalid
       // On a load failure the error is logged, the image is dropped and the sizing below is
@@ -84,7 +84,7 @@ public string FileName {
   // Before returning the base height, this reads FileName so the image can set the height first.
   get {
     CmpProp x = propertyValues[ HeightID];
-    if ( x.state >= State.Initialized) return height;
+    if ( x.state >= State.Updated) return height;
     // The value 100 is a placeholder returned while evaluation is being aborted.
     string hei = FileName; if ( VisEngine.ExitNow != null) return 100;
     return base.Height;
@@ -98,7 +98,7 @@ override public int Width {
   // Before returning the base width, this reads FileName so the image can set the width first.
   get {
     CmpProp x = propertyValues[ WidthID];
-    if ( x.state >= State.Initialized) return width;
+    if ( x.state >= State.Updated) return width;
     string hei = FileName; if ( VisEngine.ExitNow != null) return 100;
     return base.Width;
   } set { base.Width = value;}

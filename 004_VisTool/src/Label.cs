@@ -73,9 +73,8 @@ public void UpdateSize( int sourceID){
   // The text has already been measured in this cycle.
   if ( sizeUpdated) return;
   CmpProp x = propertyValues[ sourceID];
-  // The triggering property has not been evaluated yet, so measuring now would use unfinished
-  // values.
-  if ( x.state < State.Initialized) return;
+  // The triggering property is computed already in this refresh, so it needs no measuring.
+  if ( x.state >= State.Updated) return;
   FontStyle style = FontStyle.Regular; 
   // Each of these reads can evaluate a formula, so ExitNow is checked after every one and the
   // method stops if evaluation is aborted.
@@ -257,7 +256,7 @@ public string Text {
   // The text is evaluated on first read, with "No text" as the fallback.
   get {
     CmpProp x = propertyValues[ TextID];
-    if ( x.state >= State.Initialized) return text;
+    if ( x.state >= State.Updated) return text;
     String defTxt = "No text";
     Text = toString( EvalProp( TextID, defTxt), defTxt);
     return text;
@@ -274,7 +273,7 @@ public string Text {
 public int Align {
   get {
     CmpProp x = propertyValues[ AlignID];
-    if ( x.state >= State.Initialized) return align;
+    if ( x.state >= State.Updated) return align;
     // toPosInt32 falls back to 0, which means Left. In Paint, any value of 2 or more acts as
     // Right.
     Align = toPosInt32( EvalProp( AlignID, 0), 0);
@@ -289,7 +288,7 @@ public int Align {
 public Color TextColor {
   get {
     CmpProp x = propertyValues[ TextColorID];
-    if ( x.state >= State.Initialized) return textColor;
+    if ( x.state >= State.Updated) return textColor;
     TextColor = toColor( EvalProp( TextColorID, Color.Black), Color.Black);
     return textColor; 
   } set { textColor = value; SetUpdated( ref propertyValues[ TextColorID]); 
@@ -305,7 +304,7 @@ public Color TextColor {
 public bool AutoSize {
   get {
     CmpProp x = propertyValues[ AutoSizeID];
-    if ( x.state >= State.Initialized) return autoSize;
+    if ( x.state >= State.Updated) return autoSize;
     // When true, UpdateSize overwrites Width and Height, so their formulas have no effect.
     AutoSize = toBool( EvalProp( AutoSizeID, false), false);
     return autoSize; 
@@ -319,7 +318,7 @@ public bool AutoSize {
 public bool WordWrap {
   get {
     CmpProp x = propertyValues[ WordWrapID];
-    if ( x.state >= State.Initialized) return wordWrap;
+    if ( x.state >= State.Updated) return wordWrap;
     WordWrap = toBool( EvalProp( WordWrapID, false), false);
     return wordWrap;
   } set { wordWrap = value; SetUpdated( ref propertyValues[ WordWrapID]); 
@@ -332,7 +331,7 @@ public bool WordWrap {
 public double RotationAngle {
   get {
     CmpProp x = propertyValues[ RotationAngleID];
-    if ( x.state >= State.Initialized) return rotationAngle;
+    if ( x.state >= State.Updated) return rotationAngle;
     // The angle is in degrees, and Paint rotates about the top-left corner.
     RotationAngle = toDouble( EvalProp( RotationAngleID, 0.0), 0.0);
     return rotationAngle; 
@@ -347,7 +346,7 @@ public double RotationAngle {
 public int PaddingTop {
   get {
     CmpProp x = propertyValues[ PaddingTopID];
-    if ( x.state >= State.Initialized) return paddingTop;
+    if ( x.state >= State.Updated) return paddingTop;
     PaddingTop = toPosInt32( EvalProp( PaddingTopID, 2), 2);
     return paddingTop; 
   } set { paddingTop = value; SetUpdated( ref propertyValues[ PaddingTopID]); 
@@ -360,7 +359,7 @@ public int PaddingTop {
 public int PaddingLeft {
   get {
     CmpProp x = propertyValues[ PaddingLeftID];
-    if ( x.state >= State.Initialized) return paddingLeft;
+    if ( x.state >= State.Updated) return paddingLeft;
     // The left and right padding narrow the wrap width used in UpdateSize.
     PaddingLeft = toPosInt32( EvalProp( PaddingLeftID, 2), 2);
     return paddingLeft; 
@@ -374,7 +373,7 @@ public int PaddingLeft {
 public int PaddingBottom {
   get {
     CmpProp x = propertyValues[ PaddingBottomID];
-    if ( x.state >= State.Initialized) return paddingBottom;
+    if ( x.state >= State.Updated) return paddingBottom;
     PaddingBottom = toPosInt32( EvalProp( PaddingBottomID, 2), 2);
     return paddingBottom; 
   } set { paddingBottom = value; SetUpdated( ref propertyValues[ PaddingBottomID]); 
@@ -387,7 +386,7 @@ public int PaddingBottom {
 public int PaddingRight {
   get {
     CmpProp x = propertyValues[ PaddingRightID];
-    if ( x.state >= State.Initialized) return paddingRight;
+    if ( x.state >= State.Updated) return paddingRight;
     PaddingRight = toPosInt32( EvalProp( PaddingRightID, 2), 2);
     return paddingRight; 
   } set { paddingRight = value; SetUpdated( ref propertyValues[ PaddingRightID]); 
@@ -402,7 +401,7 @@ public int PaddingRight {
 public string FontName {
   get {
     CmpProp x = propertyValues[ FontNameID];
-    if ( x.state >= State.Initialized) return fontName;
+    if ( x.state >= State.Updated) return fontName;
     // Reading this property also updates fontFamily. An unknown name is logged and the previous
     // family is kept.
     FontName = toString( EvalProp( FontNameID, fontNameDefault), fontNameDefault);
@@ -425,7 +424,7 @@ public string FontName {
 public float FontSize{
   get {
     CmpProp x = propertyValues[ FontSizeID];
-    if ( x.state >= State.Initialized) return fontSize;
+    if ( x.state >= State.Updated) return fontSize;
     // A result that cannot be read as a number falls back to 8.2 points.
     FontSize = (float) toDouble( EvalProp( FontSizeID, 8.2), 8.2);
     return fontSize;
@@ -440,7 +439,7 @@ public float FontSize{
 public bool Bold {
   get {
     CmpProp x = propertyValues[ BoldID];
-    if ( x.state >= State.Initialized) return bold;
+    if ( x.state >= State.Updated) return bold;
     Bold = toBool( EvalProp( BoldID, false), false);
     return bold;
   }set {  bold = value; SetUpdated(ref propertyValues[ BoldID]);
@@ -453,7 +452,7 @@ public bool Bold {
 public bool Italic {
   get {
     CmpProp x = propertyValues[ ItalicID];
-    if ( x.state >= State.Initialized) return italic;
+    if ( x.state >= State.Updated) return italic;
     Italic = toBool( EvalProp( ItalicID, false), false);
     return italic;
   }set { italic = value; SetUpdated( ref propertyValues[ ItalicID]);
@@ -466,7 +465,7 @@ public bool Italic {
 public bool Underline {
   get {
     CmpProp x = propertyValues[ UnderlineID];
-    if ( x.state >= State.Initialized) return underline;
+    if ( x.state >= State.Updated) return underline;
     Underline = toBool( EvalProp( UnderlineID, false), false);
     return underline;
   }set {

@@ -92,9 +92,9 @@ public class TplPropDesigner:TplProperty
 		if(ctrl.designerPropValues.Length<=this.cmpPropIndex)
 			return null;
 		CmpProp propertyValue=ctrl.designerPropValues[cmpPropIndex];
-		// Old or later states mean the cached value is current, so the expression is not evaluated
-		// again.
-		if(propertyValue.state>=State.Old)
+		// Updated or later states mean the cached value is current, so the expression is not
+		// evaluated again.
+		if(propertyValue.state>=State.Updated)
 			return propertyValue.Value;
 		if(this.expr==null)
 			{
@@ -122,8 +122,8 @@ public class TplPropDesigner:TplProperty
 			// property is evaluated again later.
 			if(VisEngine.ExitNow!=null) 
 				return null;
-			// Expressions flagged Init stay Initialized and are not cached as Old.
-			propertyValue.state=expr.Init? State.Initialized : State.Old;
+			// Expressions flagged Init stay Initialized across refreshes; others are Updated.
+			propertyValue.state=expr.Init? State.Initialized : State.Updated;
 			}
 		catch(Exception ex)
 			{
@@ -159,8 +159,7 @@ public class CmpProp
 	public VisComponent cmp;
 	public object Value=null;
 	/// <summary>
-	/// New instances start as Old, i.e. treated as already evaluated until something lowers the
-	/// state.
+	/// New instances start as Old, i.e. not yet computed.
 	/// </summary>
 	public State state=State.Old;
 	public CmpProp(TplProperty tplProp,VisComponent cmp)

@@ -70,7 +70,7 @@ public class Tree:VisComponent
 		get 
 			{
 			CmpProp prop=propertyValues[RootID];
-			if(prop.state>=State.Old)
+			if(prop.state>=State.Updated)
 				return root;
 			object value=EvalProp(RootID,null);
 			if(VisEngine.ExitNow!=null)
@@ -97,7 +97,7 @@ public class Tree:VisComponent
 		get 
 			{
 			CmpProp prop=propertyValues[ExcludeID];
-			if(prop.state>=State.Old)
+			if(prop.state>=State.Updated)
 				return exclude;
 			Expression rhsExpr=propertyValues[ExcludeID].tplProp.expr;
 			// A single expression counts as a list of one; no expression gives an empty array, not
@@ -139,7 +139,7 @@ public class Tree:VisComponent
 		get 
 			{
 			CmpProp prop=propertyValues[VerticalSpacingID];
-			if(prop.state>=State.Old)
+			if(prop.state>=State.Updated)
 				return verticalSpacing;
 			this.VerticalSpacing=toPosInt32(EvalProp(VerticalSpacingID,0),0);
 			return verticalSpacing;
@@ -155,7 +155,7 @@ public class Tree:VisComponent
 		get 
 			{
 			CmpProp prop=propertyValues[ExpandInitiallyID];
-			if(prop.state>=State.Old)
+			if(prop.state>=State.Updated)
 				return expandInitially;
 			this.ExpandInitially=toBool(EvalProp(ExpandInitiallyID,true),true);
 			return expandInitially;
@@ -171,7 +171,7 @@ public class Tree:VisComponent
 		get 
 			{
 			CmpProp prop=propertyValues[IndentFirstID];
-			if(prop.state>=State.Old)
+			if(prop.state>=State.Updated)
 				return indentFirst;
 			this.IndentFirst=toPosInt32(EvalProp(IndentFirstID,4),4);
 			return indentFirst;
@@ -316,7 +316,7 @@ public class Tree:VisComponent
 		CmpProp sourcePropValue=propertyValues[sourceID];
 		if(treeUpdated || VisEngine.ExitNow!=null)
 			return;
-		if(sourcePropValue.state>=State.Old)
+		if(sourcePropValue.state>=State.Updated)
 			return;
 		// Set user supplied properties
 		object value=VerticalSpacing;
@@ -526,7 +526,7 @@ public class Tree:VisComponent
 			return false; // No, end of tree
 		// When the find template is not yet evaluated, ExitNow is raised so the engine evaluates
 		// it and then runs the layout again.
-		if(tplProp.tpl.cmpProp.state<State.Old)
+		if(tplProp.tpl.cmpProp.state<State.Updated)
 			{
 			VisEngine.ExitNow=new VisEngine.CrossRef(null,tplProp.tpl.cmpProp,-1,null);
 			return false;

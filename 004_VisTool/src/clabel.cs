@@ -53,7 +53,7 @@ public string Text {
   // text is returned.
   get {
     CmpProp x = propertyValues[ TextID];
-    if ( x.state >= State.Initialized) return text;
+    if ( x.state >= State.Updated) return text;
     String defTxt = "No text";
     Text = toString( EvalProp( TextID, defTxt), defTxt);
     return text;
@@ -74,7 +74,7 @@ public string Text {
 public float FontSize{
   get {
     CmpProp x = propertyValues[ FontSizeID];
-    if ( x.state >= State.Initialized) return fontSize;
+    if ( x.state >= State.Updated) return fontSize;
     // A formula result that cannot be read as a number falls back to 8.2 points.
     FontSize = (float) toDouble( EvalProp( FontSizeID, 8.2), 8.2);
     return fontSize;
