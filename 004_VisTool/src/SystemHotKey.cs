@@ -37,10 +37,10 @@ namespace VisTool
         {
             // A fresh global atom gives each registration a unique id; the id is returned even
             // when registration fails, and its atom then stays allocated.
-            hotkeyid = GlobalAddAtom(Guid.NewGuid().ToString());
             //register global hot key
             try
             {
+                hotkeyid = GlobalAddAtom(Guid.NewGuid().ToString());
                 if (RegisterHotKey(hWnd,
                                    hotkeyid,
                                     (uint)keyflags,
@@ -54,9 +54,14 @@ namespace VisTool
                     MessageBox.Show(Key+" is registed by another application", "Registering "+Key+" failed", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
             }
-            catch
-            {                
-                MessageBox.Show("Registering "+Key+" as the Refresh key failed. It is being used by another application");
+            catch (Exception e)
+            {
+                // Without kernel32/user32 (Mono on Linux) the OS has no hot keys: the program
+                // runs without them and says so on the console.
+                if (e is EntryPointNotFoundException || e is DllNotFoundException)
+                    Console.WriteLine("Hot key " + Key + " not registered: " + e.Message);
+                else
+                    MessageBox.Show("Registering "+Key+" as the Refresh key failed. It is being used by another application");
             }
             return (Int32)hotkeyid;
         }

@@ -312,6 +312,7 @@ namespace VisTool.UserConsole
                 {
                     //if user click cancel, close application
                     Application.Exit();
+                    return;
                 }
             }
 
