@@ -131,7 +131,9 @@ namespace VisTool
         {
             VisComponent hit = Hit(e.Location);
             if (hit == this) hit = null;
-            if (hit != hovered)
+            // While a button is down the pressed component keeps the mouse, as a native control
+            // does: a drag that runs off it gets no MouseLeave.
+            if (hit != hovered && captured == null)
             {
                 if (hovered != null) hovered.MouseLeave(sender, e);
                 hovered = hit;
@@ -143,6 +145,10 @@ namespace VisTool
         void OnMouseDown(object sender, MouseEventArgs e)
         {
             captured = Hit(e.Location);
+            // Where the drag starts, in the pressed component's logical pixels.
+            SystemItems.MouseX = captured.LogicalX(e.X);
+            SystemItems.MouseY = captured.LogicalY(e.Y);
+            SystemItems.MouseButton = e.Button;
             captured.MouseDown(sender, e);
         }
 
