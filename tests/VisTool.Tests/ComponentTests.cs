@@ -21,6 +21,7 @@ namespace VisTool.Tests
         FormTemplate Open(string name)
         {
             VisEngine.Forms.Clear();
+            File.Delete(Path.Combine(workDir, "Data", "Components", "Components.db"));
             Assert.True(Parser.OpenMapFile(Path.Combine(workDir, "Data", "Components", "Components.vism")));
             ErrorLog.Errors.Clear();
             int cloneID;
