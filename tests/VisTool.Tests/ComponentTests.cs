@@ -72,6 +72,15 @@ namespace VisTool.Tests
             Assert.Equal(3, Cmp<Box>("box1").borderWeight);
             Assert.Equal("Press", Cmp<cButton>("btn1").GuiInstance.Text);
             Assert.Equal("Native label", Cmp<cLabel>("clbl1").GuiInstance.Text);
+            // No size formulas: the icon takes the size of its (placeholder) picture.
+            Assert.Equal(new[] { 9, 9 }, new[] { Cmp<Icon>("ico1").Width, Cmp<Icon>("ico1").Height });
+
+            // The button's Click handler shows a popup next to it.
+            cButton btn = Cmp<cButton>("btn1");
+            btn.Click(null, EventArgs.Empty);
+            Assert.Same(btn, SystemItems.PopupSource);
+            Assert.False(SystemItems.Popup.IsDisposed);
+            SystemItems.ClosePopup(btn);
         }
 
         [Fact]
