@@ -74,6 +74,8 @@ namespace VisTool.Tests
             Assert.Equal("Native label", Cmp<cLabel>("clbl1").GuiInstance.Text);
             // No size formulas: the icon takes the size of its (placeholder) picture.
             Assert.Equal(new[] { 9, 9 }, new[] { Cmp<Icon>("ico1").Width, Cmp<Icon>("ico1").Height });
+            // A backslash path of the application folder opens under Mono too; Height 18 keeps the ratio.
+            Assert.Equal(new[] { 18, 18 }, new[] { Cmp<Icon>("ico2").Width, Cmp<Icon>("ico2").Height });
 
             // The button's Click handler shows a popup next to it.
             cButton btn = Cmp<cButton>("btn1");
