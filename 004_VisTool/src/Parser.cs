@@ -2542,7 +2542,7 @@ namespace VisTool
         /// </summary>
         private void Modes()
         {
-            while (la.val != "--")
+            while (la.val != "--" && !la.EOF)
             {
                 chainStart = la;
                 if (!VismExpect(TkKind.Ident))
