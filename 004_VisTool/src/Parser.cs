@@ -2543,7 +2543,7 @@ namespace VisTool
         /// </summary>
         private void Modes()
         {
-            while (la.val != "--")
+            while (la.val != "--" && !la.EOF)
             {
                 chainStart = la;
                 if (!VismExpect(TkKind.Ident))
