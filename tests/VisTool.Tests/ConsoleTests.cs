@@ -17,7 +17,7 @@ namespace VisTool.Tests
     [Collection("Engine")]
     public class ConsoleTests : IDisposable
     {
-        static readonly string Output = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
+        static readonly string Output = Path.GetDirectoryName(typeof(ConsoleTests).Assembly.Location) + "/";
         readonly TextWriter consoleOut = Console.Out;
         ConsoleForm console;
 
