@@ -61,6 +61,16 @@ namespace uVisStudio.Tests
         }
 
         [Fact]
+        public void TheDemoMapOpensInDesignWithControl()
+        {
+            // The map's InteractionMode line: design mode, where a click without Ctrl goes on to the form.
+            Assert.Equal(VisEngine.interactionMode.DesignWithControl, VisEngine.InteractionMode);
+            Assert.True(HookState.IsDesignMode());
+            Assert.False(Hook.Dispatch(Hook.WM_LBUTTONDOWN, Screen(20, 15), Keys.None));
+            Assert.Empty(selected);
+        }
+
+        [Fact]
         public void TheToolboxListsTheCatalogueComponentsThatShowInIt()
         {
             List<Type> types = VisToolboxItem.Catalogue().Select(i => i.ComponentInfo.Type).ToList();

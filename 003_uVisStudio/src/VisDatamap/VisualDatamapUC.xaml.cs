@@ -583,7 +583,9 @@ namespace uVisStudio.VisDatamap
                             if (tb != null) tb.Height = Int32.Parse(strParts[1]);
                             break;
                         case "fieldsVisible":
-                            if (tb != null) tb.FieldsVisible = Boolean.Parse(strParts[1]);
+                            // Only the flag: the Height line before it holds the saved height,
+                            // and the heights of both states come after it.
+                            if (tb != null) tb.fieldsVisible = Boolean.Parse(strParts[1]);
                             break;
                         case "height_expanded":
                             if (tb != null) tb.height_expanded = Int32.Parse(strParts[1]);

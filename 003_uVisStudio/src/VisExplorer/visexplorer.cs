@@ -139,6 +139,26 @@ namespace uVisStudio.VisExplorer
 
         private void ManageTemplates()
         {
+            // Under each .vis file node, the templates of its form while a copy of it is open.
+            foreach (FileViewItem item in treeView.Nodes[0].Nodes)
+            {
+                List<FormTemplate> clones;
+                FormTemplate form = null;
+                if (System.IO.Path.GetExtension(item.File).ToUpper().Equals(".VIS") &&
+                    VisEngine.Forms.TryGetValue(System.IO.Path.GetFileNameWithoutExtension(item.File), out clones))
+                    form = clones.Find(f => f != null && f.open);
+                if (form == null)
+                {
+                    item.RemoveTemplates();
+                    continue;
+                }
+                foreach (Template template in item.Templates.ToList())
+                    if (!form.Templates.ContainsValue(template))
+                        item.RemoveTemplate(template);
+                foreach (Template template in form.Templates.Values)
+                    if (!item.ContainsTemplate(template))
+                        item.AddTemplate(template);
+            }
         }
 
         private FileViewItem FindFileViewItem(string file, ProjectViewItem project)
