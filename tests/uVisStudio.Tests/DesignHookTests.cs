@@ -25,7 +25,7 @@ namespace uVisStudio.Tests
         public DesignHookTests()
         {
             VisEngine.Forms.Clear();
-            Assert.True(Parser.OpenMapFile(Path.GetFullPath("../../VisToolDemo/EHR_05/EHR.vism")));
+            Assert.True(Parser.OpenMapFile(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(DesignHookTests).Assembly.Location), "../../VisToolDemo/EHR_05/EHR.vism"))));
             int cloneID;
             frm = VisEngine.OpenForm("Patient_List", null, out cloneID);
             form = (Form)frm.RowBundle.Instances[0].cmp.GuiInstance;
