@@ -6,6 +6,7 @@
 using System.Data.Common;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 
@@ -148,6 +149,8 @@ namespace System.Data.OleDb
 
 	public class OleDbDataAdapter
 	{
+		private static readonly Regex dateAggregate = new Regex(@"\b(?:Max|Min|First)\((?<arg>[^()]*)\) AS (?<alias>\w+)", RegexOptions.IgnoreCase);
+		private static readonly Regex from = new Regex(@"\sFROM\s(.*?)(?:\s(?:WHERE|GROUP\s+BY|ORDER\s+BY|LIMIT)\s.*)?;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 		public OleDbCommand SelectCommand;
 
 		public OleDbDataAdapter(string selectCommandText, OleDbConnection connection)
@@ -160,7 +163,8 @@ namespace System.Data.OleDb
 
 		/// <summary>
 		/// A table that the fill creates gets Int32 columns where SQLite gives Int64, as the Access
-		/// provider gives a Long; later fills into it convert their values.
+		/// provider gives a Long, and DateTime columns for the Max, Min and First of a date column,
+		/// which SQLite gives as the stored text; later fills into it convert their values.
 		/// </summary>
 		public int Fill(DataSet dataSet, string srcTable)
 		{
@@ -172,22 +176,47 @@ namespace System.Data.OleDb
 			foreach (DataColumn column in copy.Columns)
 				if (column.DataType == typeof(long))
 					column.DataType = typeof(int);
+			foreach (string alias in DateAggregates())
+				copy.Columns[alias].DataType = typeof(DateTime);
 			foreach (DataRow row in table.Rows)
 				copy.ImportRow(row);
 			dataSet.Tables.Remove(table);
 			dataSet.Tables.Add(copy);
 			return count;
 		}
+
+		/// <summary>
+		/// The aliases of the select list's "Max(x) AS alias", "Min(..." and "First(..." whose x is
+		/// a date column: SQLite types x when x is the select list over the same tables.
+		/// </summary>
+		private string[] DateAggregates()
+		{
+			string sql = SelectCommand.sqlite.CommandText;
+			Match[] aggregates = dateAggregate.Matches(sql).Cast<Match>().ToArray();
+			if (aggregates.Length == 0)
+				return new string[0];
+			DataTable types = new DataTable();
+			new SqliteDataAdapter("SELECT " + string.Join(", ", aggregates.Select(a => a.Groups["arg"].Value)) + " FROM " +
+				from.Match(sql).Groups[1].Value + " LIMIT 0", SelectCommand.sqlite.Connection).Fill(types);
+			return aggregates.Where((a, i) => types.Columns[i].DataType == typeof(DateTime)).Select(a => a.Groups["alias"].Value).ToArray();
+		}
 	}
 
 	/// <summary>
 	/// Turns the Access forms that the engine emits into SQLite's: "SELECT TOP n" becomes a LIMIT,
-	/// [Rel.Field] becomes [Rel].[Field], #MM/dd/yy H:mm:ss# becomes an ISO text date (the form
-	/// Mono.Data.Sqlite stores), "text" becomes 'text', and a Like pattern's * and ? become % and _.
+	/// [Rel.Field] becomes [Rel].[Field], IsNull(x) becomes ((x) IS NULL), #MM/dd/yy H:mm:ss#
+	/// (day first where month first is no date) becomes an ISO text date (the form Mono.Data.Sqlite
+	/// stores), "text" becomes 'text', and a Like pattern's * and ? become % and _. A column that
+	/// two tables of the select list share is named after its table or alias ("Dept.Name"), as
+	/// Access names it, where SQLite names both "Name".
 	/// </summary>
 	public static class AccessSql
 	{
 		private static readonly Regex top = new Regex(@"^\s*SELECT\s+TOP\s+(\d+)\s+", RegexOptions.IgnoreCase);
+		private static readonly Regex isNull = new Regex(@"\bIsNull\s*\((?<arg>(?>[^()]+|\((?<d>)|\)(?<-d>))*(?(d)(?!)))\)", RegexOptions.IgnoreCase);
+		private static readonly Regex selectList = new Regex(@"^(\s*SELECT\s+)(.*?)(\s+FROM\s.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+		private static readonly Regex column = new Regex(@"^\s*\[?(\w+)\]?\.\[?(\w+)\]?\s*$");
+		private static readonly CultureInfo dayFirst = CultureInfo.GetCultureInfo("en-GB");
 		private static readonly Regex token = new Regex(
 			@"(?<like>\bLIKE\s+)?(""(?<text>(?:[^""]|"""")*)""|'(?<quoted>(?:[^']|'')*)')|\[(?<name>[^\]]*)\]|#(?<date>[^#\r\n]*)#",
 			RegexOptions.IgnoreCase);
@@ -201,11 +230,25 @@ namespace System.Data.OleDb
 				limit = " LIMIT " + m.Groups[1].Value;
 				sql = "SELECT " + sql.Substring(m.Length);
 			}
-			sql = token.Replace(sql, Translate);
+			sql = NameShared(token.Replace(isNull.Replace(sql, "((${arg}) IS NULL)"), Translate));
 			if (limit == "")
 				return sql;
 			sql = sql.TrimEnd();
 			return sql.EndsWith(";") ? sql.Substring(0, sql.Length - 1) + limit + ";" : sql + limit;
+		}
+
+		/// <summary>Gives each plain Table.Field of the select list whose field name another shares an alias "Table.Field".</summary>
+		private static string NameShared(string sql)
+		{
+			Match m = selectList.Match(sql);
+			if (!m.Success)
+				return sql;
+			string[] items = Regex.Split(m.Groups[2].Value, @",(?![^(]*\))");
+			Match[] columns = items.Select(item => column.Match(item)).ToArray();
+			for (int i = 0; i < items.Length; i++)
+				if (columns[i].Success && columns.Count(c => c.Success && string.Equals(c.Groups[2].Value, columns[i].Groups[2].Value, StringComparison.OrdinalIgnoreCase)) > 1)
+					items[i] += " AS [" + columns[i].Groups[1].Value + "." + columns[i].Groups[2].Value + "]";
+			return m.Groups[1].Value + string.Join(",", items) + m.Groups[3].Value;
 		}
 
 		private static string Translate(Match m)
@@ -213,7 +256,12 @@ namespace System.Data.OleDb
 			if (m.Groups["name"].Success)
 				return "[" + m.Groups["name"].Value.Replace(".", "].[") + "]";
 			if (m.Groups["date"].Success)
-				return "'" + DateTime.Parse(m.Groups["date"].Value, CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
+			{
+				DateTime date;
+				if (!DateTime.TryParse(m.Groups["date"].Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
+					date = DateTime.Parse(m.Groups["date"].Value, dayFirst);
+				return "'" + date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
+			}
 			string text = m.Groups["text"].Success ? m.Groups["text"].Value.Replace("\"\"", "\"") : m.Groups["quoted"].Value.Replace("''", "'");
 			if (m.Groups["like"].Success)
 				text = text.Replace('*', '%').Replace('?', '_');

@@ -87,7 +87,7 @@ namespace VisTool.Tests
             DataMap map = VisEngine.DataMaps[0];
             Assert.Equal(new[] { "Patient", "Ward" }, map.getTableNames().OrderBy(n => n));
             Table patient = map.getTable("Patient");
-            Assert.Equal(new[] { "PatientID", "Name", "Born", "Weight", "WardID" }, patient.getColumns());
+            Assert.Equal(new[] { "PatientID", "Name", "Born", "Weight", "WardID", "Phone" }, patient.getColumns());
             Assert.Equal(new[] { "Integer", "String", "Date", "Double" },
                 new[] { "PatientID", "Name", "Born", "Weight" }.Select(c => patient.Columns[c].ReadableType));
             Assert.Equal(new[] { "PatientID" }, patient.Keys.Keys);
@@ -108,6 +108,25 @@ namespace VisTool.Tests
             // Anna's key equals her ward's: integer keys come as Int32, which the engine compares.
             Assert.Equal(new[] { 50, 10 }, rows.Select(t => t.Left));
             Assert.Empty(ErrorsOf("Clinic", "Cardiology"));
+        }
+
+        [Fact]
+        public void SharedColumnNamesIsNullDayFirstDatesAndDateAggregatesGiveAccessResults()
+        {
+            Assert.True(Parser.OpenMapFile(ClinicCopy() + "Clinic.vism"));
+            FormTemplate f = VisEngine.OpenForm("Wards", null, out int clone);
+            Func<string, IEnumerable<string>> form = tpl => f.Templates[tpl].RowBundle.Instances.Select(i => ((Textbox)i.cmp).Text);
+            Func<string, IEnumerable<string>> db = sql => Query(folder + "Clinic.db", sql).Select(r => (string)r[0]);
+            // Ward.Phone and Patients.Phone are two columns, also where the ward has no patient.
+            Assert.Equal(db("SELECT W.Phone || '/' || ifnull(P.Phone, '') FROM Ward W LEFT JOIN Patient P ON W.WardID = P.WardID ORDER BY W.WardName, P.Name"),
+                form("txtShared"));
+            Assert.Equal(db("SELECT Name FROM Patient WHERE Phone IS NULL ORDER BY Name"), form("txtNull"));
+            // #02-04-1970# is 4 February (month first); #15-03-1970# is 15 March (day first).
+            Assert.Equal(db("SELECT Name FROM Patient WHERE Born > '1970-02-04' AND Born < '1970-03-15'"), form("txtDates"));
+            // Max and Min of Born are dates, which Format reads.
+            Assert.Equal(db("SELECT strftime('%Y-%m-%d', Max(Born)) || ' ' || strftime('%Y', Min(Born)) FROM Patient GROUP BY WardID ORDER BY WardID"),
+                form("txtAggregates"));
+            Assert.Empty(ErrorsOf("Clinic", "Wards"));
         }
 
         [Fact]

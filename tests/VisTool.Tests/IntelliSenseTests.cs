@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -13,10 +14,13 @@ namespace VisTool.Tests
     /// parser leaves at the cut.
     /// </summary>
     [Collection("Engine")]
-    public class IntelliSenseTests
+    public class IntelliSenseTests : IDisposable
     {
         static readonly string workDir = Path.GetDirectoryName(typeof(IntelliSenseTests).Assembly.Location);
         static FormTemplate form;
+
+        /// <summary>The forms of this application are not left for the next test's map.</summary>
+        public void Dispose() { VisEngine.Forms.Clear(); }
 
         static FormTemplate Form()
         {
