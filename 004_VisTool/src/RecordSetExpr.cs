@@ -72,7 +72,7 @@ namespace VisTool
 			for (int i = 0; i < exprGroupby.Count; i++)
 			{
 				FieldExpr ex = exprGroupby[i] as FieldExpr;
-				if (ex != null && ex.fieldName.ToUpper() == field.fieldName.ToUpper() && ex.join.prefix.ToUpper() == field.tableName.ToUpper())
+				if (ex != null && ex.fieldName.ToUpper() == field.fieldName.ToUpper() && ex.join.prefix.ToUpper() == field.prefix.ToUpper())
 					return false;
 			}
 			return true;

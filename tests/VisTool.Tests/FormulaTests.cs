@@ -132,6 +132,16 @@ namespace VisTool.Tests
         }
 
         [Fact]
+        public void GroupByFieldReachedThroughAnAliasedRelation()
+        {
+            FormTemplate f = Open("Aggregates");
+            // Orders >- Buyer Group By Buyer.City: the group field has the relation's name, not its table's.
+            Assert.Equal(Query("SELECT C.City, Count(O.OrderID) FROM Orders O LEFT JOIN Customer C ON O.CustID = C.CustID GROUP BY C.City ORDER BY C.City"),
+                Values(f, "lblBuyer"));
+            Assert.Empty(Errors("Aggregates"));
+        }
+
+        [Fact]
         public void PrefixesParametersAndFindReachTheirComponents()
         {
             Open("Queries");
