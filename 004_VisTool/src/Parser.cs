@@ -1727,6 +1727,11 @@ namespace VisTool
                 // After Templates.Form, a template name moves to the Template state. Any other
                 // name is handled as a property formula of the form.
                 case PathState.FormTpl:
+                    // The template is looked up in the named form, so its properties are found below.
+                    int cloneID = 0;
+                    FormTemplate form = VisEngine.GetFormTemplate(pi.foreignForm, ref cloneID);
+                    Template named;
+                    if (form != null && form.Templates.TryGetValue(pi.ident.val, out named)) pi.Tpl = named;
                     if (IsDot(pi.dot, ".", "!") && IsTemplate()) { pi.state = PathState.Template; return true; }
                     goto case PathState.Template;
 
@@ -1739,7 +1744,7 @@ namespace VisTool
                     PropInfo p;
                     // This looks up the formula of the named property, so it can be referred to as
                     // a FormulaExpr. A missing property still succeeds, with a null formula.
-                    prop = TplProperty.GetTemplateProperty(tpl, pi.ident.val, out p);
+                    prop = TplProperty.GetTemplateProperty(pi.Tpl, pi.ident.val, out p);
                     if (prop != null) { f = prop.Formula; }
 
                     pi.leftNode = new FormulaExpr(pi.Tpl.FormTpl.Name, pi.Tpl.Name, pi.ident.val, f);

@@ -166,6 +166,15 @@ namespace VisTool.Tests
         }
 
         [Fact]
+        public void TemplatesPathGivesTheFormulaOfItsOwnTemplate()
+        {
+            VisComponent map = Rows(Open("CustOrders", new Constant<int>(2)), "lblMap")[0];
+            // lblMap's own Left is 10, and it has no CustName.
+            Assert.Equal("210", Prop(map, "FindLeft"));
+            Assert.Equal("Cust.Text", Prop(map, "OrdCust"));
+        }
+
+        [Fact]
         public void OperatorsGiveTheirTypesAndNulls()
         {
             VisComponent ops = Rows(Open("Exprs"), "lblOps")[0];
