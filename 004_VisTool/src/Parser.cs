@@ -1994,6 +1994,8 @@ namespace VisTool
                 pi.toTableName = (join.relation == null ? join.prefix : join.relation.ToTableName);
                 if (pi.inTailExpr && pi.dot != null) { error("Inside queries, a field cannot start with dot or bang", pi.ident); throw new LoggedException(); }
 
+                // "!" after the prefix is stored as ".", as "!" before a field is below.
+                if (la.val == "!") la.val = ".";
                 Expect(".");
                 pi.dot = token;
                 Expect(TkKind.Ident);

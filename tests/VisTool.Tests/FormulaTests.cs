@@ -166,6 +166,15 @@ namespace VisTool.Tests
         }
 
         [Fact]
+        public void BangAfterATablePrefixReadsTheField()
+        {
+            FormTemplate f = Open("Queries");
+            // Orders!Amount in the query text and Orders!OrderID in a property.
+            Assert.Equal(Query("SELECT OrderID, Amount FROM Orders WHERE Amount > 6 ORDER BY OrderID"), Values(f, "lblBang"));
+            Assert.Empty(Errors("Queries"));
+        }
+
+        [Fact]
         public void TemplatesPathGivesTheFormulaOfItsOwnTemplate()
         {
             VisComponent map = Rows(Open("CustOrders", new Constant<int>(2)), "lblMap")[0];
