@@ -56,9 +56,8 @@ public class Textbox : VisComponent {
 	public void UpdateSize(int sourceID) {
 		if (sizeUpdated) return;
 		CmpProp P= propertyValues[sourceID];
-		// Skips measuring while the requested property has already reached State.New or later, so
-		// reading it again during its own evaluation does not measure again.
-		if (P.state>=State.New) return;
+		// The triggering property is computed already in this refresh, so it needs no measuring.
+		if (P.state>=State.Updated) return;
 
 		FontStyle FS= FontStyle.Regular;
 		if (Bold) FS= FontStyle.Bold;
@@ -79,6 +78,8 @@ public class Textbox : VisComponent {
 		StringFormat glowSF= new StringFormat();
         if (!WordWrap) glowSF.FormatFlags= StringFormatFlags.NoWrap;
 		String S= Text;
+		// The text waits for a value not computed yet, so it is measured once it is computed.
+		if (VisEngine.ExitNow!=null) return;
 		// Empty text is measured as "A", so an empty box keeps the height of one line instead of
 		// shrinking to nothing.
 		if (String.IsNullOrEmpty(text)) S= "A";
@@ -307,7 +308,7 @@ public class Textbox : VisComponent {
     public String Text {
 		get {
 			CmpProp P= propertyValues[TextID];
-			if (P.state>=State.New) return GuiInstance.Text;
+			if (P.state>=State.Updated) return GuiInstance.Text;
 			// When Source has a formula, any Text formula is ignored. Reading Source evaluates it,
 			// and the Source setter writes Text.
 			if (tpl.valPropArray[SourceID].expr==null) {
@@ -329,7 +330,7 @@ public class Textbox : VisComponent {
 				return; // don't write if error
 			}
 			TextBox T= GuiInstance as TextBox;
-			if (P.state<State.New) P.state= State.Updated;
+			SetUpdated(ref propertyValues[TextID]);
 			// The TextChanged event raised by this assignment must not be taken for a user edit.
 			userChange= false;
 			T.Text= text= value;
@@ -346,7 +347,7 @@ public class Textbox : VisComponent {
 	public object Source {
 		get {
 			CmpProp P= propertyValues[SourceID];
-			if (P.state>=State.New) return source;
+			if (P.state>=State.Updated) return source;
 			if (tpl.valPropArray[SourceID].expr==null) {
 				P.state= State.Updated;
 				return null;
@@ -377,7 +378,7 @@ public class Textbox : VisComponent {
 	public String Format {
 		get {
 			CmpProp P= propertyValues[FormatID];
-			if (P.state>=State.New) return format;
+			if (P.state>=State.Updated) return format;
 			Format= toString(EvalProp(FormatID,null),null);
 			if (VisEngine.ExitNow!=null) return null;
 			if (String.IsNullOrWhiteSpace(format)) {
@@ -416,7 +417,7 @@ public class Textbox : VisComponent {
 	public int BorderStyle {
 		get {
 			CmpProp P= propertyValues[BorderStyleID];
-			if (P.state<State.New) BorderStyle = toPosInt32(EvalProp(BorderStyleID,2),2);
+			if (P.state<State.Updated) BorderStyle = toPosInt32(EvalProp(BorderStyleID,2),2);
 			return style;
 		}
 		set {
@@ -433,7 +434,7 @@ public class Textbox : VisComponent {
 	public int Align {
 		get {
 			CmpProp P= propertyValues[AlignID];
-			if (P.state<State.New) Align = toPosInt32(EvalProp(AlignID,0),0);
+			if (P.state<State.Updated) Align = toPosInt32(EvalProp(AlignID,0),0);
 			return align;
 		}
 		set {
@@ -450,7 +451,7 @@ public class Textbox : VisComponent {
 	public Color TextColor {
 		get {
 			CmpProp P= propertyValues[TextColorID];
-			if (P.state<State.New) TextColor= toColor(EvalProp(TextColorID,Color.Black),Color.Black);
+			if (P.state<State.Updated) TextColor= toColor(EvalProp(TextColorID,Color.Black),Color.Black);
 			return textColor; 
 		}
 		set {
@@ -467,7 +468,7 @@ public class Textbox : VisComponent {
 	public bool AutoSize { 
 		get { 
 			CmpProp P= propertyValues[AutoSizeID];
-			if (P.state>=State.New) return autoSize; // raw
+			if (P.state>=State.Updated) return autoSize; // raw
 			AutoSize= toBool(EvalProp(AutoSizeID,false),false);
 			return autoSize; 
 		}
@@ -484,7 +485,7 @@ public class Textbox : VisComponent {
 	public bool WordWrap { 
 		get { 
 			CmpProp P= propertyValues[WordWrapID];
-			if (P.state>=State.New) return wordWrap; // raw
+			if (P.state>=State.Updated) return wordWrap; // raw
 			WordWrap= toBool(EvalProp(WordWrapID,false),false);
 			return wordWrap; 
 		}
@@ -504,7 +505,7 @@ public class Textbox : VisComponent {
 	public String FontName {
 		get {
 			CmpProp P= propertyValues[FontNameID];
-			if (P.state>=State.New) return fontName;
+			if (P.state>=State.Updated) return fontName;
 			FontName= toString(EvalProp(FontNameID,fontNameDefault),fontNameDefault);
 			if (VisEngine.ExitNow!=null) return "";
 			try {
@@ -527,7 +528,7 @@ public class Textbox : VisComponent {
 	public float FontSize { 
 		get {
 			CmpProp P= propertyValues[FontSizeID];
-			if (P.state>=State.New) return fontSize;
+			if (P.state>=State.Updated) return fontSize;
 			FontSize= (float)toDouble(EvalProp(FontSizeID,8.2),8.2);
 			return fontSize;
 		}
@@ -540,7 +541,7 @@ public class Textbox : VisComponent {
 	public bool Bold	{ 
 		get {
 			CmpProp P= propertyValues[BoldID];
-			if (P.state>=State.New) return bold;
+			if (P.state>=State.Updated) return bold;
 			Bold= toBool(EvalProp(BoldID,false),false);
 			return bold;
 		}
@@ -553,7 +554,7 @@ public class Textbox : VisComponent {
 	public bool Italic	{ 
 		get {
 			CmpProp P= propertyValues[ItalicID];
-			if (P.state>=State.New) return italic;
+			if (P.state>=State.Updated) return italic;
 			Italic= toBool(EvalProp(ItalicID,false),false);
 			return italic;
 		}
@@ -566,7 +567,7 @@ public class Textbox : VisComponent {
 	public bool Underline	{ 
 		get {
 			CmpProp P= propertyValues[UnderlineID];
-			if (P.state>=State.New) return underline;
+			if (P.state>=State.Updated) return underline;
 			Underline= toBool(EvalProp(UnderlineID,false),false);
 			return underline;
 		}

@@ -184,6 +184,17 @@ namespace VisTool.Tests
         }
 
         [Fact]
+        public void TextboxTextIsComputedOnceTheValueItNeedsIs()
+        {
+            FormTemplate f = Open("CustOrders", new Constant<int>(2));
+            // V of the same template, and txtLast further down the form, come after the texts that need them.
+            Assert.Equal("R15:2", Values(f, "txtV").Single());
+            Assert.Equal("R16:R17", Values(f, "txtRef").Single());
+            // The text is measured once computed: "R15:2" is wider than "R17".
+            Assert.True((float)Prop(Rows(f, "txtV")[0], "TextWidth") > (float)Prop(Rows(f, "txtLast")[0], "TextWidth"));
+        }
+
+        [Fact]
         public void OperatorsGiveTheirTypesAndNulls()
         {
             VisComponent ops = Rows(Open("Exprs"), "lblOps")[0];
