@@ -1056,8 +1056,10 @@ ShortHelp = "(n) A string with the octal value of n.", Position = 141)]
             Template t = comp as Template;
             if (t == null) t = (comp as VisComponent).tpl;
             FormTemplate ft = t.FormTpl;  // Just calling CancelUpdates from the script supports Form as well as Component
-            // A form template clears all entries. Any other template removes only its own entry.
-            // Only these dirty-template entries are cleared here.
+            // The rows' changes are undone and the created rows dropped, so no later commit writes
+            // them. A form template clears all entries. Any other template removes only its own entry.
+            foreach (Template dirty in ft.DirtyDataTemplates.Values)
+                if (ft == t || dirty == t) { dirty.RowTpl.RowsExpr.RecordSet.RejectChanges(); dirty.RowTpl.addedRows.Clear(); }
             if (ft == t) ft.DirtyDataTemplates.Clear();
             else ft.DirtyDataTemplates.Remove(t.Name);
             return true;

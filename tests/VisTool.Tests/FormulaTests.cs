@@ -307,8 +307,12 @@ namespace VisTool.Tests
             Edit(Rows(f, "txtNote")[0], "changed");
             SystemItems.CancelUpdates(f);
             Assert.False(SystemItems.IsDirty(f));
+            VisEngine.FormRefresh(f);
+            Assert.Equal("first", Prop(Rows(f, "txtNote")[0], "Text"));
+            // A later commit of another edit does not write the cancelled one.
+            Edit(Rows(f, "txtNote")[1], "other");
             SystemItems.CommitForm(f);
-            Assert.Equal(new[] { "first" }, Query("SELECT Note FROM Orders WHERE OrderID = 1"));
+            Assert.Equal(new[] { "first", "OTHER" }, Query("SELECT Note FROM Orders WHERE CustID = 1 ORDER BY OrderID"));
         }
 
         [Fact]
