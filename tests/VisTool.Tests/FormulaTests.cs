@@ -132,6 +132,16 @@ namespace VisTool.Tests
         }
 
         [Fact]
+        public void GroupByFieldReachedThroughAnAliasedRelation()
+        {
+            FormTemplate f = Open("Aggregates");
+            // Orders >- Buyer Group By Buyer.City: the group field has the relation's name, not its table's.
+            Assert.Equal(Query("SELECT C.City, Count(O.OrderID) FROM Orders O LEFT JOIN Customer C ON O.CustID = C.CustID GROUP BY C.City ORDER BY C.City"),
+                Values(f, "lblBuyer"));
+            Assert.Empty(Errors("Aggregates"));
+        }
+
+        [Fact]
         public void PrefixesParametersAndFindReachTheirComponents()
         {
             Open("Queries");
@@ -153,6 +163,35 @@ namespace VisTool.Tests
             Assert.Equal(2 * Math.PI, Prop(map, "Pi2"));
             Assert.Equal(Color.Blue, Prop(map, "ColorV"));
             Assert.Empty(Errors("CustOrders"));
+        }
+
+        [Fact]
+        public void BangAfterATablePrefixReadsTheField()
+        {
+            FormTemplate f = Open("Queries");
+            // Orders!Amount in the query text and Orders!OrderID in a property.
+            Assert.Equal(Query("SELECT OrderID, Amount FROM Orders WHERE Amount > 6 ORDER BY OrderID"), Values(f, "lblBang"));
+            Assert.Empty(Errors("Queries"));
+        }
+
+        [Fact]
+        public void TemplatesPathGivesTheFormulaOfItsOwnTemplate()
+        {
+            VisComponent map = Rows(Open("CustOrders", new Constant<int>(2)), "lblMap")[0];
+            // lblMap's own Left is 10, and it has no CustName.
+            Assert.Equal("210", Prop(map, "FindLeft"));
+            Assert.Equal("Cust.Text", Prop(map, "OrdCust"));
+        }
+
+        [Fact]
+        public void TextboxTextIsComputedOnceTheValueItNeedsIs()
+        {
+            FormTemplate f = Open("CustOrders", new Constant<int>(2));
+            // V of the same template, and txtLast further down the form, come after the texts that need them.
+            Assert.Equal("R15:2", Values(f, "txtV").Single());
+            Assert.Equal("R16:R17", Values(f, "txtRef").Single());
+            // The text is measured once computed: "R15:2" is wider than "R17".
+            Assert.True((float)Prop(Rows(f, "txtV")[0], "TextWidth") > (float)Prop(Rows(f, "txtLast")[0], "TextWidth"));
         }
 
         [Fact]
@@ -268,8 +307,12 @@ namespace VisTool.Tests
             Edit(Rows(f, "txtNote")[0], "changed");
             SystemItems.CancelUpdates(f);
             Assert.False(SystemItems.IsDirty(f));
+            VisEngine.FormRefresh(f);
+            Assert.Equal("first", Prop(Rows(f, "txtNote")[0], "Text"));
+            // A later commit of another edit does not write the cancelled one.
+            Edit(Rows(f, "txtNote")[1], "other");
             SystemItems.CommitForm(f);
-            Assert.Equal(new[] { "first" }, Query("SELECT Note FROM Orders WHERE OrderID = 1"));
+            Assert.Equal(new[] { "first", "OTHER" }, Query("SELECT Note FROM Orders WHERE CustID = 1 ORDER BY OrderID"));
         }
 
         [Fact]
