@@ -105,13 +105,33 @@ namespace VisTool
             }
         }
 
-        /// <summary>Paints the components without a control of their own, lowest ZOrder first.</summary>
+        /// <summary>
+        /// Paints my BackColor, then, lowest ZOrder first, the components without a control of
+        /// their own and the borders of the containers on me.
+        /// </summary>
         public override void Paint(PaintEventArgs e)
         {
             UpdateScrollAndOrder();
+            if (backColor != Color.Empty && backColor != Color.Transparent)
+                e.Graphics.FillRectangle(new SolidBrush(backColor), GuiInstance.ClientRectangle);
             foreach (VisComponent cmp in visComponents)
-                if (cmp.GuiInstance == null && cmp.visible && !cmp.Disposed)
-                    cmp.Paint(e);
+                if (cmp.visible && !cmp.Disposed)
+                {
+                    if (cmp.GuiInstance == null) cmp.Paint(e);
+                    else if (cmp is ContainerComponent) ((ContainerComponent)cmp).PaintBorder(e);
+                }
+        }
+
+        /// <summary>Paints my border on my canvas, outside my inner area, as a Box does.</summary>
+        void PaintBorder(PaintEventArgs e)
+        {
+            int bw = PhyS(borderWeight);
+            if (bw > 0)
+            {
+                int x = (bw + 1) / 2;
+                e.Graphics.DrawRectangle(new Pen(borderColor, bw),
+                    RelativeX(left) - x, RelativeY(top) - x, PhyS(width) + bw, PhyS(height) + bw);
+            }
         }
 
         /// <summary>The topmost painted component at the point, or me.</summary>

@@ -42,6 +42,26 @@ namespace VisTool
             form.KeyUp += (s, e) => { if (keyFocus != null && keyFocus != this && keyFocus.GuiInstance == null) keyFocus.KeyUp(s, e); else KeyUp(s, e); };
         }
 
+        public static int TextID;
+
+        [VisPropAtt(VisPropAtt.PropertyType.Property, null, Position = 0, ShowInitially = true,
+        ShortHelp = "My window's title. Default: the form's name.")]
+        public string Text
+        {
+            get
+            {
+                if (propertyValues[TextID].state >= State.Updated)
+                    return form.Text;
+                Text = toString(EvalProp(TextID, form.Text), form.Text);
+                return form.Text;
+            }
+            set
+            {
+                form.Text = value;
+                SetUpdated(ref propertyValues[TextID]);
+            }
+        }
+
         public override int heightDefault { get { return 400; } }
         public override int widthDefault { get { return 600; } }
 

@@ -130,6 +130,27 @@ namespace VisTool.Tests
         }
 
         [Fact]
+        public void FormTextIsTheWindowTitle()
+        {
+            Open("AllTypes");
+            Assert.Equal("All types", form.RowBundle.Instances[0].cmp.GuiInstance.Text);
+        }
+
+        [Fact]
+        public void ContainersPaintTheirBackColorAndTheirBorder()
+        {
+            Open("AllTypes");
+            // The grid hands its BackColor to its cells, which fill themselves with it.
+            PanelGrid.PanelCell cell = Cmp<PanelGrid.PanelGrid>("grid1").panelCells[0, 0];
+            Assert.Equal(Color.LightCyan.ToArgb(), Paint(cell).GetPixel(1, 1).ToArgb());
+            // The canvas at 10, 150, 200 wide, has a border 2 wide outside its inner area, drawn on
+            // the form as a Box draws its border.
+            Bitmap bmp = Paint(form.RowBundle.Instances[0].cmp);
+            Assert.Equal(new[] { Color.Blue.ToArgb(), Color.Blue.ToArgb() }, new[] { bmp.GetPixel(9, 200).ToArgb(), bmp.GetPixel(210, 200).ToArgb() });
+            Assert.Equal(Color.White.ToArgb(), bmp.GetPixel(7, 200).ToArgb());
+        }
+
+        [Fact]
         public void CheckboxKeepsTheUsersCheckAcrossARefresh()
         {
             Open("AllTypes");
