@@ -20,6 +20,7 @@ namespace VisTool.Tests
         static readonly string Output = Path.GetDirectoryName(typeof(ConsoleTests).Assembly.Location) + "/";
         readonly TextWriter consoleOut = Console.Out;
         ConsoleForm console;
+        int dialogs;
 
         /// <summary>A console as Main makes it, after Main has written the arguments to the registry.</summary>
         ConsoleForm Start(string map)
@@ -31,9 +32,30 @@ namespace VisTool.Tests
             return console = new ConsoleForm();
         }
 
+        /// <summary>Answers the map dialog each time it shows: opens the map, or cancels when it is null.</summary>
+        System.Windows.Forms.Timer AnswerMapDialog(string map)
+        {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += delegate
+            {
+                Form dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Please select a datamap" && f.Visible);
+                if (dlg == null) return;
+                dialogs++;
+                if (map != null) All(dlg).OfType<ComboBox>().First(c => c.Text == "").Text = map;
+                All(dlg).OfType<Button>().Single(b => b.Text == (map == null ? "Cancel" : "Open")).PerformClick();
+            };
+            timer.Start();
+            return timer;
+        }
+
+        static Control[] All(Control c)
+        {
+            return c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(All(k))).ToArray();
+        }
+
         public void Dispose()
         {
-            if (console != null) { console.Close(); console.Dispose(); }
+            if (console != null && !console.IsDisposed) { console.Close(); console.Dispose(); }
             VisEngine.CloseAllForms();
             Console.SetOut(consoleOut);
             Directory.SetCurrentDirectory(Output);
@@ -48,6 +70,38 @@ namespace VisTool.Tests
             FormTemplate form = VisEngine.Forms["Patient_List"].Single(f => f != null && f.open);
             Assert.True(((Form)form.RowBundle.Instances[0].cmp.GuiInstance).Visible);
             Assert.NotEmpty(form.Templates["txtPatient"].RowBundle.Instances);
+        }
+
+        [Fact]
+        public void MapChosenInTheDialogIsRefreshedWithoutAskingAndOneWindowStays()
+        {
+            string map = Path.GetFullPath(Output + "../../VisToolDemo/EHR_05/EHR.vism");
+            using (AnswerMapDialog(map))
+            {
+                Start("").Show();
+                // The Refresh button's Click, which the hot key raises too.
+                Button refresh = console.Controls.OfType<Button>().Single();
+                MethodInfo click = typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+                click.Invoke(refresh, new object[] { EventArgs.Empty });
+                click.Invoke(refresh, new object[] { EventArgs.Empty });
+            }
+            // Asked once: the chosen map is kept as the launch's argument. Each Refresh closes the
+            // forms it opened before.
+            Assert.Equal(1, dialogs);
+            Assert.Equal(map + "$", Registry.GetValue(ConsoleForm.GlobalRegistry, ConsoleForm.RegistryGlobalArgs, null));
+            Assert.Single(Application.OpenForms.OfType<VisForm.VisWinForm>(), f => f.Visible);
+            // The note written at the start, before the first run, stays in the debug window.
+            Assert.Contains("Hot key F9 not registered", console.Controls.OfType<TextBox>().Single().Text);
+        }
+
+        [Fact]
+        public void CancelInTheMapDialogClosesTheConsole()
+        {
+            using (AnswerMapDialog(null))
+                Start("").Show();
+            Application.DoEvents();
+            Assert.Equal(1, dialogs);
+            Assert.True(console.IsDisposed);
         }
 
         [Fact]

@@ -310,13 +310,17 @@ namespace VisTool.UserConsole
                 }
                 else
                 {
-                    //if user click cancel, close application
-                    Application.Exit();
+                    //if user click cancel, close application (once OnLoad has shown the form)
+                    BeginInvoke(new MethodInvoker(Close));
                     return;
                 }
             }
 
-            txtDebug.Text = "";
+            // Kept as a launch stores its arguments, with the full path: the next Refresh runs
+            // this map again, also after opening it has changed the working folder.
+            Registry.SetValue(GlobalRegistry, RegistryGlobalArgs, WriteGlobalArg(new string[] { map }));
+            // The application runs afresh: the forms it opened before are closed first.
+            VisEngine.CloseAllForms();
 
             try
             {
