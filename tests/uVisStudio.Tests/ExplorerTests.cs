@@ -21,7 +21,7 @@ namespace uVisStudio.Tests
         public void AFileNodeKeepsOneTemplateNodePerTemplateOfTheForm()
         {
             VisEngine.Forms.Clear();
-            Assert.True(Parser.OpenMapFile(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(DesignHookTests).Assembly.Location), "../../VisToolDemo/EHR_05/EHR.vism"))));
+            Assert.True(Parser.OpenMapFile(Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ExplorerTests).Assembly.Location), "../../VisToolDemo/EHR_05/EHR.vism"))));
             int cloneID;
             FormTemplate frm = VisEngine.OpenForm("Patient_List", null, out cloneID);
             FileViewItem item = new FileViewItem();
