@@ -6,6 +6,9 @@ dotnet build VisTool.slnx -nologo -v quiet
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 cd bin/Debug
 export MONO_IOMAP=all
+# A home of the run's own: the console's registry and the file dialog's remembered folder
+# (~/.mono) start empty, whatever earlier runs left there.
+export HOME=$(mktemp -d)
 set +e
 log=$(mktemp)
 # One AppDomain for both test assemblies: Mono crashes when the runner opens a second one.
