@@ -315,7 +315,7 @@ public class Textbox : VisComponent {
 				if (P.tplProp.expr==null) P.state= State.Initialized;
 				else {
 					Text= toString(EvalProp(TextID,null),null);
-                	if (P.tplProp.expr.Init) P.state= State.Initialized;
+                	if (P.tplProp.expr.Init && VisEngine.ExitNow==null) P.state= State.Initialized;
 				}
 				return GuiInstance.Text;
 			} else { // delay evaluation until requested

@@ -195,6 +195,13 @@ namespace VisTool.Tests
         }
 
         [Fact]
+        public void AnInitTextThatWaitsOnALaterTemplateGetsItsValue()
+        {
+            // txtLast comes after txtInit on the form; Init computes the text only once it can.
+            Assert.Equal("R18:R17", Values(Open("CustOrders", new Constant<int>(2)), "txtInit").Single());
+        }
+
+        [Fact]
         public void OperatorsGiveTheirTypesAndNulls()
         {
             VisComponent ops = Rows(Open("Exprs"), "lblOps")[0];
