@@ -27,8 +27,8 @@ namespace Simple
             catch (Exception ex)
             {
                 Debug.Print("Main Error"+ ex.ToString());
-                // Throws again if the constructor failed, since run is still null.
-                run.Dispose();
+                // run is still null if the constructor failed.
+                if (run != null) run.Dispose();
             }
                 
             Debug.Print("ExitThread");
@@ -53,12 +53,13 @@ namespace Simple
             // a build output folder two levels below the solution.
             VisTool.Parser.OpenMapFile("..\\..\\VisToolDemo\\EHR_05\\EHR.vism");
             f = VisTool.VisEngine.OpenForm("Patient_List", null, out handle);
-          
+            if (f == null) throw new Exception("Form Patient_List not opened");
             Debug.Print("Form opened");
           }
           catch (Exception ex)
           {
             Debug.Print("Run Error" +ex.ToString());
+            throw; // no form to show: Main ends instead of running an empty message loop
           }
 
         }
