@@ -93,7 +93,9 @@ namespace TimeScale
 		public override void MouseLeave(object sender, EventArgs e)
 		{
 			((VisComponent)canvas).GuiInstance.Cursor = System.Windows.Forms.Cursors.Arrow;
-			// Leaving the border cancels the drag without firing BordersChanged.
+			// Leaving the border ends the drag; a drag that moved the border reports it as MouseUp does.
+			if (Moving == VisComponent.Move.Dragging)
+				timeScale.ExecuteHandler("BordersChanged", true);
 			Moving = Move.None;
 		}
 	}

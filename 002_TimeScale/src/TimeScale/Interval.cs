@@ -191,9 +191,9 @@ namespace TimeScale
 			topTags.Add(new Tag(fromPx, fromTime));
 			largeTags.Add(new Tag(fromPx, fromTime));
 			DateTime nextTop;
-			// Walks top units from the one containing fromTime. It advances only because AddUnit
-			// returns a later date; if AddUnit returns its input after an overflow, this loop does
-			// not end.
+			// Walks top units from the one containing fromTime. It advances because AddUnit
+			// returns a later date; after an overflow AddUnit returns DateTime.MaxValue, which ends
+			// this loop.
 			for (DateTime endTopTag = topStart; endTopTag < toTime; endTopTag = nextTop)
 			{
 				//Add topTags to topTags only if is within the given interval. The first topTag from fromTime to the end of this top interval is
@@ -308,9 +308,9 @@ namespace TimeScale
 			}
 			catch (Exception)
 			{
-				// If the result passes DateTime.MaxValue or falls below MinValue, the input date
-				// is returned unchanged, and the callers' loops stop advancing.
-				return dt;
+				// If the result passes DateTime.MaxValue, MaxValue is returned, so the callers'
+				// loops reach toTime and end.
+				return DateTime.MaxValue;
 			}
 		}
 

@@ -57,9 +57,9 @@ namespace VisTool{
                             "Assumes that HPos increases in the bundle. Uses linear interpolation.")]
     public double GetVPos(double x){
       // Reading Root evaluates the bundle before the Instances list below is used. When ExitNow is
-      // set, 0 is returned without searching.
+      // set or there is no root, 0 is returned without searching.
       object test = Root;  // Causes initialization stuff to run
-      if(VisEngine.ExitNow != null)return 0;
+      if(VisEngine.ExitNow != null || root==null)return 0;
       // Count is never checked here, so an empty bundle reaches getVP with last = -1.
       int last = root.bundle.Instances.Count - 1; // The index of the last member
       return getVP(root.bundle.Instances, 0, last, x);
@@ -92,7 +92,7 @@ namespace VisTool{
                             "Assumes that HPos increases in the bundle.")]
     public VisComponent GetPoint(double x){
       object test = Root;  // Causes initialization stuff to run
-      if(VisEngine.ExitNow != null)return null;
+      if(VisEngine.ExitNow != null || root==null)return null;
       int last = root.bundle.Instances.Count - 1; // The index of the last member
       return getPoint(root.bundle.Instances, 0, last, x);
     }

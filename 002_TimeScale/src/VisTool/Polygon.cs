@@ -150,7 +150,7 @@ public virtual bool Fill
  
  public static bool SetTopFormula(ComponentInfo componentInfo, Template tpl, Template oldTpl, int pos, int oldPos)
  { TplProperty tr = tpl.valPropArray[YpositionsID];
-  if (tr.Formula == null) { tr.Formula = pos.ToString() + ", 15, -15"; }
+  if (tr.Formula == null) { tr.Formula = pos.ToString() + ", 15, -15"; return true; }
   if (!(tr.expr is ExpressionList)) return false;
    Token t = tr.startChain;
    for(; t.next.val != "," ; t = t.next){}

@@ -403,8 +403,6 @@ namespace VisTool
 				if (cmp == root && expandInitially)
 					node.expanded = true;
 			}
-			node.bottom = node.top + node.height;
-			node.right = node.left + node.width;
 			node.ancestorsExpanded = ancestorsExpanded;
 			node.zOrder = zOrder + 1;
 			if (ancestorsExpanded)
@@ -436,6 +434,8 @@ namespace VisTool
 				node.height = ExpandImage.Height;
 				node.left = node.nodeLeft - levelIndent;
 				node.width = ExpandImage.Width;
+				node.bottom = node.top + node.height;
+				node.right = node.left + node.width;
 			}
 			else
 			{
