@@ -428,27 +428,29 @@ namespace PanelGrid {
 			// Half the pen width, rounded up, centres a thick line in the gap after a cell.
 			int middle = (PhyS (borderWeight) + 1) / 2;
 			if (PhyS (borderWeight) > 0) {
+				Pen pen = new Pen (BorderColor, PhyS (borderWeight));
 				for (int c = 0; c < columns; c ++) {
 					upperLeftPC = panelCells[c, 0];
-					e.Graphics.DrawLine (new Pen (BorderColor, PhyS (borderWeight)),
+					e.Graphics.DrawLine (pen,
 						RelativeX (upperLeftPC.right - 1) + middle, RelativeY (top),
 						RelativeX (upperLeftPC.right - 1) + middle, 
 						RelativeY (bottom - 1) + PhyS (borderWeight));
 				}
 				for (int r = 0; r < rows; r ++) {
 					upperLeftPC = panelCells[0, r];
-					e.Graphics.DrawLine (new Pen (BorderColor, PhyS (borderWeight)),
+					e.Graphics.DrawLine (pen,
 						RelativeX (left), RelativeY (upperLeftPC.bottom - 1) + middle,
 						RelativeX (right - 1), RelativeY (upperLeftPC.bottom - 1) + middle);
 				}
 				// The left and top outer edges are drawn separately; the right and bottom edges
 				// come from the last column and row borders.
-				e.Graphics.DrawLine (new Pen (BorderColor, PhyS (borderWeight)),
+				e.Graphics.DrawLine (pen,
 					RelativeX (left) - middle, RelativeY (top) - borderWeight,
 					RelativeX (left) - middle, RelativeY (bottom - 1) + PhyS (borderWeight));
-				e.Graphics.DrawLine (new Pen (BorderColor, PhyS (borderWeight)),
+				e.Graphics.DrawLine (pen,
 					RelativeX (left), RelativeY (top) - middle,
 					RelativeX (Right - 1) + PhyS(borderWeight), RelativeY (top) - middle);
+				pen.Dispose ();
 			}
 		}
 	}

@@ -82,6 +82,8 @@ namespace TimeScale
 					}
 				}
 			}
+			pLarge.Dispose();
+			pSmall.Dispose();
 		}
 	}
 }

@@ -1037,6 +1037,7 @@ namespace TimeScale
                 else
                     backBrush = new SolidBrush(backColor);
                 e.Graphics.FillRectangle(backBrush, r);
+                backBrush.Dispose();
 
                 if (inteval.intervalType.TopLabel != null)
                 {
@@ -1073,6 +1074,10 @@ namespace TimeScale
                 Interval inteval = Intervals[i];
                 e.Graphics.DrawLine(borderPen, RelativeX(inteval.toPx), RelativeY(top), RelativeX(inteval.toPx), RelativeY(top + height));
             }
+            borderPen.Dispose();
+            largeTagPen.Dispose();
+            smallTagPen.Dispose();
+            ribbonTagBrush.Dispose();
 
             int bweight = PhyS(borderWeight);
             if (borderWeight > 0)
@@ -1080,12 +1085,17 @@ namespace TimeScale
                 // Half the frame weight, rounded up, shifts the rectangle outward so the pen
                 // stroke sits outside the ribbon.
                 int j = (borderWeight + 1) / 2;
-                e.Graphics.DrawRectangle(new Pen(borderColor, bweight), RelativeX(left) - j, RelativeY(top) - j, PhyS(width) + bweight, PhyS(height) + bweight);
+                using (Pen framePen = new Pen(borderColor, bweight))
+                    e.Graphics.DrawRectangle(framePen, RelativeX(left) - j, RelativeY(top) - j, PhyS(width) + bweight, PhyS(height) + bweight);
             }
 
             // The arrow indicator is drawn only while a drag side is selected.
             if (dragType == DragType.None)
+            {
+                indiPen.Dispose();
+                indiBrush.Dispose();
                 return;
+            }
             // An 11-point closed outline of a double-headed arrow, 20 by 10 pixels, starting at
             // indiX.
             PointF[] ps = new PointF[]{ 
@@ -1102,6 +1112,8 @@ namespace TimeScale
             new PointF(RelativeX(indiX + 0), RelativeY(top + indiTop + 6))};
             e.Graphics.DrawLines(indiPen, ps);
             e.Graphics.FillPolygon(indiBrush, ps);
+            indiPen.Dispose();
+            indiBrush.Dispose();
         }
     }
 }

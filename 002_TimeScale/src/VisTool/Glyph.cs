@@ -102,6 +102,7 @@ namespace VisTool{
  {
   if (!visible) return;
   base.Paint(e);
+  if (Path != null) Path.Dispose();
   switch(shape)
   {
    case 1: createLine(); break;
@@ -114,6 +115,8 @@ namespace VisTool{
    default: createLine(); break;
   }
   e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+  if (pen != null) pen.Dispose();
+  if (brush != null) brush.Dispose();
   pen = new Pen(BorderColor);
   pen.Width = PhyS(borderWeight);
   brush = new SolidBrush(BackColor);

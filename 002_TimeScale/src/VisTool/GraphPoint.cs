@@ -436,6 +436,7 @@ namespace VisTool{
         e.Graphics.DrawPath(pen, path);
         e.Graphics.FillPath(brush, path);
       }
+      path.Dispose(); pen.Dispose(); brush.Dispose();
     }
   }
   // User code ends

@@ -199,7 +199,8 @@ public virtual bool Fill
   e.Graphics.DrawPath(bpen, bp);
   if (fill)
    {Brush bb = new SolidBrush(backColor); 
-    e.Graphics.FillPath(bb, bp);}
+    e.Graphics.FillPath(bb, bp); bb.Dispose();}
+  bp.Dispose(); bpen.Dispose();
  }
  
  }

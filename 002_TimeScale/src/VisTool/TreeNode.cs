@@ -79,6 +79,7 @@ namespace VisTool
 				points = new PointF[] { nodePoint, cornerPoint, topPoint };
 			}
 			e.Graphics.DrawLines(pen, points);
+			pen.Dispose();
 			if (drawExpandCollapse)
 				e.Graphics.DrawImage(expanded ? Tree.CollapseImage : Tree.ExpandImage, new Point(RelativeX(left), RelativeY(top)));
 		}
