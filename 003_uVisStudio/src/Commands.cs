@@ -586,8 +586,8 @@ namespace uVisStudio
             }
 
 
-            // If the last template was skipped, tpl may be null here.
-            if (tpl.Info.Type != typeof(VisForm))
+            // If the last template could not be looked up, tpl is null here and nothing is refreshed.
+            if (tpl != null && tpl.Info.Type != typeof(VisForm))
                 UndoManager.Refresh(tpl);
 
             VisPropertyBox.PropertyBoxManager.UpdateAllGrids(false);
@@ -889,9 +889,7 @@ namespace uVisStudio
                 return false;
 
             PropInfo pinfo;
-            // Looks up through the property's template rather than the one just looked up, so a
-            // null property from a failed Execute throws here.
-            property = TplProperty.GetTemplateProperty(property.tpl, propName, out pinfo);
+            property = TplProperty.GetTemplateProperty(template, propName, out pinfo);
             if (property != null && ChangeProperty(property, oldFormula) != null)
             {
                 UndoManager.Refresh(template);
@@ -1028,7 +1026,7 @@ namespace uVisStudio
             string exten = System.IO.Path.GetExtension(file);
             // Default content for new files are saved in these files
             string defaultFile = VisEngine.ProgramDirectory + "\\default" + exten;
-            string destinationFile = VisEngine.ApplicationDirectory + "\\" + file;
+            string destinationFile = System.IO.Path.Combine(VisEngine.ApplicationDirectory, file);
 
             // File.Copy throws if the destination already exists.
             System.IO.File.Copy(defaultFile, destinationFile);
@@ -1039,7 +1037,7 @@ namespace uVisStudio
 
         public bool Undo()
         {
-            string destinationFile = VisEngine.ApplicationDirectory + "\\" + file;
+            string destinationFile = System.IO.Path.Combine(VisEngine.ApplicationDirectory, file);
             System.IO.File.Delete(destinationFile);
             StudioBase.Explorer.UpdateExplorer();
             return true;

@@ -32,7 +32,7 @@ namespace uVisStudio.Tests
                 Assert.InRange(x, 5, 155);
                 Assert.InRange(y, 5, 110);
             }
-            // Each relation drawn uses up two points of each box, so every side has several.
+            // Each relation drawn uses up a point of each box, so every side has several.
             foreach (PointPosition side in Enum.GetValues(typeof(PointPosition)))
                 Assert.True(box.ConnectionPoints.Count(p => p.PointPosition == side) >= 3);
 
@@ -71,6 +71,8 @@ namespace uVisStudio.Tests
             Assert.NotEqual(manyOne, new Relation(b, a, CardinalityType.manyone));
             Assert.Equal(new Relation(a, b, CardinalityType.oneone), new Relation(b, a, CardinalityType.oneone));
             Assert.NotEqual(new Relation(a, b, CardinalityType.onemany), new Relation(b, a, CardinalityType.oneone));
+            // A hashed collection keeps one of the twins.
+            Assert.Single(new HashSet<Relation> { manyOne, new Relation(b, a, CardinalityType.onemany) });
         }
     }
 }

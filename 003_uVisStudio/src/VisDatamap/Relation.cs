@@ -85,12 +85,12 @@ namespace uVisStudio.VisDatamap
         /// <summary>
         /// Override of the GetHashCode method, because the Equals method has been changed
         /// </summary>
-        /// <returns>Returns the xor of the source, sink and RelationType</returns>
+        /// <returns>Returns the xor of the source, sink and RelationType (manyone counted as onemany)</returns>
         public override int GetHashCode()
         {
-            // XOR does not depend on order, so a relation and its reversed twin hash alike, as
-            // Equals needs. Throws if source or sink is null.
-            return this.source.GetHashCode() ^ this.sink.GetHashCode() ^ this.relationType.GetHashCode();         
+            // XOR does not depend on order and manyone hashes as its mirror onemany, so a relation
+            // and its reversed twin hash alike, as Equals needs. Throws if source or sink is null.
+            return this.source.GetHashCode() ^ this.sink.GetHashCode() ^ (this.relationType == CardinalityType.manyone ? CardinalityType.onemany : this.relationType).GetHashCode();         
         }
     }
 }

@@ -37,9 +37,8 @@ namespace uVisStudio.VisDatamap
         private List<Relation> relations = new List<Relation>();
         private List<RelationSelector> relationSelectors = new List<RelationSelector>();
         /// <summary>
-        /// Maps a drawn Border's Name (the table name with spaces turned into underscores) to its
-        /// box. It is cleared and rebuilt on every redraw, so a name stored in selectedBox stays
-        /// valid only if the same name is added again.
+        /// Maps the table name of a drawn box to the box. It is cleared and rebuilt on every redraw,
+        /// so a name stored in selectedBox stays valid only if the same name is added again.
         /// </summary>
         private Dictionary<string, BoxEntity> borderDictionary = new Dictionary<string, BoxEntity>();
         /// <summary>
@@ -48,7 +47,7 @@ namespace uVisStudio.VisDatamap
         /// </summary>
         private Point relativeControlPosition;
         /// <summary>
-        /// Border name of the box under the left button, or null. The mouse-move handler clears it
+        /// Table name of the box under the left button, or null. The mouse-move handler clears it
         /// whenever the button is up.
         /// </summary>
         private string selectedBox;
@@ -657,7 +656,7 @@ namespace uVisStudio.VisDatamap
             if (Mouse.LeftButton == MouseButtonState.Pressed)
             {
                 if (selectedBox == null) return;
-                // selectedBox is a border name. After a redraw it still resolves because the same
+                // selectedBox is a table name. After a redraw it still resolves because the same
                 // names are re-added.
                 BoxEntity selectedEntity = borderDictionary[selectedBox];
 
@@ -802,7 +801,7 @@ namespace uVisStudio.VisDatamap
 
 
             Point p = Mouse.GetPosition(this);
-            selectedBox = border.Name;
+            selectedBox = boxEntity.Name;
 
 
             resizeStruct st = new resizeStruct();
@@ -882,11 +881,9 @@ namespace uVisStudio.VisDatamap
             try {
                 
 
-                /// Give each BoxEntity border a name according to the name of the table it is representing
                 /// Give each BoxEntity border a size according to the size of the boxEntity
                 Border newborder = new Border()
                 {
-                    Name = boxEntity.Name.Replace(' ', '_'),
                     Width = boxEntity.Width,
                     Height = boxEntity.Height,
                     Background = boxBrush,
@@ -967,7 +964,7 @@ namespace uVisStudio.VisDatamap
 
                 // Registered before the field labels, so a failure there leaves the name in the
                 // dictionary without the border on the canvas.
-                borderDictionary.Add(newborder.Name, boxEntity);
+                borderDictionary.Add(boxEntity.Name, boxEntity);
 
                 if (boxEntity.fieldsVisible) {
                     //Create a label of the PK for this boxEntity, and put that in the fieldsPanel
@@ -1125,8 +1122,8 @@ namespace uVisStudio.VisDatamap
             else
                 DrawLine(designerCanvas, X1, Y1, X2, Y2, sourcePoint.PointPosition, sinkPoint.PointPosition, connectorColor);
             // The markers are placed on the same closest pair before those points are removed
-            // below. DrawConnectionPoints finds its pair again, removes it too, and so each
-            // relation uses up two points per box.
+            // below. DrawConnectionPoints finds the same pair again and removes it, so each
+            // relation uses up one point per box.
             DrawConnectionPoints(relation);
             sourceEntity.ConnectionPoints.Remove(sourcePoint);
             sinkEntity.ConnectionPoints.Remove(sinkPoint);
@@ -1140,8 +1137,7 @@ namespace uVisStudio.VisDatamap
         /// <param name="relation"></param>
         private void DrawConnectionPoints(Relation relation)
         {
-            // With no distance threshold this may pick a different pair than the line did; its
-            // points are removed as well.
+            // With the line's distance threshold this picks the pair the line was drawn to.
             double min = Double.MaxValue;
             BoxEntity sourceEntity = relation.Source;
             BoxEntity sinkEntity = relation.Sink;
@@ -1156,7 +1152,7 @@ namespace uVisStudio.VisDatamap
                 {
                     Point p2 = bep2.Point;
                     double diff = Math.Sqrt(Math.Pow(p2.X - p1.X, 2) + Math.Pow(p2.Y - p1.Y, 2));
-                    if (diff < min)
+                    if (diff < min && diff > 15)
                     {
                         min = diff;
                         sourcePoint = bep;

@@ -233,7 +233,7 @@ namespace uVisStudio.VisDesigner
                     resize.NewLeft = VisComponent.LogS(ent.blueBox.Left - ent.relativeX);
                     resize.NewTop = VisComponent.LogS(ent.blueBox.Top - ent.relativeY);
                     resize.NewWidth = VisComponent.LogS(ent.blueBox.Width + 2 * ent.relativeX);
-                    resize.NewHeight = ent.blueBox.Height + ent.relativeX + ent.relativeY;
+                    resize.NewHeight = VisComponent.LogS(ent.blueBox.Height + ent.relativeX + ent.relativeY);
                 }
                 else
                 {

@@ -45,6 +45,7 @@ namespace uVisStudio.VisDesigner
             pBlue.DashStyle = DashStyle.Dash;
             // The rectangle is inset so the 2-pixel pen stays inside the window.
             e.Graphics.DrawRectangle(pBlue, 1, 1, Width - BorderWidth, Height - BorderWidth);
+            pBlue.Dispose();
         }
     }
 

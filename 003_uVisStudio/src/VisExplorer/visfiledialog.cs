@@ -38,7 +38,7 @@ namespace uVisStudio.VisExplorer
             // The extension is appended in upper case, so "Main" becomes "Main.VIS" or
             // "Main.VISM".
             string fileNw = fileName + "." + type;
-            controller.CreateFile(fileNw);
+            controller.CreateFile(System.IO.Path.Combine(directoryTextBox.Text, fileNw));
         }
 
         private void CancelButtonClick(object sender, RoutedEventArgs e)

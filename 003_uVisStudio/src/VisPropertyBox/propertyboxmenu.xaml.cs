@@ -119,10 +119,9 @@ namespace uVisStudio.VisPropertyBox
             FormTemplate formTemplate = CurrentTemplate.FormTpl;
             // Items are KeyValuePair structs compared by value, so a freshly built pair with the
             // same key and value matches the existing item. The key must match the displayed key
-            // exactly, so a template shown with the "    Ignore" suffix will not be matched by the
-            // bare name here.
+            // exactly, so an ignored template's key carries the "    Ignore" suffix.
             KeyValuePair<string, FormTemplate> formEntry = new KeyValuePair<string, FormTemplate>(CurrentTemplate.FormTpl.Name, formTemplate);
-            KeyValuePair<string, Template> templateEntry = new KeyValuePair<string, Template>(CurrentTemplate.Name, CurrentTemplate);
+            KeyValuePair<string, Template> templateEntry = new KeyValuePair<string, Template>(CurrentTemplate.Name + (CurrentTemplate.Ignore ? "    Ignore" : ""), CurrentTemplate);
             formComboBox.SelectedItem = formEntry;
             templateComboBox.SelectedItem = templateEntry;
         }
@@ -209,9 +208,8 @@ namespace uVisStudio.VisPropertyBox
         public void SelectTemplateOnly(Template template)
         {
 			PopulateOnlyTemplateCombobox(template);
-			// Unlike SelectTemplate, this key has no "    Ignore" suffix, so an ignored template
-			// is not matched and the selection is left empty.
-			KeyValuePair<string, Template> templateEntry = new KeyValuePair<string, Template>(template.Name, template);
+			// As in SelectTemplate, an ignored template's key carries the "    Ignore" suffix.
+			KeyValuePair<string, Template> templateEntry = new KeyValuePair<string, Template>(template.Name + (template.Ignore ? "    Ignore" : ""), template);
             templateComboBox.SelectedItem = templateEntry;
         }
 
@@ -286,7 +284,7 @@ namespace uVisStudio.VisPropertyBox
             templateComboBox.ItemsSource = sources;
             templateComboBox.DisplayMemberPath = "Key";
             templateComboBox.SelectedValuePath = "Value";
-			KeyValuePair<string, Template> templateEntry = new KeyValuePair<string, Template>(template.Name, template);
+			KeyValuePair<string, Template> templateEntry = new KeyValuePair<string, Template>(template.Name + (template.Ignore ? "    Ignore" : ""), template);
 			templateComboBox.SelectedItem = templateEntry;
         }
 
@@ -380,8 +378,9 @@ namespace uVisStudio.VisPropertyBox
                     Image image = new Image();
                     image.Width = 16;
                     image.Height = 16;
-                    // Categories with an empty icon name build a path to the Icons folder itself.
-                    image.Source = new BitmapImage(new Uri(VisEngine.ProgramDirectory + "\\Icons\\" + catData.Icon));
+                    // Categories with an empty icon name get no image.
+                    if (catData.Icon != "")
+                        image.Source = new BitmapImage(new Uri(VisEngine.ProgramDirectory + "\\Icons\\" + catData.Icon));
                     menuItem.Icon = image;
 
 

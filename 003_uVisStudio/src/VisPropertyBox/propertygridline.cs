@@ -476,18 +476,21 @@ namespace uVisStudio.VisPropertyBox
       else
       {
         var insertDotOperator = suggestionItem.dotOperator;
+        // A suggestion without an operator of its own keeps the dot already typed.
         if (insertDotOperator == null)
-          insertDotOperator = "";
+          insertDotOperator = pi.dot != null ? pi.dot.val : "";
         var spaceCurLa = pi.la.space;
 
         // A dot already typed before the cursor is either cut off and re-added as the suggestion's
         // own operator when it is the last token, or replaced in the token chain so
-        // GetFormulaFromTokens emits the new operator.
+        // GetFormulaFromTokens emits the new operator (and only the cut token is cut).
         if (pi.dot != null)
         {
-          som += pi.dot.val.Length;
           if (pi.dot.next.EOF)
+          {
+            som += pi.dot.val.Length;
             prefix = insertDotOperator;
+          }
           else
             pi.dot.val = insertDotOperator;
         }
@@ -513,7 +516,7 @@ namespace uVisStudio.VisPropertyBox
         if (formulaAfterCursor.Length > 0 && Char.IsLetter(formulaAfterCursor[0]))
           westdistance = 1;
         char ch;
-        while (westdistance < formulaAfterCursor.Length && (Char.IsLetterOrDigit(ch = formulaAfterCursor[westdistance]) || ch == '_'))
+        while (westdistance > 0 && westdistance < formulaAfterCursor.Length && (Char.IsLetterOrDigit(ch = formulaAfterCursor[westdistance]) || ch == '_'))
           westdistance++;
         tok += formulaAfterCursor.Substring(westdistance, formulaAfterCursor.Length - westdistance).TrimEnd();
         popup.IsOpen = false;
