@@ -1291,7 +1291,7 @@ namespace VisTool
             }
 
             Exponent(out e);
-            if (n | p)
+            if (n)
             {
                 e = new UnOp(Operator.Neg, e, opTok);
             }
@@ -2013,7 +2013,7 @@ namespace VisTool
 
                 // HasField returns the number of joined tables that contain the name. More than
                 // one match is an error, because the SQL would be ambiguous.
-                if (!(pi.leftNode is RecordSetExpr) || (numberOfJoins = (pi.leftNode as RecordSetExpr).HasField(name, out join)) != 0)
+                if (!(pi.leftNode is RecordSetExpr) || (numberOfJoins = (pi.leftNode as RecordSetExpr).HasField(name, out join)) == 0)
                     if (target.RowTpl.RowsExpr != null) { numberOfJoins = target.RowTpl.RowsExpr.HasField(name, out join); }
                 if (numberOfJoins == 0) return false;
                 if (numberOfJoins > 1) { error("Field name occurs in more than one table", token); throw new LoggedException(); }
@@ -2069,6 +2069,7 @@ namespace VisTool
             join = null;
             foreach (Relationship r in pi.JoinOne)
             {
+                join = null;
                 foreach (Join jn in pi.RowTpl.RowsExpr.joinList)
                     if (jn.prefix.ToUpper() == r.RelationName.ToUpper())
                     {
@@ -2078,7 +2079,7 @@ namespace VisTool
                     }
                 if (join == null)
                 {
-                    pi.RowTpl.RowsExpr.JoinChain = new RelationExpr(pi.RowTpl.RowsExpr.JoinChain, Operator.JO, relation, token);
+                    pi.RowTpl.RowsExpr.JoinChain = new RelationExpr(pi.RowTpl.RowsExpr.JoinChain, Operator.JO, r, token);
                     join = new Join(r.RelationName, r.ToTable, r, true);
                     pi.RowTpl.RowsExpr.joinList.Add(join);
                 }
@@ -2756,7 +2757,7 @@ namespace VisTool
             if (VisEngine.DataMaps.Count > 0) VisEngine.DataMaps[0].Connection.Dispose();
             VisEngine.DataMaps.Clear();
             VisEngine.DataMaps.Add(new DataMap());
-            currentDataMapIndex++;
+            currentDataMapIndex = 0;
 
             VisEngine.DataMaps[currentDataMapIndex].ConnectionString = connectionString;
             // The database name is the text after the last "=". For example, "Provider=X;Data

@@ -98,6 +98,13 @@ namespace VisTool.Tests
         }
 
         [Fact]
+        public void UnaryPlusKeepsTheSign()
+        {
+            // Pos: +2 ^ 2
+            Assert.Equal(4.0, Prop(Rows(Open("Exprs"), "lblOps")[0], "Pos"));
+        }
+
+        [Fact]
         public void RowsComeFromTablesRelationsCreateTopAndOtherTemplates()
         {
             FormTemplate f = Open("Queries");
