@@ -40,7 +40,7 @@ namespace VisTool
 
 			foreach(string s in fromKeyNames) 
 			{
-				this.FromKeyFields.Add(new Field{prefix = fromTableName, tableName = toTableName, fieldName = s});
+				this.FromKeyFields.Add(new Field{prefix = fromTableName, tableName = fromTableName, fieldName = s});
 				// getColumn returns null for an unknown column name, so FromKeys and ToKeys can
 				// hold nulls.
 				Column f = this.FromTable.getColumn(s);

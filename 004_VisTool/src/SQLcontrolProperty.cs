@@ -26,7 +26,7 @@ namespace VisTool
             s.Append("\"" + ((string)o).Replace("\"", "\"\"") + "\" ");
 			else
          if (o is DateTime)
-            s.Append("#" + ((DateTime)o).ToString("MM/dd/yy H:mm:ss", VisEngine.codeCulture) + "# ");
+            s.Append("#" + ((DateTime)o).ToString("MM/dd/yyyy H:mm:ss", VisEngine.codeCulture) + "# ");
 			else
       if (o is Int32) s.Append(Convert.ToString(o, VisEngine.codeCulture) + " "); else
       if (o is Int64) s.Append(Convert.ToString(o, VisEngine.codeCulture) + " "); else

@@ -170,12 +170,13 @@ namespace VisTool
 					Column column = keyPair.Value;
 					if (column == null)
 						return "Cannot be deleted because the row has no primary key.";
-					string columnValue = row[keyPair.Key].ToString();
+					// The row is found by its key as read, also when the key was edited since.
+					string columnValue = row[keyPair.Key, DataRowVersion.Original].ToString();
 					// A null or empty key value means no delete is queued.
 					if (string.IsNullOrEmpty(columnValue))
 						return null;
 					whereClause += column.Name + "=?";
-					parameters.Add(row[keyPair.Key]);
+					parameters.Add(row[keyPair.Key, DataRowVersion.Original]);
 					// With keys A and B this builds " WHERE A=? AND B=?".
 					if (i < Keys.Count - 1)
 						whereClause += " AND ";
@@ -220,10 +221,10 @@ namespace VisTool
 							if(keyCount > 0)
 								whereClause += " AND ";
 							whereClause += field.fieldName + "=?";
-							whereValues.Add(row[fieldIndex]);
+							// The row is found by its key as read, so an edited key goes into SET below.
+							whereValues.Add(row[fieldIndex, DataRowVersion.Original]);
 							keyCount++;
 						}
-						else
 						{
 							// Only columns whose value differs from the original version go into
 							// SET.
@@ -363,10 +364,10 @@ namespace VisTool
 						}
 						querySelect.Append(whereClause.ToString());
 						querySelect.Append(orderClause.ToString());
-						// Uses the first registered DataMap's connection, not this table's map.
-						OleDbDataAdapter adapter = new OleDbDataAdapter(null as string, VisEngine.DataMaps[0].Connection);
+						// Reads through this table's own DataMap, the one the insert went to.
+						OleDbDataAdapter adapter = new OleDbDataAdapter(null as string, map.Connection);
 						DataSet ds = new DataSet();
-						adapter.SelectCommand = new OleDbCommand(querySelect.ToString(), VisEngine.DataMaps[0].Connection);
+						adapter.SelectCommand = new OleDbCommand(querySelect.ToString(), map.Connection);
 						foreach (object value in whereValues)
 							AddParameter(adapter.SelectCommand, value);
 						adapter.Fill(ds);

@@ -148,6 +148,50 @@ namespace VisTool.Tests
         }
 
         [Fact]
+        public void EditedKeyIsUpdatedAndDeletedThroughItsOriginalValue()
+        {
+            ClinicCopy();
+            Assert.True(Parser.OpenMapFile(folder + "Clinic.vism"));
+            Template tpl = VisEngine.OpenForm("Cardiology", null, out int clone).Templates["txtPatient"];
+            RecordSetExpr rs = tpl.RowsExpr;
+            Func<string, int> at = name => rs.fields.FindIndex(f => f.prefix == "Patient" && f.fieldName == name);
+            Table patient = VisEngine.DataMaps[0].getTable("Patient");
+            Func<IEnumerable<string>> patients = () => Query(folder + "Clinic.db", "SELECT PatientID || ' ' || Name FROM Patient ORDER BY PatientID").Select(r => (string)r[0]);
+            // Bo (4) gets the key 40 and another name: his row is found by 4 and gets both.
+            DataRow bo = rs.RecordSet.Rows[1];
+            bo[at("PatientID")] = 40;
+            bo[at("Name")] = "Bo B";
+            patient.FireUpdateCommand(bo, tpl, "Patient");
+            Assert.Equal(new[] { "1 Eva", "2 Anna", "3 Carl", "5 Dan", "40 Bo B" }, patients());
+            // Anna (2) is given Eva's key 1 and then deleted: Anna goes, Eva stays.
+            DataRow anna = rs.RecordSet.Rows[0];
+            anna[at("PatientID")] = 1;
+            Assert.Null(patient.PrepareDeleteCommand(anna, tpl));
+            patient.FireDeleteCommands(tpl);
+            Assert.Equal(new[] { "1 Eva", "3 Carl", "5 Dan", "40 Bo B" }, patients());
+        }
+
+        [Fact]
+        public void DateValueInAQueryKeepsItsCentury()
+        {
+            Assert.True(Parser.OpenMapFile(ClinicCopy() + "Clinic.vism"));
+            // Born after 1 June 1925 is every patient, not those born after 2025.
+            FormTemplate f = VisEngine.OpenForm("Born", new Expression[] { new Constant<DateTime>(new DateTime(1925, 6, 1)) }, out int clone);
+            Assert.Equal(new[] { "Anna", "Bo", "Carl", "Dan", "Eva" }, f.Templates["txtBorn"].RowBundle.Instances.Select(i => ((Textbox)i.cmp).Text));
+            Assert.Empty(ErrorsOf("Clinic", "Born"));
+        }
+
+        [Fact]
+        public void MapWithASecondDatabaseSectionLoadsAndKeepsTheLast()
+        {
+            Assert.True(Parser.OpenMapFile(ClinicCopy() + "TwoDatabases.vism"));
+            Assert.Single(VisEngine.DataMaps);
+            // The relation Ward of the second section joins each patient's ward.
+            Assert.Equal(new[] { "Anna Cardiology", "Bo Cardiology" }, Open("Cardiology", "txtPatient").Select(t => t.Text));
+            Assert.Empty(ErrorsOf("TwoDatabases", "Cardiology"));
+        }
+
+        [Fact]
         public void MapNamingATableTheDatabaseLacksIsLogged()
         {
             Assert.True(Parser.OpenMapFile(ClinicCopy() + "Missing.vism"));
