@@ -108,9 +108,9 @@ namespace VisTool
             {
                 if (OnHotkey != null)
                 {
-                    // WParam carries the id passed to RegisterHotKey; only ids in the shared table
-                    // are handled, so hotkeys registered elsewhere pass through.
-                    if (keyIDs.ContainsKey((uint)m.WParam.ToInt32()))
+                    // WParam carries the id passed to RegisterHotKey; only this instance's own
+                    // registered id is handled, so the hotkeys of other instances pass through.
+                    if ((uint)m.WParam.ToInt32() == hotkeyid && keyIDs.ContainsKey(hotkeyid))
                     {
                         OnHotkey(m.WParam.ToInt32());
                         // Returning true consumes WM_HOTKEY so no window also processes it.

@@ -180,5 +180,39 @@ namespace VisTool.Tests
                 if (saved == null) key.DeleteValue("RefreshKey", false); else key.SetValue("RefreshKey", saved);
             }
         }
+
+        [Fact]
+        public void HotKeyGoesOnlyToTheObjectThatRegisteredIt()
+        {
+            // What RegisterHotkey keeps where Windows registers the key: the id of each object's
+            // key, in the table all objects share (Linux has no hot keys to register).
+            FieldInfo id = typeof(SystemHotKey).GetField("hotkeyid", BindingFlags.NonPublic | BindingFlags.Instance);
+            var keyIDs = (System.Collections.Generic.Dictionary<uint, IntPtr>)typeof(SystemHotKey)
+                .GetField("keyIDs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            SystemHotKey refresh = new SystemHotKey(), close = new SystemHotKey();
+            int refreshed = 0, closed = 0;
+            refresh.OnHotkey += delegate { refreshed++; };
+            close.OnHotkey += delegate { closed++; };
+            try
+            {
+                id.SetValue(refresh, 0xC001u);
+                id.SetValue(close, 0xC002u);
+                keyIDs.Add(0xC001u, IntPtr.Zero);
+                keyIDs.Add(0xC002u, IntPtr.Zero);
+                // WM_HOTKEY of the close key: each message filter sees it, in the order they were added.
+                Message m = Message.Create(IntPtr.Zero, 0x0312, (IntPtr)0xC002, IntPtr.Zero);
+                Assert.False(refresh.PreFilterMessage(ref m));
+                Assert.True(close.PreFilterMessage(ref m));
+                Assert.Equal(0, refreshed);
+                Assert.Equal(1, closed);
+            }
+            finally
+            {
+                keyIDs.Remove(0xC001u);
+                keyIDs.Remove(0xC002u);
+                Application.RemoveMessageFilter(refresh);
+                Application.RemoveMessageFilter(close);
+            }
+        }
     }
 }
