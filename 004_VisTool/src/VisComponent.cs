@@ -209,6 +209,7 @@ namespace VisTool
                 if (elmProp.state < State.Updated)
                 {
                     VisEngine.ExitNow = new VisEngine.CrossRef(this, elmProp, i, null);
+                    VisEngine.curTemplate = saveTpl;
                     return null;
                 }
             }
@@ -393,6 +394,8 @@ namespace VisTool
         public ContainerComponent toCanvas(object val, ContainerComponent Default)
         {
             if (val is VisEngine.Exit)
+                return Default;
+            if (val == null)
                 return Default;
             if (val is ContainerComponent)
                 return val as ContainerComponent;
@@ -834,7 +837,7 @@ namespace VisTool
                     formula = tplProp.startChain.val.TrimEnd() + " " + diff.ToString() + " + ";
                 else
                     formula = diff.ToString() + " + ";
-                formula += Parser.GetFormulaFromTokens(tplProp.startChain).Trim();
+                formula += Parser.GetFormulaFromTokens(init ? tplProp.startChain.next : tplProp.startChain).Trim();
             }
             return formula;
         }
@@ -1194,7 +1197,7 @@ that refer to me through their staff property. Select the Last in the bundle")]
                             VisEngine.curTplProp = savTpl.evtPropArray[evtInfo.propIndex];//only for debugging                            
                             tplEvent.expr.Eval(VisEngine.curCmp, savTpl);
                             savTpl = tpl;// tpl can now have been changed
-                            if (SystemItems.Handled)
+                            if (SystemItems.Handled || DefaultHandled)
                             {
                                 break;
                             }

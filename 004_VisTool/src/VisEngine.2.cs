@@ -495,7 +495,7 @@ namespace VisTool
             for (int i = 0; i < CrossRefStack.Count; i++)
             {
                 CrossRef crRef = CrossRefStack[i];
-                if (crRef.prop == crossRef.prop && crRef.listIndex == crossRef.listIndex && crRef.cmp.Index() == crossRef.cmp.Index())
+                if (crRef.prop == crossRef.prop && crRef.listIndex == crossRef.listIndex && (crRef.cmp != null ? crRef.cmp.Index() : -1) == (crossRef.cmp != null ? crossRef.cmp.Index() : -1))
                 {
                     circStart = i;
                     break;
@@ -562,7 +562,6 @@ namespace VisTool
         {
             for (int ix = 0; ix < oldTpl.valPropArray.Length; ix++)
                 newTpl.valPropArray[ix].Formula = oldTpl.valPropArray[ix].Formula;
-            newTpl.evtPropArray = oldTpl.evtPropArray;
             for (int ix = 0; ix < oldTpl.evtPropArray.Length; ix++)
                 newTpl.evtPropArray[ix].Formula = oldTpl.evtPropArray[ix].Formula;
 
@@ -1637,7 +1636,7 @@ namespace VisTool
             Template tpl = null;
             TplProperty tplProperty = null;
             PropInfo pi;
-            int cloneID = 0;
+            int cloneID = -1;
             FormTemplate frm = GetFormTemplate(frmName, ref cloneID);
             if (frm == null || !frm.open)
                 return null;

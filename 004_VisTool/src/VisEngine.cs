@@ -84,7 +84,8 @@ namespace VisTool
         static VisEngine()
         {
             ErrorLog.Log("Scale data: ");
-            Graphics g = Graphics.FromImage(new Bitmap(1, 1));
+            Bitmap bitmap = new Bitmap(1, 1);
+            Graphics g = Graphics.FromImage(bitmap);
             Debug.Print("This screen has DpiX: " + g.DpiX.ToString() + ", DpiY: " + g.DpiY.ToString());
             StringFormat format = new StringFormat();
             FontFamily family = new FontFamily("Tahoma");
@@ -92,6 +93,11 @@ namespace VisTool
             string text = "A";
             SizeF size = g.MeasureString(text, font, 1000, format);
             Debug.Print("A 10 point A has this pixel size: Width: " + size.Width.ToString(codeCulture) + ", height: " + size.Height.ToString(codeCulture));
+            font.Dispose();
+            family.Dispose();
+            format.Dispose();
+            g.Dispose();
+            bitmap.Dispose();
             ComponentInfo.ReflectDLLs();
         }
 
