@@ -1764,9 +1764,10 @@ namespace VisTool
         private void CompileTarget(Template target)
             {
                 if (target.RowsCompiled || target.propRows.Formula == null) return;
+                // Marked first, so Rows formulas that refer to each other are not compiled endlessly.
+                target.RowsCompiled = true;
                 Parser p = new Parser(target, new StringReader(target.propRows.Formula), target.propRows, false);
                 p.rowsFormula(target.propRows);
-                target.RowsCompiled = true;
                 pi.Tpl.RowsCompiled = true;
             }
 

@@ -135,7 +135,9 @@ namespace VisTool.Tests
         public void RowsThatWaitForEachOtherAreReportedAsACircle()
         {
             FormTemplate f = Open("RowCycle");
-            Assert.Contains(ErrorLog.Errors, e => e.formName == "RowCycle" && e.ErrorMessage.StartsWith("Circle point"));
+            // lblC/lblD wait through a property, lblE/lblF through their Rows formulas alone.
+            foreach (string tpl in new[] { "lblC", "lblE" })
+                Assert.Contains(ErrorLog.Errors, e => e.formName == "RowCycle" && e.templateName == tpl && e.ErrorMessage.StartsWith("Circle point"));
             Assert.True(f.open);
         }
     }
