@@ -39,8 +39,11 @@ namespace VisTool
 		public override bool Assign(VisComponent context, Template tpl, object r, out object setValue)
 		{
 			bool cond = false;
-			// Unlike Eval, no exit check follows the condition here.
+			// As in Eval, a paused condition stops here.
 			object conditionVal = condition.Eval(context, tpl);
+			setValue = null;
+			if (VisEngine.ExitNow!=null)
+				return false;
 			VisEngine.curExprToken = token;
 			cond = Convert.ToBoolean(conditionVal);
 			

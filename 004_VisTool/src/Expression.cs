@@ -88,10 +88,10 @@ namespace VisTool
 
         public  override  object Eval(VisComponent context, Template tpl)
         {
-            // ToString runs before the ExitNow check, so a paused parameter that returns null
-            // throws NullReferenceException.
-            string param = parameter.Eval(context, tpl).ToString();
-            if (VisEngine.ExitNow != null) return "";
+            // A paused parameter may return null. The exit check then returns an empty Field,
+            // because the caller unboxes the result before it checks ExitNow itself.
+            string param = Convert.ToString(parameter.Eval(context, tpl));
+            if (VisEngine.ExitNow != null) return new Field();
             VisEngine.curExprToken = token;
 
             Field aField = new Field();

@@ -161,7 +161,7 @@ namespace VisTool
 
          // Now for a property
          PropInfo propInfo;
-         TplProperty tpr = TplProperty.GetTemplateProperty(tpl, fieldOrProp, out propInfo);
+         TplProperty tpr = TplProperty.GetTemplateProperty(selTpl, fieldOrProp, out propInfo);
 
          if (tpr == null)
             return false;

@@ -17,7 +17,11 @@ namespace VisTool
         {
             VisEngine.curExprToken = token;
 			if (leftNode != null)
-				return (leftNode.Eval(context, tpl) as VisComponent).tpl.Name; 
+			{
+				VisComponent cmp = VisComponent.GetComp(leftNode.Eval(context, tpl));
+				if (VisEngine.ExitNow != null || cmp == null) return null;
+				return cmp.tpl.Name;
+			}
             return tpl.Name;
         }
 	}

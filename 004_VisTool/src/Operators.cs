@@ -41,15 +41,16 @@ namespace VisTool
             // curExprToken with their tokens.
             VisEngine.curExprToken = token;
             TypeCode tLeft = TypeCode.Object, tRight = TypeCode.Object;
-            // short is classed with int and float with double, so later Convert calls widen them.
+            // short is classed with int, and float and decimal with double, so later Convert calls
+            // widen them.
             if (valLeft is int || valLeft is short) tLeft = TypeCode.Int32;
-            else if (valLeft is double || valLeft is float) tLeft = TypeCode.Double;
+            else if (valLeft is double || valLeft is float || valLeft is decimal) tLeft = TypeCode.Double;
             else if (valLeft is string) tLeft = TypeCode.String;
             else if (valLeft is DateTime) tLeft = TypeCode.DateTime;
             else if (valLeft is bool) tLeft = TypeCode.Boolean;
 
             if (valRight is int || valRight is short) tRight = TypeCode.Int32;
-            else if (valRight is double || valRight is float) tRight = TypeCode.Double;
+            else if (valRight is double || valRight is float || valRight is decimal) tRight = TypeCode.Double;
             else if (valRight is string) tRight = TypeCode.String;
             else if (valRight is DateTime) tRight = TypeCode.DateTime;
             else if (valRight is bool) tRight = TypeCode.Boolean;
@@ -142,10 +143,9 @@ namespace VisTool
                     // String equality ignores case, so "abc" = "ABC" is true.
                     if (tLeft == TypeCode.String && tRight == TypeCode.String) return String.Compare(valLeft.ToString(), valRight.ToString(), true) == 0;
                     // When a component is on either side, the components are compared by
-                    // reference. The final unboxing cast applies only to values that are boxed
-                    // ints.
+                    // reference. Other values, such as two Booleans, are compared by value.
                     if (compLeft != null || compRight != null) return compLeft == compRight;
-                    else return (int)valLeft == (int)valRight;
+                    else return Equals(valLeft, valRight);
                 case Operator.Neq:
                     if (valLeft == null || valRight == null) return (valLeft != valRight);
                     if (tLeft == TypeCode.Double || tRight == TypeCode.Double) return Convert.ToDouble(valLeft) != Convert.ToDouble(valRight);
@@ -153,7 +153,7 @@ namespace VisTool
                     if (tLeft == TypeCode.DateTime || tRight == TypeCode.DateTime) return Convert.ToDateTime(valLeft) != Convert.ToDateTime(valRight);
                     if (tLeft == TypeCode.String && tRight == TypeCode.String) return 0 != String.Compare(valLeft.ToString(), valRight.ToString(), true);
                     if (compLeft != null || compRight != null) return compLeft != compRight;
-                    return (int)valLeft != (int)valRight;
+                    return !Equals(valLeft, valRight);
                 case Operator.Gt:
                     // Ordering comparisons with a null operand give null, not false, so callers
                     // must handle a null result.
@@ -226,12 +226,13 @@ namespace VisTool
                 case Operator.Not:
                     return !Convert.ToBoolean(val1);
                 case Operator.Neg:
-                    // Only an operand whose exact type is double stays double. Float, decimal and
-                    // strings are converted to Int32, so -2.5f gives -2.
+                    // As in the binary operators, float, decimal and strings are taken as double,
+                    // so -2.5f gives -2.5. A 64-bit integer stays 64-bit; other types go through Int32.
                     TypeCode t = Type.GetTypeCode(val1.GetType());
                     switch (t)
                     {
-                        case TypeCode.Double: return -Convert.ToDouble(val1);
+                        case TypeCode.Double: case TypeCode.Single: case TypeCode.Decimal: case TypeCode.String: return -Convert.ToDouble(val1);
+                        case TypeCode.Int64: return -Convert.ToInt64(val1);
                         default: return -Convert.ToInt32(val1);
                     }
                 default:
@@ -342,10 +343,12 @@ namespace VisTool
                 
         public override bool Assign(VisComponent context, Template tpl, object r, out object setValue)
         {
-            // Unlike Eval, this path does not go through GetComp and does not check ExitNow. A
-            // result that is not a VisComponent becomes null here.
-            VisComponent targetCmp = leftSideExpr == null ? (VisComponent)context : leftSideExpr.Eval(context, tpl) as VisComponent;
+            // As in Eval, the target goes through GetComp, and a paused left side stops here.
+            object targetCtrl = leftSideExpr == null ? (object)context : (object)leftSideExpr.Eval(context, tpl);
             setValue = null;
+            if (VisEngine.ExitNow != null) return false;
+            VisComponent targetCmp = VisComponent.GetComp(targetCtrl);
+            if (targetCmp == null) return false;
             targetCmp.designerPropValues[propIndex].Value = r;
             setValue = r;
             return true;

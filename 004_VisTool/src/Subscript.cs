@@ -100,7 +100,9 @@ namespace VisTool
             // Dynamic binding lets Length and the indexer work on any array element type.
             dynamic lstResult = objLeft;
 
-            i = Convert.ToInt32(expInteger.Eval(context, tpl));
+            object index = expInteger.Eval(context, tpl);
+            if (VisEngine.ExitNow != null) return null;
+            i = Convert.ToInt32(index);
             if (i < 0 || i >= lstResult.Length)
                 throw new Exception("Index " + i.ToString() + " is out of range 0:" + (lstResult.Length - 1).ToString());
 
@@ -134,18 +136,21 @@ namespace VisTool
             if (leftNode == null)
                 return false;
             objLeft = leftNode.Eval(context, tpl);
+            if (VisEngine.ExitNow != null) return false;
 
             CmpProp[] cls_array = objLeft as CmpProp[];
             if (cls_array == null)
             {
                 throw new Exception("The left-hand side is not a list property");
             }
+            // A paused index stops here, so no element is written.
+            object index = expInteger.Eval(context, tpl);
+            if (VisEngine.ExitNow != null) return false;
+            int Dimention1Index = Convert.ToInt32(index);
+            if (Dimention1Index < 0 || Dimention1Index >= cls_array.Length)
+                throw new Exception("Index " + Dimention1Index.ToString() + " is out of range 0:" + (cls_array.Length - 1).ToString());
             try
             {
-                int Dimention1Index = Convert.ToInt32(expInteger.Eval(context, tpl));
-                if (Dimention1Index < 0 || Dimention1Index >= cls_array.Length)
-                    throw new Exception("Index " + Dimention1Index.ToString() + " is out of range 0:" + (cls_array.Length - 1).ToString());
-
                 cls_array[Dimention1Index].Value = newValue;
 
                 setValue = newValue;

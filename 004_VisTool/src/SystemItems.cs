@@ -733,10 +733,12 @@ ShortHelp = "(x) The angle (in radian) whose cosine is x.", Position = 128)]
         public static object Abs(object o)
         {
             if (o == null) return null;
-            // Only a Double keeps its type. Every other numeric type goes through Int32, so a
-            // float or decimal is rounded to a whole number first: -2.5 as a float becomes -2 and
-            // then 2. Values outside the Int32 range throw.
-            return Type.GetTypeCode(o.GetType()) == TypeCode.Double ? (object)Math.Abs(Convert.ToDouble(o)) : Math.Abs(Convert.ToInt32(o));  // Don't use Type.GTC for nullable's. Doesn't crash, but not useful.
+            // A Double, a decimal and a 64-bit integer keep their type, and a float is taken as a
+            // double, so no fraction is lost. Every other numeric type goes through Int32.
+            TypeCode tc = Type.GetTypeCode(o.GetType());
+            if (tc == TypeCode.Decimal) return Math.Abs(Convert.ToDecimal(o));
+            if (tc == TypeCode.Int64) return Math.Abs(Convert.ToInt64(o));
+            return tc == TypeCode.Double || tc == TypeCode.Single ? (object)Math.Abs(Convert.ToDouble(o)) : Math.Abs(Convert.ToInt32(o));  // Don't use Type.GTC for nullable's. Doesn't crash, but not useful.
         }
 
         [VisSystemAtt(VisSystemAtt.ItemType.SystemMethod, SQL = true, LongHelp = "(n) A string with the hexadecimal value of n.",

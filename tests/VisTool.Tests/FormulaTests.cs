@@ -128,6 +128,7 @@ namespace VisTool.Tests
                 "GROUP BY C.City HAVING Sum(O.Amount) > 20 ORDER BY C.City"), Values(f, "lblHaving"));
             // Access's First, Var and StDevP, which SQLite lacks: Aarhus has 10.5 and 20 (and a Null).
             Assert.Equal(new object[] { "Aarhus 45.125 4.75" }, Values(f, "lblSpread"));
+            Assert.Equal(Query("SELECT C.City, Sum(O.Amount * 2) FROM Customer C LEFT JOIN Orders O ON C.CustID = O.CustID GROUP BY C.City ORDER BY C.City"), Values(f, "lblScaled"));
             Assert.Empty(Errors("Aggregates"));
         }
 
@@ -154,6 +155,7 @@ namespace VisTool.Tests
             Assert.All(Values(f, "lblOrd", "Lst"), v => Assert.Equal(2, v));
             // Find lblFind On CustID = Orders.CustID: the customer row of each order.
             Assert.All(Values(f, "lblOrd", "CustName"), v => Assert.Equal("Bo", v));
+            Assert.All(Values(f, "lblOrd", "CustTpl"), v => Assert.Equal("lblFind", v));
             // Rows: lblOrd shares the rows; Main is lblOrd's component of the same row.
             Assert.Equal(Values(f, "lblOrd").Select(t => t + "!"), Values(f, "lblTwin"));
             Assert.All(Values(f, "lblTwin", "First"), v => Assert.Equal(Values(f, "lblOrd")[0], v));
@@ -204,7 +206,8 @@ namespace VisTool.Tests
         [Fact]
         public void OperatorsGiveTheirTypesAndNulls()
         {
-            VisComponent ops = Rows(Open("Exprs"), "lblOps")[0];
+            FormTemplate f = Open("Exprs");
+            VisComponent ops = Rows(f, "lblOps")[0];
             var expected = new Dictionary<string, object>
             {
                 { "Add", 3.5 }, { "Cat", "a" }, { "AddNull", null }, { "DateAdd", new DateTime(2020, 2, 2, 12, 0, 0) }, { "DateSub", 1.5 },
@@ -212,9 +215,14 @@ namespace VisTool.Tests
                 { "EqStr", true }, { "EqNum", true }, { "EqNull", true }, { "NeqNull", true }, { "GtNull", null }, { "LtStr", true },
                 { "LikeOp", true }, { "AndNull", false }, { "OrShort", true }, { "XorOp", false }, { "XorNull", null }, { "NotNull", null },
                 { "NotOp", true }, { "Conc", "1" }, { "Cond", "n" }, { "Dflt", 5 },
+                { "EqBool", true }, { "NeqBool", false }, { "NegStr", -2.5 }, { "NegLng", -3000000000L },
             };
             foreach (var kv in expected)
                 Assert.True(Equals(kv.Value, Prop(ops, kv.Key)), kv.Key + " = " + Prop(ops, kv.Key));
+            // A currency field is a decimal, -2.5: it takes part as a double.
+            VisComponent fee = Rows(f, "lblFee")[0];
+            Assert.Equal(2.5, Prop(fee, "NegFee"));
+            Assert.Equal(-1.5, Prop(fee, "AddFee"));
             Error zero = Errors("Exprs").Single();
             Assert.Equal("DivZero", zero.propertyName);
             Assert.Equal("Trying to divide by zero", zero.ErrorMessage);
@@ -223,7 +231,8 @@ namespace VisTool.Tests
         [Fact]
         public void SystemFunctionsByFamily()
         {
-            VisComponent fns = Rows(Open("Exprs"), "lblFns")[0];
+            FormTemplate f = Open("Exprs");
+            VisComponent fns = Rows(f, "lblFns")[0];
             var expected = new Dictionary<string, object>
             {
                 // conversions
@@ -235,13 +244,14 @@ namespace VisTool.Tests
                 // dates
                 { "DayF", 15 }, { "MonthF", 2 }, { "HourF", 10 }, { "DateAddF", new DateTime(2020, 3, 15, 10, 30, 0) },
                 // maths
-                { "SqrF", 4.0 }, { "LogF", 2.0 }, { "AbsF", 3 }, { "HexF", "ff" }, { "MaxValF", 7 }, { "SysPi", Math.PI },
+                { "SqrF", 4.0 }, { "LogF", 2.0 }, { "AbsF", 3 }, { "AbsLng", 3000000000L }, { "HexF", "ff" }, { "MaxValF", 7 }, { "SysPi", Math.PI },
                 // colours
                 { "RGBF", Color.FromArgb(255, 0, 0) }, { "ColorF", Color.Red },
             };
             foreach (var kv in expected)
                 Assert.True(Equals(kv.Value, Prop(fns, kv.Key)), kv.Key + " = " + Prop(fns, kv.Key));
-            Assert.Empty(Errors("Exprs").Where(e => e.templateName == "lblFns"));
+            Assert.Equal(2.5m, Prop(Rows(f, "lblFee")[0], "AbsFee"));
+            Assert.Empty(Errors("Exprs").Where(e => e.templateName == "lblFns" || e.templateName == "lblFee"));
         }
 
         [Fact]
@@ -336,6 +346,17 @@ namespace VisTool.Tests
                 "RunTime lblRun.Text line 14 col 10: Trying to divide by zero",
             }, errors);
             Assert.Contains("Error: Errors.lblUnknown! Text (pos 6, line 7, col 7, token Nosuch) Expects a field", TraceLog());
+        }
+
+        [Fact]
+        public void AssignmentsReachTheComponentThatAFindOrAPropertyGives()
+        {
+            FormTemplate f = Open("CustOrders", new Constant<int>(2));
+            // Click: Cust!Mark = 5; Pick!Mark = 7. Cust finds Bo's lblFind, Pick is lblFind[0]:
+            // neither has lblOrd's template.
+            Rows(f, "lblOrd")[0].Click(null, EventArgs.Empty);
+            Assert.Equal(new object[] { 7, 5, 0 }, Values(f, "lblFind", "Mark"));
+            Assert.Empty(Errors("CustOrders"));
         }
     }
 }
