@@ -98,13 +98,6 @@ namespace VisTool.Tests
         }
 
         [Fact]
-        public void UnaryPlusKeepsTheSign()
-        {
-            // Pos: +2 ^ 2
-            Assert.Equal(4.0, Prop(Rows(Open("Exprs"), "lblOps")[0], "Pos"));
-        }
-
-        [Fact]
         public void RowsComeFromTablesRelationsCreateTopAndOtherTemplates()
         {
             FormTemplate f = Open("Queries");
@@ -218,7 +211,7 @@ namespace VisTool.Tests
             var expected = new Dictionary<string, object>
             {
                 { "Add", 3.5 }, { "Cat", "a" }, { "AddNull", null }, { "DateAdd", new DateTime(2020, 2, 2, 12, 0, 0) }, { "DateSub", 1.5 },
-                { "Mul", 12 }, { "MulD", 1.5 }, { "Pow", 512.0 }, { "Neg", -4.0 }, { "IntDiv", 4 }, { "ModOp", 1 }, { "Div", 3.5 },
+                { "Mul", 12 }, { "MulD", 1.5 }, { "Pow", 512.0 }, { "Neg", -4.0 }, { "Pos", 4.0 }, { "IntDiv", 4 }, { "ModOp", 1 }, { "Div", 3.5 },
                 { "EqStr", true }, { "EqNum", true }, { "EqNull", true }, { "NeqNull", true }, { "GtNull", null }, { "LtStr", true },
                 { "LikeOp", true }, { "AndNull", false }, { "OrShort", true }, { "XorOp", false }, { "XorNull", null }, { "NotNull", null },
                 { "NotOp", true }, { "Conc", "1" }, { "Cond", "n" }, { "Dflt", 5 },
