@@ -204,10 +204,10 @@ public class Textbox : VisComponent {
 		,LongHelp="Occurs when the user has changed the text.\r\nWindows generates TextChanged also when the program sets Text. UVis doesn't" 
 	)]
     public void TextChanged(object sender, EventArgs e) {
-		textChanged= true;
-		// When the program sets Text, it clears userChange first, so only edits by the user run
-		// the TextChanged handler. That reset is undone here.
+		// When the program sets Text, it clears userChange first, so only edits by the user mark
+		// the text changed and run the TextChanged handler. That reset is undone here.
 		if (userChange) {
+			textChanged= true;
 			ExecuteHandler("TextChanged",true); 
 		} else
 			userChange= true;

@@ -405,10 +405,6 @@ public class Tree:VisComponent
 			if(cmp==root && expandInitially)
 				node.expanded=true;
 			}
-		// bottom and right are taken from the previous icon box before the values below overwrite
-		// it.
-		node.bottom=node.top+node.height;
-		node.right=node.left+node.width;
 		node.ancestorsExpanded=ancestorsExpanded;
 		node.zOrder=zOrder+1; /* TreeNode components are in front of their tree */
 		if(ancestorsExpanded) // I am visible, so...
@@ -442,6 +438,8 @@ public class Tree:VisComponent
 			node.height=ExpandImage.Height;
 			node.left=node.nodeLeft-levelIndent;
 			node.width=ExpandImage.Width;
+			node.bottom=node.top+node.height;
+			node.right=node.left+node.width;
 			} // ancestorsExpanded
 		else
 			{
@@ -492,8 +490,7 @@ public class Tree:VisComponent
 		for(int i=0;i<cmp.tpl.findProperties.Count;i++)
 			{
 			TplProperty tplProperty=cmp.tpl.findProperties[i];
-			// found is not reset for each property, so once one Find property is excluded, every
-			// later one counts as excluded too.
+			found=false; // Each Find property is looked up in Exclude on its own.
 			for(int j=Exclude.Length,k=0;k<j;k++)
 				{
 				if(tplProperty==Exclude[k])
@@ -522,7 +519,7 @@ public class Tree:VisComponent
 			ErrorLog.Log(ErrorMode.RunTime,Priority.Error,tpl,"Root","More than one Find bundle to use. "+
 				"Exclude the irrelevant ones: "+reference,null,-1);
 			}
-		if(tplProp==null || found) // Any find refs not excluded?
+		if(tplProp==null) // Any find refs not excluded?
 			return false; // No, end of tree
 		// When the find template is not yet evaluated, ExitNow is raised so the engine evaluates
 		// it and then runs the layout again.

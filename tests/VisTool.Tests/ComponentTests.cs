@@ -163,6 +163,22 @@ namespace VisTool.Tests
         }
 
         [Fact]
+        public void TextboxStoresAnEditOnceOnEnterAndLeave()
+        {
+            Open("AllTypes");
+            Textbox txt = Cmp<Textbox>("txtUpd");
+            Assert.Equal("Sales", txt.Text);
+            // The user types, presses Enter and leaves: Validate turns the text upper case, and the
+            // shown text follows it, but only the edit is stored.
+            txt.GuiInstance.Text = "sales dept";
+            txt.keyDown(null, new KeyEventArgs(Keys.Return));
+            txt.lostFocus(null, EventArgs.Empty);
+            Assert.Equal("SALES DEPT", txt.GuiInstance.Text);
+            bool exists;
+            Assert.Equal(1, Convert.ToInt32(VisEngine.GetValue(txt, "Stores", out exists)));
+        }
+
+        [Fact]
         public void TreePlacesItsNodesAndMovesThemOnExpand()
         {
             Open("AllTypes");
@@ -215,6 +231,28 @@ namespace VisTool.Tests
             VisEngine.FormRefresh(form);
             ts = Cmp<TimeScale.HTimeScale>("ts1");
             Assert.Equal(new[] { 0, 250, 400 }, ts.BorderPixels);
+
+            // A drag inside Jan-Feb moves its right border value; Escape undoes it, also after a refresh.
+            ts.MouseMove(null, new MouseEventArgs(MouseButtons.None, 0, 420, 180, 0));
+            ts.MouseDown(null, new MouseEventArgs(MouseButtons.Left, 1, 420, 180, 0));
+            ts.MouseMove(null, new MouseEventArgs(MouseButtons.Left, 0, 440, 180, 0));
+            Assert.NotEqual(new DateTime(2024, 3, 1), ts.borderValues[1]);
+            ts.MouseUp(null, new MouseEventArgs(MouseButtons.Left, 1, 440, 180, 0));
+            ts.KeyUp(null, new KeyEventArgs(Keys.Escape));
+            Assert.Equal(new DateTime(2024, 3, 1), ts.borderValues[1]);
+            VisEngine.FormRefresh(form);
+            ts = Cmp<TimeScale.HTimeScale>("ts1");
+            Assert.Equal(new DateTime(2024, 3, 1), ts.BorderValues[1]);
+
+            // Zoomed 1.5 times, Jan-Feb (230 to 480) is filled gray from 345 to 720.
+            float zoom = SystemItems.Zoom;
+            SystemItems.Zoom = 1.5f;
+            try
+            {
+                Bitmap bmp = Paint(ts);
+                Assert.Equal(Color.LightGray.ToArgb(), bmp.GetPixel(700, 242).ToArgb());
+            }
+            finally { SystemItems.Zoom = zoom; }
         }
 
         [Fact]

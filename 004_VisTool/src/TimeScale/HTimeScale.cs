@@ -622,10 +622,12 @@ namespace TimeScale
         /// </summary>
         public override void KeyUp(object sender, KeyEventArgs e)
         {   if (e.KeyCode == Keys.Escape)
-            {   if (oldDragType == DragType.Left)
-                   borderValues[oldDragInterval] = oldDragFromTime;
+            {   // The per-element property record is restored too, as MouseMove wrote it.
+                CmpProp[] cp = propertyValues[BorderValuesID].Value as CmpProp[];
+                if (oldDragType == DragType.Left)
+                   cp[oldDragInterval].Value = borderValues[oldDragInterval] = oldDragFromTime;
                else if (oldDragType == DragType.Right)
-                    borderValues[oldDragInterval + 1] = oldDragToTime;
+                    cp[oldDragInterval + 1].Value = borderValues[oldDragInterval + 1] = oldDragToTime;
                 else
                     return;
                 CreateIntervals();
@@ -759,7 +761,7 @@ namespace TimeScale
             Pen indipen = new Pen(Color.Black, 1);
             for (int i = 0; i < Intervals.Length; i++)
 			{	Interval interval = Intervals[i];
-                Rectangle rect = new Rectangle(RelativeX(interval.fromPx), RelativeY(top), interval.toPx - interval.fromPx + 1, PhyS(height));
+                Rectangle rect = new Rectangle(RelativeX(interval.fromPx), RelativeY(top), PhyS(interval.toPx - interval.fromPx) + 1, PhyS(height));
                 Brush backbrush;
                 if (i < backColors.Length)
                     backbrush = new SolidBrush(backColors[i]);
