@@ -25,7 +25,8 @@ e.Graphics.SmoothingMode = SmoothingMode.HighSpeed; //sharp edges
     // The fill is skipped when the color is empty or transparent, which avoids drawing anything
     // for that case.
     if ( BackColor != Color.Empty && BackColor != Color.Transparent)
-        e.Graphics.FillRectangle( new SolidBrush( BackColor),
+      using ( SolidBrush brush = new SolidBrush( BackColor))
+        e.Graphics.FillRectangle( brush,
           RelativeX( left), RelativeY( top), PhyS( width), PhyS( height));
     int bw = PhyS( borderWeight);
     if ( bw > 0) {
@@ -33,7 +34,8 @@ e.Graphics.SmoothingMode = SmoothingMode.HighSpeed; //sharp edges
       // rounded up, to keep the stroke outside the inner area. For example, bw=3 gives x=2, and
       // the size grows by 3.
       int x = (bw+1)/2;
-      e.Graphics.DrawRectangle( new Pen( borderColor, bw),
+      using ( Pen pen = new Pen( borderColor, bw))
+        e.Graphics.DrawRectangle( pen,
   	RelativeX( left)-x, RelativeY( top)-x, PhyS( width)+bw, PhyS( height)+bw);
     }
     base.Paint(e);

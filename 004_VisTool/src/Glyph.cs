@@ -136,6 +136,7 @@ namespace VisTool
         {
             if (!visible) return;
             base.Paint(e);
+            if (Path != null) Path.Dispose(); // The path of the previous paint is replaced below.
 
             // Uses the field rather than the Shape property, so the shape formula is not evaluated
             // while painting.
@@ -170,7 +171,9 @@ namespace VisTool
 
             // Set up pen and brush for Path. Draw border and fill shape
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            // A new pen and brush are created on every paint and kept in public fields.
+            // A new pen and brush are created on every paint and kept in public fields; the previous
+            // ones are disposed.
+            if (pen != null) { pen.Dispose(); brush.Dispose(); }
             pen = new Pen(BorderColor);
             pen.Width = (float)PhyS(borderWeight);
             brush = new SolidBrush(BackColor);

@@ -90,10 +90,10 @@ public class GraphPoint:VisComponent {
       if (VisEngine.ExitNow != null) return 30;
       GraphPoint next = nextVisible();
       if (VisEngine.ExitNow != null) return 30;
-      // next.VPos and next.PointSize may also set ExitNow, yet top is taken and stored without a
-      // further check.
+      // next.VPos and next.PointSize may also set ExitNow, so it is checked before top is stored.
       if (next != null)
         top = Math.Min (next.VPos + next.PointSize / 3, top);
+      if (VisEngine.ExitNow != null) return 30;
       base.Top = top;
       return top;
       }
@@ -139,6 +139,7 @@ public class GraphPoint:VisComponent {
       if (VisEngine.ExitNow != null) return 50;
       if (next != null)
         bottom = Math.Max (next.VPos - next.PointSize / 3, bottom);
+      if (VisEngine.ExitNow != null) return 50;
       base.Bottom = bottom;
       return bottom;
       }
@@ -167,6 +168,7 @@ public class GraphPoint:VisComponent {
       if (VisEngine.ExitNow != null) return 10;
       if (next != null)
         left = Math.Min (next.HPos + next.PointSize / 3, left);
+      if (VisEngine.ExitNow != null) return 10;
       base.Left = left;
       return left;
       }
@@ -207,6 +209,7 @@ public class GraphPoint:VisComponent {
       if (VisEngine.ExitNow != null) return 60;
       if (next != null)
         right = Math.Max (next.HPos - next.PointSize / 3, right);
+      if (VisEngine.ExitNow != null) return 60;
       base.Right = right;
       return right;
       }
@@ -308,6 +311,9 @@ public class GraphPoint:VisComponent {
       e.Graphics.DrawPath(pnLine, gp);
       e.Graphics.FillPath(br, gp);
       }
+    gp.Dispose();
+    pnLine.Dispose();
+    br.Dispose();
     }
 
   [VisPropAtt (VisPropAtt.PropertyType.Method, null, ShowInitially = false,

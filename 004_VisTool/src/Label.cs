@@ -89,6 +89,7 @@ public void UpdateSize( int sourceID){
   if ( VisEngine.ExitNow != null) return;
   try {
     // The size is scaled by Zoom2 so measurement happens in physical pixels.
+    if ( font != null && font != DefaultFont) font.Dispose(); // The previous measurement's font
     font = new Font( fontFamily, FontSize*SystemItems.Zoom2, style);
   }catch( Exception e) {
     ErrorLog.Log( ErrorMode.RunTime, Priority.Error, VisEngine.curTemplate, VisEngine.curTplProp,
@@ -98,8 +99,9 @@ public void UpdateSize( int sourceID){
     font = DefaultFont;
   } //end fontfamily call failure
   SizeF s;
-  Graphics graph = Graphics.FromImage( new Bitmap(1,1));
-  StringFormat format = new StringFormat();
+  using Bitmap bitmap = new Bitmap(1,1);
+  using Graphics graph = Graphics.FromImage( bitmap);
+  using StringFormat format = new StringFormat();
   if ( !WordWrap) format.FormatFlags = StringFormatFlags.NoWrap;
   string txt = Text;
   // Empty text is measured as "A", so an empty label still gets the height of one line.

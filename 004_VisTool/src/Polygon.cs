@@ -312,7 +312,10 @@ namespace VisTool
             {
                 Brush brush = new SolidBrush(backColor);
                 e.Graphics.FillPath(brush, path);        // Fill the shape with the background color
+                brush.Dispose();
             }
+            pen.Dispose();
+            path.Dispose();
         }
 	}
 }

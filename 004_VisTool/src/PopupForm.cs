@@ -75,8 +75,11 @@ namespace VisTool
         {
             // The pen is centred on the outline, so the right and bottom edges are pulled in by
             // its width to stay visible.
-            e.Graphics.DrawRectangle(new Pen(Color.Black, borderWeight), 0, 0, this.Width - borderWeight, this.Height - borderWeight);
-            e.Graphics.DrawString(text, new Font("Tahoma", 8.2f * SystemItems.Zoom2), new SolidBrush(Color.Black), rect, format);
+            using (Pen pen = new Pen(Color.Black, borderWeight))
+                e.Graphics.DrawRectangle(pen, 0, 0, this.Width - borderWeight, this.Height - borderWeight);
+            using (Font font = new Font("Tahoma", 8.2f * SystemItems.Zoom2))
+            using (Brush brush = new SolidBrush(Color.Black))
+                e.Graphics.DrawString(text, font, brush, rect, format);
             base.OnPaint(e);
         }
     }

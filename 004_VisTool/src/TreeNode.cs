@@ -62,6 +62,7 @@ public class TreeNode:VisComponent
 			points=new Point[]{nodePoint,parentPoint,nodeParentPoint};
 			}
 		e.Graphics.DrawLines(drawPen,points);
+	drawPen.Dispose();
 		// Draw + or - over the line when the node has children
 		if(drawExpandCollapse)
 			{

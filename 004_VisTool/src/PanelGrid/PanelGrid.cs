@@ -371,24 +371,25 @@ namespace PanelGrid
             // so this offset puts the line inside the gap between cells.
             int px = (PhyS(borderWeight) + 1) / 2; //This is the relative x-position of the horizontal borders
             if (PhyS(borderWeight) > 0)
+            using (Pen pen = new Pen(BorderColor, PhyS(borderWeight)))
             { for (int i = 0; i < columns; i++)
               { pc = panelCells[i, 0];
-                e.Graphics.DrawLine(new Pen(BorderColor, PhyS(borderWeight)),
+                e.Graphics.DrawLine(pen,
                        RelativeX(pc.right - 1) + px, RelativeY(top),
                        RelativeX(pc.right - 1) + px, RelativeY(bottom - 1) + PhyS(borderWeight));
               }
               for (int j = 0; j < rows; j++)
               { pc = panelCells[0, j];
-                e.Graphics.DrawLine(new Pen(BorderColor, PhyS(borderWeight)),
+                e.Graphics.DrawLine(pen,
                         RelativeX(left), RelativeY(pc.bottom - 1) + px,
                         RelativeX(right - 1), RelativeY(pc.bottom - 1) + px);
               }
               // The outer left and top borders are drawn here; the loops above only draw the right
               // and bottom edge of each column and row.
-              e.Graphics.DrawLine(new Pen(BorderColor, PhyS(borderWeight)),
+              e.Graphics.DrawLine(pen,
                      RelativeX(left) - px, RelativeY(top) - borderWeight,
                      RelativeX(left) - px, RelativeY(bottom - 1) + PhyS(borderWeight));
-              e.Graphics.DrawLine(new Pen(BorderColor, PhyS(borderWeight)),
+              e.Graphics.DrawLine(pen,
                      RelativeX(left), RelativeY(top) - px,
                      RelativeX(Right - 1) + PhyS(borderWeight), RelativeY(top) - px);
             }

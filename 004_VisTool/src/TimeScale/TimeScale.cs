@@ -332,6 +332,8 @@ namespace TimeScale
                             e.Graphics.DrawLine(sPen, xPos, RelativeY(0), xPos, RelativeY(extTickCanvasHeight));
                     }
                 }
+            lPen.Dispose();
+            sPen.Dispose();
         }
     }
                
