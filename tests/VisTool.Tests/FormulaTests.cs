@@ -358,5 +358,63 @@ namespace VisTool.Tests
             Assert.Equal(new object[] { 7, 5, 0 }, Values(f, "lblFind", "Mark"));
             Assert.Empty(Errors("CustOrders"));
         }
+
+        [Fact]
+        public void ClickEndsAtTheLabelsHandlerAndEachCopyKeepsItsOwnHandlers()
+        {
+            FormTemplate first = Open("EngineCore");
+            VisComponent a = Rows(first, "lblA")[0];
+            a.Click(null, EventArgs.Empty);
+            Assert.Equal(1, Prop(a, "Clicks"));
+            Assert.Equal("hit", Prop(Rows(first, "lblB")[0], "Text"));
+            // The form, lblA's canvas, has a Click handler too; a mouse event counts as handled
+            // once a handler has run.
+            Assert.Equal(0, Prop(Rows(first, "EngineCore")[0], "Clicks"));
+            Rows(first, "EngineCore")[0].Click(null, EventArgs.Empty);
+            Assert.Equal(1, Prop(Rows(first, "EngineCore")[0], "Clicks"));
+
+            // A second copy: the first copy's lblA still sets its own lblB, the copy's its own.
+            FormTemplate second = Open("EngineCore");
+            Assert.NotSame(first, second);
+            a.Click(null, EventArgs.Empty);
+            Assert.Equal(2, Prop(a, "Clicks"));
+            Assert.Equal("b", Prop(Rows(second, "lblB")[0], "Text"));
+            Rows(second, "lblA")[0].Click(null, EventArgs.Empty);
+            Assert.Equal("hit", Prop(Rows(second, "lblB")[0], "Text"));
+            Assert.Empty(Errors("EngineCore"));
+        }
+
+        [Fact]
+        public void PropertyIsFoundInTheOpenCopyWhenTheFirstIsClosed()
+        {
+            FormTemplate first = Open("EngineCore");
+            FormTemplate second = Open("EngineCore");
+            ((System.Windows.Forms.Form)Rows(first, "EngineCore")[0].GuiInstance).Close();
+            Assert.False(first.open);
+            TplProperty text = VisEngine.GetProperty("EngineCore", "lblA", "Text");
+            Assert.NotNull(text);
+            Assert.Same(second.Templates["lblA"], text.tpl);
+        }
+
+        [Fact]
+        public void MovingAComponentKeepsOneInitInItsFormula()
+        {
+            FormTemplate f = Open("EngineCore");
+            Template a = f.Templates["lblA"];
+            Assert.True(VisComponent.SetLeftFormula(a.Info, a, a, 25, 0));
+            Assert.Equal("Init 25 + Index * 5", a.propLeft.Formula);
+            // A canvas that is not there gives the default.
+            Assert.Null(Rows(f, "lblA")[0].toCanvas(null, null));
+        }
+
+        [Fact]
+        public void RowsThatWaitForEachOtherAreReportedAsACircle()
+        {
+            FormTemplate f = Open("RowCycle");
+            // lblC/lblD wait through a property, lblE/lblF through their Rows formulas alone.
+            foreach (string tpl in new[] { "lblC", "lblE" })
+                Assert.Contains(Errors("RowCycle"), e => e.templateName == tpl && e.ErrorMessage.StartsWith("Circle point"));
+            Assert.True(f.open);
+        }
     }
 }
