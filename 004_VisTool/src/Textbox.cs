@@ -74,8 +74,9 @@ public class Textbox : VisComponent {
 			// If the font cannot be built, measuring still goes on with DefaultFont.
 			font= DefaultFont;
 		}
-		Graphics G= Graphics.FromImage(new Bitmap(1,1));
-		StringFormat glowSF= new StringFormat();
+		using Bitmap bitmap= new Bitmap(1,1);
+		using Graphics G= Graphics.FromImage(bitmap);
+		using StringFormat glowSF= new StringFormat();
         if (!WordWrap) glowSF.FormatFlags= StringFormatFlags.NoWrap;
 		String S= Text;
 		// The text waits for a value not computed yet, so it is measured once it is computed.
