@@ -130,7 +130,7 @@ namespace VisTool.Tests
         }
 
         [Fact]
-        public void UpdateWritesChangedFieldsWithPositionalParameters()
+        public void UpdateAndDeleteFindTheRowByItsKeyAsReadAndWriteChangedFields()
         {
             ClinicCopy();
             Assert.True(Parser.OpenMapFile(folder + "Clinic.vism"));
@@ -145,30 +145,19 @@ namespace VisTool.Tests
             Assert.Equal(new object[] { "Bo O'Neil", "1986-02-03 04:05:06" },
                 Query(folder + "Clinic.db", "SELECT Name, Born || '' FROM Patient WHERE PatientID = 4").Single());
             Assert.Equal("Anna", Query(folder + "Clinic.db", "SELECT Name FROM Patient WHERE PatientID = 2").Single()[0]);
-        }
 
-        [Fact]
-        public void EditedKeyIsUpdatedAndDeletedThroughItsOriginalValue()
-        {
-            ClinicCopy();
-            Assert.True(Parser.OpenMapFile(folder + "Clinic.vism"));
-            Template tpl = VisEngine.OpenForm("Cardiology", null, out int clone).Templates["txtPatient"];
-            RecordSetExpr rs = tpl.RowsExpr;
-            Func<string, int> at = name => rs.fields.FindIndex(f => f.prefix == "Patient" && f.fieldName == name);
+            // An edited key: Bo (4) gets the key 40, and his row is still found by 4.
             Table patient = VisEngine.DataMaps[0].getTable("Patient");
             Func<IEnumerable<string>> patients = () => Query(folder + "Clinic.db", "SELECT PatientID || ' ' || Name FROM Patient ORDER BY PatientID").Select(r => (string)r[0]);
-            // Bo (4) gets the key 40 and another name: his row is found by 4 and gets both.
-            DataRow bo = rs.RecordSet.Rows[1];
             bo[at("PatientID")] = 40;
-            bo[at("Name")] = "Bo B";
             patient.FireUpdateCommand(bo, tpl, "Patient");
-            Assert.Equal(new[] { "1 Eva", "2 Anna", "3 Carl", "5 Dan", "40 Bo B" }, patients());
+            Assert.Equal(new[] { "1 Eva", "2 Anna", "3 Carl", "5 Dan", "40 Bo O'Neil" }, patients());
             // Anna (2) is given Eva's key 1 and then deleted: Anna goes, Eva stays.
             DataRow anna = rs.RecordSet.Rows[0];
             anna[at("PatientID")] = 1;
             Assert.Null(patient.PrepareDeleteCommand(anna, tpl));
             patient.FireDeleteCommands(tpl);
-            Assert.Equal(new[] { "1 Eva", "3 Carl", "5 Dan", "40 Bo B" }, patients());
+            Assert.Equal(new[] { "1 Eva", "3 Carl", "5 Dan", "40 Bo O'Neil" }, patients());
         }
 
         [Fact]
