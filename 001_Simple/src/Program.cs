@@ -46,13 +46,13 @@ namespace Simple
         {
           Debug.Print("Start run");
           VisTool.FormTemplate f;
-          int handle = 0;
+          int cloneID;
           try
           {
             // The map path is relative to the working directory, so it resolves only when run from
             // a build output folder two levels below the solution.
             VisTool.Parser.OpenMapFile("..\\..\\VisToolDemo\\EHR_05\\EHR.vism");
-            f = VisTool.VisEngine.OpenForm("Patient_List", null, out handle);
+            f = VisTool.VisEngine.OpenForm("Patient_List", null, out cloneID);
             if (f == null) throw new Exception("Form Patient_List not opened");
             Debug.Print("Form opened");
           }
