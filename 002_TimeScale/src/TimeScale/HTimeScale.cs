@@ -760,23 +760,23 @@ namespace TimeScale
             if (x == dragPoint)
                 return;
 
-            Interval inteval = Intervals[dragInterval];
+            Interval interval = Intervals[dragInterval];
             try
             {
                 if (dragType == DragType.Left)
                 {
                     // Keeps the pointer at least 2 pixels left of the fixed right border. At x
                     // equal to toPx the divisor in the next line would be zero.
-                    if (x >= inteval.toPx - 2)
+                    if (x >= interval.toPx - 2)
                         return;
                     // Moves the left border so the clicked time stays under the cursor. The
                     // stretch factor is (toPx - dragPoint) / (toPx - x). Example: toPx 200,
                     // dragPoint 100, x 150, interval 10 days gives a factor of 2, so the border
                     // lands 20 days before toTime.
-                    DateTime newTime = inteval.toTime.AddDays(-(double)(inteval.toPx - dragPoint) / (inteval.toPx - x) * (inteval.toTime - dragFromTime).TotalDays);
+                    DateTime newTime = interval.toTime.AddDays(-(double)(interval.toPx - dragPoint) / (interval.toPx - x) * (interval.toTime - dragFromTime).TotalDays);
                     // Refuses any move that would shrink this interval below minTimeInterval days.
                     // The borders then stay strictly increasing, which BorderValues requires.
-                    if (newTime.AddDays(minTimeInterval) >= inteval.toTime)
+                    if (newTime.AddDays(minTimeInterval) >= interval.toTime)
                         return;
 
 
@@ -799,13 +799,13 @@ namespace TimeScale
                 {
                     // Keeps the pointer at least 2 pixels right of the fixed left border, so the
                     // divisor below never reaches zero or changes sign.
-                    if (x <= inteval.fromPx + 2)
+                    if (x <= interval.fromPx + 2)
                         return;
                     // Mirror of the left-border formula, anchored at fromTime and fromPx. The
                     // ratio (fromPx - dragPoint) / (fromPx - x) scales the interval's length,
                     // taken as a negative number of days, so newTime ends up after fromTime.
-                    DateTime newTime = inteval.fromTime.AddDays(-(double)(inteval.fromPx - dragPoint) / (inteval.fromPx - x) * (inteval.fromTime - dragToTime).TotalDays);
-                    if (newTime <= inteval.fromTime.AddDays(minTimeInterval))
+                    DateTime newTime = interval.fromTime.AddDays(-(double)(interval.fromPx - dragPoint) / (interval.fromPx - x) * (interval.fromTime - dragToTime).TotalDays);
+                    if (newTime <= interval.fromTime.AddDays(minTimeInterval))
                         return;
 
                     if (dragInterval < Intervals.Length - 1)  // no right border
@@ -1027,9 +1027,9 @@ namespace TimeScale
 
             for (int i = 0; i < Intervals.Length;  i++)
             {
-                Interval inteval = Intervals[i];
+                Interval interval = Intervals[i];
                 //Draw background color
-                Rectangle r = new Rectangle(RelativeX(inteval.fromPx), RelativeY(top), inteval.toPx - inteval.fromPx + 1, PhyS(height));
+                Rectangle r = new Rectangle(RelativeX(interval.fromPx), RelativeY(top), interval.toPx - interval.fromPx + 1, PhyS(height));
 
                 Brush backBrush;
                 if (i < backColors.Length)
@@ -1039,40 +1039,40 @@ namespace TimeScale
                 e.Graphics.FillRectangle(backBrush, r);
                 backBrush.Dispose();
 
-                if (inteval.intervalType.TopLabel != null)
+                if (interval.intervalType.TopLabel != null)
                 {
                     // The last tag in each list only closes the label space of the one before it.
                     // It is not drawn, and labels get the width between neighbouring tags.
-                    for (int p = 0; p < inteval.topTags.Count - 1; p++)
+                    for (int p = 0; p < interval.topTags.Count - 1; p++)
                     {
-                        Tag tag = (Tag)(inteval.topTags[p]);
+                        Tag tag = (Tag)(interval.topTags[p]);
                         e.Graphics.DrawLine(largeTagPen, RelativeX(tag.pixel), RelativeY(top), RelativeX(tag.pixel), RelativeY(top + topHeight));
-                        int xx = inteval.topTags[p + 1].pixel - tag.pixel + 1;
+                        int xx = interval.topTags[p + 1].pixel - tag.pixel + 1;
                         // Labels are skipped where the neighbouring tags do not leave a positive
                         // width.
                         if (xx > 0)
-                            e.Graphics.DrawString(tag.dt.ToString(inteval.intervalType.TopLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + 2), xx, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
+                            e.Graphics.DrawString(tag.dt.ToString(interval.intervalType.TopLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + 2), xx, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
                     }
                 }
 
-                for (int p = 0; p < inteval.largeTags.Count - 1; p++)
+                for (int p = 0; p < interval.largeTags.Count - 1; p++)
                 {
-                    Tag tag = (Tag)(inteval.largeTags[p]);
+                    Tag tag = (Tag)(interval.largeTags[p]);
                     e.Graphics.DrawLine(largeTagPen, RelativeX(tag.pixel), RelativeY(top + topHeight), RelativeX(tag.pixel), RelativeY(top + height));
-                    int xx = inteval.largeTags[p + 1].pixel - tag.pixel + 1;
+                    int xx = interval.largeTags[p + 1].pixel - tag.pixel + 1;
                     if (xx > 0)
-                        e.Graphics.DrawString(tag.dt.ToString(inteval.intervalType.LargeTagLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + topHeight + 2), xx, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
+                        e.Graphics.DrawString(tag.dt.ToString(interval.intervalType.LargeTagLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + topHeight + 2), xx, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
                 }
 
-                foreach (Tag tag in inteval.smallTags)
+                foreach (Tag tag in interval.smallTags)
                     e.Graphics.DrawLine(smallTagPen, RelativeX(tag.pixel), RelativeY(top + topHeight + largeHeight), RelativeX(tag.pixel), RelativeY(top + height));
             }
             e.Graphics.DrawLine(smallTagPen, RelativeX(left), RelativeY(top + topHeight), RelativeX(left + width), RelativeY(top + topHeight));
             // Inner borders are drawn last, 3 pixels wide, so they cover the tick marks.
             for (int i = 0; i < Intervals.Length - 1; i++)
             {
-                Interval inteval = Intervals[i];
-                e.Graphics.DrawLine(borderPen, RelativeX(inteval.toPx), RelativeY(top), RelativeX(inteval.toPx), RelativeY(top + height));
+                Interval interval = Intervals[i];
+                e.Graphics.DrawLine(borderPen, RelativeX(interval.toPx), RelativeY(top), RelativeX(interval.toPx), RelativeY(top + height));
             }
             borderPen.Dispose();
             largeTagPen.Dispose();
