@@ -792,8 +792,8 @@ namespace TimeScale
                     // Writes the new time into the per-element property values as well as the
                     // field. It relies on the element count not having changed since evaluation,
                     // because the index comes from Intervals.
-                    CmpProp[] cd = propertyValues[BorderValuesID].Value as CmpProp[]; // BorderValues.Length can not have been changed (and therefore the element has shape)
-                    cd[dragInterval].Value = newTime;
+                    CmpProp[] valueProps = propertyValues[BorderValuesID].Value as CmpProp[]; // BorderValues.Length can not have been changed (and therefore the element has shape)
+                    valueProps[dragInterval].Value = newTime;
                 }
                 else
                 {
@@ -818,8 +818,8 @@ namespace TimeScale
                     }
                     borderValues[dragInterval + 1] = newTime;
 
-                    CmpProp[] cd = propertyValues[BorderValuesID].Value as CmpProp[]; // BorderValues.Length can not have been changed (and therefore the element has shape)
-                    cd[dragInterval + 1].Value = newTime;
+                    CmpProp[] valueProps = propertyValues[BorderValuesID].Value as CmpProp[]; // BorderValues.Length can not have been changed (and therefore the element has shape)
+                    valueProps[dragInterval + 1].Value = newTime;
                 }
             }
             catch (Exception)
@@ -1047,11 +1047,11 @@ namespace TimeScale
                     {
                         Tag tag = (Tag)(interval.topTags[p]);
                         e.Graphics.DrawLine(largeTagPen, RelativeX(tag.pixel), RelativeY(top), RelativeX(tag.pixel), RelativeY(top + topHeight));
-                        int xx = interval.topTags[p + 1].pixel - tag.pixel + 1;
+                        int labelWidth = interval.topTags[p + 1].pixel - tag.pixel + 1;
                         // Labels are skipped where the neighbouring tags do not leave a positive
                         // width.
-                        if (xx > 0)
-                            e.Graphics.DrawString(tag.dt.ToString(interval.intervalType.TopLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + 2), xx, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
+                        if (labelWidth > 0)
+                            e.Graphics.DrawString(tag.dt.ToString(interval.intervalType.TopLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + 2), labelWidth, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
                     }
                 }
 
@@ -1059,9 +1059,9 @@ namespace TimeScale
                 {
                     Tag tag = (Tag)(interval.largeTags[p]);
                     e.Graphics.DrawLine(largeTagPen, RelativeX(tag.pixel), RelativeY(top + topHeight), RelativeX(tag.pixel), RelativeY(top + height));
-                    int xx = interval.largeTags[p + 1].pixel - tag.pixel + 1;
-                    if (xx > 0)
-                        e.Graphics.DrawString(tag.dt.ToString(interval.intervalType.LargeTagLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + topHeight + 2), xx, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
+                    int labelWidth = interval.largeTags[p + 1].pixel - tag.pixel + 1;
+                    if (labelWidth > 0)
+                        e.Graphics.DrawString(tag.dt.ToString(interval.intervalType.LargeTagLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + topHeight + 2), labelWidth, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
                 }
 
                 foreach (Tag tag in interval.smallTags)
@@ -1084,9 +1084,9 @@ namespace TimeScale
             {
                 // Half the frame weight, rounded up, shifts the rectangle outward so the pen
                 // stroke sits outside the ribbon.
-                int j = (borderWeight + 1) / 2;
+                int halfWeight = (borderWeight + 1) / 2;
                 using (Pen framePen = new Pen(borderColor, bweight))
-                    e.Graphics.DrawRectangle(framePen, RelativeX(left) - j, RelativeY(top) - j, PhyS(width) + bweight, PhyS(height) + bweight);
+                    e.Graphics.DrawRectangle(framePen, RelativeX(left) - halfWeight, RelativeY(top) - halfWeight, PhyS(width) + bweight, PhyS(height) + bweight);
             }
 
             // The arrow indicator is drawn only while a drag side is selected.
