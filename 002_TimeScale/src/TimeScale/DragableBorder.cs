@@ -48,7 +48,7 @@ namespace TimeScale
 			// Dragging is set from the first move after the mouse goes down. MouseUp fires
 			// BordersChanged only when this state was reached.
 			Moving = Move.Dragging; //While moving the border with the mouse, we don't want the actual screen position to change
-			((VisComponent)canvas).GuiInstance.Capture = true;
+			canvas.GuiInstance.Capture = true;
 			// The drag is ignored until the pixel expression for this border has been evaluated.
 			if (!this.timeScale.pixelExpressions.expressions[interval + 1].Init)
 				return;
@@ -69,7 +69,7 @@ namespace TimeScale
 			//Recreate intervals around this changed interval
 			timeScale.CreateIntervals();
 			//Update screen with a minimal rectangle
-			((VisComponent)timeScale.Canvas).GuiInstance.Invalidate(new Rectangle(RelativeX(timeScale.left) - bw / 2,
+			timeScale.Canvas.GuiInstance.Invalidate(new Rectangle(RelativeX(timeScale.left) - bw / 2,
 				RelativeY(timeScale.top - borderWeight / 2), PhyS(timeScale.width) + bw + 1,
 				PhyS(((VisComponent)timeScale).height) + bw + 1));
 			//Update the position and size variables for this drag view:
@@ -84,15 +84,15 @@ namespace TimeScale
 				timeScale.ExecuteHandler("BordersChanged", true);
 			}
 			Moving = Move.None; //If no movement was initiated, prevent this view from moving
-			((VisComponent)canvas).GuiInstance.Capture = false;
+			canvas.GuiInstance.Capture = false;
 		}
 		public override void MouseEnter(object sender, EventArgs e)
 		{
-			((VisComponent)canvas).GuiInstance.Cursor = System.Windows.Forms.Cursors.VSplit;
+			canvas.GuiInstance.Cursor = System.Windows.Forms.Cursors.VSplit;
 		}
 		public override void MouseLeave(object sender, EventArgs e)
 		{
-			((VisComponent)canvas).GuiInstance.Cursor = System.Windows.Forms.Cursors.Arrow;
+			canvas.GuiInstance.Cursor = System.Windows.Forms.Cursors.Arrow;
 			// Leaving the border ends the drag; a drag that moved the border reports it as MouseUp does.
 			if (Moving == VisComponent.Move.Dragging)
 				timeScale.ExecuteHandler("BordersChanged", true);

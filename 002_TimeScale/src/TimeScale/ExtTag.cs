@@ -22,7 +22,7 @@ namespace TimeScale
 		HTimeScale timeScale;
 		public ExtTag(ContainerComponent extTickCanvas, HTimeScale timeScale)
 		{
-			this.tpl = ((VisComponent)extTickCanvas).tpl;
+			this.tpl = extTickCanvas.tpl;
 			this.propertyValues = timeScale.propertyValues;
 			this.Anonymous = true;
 			// A negative zOrder puts this component behind every other component on the canvas.
@@ -47,7 +47,7 @@ namespace TimeScale
 			pSmall.Width = PhyS(timeScale.extSmallTagWeight);
 			pSmall.DashStyle = timeScale.extSmallTagStyle;
 			//Calculate the largest height.
-			int height = PhyS(Math.Max(((VisComponent)this.canvas).height, this.canvas.virtualHeight + this.canvas.paddingBottom));
+			int height = PhyS(Math.Max(this.canvas.height, this.canvas.virtualHeight + this.canvas.paddingBottom));
 			int pi;
 			Tag tag;
 			if (timeScale.extLargeTagWeight > 0)

@@ -651,8 +651,8 @@ namespace TimeScale
             // The expression lists are read here because SetDragType needs their Init flags.
             // BorderValues and BorderPixels may still replace them with dummy lists when they fall
             // back to defaults.
-            valueExpressions = ((TplProperty)tpl.valPropArray[BorderValuesID]).expr as ExpressionList;
-            pixelExpressions = ((TplProperty)tpl.valPropArray[BorderPixelsID]).expr as ExpressionList;
+            valueExpressions = tpl.valPropArray[BorderValuesID].expr as ExpressionList;
+            pixelExpressions = tpl.valPropArray[BorderPixelsID].expr as ExpressionList;
 
 
             object o = BorderValues;  //Evaluate properties that are always in use
@@ -753,7 +753,7 @@ namespace TimeScale
                 Moving = Move.Moving; // Prevent event during drag to opposite side
             }
 
-            ((VisComponent)canvas).GuiInstance.Capture = true;
+            canvas.GuiInstance.Capture = true;
             int x = LogicalX(e.X);
             // No movement since the last reference point. Returning here also avoids a zero
             // divisor when x equals dragPoint in the stretch formulas.
@@ -829,7 +829,7 @@ namespace TimeScale
             // on the neighbour above only lets the minimum-width checks see current values before
             // the rebuild.
             CreateIntervals();
-            ((VisComponent)canvas).GuiInstance.Invalidate(new Rectangle(RelativeX(left), RelativeY(top), PhyS(width) + 2, PhyS(height) + 1));
+            canvas.GuiInstance.Invalidate(new Rectangle(RelativeX(left), RelativeY(top), PhyS(width) + 2, PhyS(height) + 1));
             // Resets the reference point, presumably dragPoint, so the next MouseMove scales
             // relative to this position rather than the original press.
             updateMouseVariables(e);
@@ -894,8 +894,8 @@ namespace TimeScale
             // rectangles.
             if (oldX == indiX)
                 return;
-            ((VisComponent)canvas).GuiInstance.Invalidate(new Rectangle(RelativeX(oldX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
-            ((VisComponent)canvas).GuiInstance.Invalidate(new Rectangle(RelativeX(indiX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
+            canvas.GuiInstance.Invalidate(new Rectangle(RelativeX(oldX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
+            canvas.GuiInstance.Invalidate(new Rectangle(RelativeX(indiX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
         }
 
         /// <summary>Initiate a drag</summary>
@@ -923,7 +923,7 @@ namespace TimeScale
                 ExecuteHandler("BordersChanged");
             }
             Moving = Move.NotMoving;
-            ((VisComponent)canvas).GuiInstance.Capture = false;
+            canvas.GuiInstance.Capture = false;
         }
         #endregion
 
@@ -936,7 +936,7 @@ namespace TimeScale
             // holder is stored, and MouseLeave gives focus back.
             oldKeyFocus = GetKeyFocus(this);
             SetKeyFocus();
-            ((VisComponent)canvas).GuiInstance.Cursor = Cursors.NoMoveHoriz;
+            canvas.GuiInstance.Cursor = Cursors.NoMoveHoriz;
             indiX = -1;
             ExecuteHandler("MouseEnter");
         }
@@ -947,14 +947,14 @@ namespace TimeScale
         /// </summary>
         public override void MouseLeave(object sender, EventArgs e)
         {
-            ((VisComponent)canvas).GuiInstance.Cursor = Cursors.Arrow;
-            ((VisComponent)canvas).GuiInstance.Capture = false;
+            canvas.GuiInstance.Cursor = Cursors.Arrow;
+            canvas.GuiInstance.Capture = false;
             // Any drag in progress ends when the pointer leaves, without raising BordersChanged.
             Moving = Move.NotMoving;
             if (oldKeyFocus != null)
                 oldKeyFocus.SetKeyFocus();
 
-            ((VisComponent)Canvas).GuiInstance.Invalidate(new Rectangle(RelativeX(indiX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
+            Canvas.GuiInstance.Invalidate(new Rectangle(RelativeX(indiX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
             dragType = DragType.None;
             indiX = -1;
             ExecuteHandler("MouseLeave");
@@ -997,7 +997,7 @@ namespace TimeScale
                         return;
                 CreateIntervals();
                 dragType = DragType.None;
-                ((VisComponent)canvas).GuiInstance.Invalidate(new Rectangle(RelativeX(left), RelativeY(top), PhyS(width) + 2, PhyS(height) + 1));
+                canvas.GuiInstance.Invalidate(new Rectangle(RelativeX(left), RelativeY(top), PhyS(width) + 2, PhyS(height) + 1));
                 ExecuteHandler("BordersChanged");
             }
             else
@@ -1045,7 +1045,7 @@ namespace TimeScale
                     // It is not drawn, and labels get the width between neighbouring tags.
                     for (int p = 0; p < interval.topTags.Count - 1; p++)
                     {
-                        Tag tag = (Tag)(interval.topTags[p]);
+                        Tag tag = interval.topTags[p];
                         e.Graphics.DrawLine(largeTagPen, RelativeX(tag.pixel), RelativeY(top), RelativeX(tag.pixel), RelativeY(top + topHeight));
                         int labelWidth = interval.topTags[p + 1].pixel - tag.pixel + 1;
                         // Labels are skipped where the neighbouring tags do not leave a positive
@@ -1057,7 +1057,7 @@ namespace TimeScale
 
                 for (int p = 0; p < interval.largeTags.Count - 1; p++)
                 {
-                    Tag tag = (Tag)(interval.largeTags[p]);
+                    Tag tag = interval.largeTags[p];
                     e.Graphics.DrawLine(largeTagPen, RelativeX(tag.pixel), RelativeY(top + topHeight), RelativeX(tag.pixel), RelativeY(top + height));
                     int labelWidth = interval.largeTags[p + 1].pixel - tag.pixel + 1;
                     if (labelWidth > 0)

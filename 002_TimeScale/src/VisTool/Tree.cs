@@ -119,8 +119,8 @@ namespace VisTool
 				// evaluated again.
 				Root = value as VisComponent;
 				if (root == null && value != null)
-					ErrorLog.Log(ErrorMode.CurrentTemplate, Priority.Warning, tpl, (TplProperty)tpl.valPropArray[RootID], "This is not a component",
-						((TplProperty)tpl.valPropArray[RootID]).startChain, Index());
+					ErrorLog.Log(ErrorMode.CurrentTemplate, Priority.Warning, tpl, tpl.valPropArray[RootID], "This is not a component",
+						tpl.valPropArray[RootID].startChain, Index());
 				return root;
 			}
 			set
@@ -148,8 +148,8 @@ namespace VisTool
 				{
 					if (values[i] != null && !(values[i] is BundleRef))
 					{
-						ErrorLog.Log(ErrorMode.CurrentTemplate, Priority.Warning, VisEngine.curTemplate, (TplProperty)tpl.valPropArray[ExcludeID], "This is not a Find-property",
-							((TplProperty)tpl.valPropArray[ExcludeID]).startChain, Index());
+						ErrorLog.Log(ErrorMode.CurrentTemplate, Priority.Warning, VisEngine.curTemplate, tpl.valPropArray[ExcludeID], "This is not a Find-property",
+							tpl.valPropArray[ExcludeID].startChain, Index());
 						exclude[i] = null;
 					}
 					else
