@@ -55,7 +55,7 @@ namespace TimeScale
 		/// <summary>
 		/// Initialize an IntervalType.
 		/// </summary>
-		/// <param name="maxDaysPerPixel">Minimum number of pixels per day for which this interval type is used.</param>
+		/// <param name="minPxPerDay">Minimum number of pixels per day for which this interval type is used.</param>
 		/// <param name="sUnit">Unit type of small tags.</param>
 		/// <param name="sUnitCount">Number of small tag units per tag interval. Each tag interval contains sUnitRepeat sUnits.</param>
 		/// <param name="sUnitRepeat">Number of small tags per tag interval. Each tag interval contains sUnitRepeat sUnits. Can be 0 if the large tag 
@@ -67,9 +67,9 @@ namespace TimeScale
 		/// <param name="tUnit">Unit type of top tags. A top tag is a large area that gets the same color.</param>
 		/// <param name="LargeTagLabel">Format string for the large tag labels.</param>
 		/// <param name="TopLabel">Format string for the labels of the top areas.</param>
-		public IntervalType(double maxDaysPerPixel, UnitType sUnit, int sUnitCount, int sUnitRepeat, UnitType lUnit, int lUnitCount, int lUnitRepeat, UnitType tUnit, string LargeTagLabel, string TopLabel)
+		public IntervalType(double minPxPerDay, UnitType sUnit, int sUnitCount, int sUnitRepeat, UnitType lUnit, int lUnitCount, int lUnitRepeat, UnitType tUnit, string LargeTagLabel, string TopLabel)
 		{
-			minPxPerDay = maxDaysPerPixel;
+			this.minPxPerDay = minPxPerDay;
 			this.sUnit = sUnit;
 			this.sUnitCount = sUnitCount;
 			this.sUnitRepeat = sUnitRepeat;
