@@ -229,18 +229,18 @@ namespace PanelGrid {
 				if ((int)cp.state >= (int)State.ToBeReevaluated)
 					return columnWidths;
 				TplProperty tProp = tpl.valPropArray[ColumnWidthsID];
-				object[] names = toArray (EvalListProp (tProp, cp));
+				object[] values = toArray (EvalListProp (tProp, cp));
 				if (VisEngine.ExitNow != null) return null;
 				// An empty list falls back to the default two columns, so the grid always has at
 				// least one column.
-				if (names.Length < 1)
-					names = new object[] {100, 200};
+				if (values.Length < 1)
+					values = new object[] {100, 200};
 				// The array is reused when the count is unchanged, which keeps references held
 				// elsewhere valid.
-				if (names.Length != columnWidths.Length)
-					columnWidths = new int[names.Length];
+				if (values.Length != columnWidths.Length)
+					columnWidths = new int[values.Length];
 				for (int i = 0; i < columnWidths.Length; i ++) {
-					columnWidths[i] = toInt32 (names[i], 100);
+					columnWidths[i] = toInt32 (values[i], 100);
 					// Widths below MinCellWidth are logged and raised to the minimum.
 					if (columnWidths[i] < MinCellWidth) {
 						ErrorLog.Log (ErrorMode.Error, Priority.High, tpl, "ColumnWidths",
@@ -268,15 +268,15 @@ namespace PanelGrid {
 				if ((int)cp.state >= (int)State.ToBeReevaluated)
 					return rowHeights;
 				TplProperty tProp = tpl.valPropArray[RowHeightsID];
-				object[] names = toArray (EvalListProp (tProp, cp));
+				object[] values = toArray (EvalListProp (tProp, cp));
 				if (VisEngine.ExitNow != null) return null;
 				// An empty list falls back to the default two rows.
-				if (names.Length < 1)
-					names = new object[] {50, 100};
-				if (names.Length != rowHeights.Length)
-					rowHeights = new int[names.Length];
+				if (values.Length < 1)
+					values = new object[] {50, 100};
+				if (values.Length != rowHeights.Length)
+					rowHeights = new int[values.Length];
 				for (int i = 0; i < rowHeights.Length; i ++) {
-					rowHeights[i] = toInt32 (names[i], 50);
+					rowHeights[i] = toInt32 (values[i], 50);
 					if (rowHeights[i] < MinCellHeight) {
 						ErrorLog.Log (ErrorMode.Error, Priority.High, tpl, "RowHeights",
 							"RowHeight is " + rowHeights[i] + ". Must be larger than " + 
