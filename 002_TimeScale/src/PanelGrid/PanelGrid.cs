@@ -226,7 +226,7 @@ namespace PanelGrid {
 				CmpProp cp = propertyValues[ColumnWidthsID];
 				// States at or past ToBeReevaluated return the cached array without evaluating the
 				// formula again.
-				if ((int)cp.state >= (int)State.ToBeReevaluated)
+				if (cp.state >= State.ToBeReevaluated)
 					return columnWidths;
 				TplProperty tProp = tpl.valPropArray[ColumnWidthsID];
 				object[] values = toArray (EvalListProp (tProp, cp));
@@ -265,7 +265,7 @@ namespace PanelGrid {
 		public int[] RowHeights {
 			get	{
 				CmpProp cp = propertyValues[RowHeightsID];
-				if ((int)cp.state >= (int)State.ToBeReevaluated)
+				if (cp.state >= State.ToBeReevaluated)
 					return rowHeights;
 				TplProperty tProp = tpl.valPropArray[RowHeightsID];
 				object[] values = toArray (EvalListProp (tProp, cp));
@@ -340,7 +340,7 @@ namespace PanelGrid {
 		public int MinCellWidth {
 			get	{
 				CmpProp cp = propertyValues[MinCellWidthID];
-				if ((int)cp.state >= (int)State.ToBeReevaluated)
+				if (cp.state >= State.ToBeReevaluated)
 					return minCellWidth;
 				// Falls back to 4 when no value is given.
 				MinCellWidth = toPosInt32 (EvalProp (MinCellWidthID, 4), 4);
@@ -356,7 +356,7 @@ namespace PanelGrid {
 		public int MinCellHeight {
 			get	{
 				CmpProp cp = propertyValues[MinCellHeightID];
-				if ((int)cp.state >= (int)State.ToBeReevaluated)
+				if (cp.state >= State.ToBeReevaluated)
 					return minCellHeight;
 				MinCellHeight = toPosInt32 (EvalProp (MinCellHeightID, 4), 4);
 				return minCellHeight;
