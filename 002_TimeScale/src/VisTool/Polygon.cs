@@ -38,13 +38,12 @@ public  int[] Xpositions
      PointCount = Math.Min( xpositions.Length, ypositions.Length);
      if (xpositions.Length != ypositions.Length) ErrorLog.Log(ErrorMode.Error, Priority.Normal, VisEngine.curTemplate, "Xpositions", "There are " + ypositions.Length + " Ypositions and " + xpositions.Length + " Xpositions. Must be the same.", null, Index());
     }
-   int s;
-   int sum = xpositions[0] = s = toInt32(elements[0], 30);
+   int sum = xpositions[0] = toInt32(elements[0], 30);
    int j;
    right = left = sum;
    for( j = 1; j < xpositions.Length; j++)
-    { xpositions[j] = s = toInt32(elements[j], 10); int x = s;
-     sum += x;
+    { xpositions[j] = toInt32(elements[j], 10);
+     sum += xpositions[j];
      if (left > sum) left = sum;
      if (right < sum) right = sum;
     }
@@ -73,14 +72,12 @@ public  int[] Ypositions
      PointCount = Math.Min(xpositions.Length, ypositions.Length);
      if (xpositions.Length != ypositions.Length) ErrorLog.Log(ErrorMode.Error, Priority.Normal, VisEngine.curTemplate, "Xpositions", "There are " + ypositions.Length + " Ypositions and " + xpositions.Length + " Xpositions. Must be the same.", null, Index());
     }
-   int s;
-   int sum = ypositions[0] = s = toInt32(elements[0], 30);
+   int sum = ypositions[0] = toInt32(elements[0], 30);
    int j;
    bottom = top = sum;
     for( j = 1; j < ypositions.Length; j++)
-    { ypositions[j] = s =toInt32(elements[j], 15); 
-     int y = s;
-     sum += y; 
+    { ypositions[j] = toInt32(elements[j], 15); 
+     sum += ypositions[j]; 
      if (top > sum) top = sum;
      if (bottom < sum) bottom = sum;
     }
