@@ -400,7 +400,6 @@ namespace VisTool{
     public override void Paint(PaintEventArgs e){
       if(!visible)return;
       e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-      PointF[] arr = new PointF[2];
       GraphicsPath path = new GraphicsPath();
       Pen pen = new Pen(lineColor);
       Brush brush = new SolidBrush(pointColor);
