@@ -48,7 +48,7 @@ namespace TimeScale
 			pSmall.DashStyle = timeScale.extSmallTagStyle;
 			//Calculate the largest height.
 			int height = PhyS(Math.Max(this.canvas.height, this.canvas.virtualHeight + this.canvas.paddingBottom));
-			int pi;
+			int x;
 			Tag tag;
 			if (timeScale.extLargeTagWeight > 0)
 			{
@@ -59,11 +59,11 @@ namespace TimeScale
 					for (int i = 0; i < interval.largeTags.Count - 1; i++)
 					{
 						tag = interval.largeTags[i];
-						pi = RelativeX(tag.pixel);
+						x = RelativeX(tag.pixel);
 						// Lines outside the clip rectangle, widened by the pen width, are skipped.
-						if (pi + pLarge.Width < r.X || pi - pLarge.Width > r.Right)
+						if (x + pLarge.Width < r.X || x - pLarge.Width > r.Right)
 							continue;
-						e.Graphics.DrawLine(pLarge, pi, RelativeY(0), pi, RelativeY(height));
+						e.Graphics.DrawLine(pLarge, x, RelativeY(0), x, RelativeY(height));
 					}
 				}
 			}
@@ -75,10 +75,10 @@ namespace TimeScale
 					for (int i = 0; i < interval.smallTags.Count; i++)
 					{
 						tag = interval.smallTags[i];
-						pi = RelativeX(tag.pixel);
-						if (pi + pSmall.Width < r.X || pi - pSmall.Width > r.Right)
+						x = RelativeX(tag.pixel);
+						if (x + pSmall.Width < r.X || x - pSmall.Width > r.Right)
 							continue;
-						e.Graphics.DrawLine(pSmall, pi, RelativeY(0), pi, RelativeY(height));
+						e.Graphics.DrawLine(pSmall, x, RelativeY(0), x, RelativeY(height));
 					}
 				}
 			}
