@@ -226,21 +226,21 @@ namespace PanelGrid {
 				CmpProp cp = propertyValues[ColumnWidthsID];
 				// States at or past ToBeReevaluated return the cached array without evaluating the
 				// formula again.
-				if ((int)cp.state >= (int)State.ToBeReevaluated)
+				if (cp.state >= State.ToBeReevaluated)
 					return columnWidths;
 				TplProperty tProp = tpl.valPropArray[ColumnWidthsID];
-				object[] names = toArray (EvalListProp (tProp, cp));
+				object[] values = toArray (EvalListProp (tProp, cp));
 				if (VisEngine.ExitNow != null) return null;
 				// An empty list falls back to the default two columns, so the grid always has at
 				// least one column.
-				if (names.Length < 1)
-					names = new object[] {100, 200};
+				if (values.Length < 1)
+					values = new object[] {100, 200};
 				// The array is reused when the count is unchanged, which keeps references held
 				// elsewhere valid.
-				if (names.Length != columnWidths.Length)
-					columnWidths = new int[names.Length];
+				if (values.Length != columnWidths.Length)
+					columnWidths = new int[values.Length];
 				for (int i = 0; i < columnWidths.Length; i ++) {
-					columnWidths[i] = toInt32 (names[i], 100);
+					columnWidths[i] = toInt32 (values[i], 100);
 					// Widths below MinCellWidth are logged and raised to the minimum.
 					if (columnWidths[i] < MinCellWidth) {
 						ErrorLog.Log (ErrorMode.Error, Priority.High, tpl, "ColumnWidths",
@@ -265,18 +265,18 @@ namespace PanelGrid {
 		public int[] RowHeights {
 			get	{
 				CmpProp cp = propertyValues[RowHeightsID];
-				if ((int)cp.state >= (int)State.ToBeReevaluated)
+				if (cp.state >= State.ToBeReevaluated)
 					return rowHeights;
 				TplProperty tProp = tpl.valPropArray[RowHeightsID];
-				object[] names = toArray (EvalListProp (tProp, cp));
+				object[] values = toArray (EvalListProp (tProp, cp));
 				if (VisEngine.ExitNow != null) return null;
 				// An empty list falls back to the default two rows.
-				if (names.Length < 1)
-					names = new object[] {50, 100};
-				if (names.Length != rowHeights.Length)
-					rowHeights = new int[names.Length];
+				if (values.Length < 1)
+					values = new object[] {50, 100};
+				if (values.Length != rowHeights.Length)
+					rowHeights = new int[values.Length];
 				for (int i = 0; i < rowHeights.Length; i ++) {
-					rowHeights[i] = toInt32 (names[i], 50);
+					rowHeights[i] = toInt32 (values[i], 50);
 					if (rowHeights[i] < MinCellHeight) {
 						ErrorLog.Log (ErrorMode.Error, Priority.High, tpl, "RowHeights",
 							"RowHeight is " + rowHeights[i] + ". Must be larger than " + 
@@ -340,7 +340,7 @@ namespace PanelGrid {
 		public int MinCellWidth {
 			get	{
 				CmpProp cp = propertyValues[MinCellWidthID];
-				if ((int)cp.state >= (int)State.ToBeReevaluated)
+				if (cp.state >= State.ToBeReevaluated)
 					return minCellWidth;
 				// Falls back to 4 when no value is given.
 				MinCellWidth = toPosInt32 (EvalProp (MinCellWidthID, 4), 4);
@@ -356,7 +356,7 @@ namespace PanelGrid {
 		public int MinCellHeight {
 			get	{
 				CmpProp cp = propertyValues[MinCellHeightID];
-				if ((int)cp.state >= (int)State.ToBeReevaluated)
+				if (cp.state >= State.ToBeReevaluated)
 					return minCellHeight;
 				MinCellHeight = toPosInt32 (EvalProp (MinCellHeightID, 4), 4);
 				return minCellHeight;

@@ -651,8 +651,8 @@ namespace TimeScale
             // The expression lists are read here because SetDragType needs their Init flags.
             // BorderValues and BorderPixels may still replace them with dummy lists when they fall
             // back to defaults.
-            valueExpressions = ((TplProperty)tpl.valPropArray[BorderValuesID]).expr as ExpressionList;
-            pixelExpressions = ((TplProperty)tpl.valPropArray[BorderPixelsID]).expr as ExpressionList;
+            valueExpressions = tpl.valPropArray[BorderValuesID].expr as ExpressionList;
+            pixelExpressions = tpl.valPropArray[BorderPixelsID].expr as ExpressionList;
 
 
             object o = BorderValues;  //Evaluate properties that are always in use
@@ -753,30 +753,30 @@ namespace TimeScale
                 Moving = Move.Moving; // Prevent event during drag to opposite side
             }
 
-            ((VisComponent)canvas).GuiInstance.Capture = true;
+            canvas.GuiInstance.Capture = true;
             int x = LogicalX(e.X);
             // No movement since the last reference point. Returning here also avoids a zero
             // divisor when x equals dragPoint in the stretch formulas.
             if (x == dragPoint)
                 return;
 
-            Interval inteval = Intervals[dragInterval];
+            Interval interval = Intervals[dragInterval];
             try
             {
                 if (dragType == DragType.Left)
                 {
                     // Keeps the pointer at least 2 pixels left of the fixed right border. At x
                     // equal to toPx the divisor in the next line would be zero.
-                    if (x >= inteval.toPx - 2)
+                    if (x >= interval.toPx - 2)
                         return;
                     // Moves the left border so the clicked time stays under the cursor. The
                     // stretch factor is (toPx - dragPoint) / (toPx - x). Example: toPx 200,
                     // dragPoint 100, x 150, interval 10 days gives a factor of 2, so the border
                     // lands 20 days before toTime.
-                    DateTime newTime = inteval.toTime.AddDays(-(double)(inteval.toPx - dragPoint) / (inteval.toPx - x) * (inteval.toTime - dragFromTime).TotalDays);
+                    DateTime newTime = interval.toTime.AddDays(-(double)(interval.toPx - dragPoint) / (interval.toPx - x) * (interval.toTime - dragFromTime).TotalDays);
                     // Refuses any move that would shrink this interval below minTimeInterval days.
                     // The borders then stay strictly increasing, which BorderValues requires.
-                    if (newTime.AddDays(minTimeInterval) >= inteval.toTime)
+                    if (newTime.AddDays(minTimeInterval) >= interval.toTime)
                         return;
 
 
@@ -792,20 +792,20 @@ namespace TimeScale
                     // Writes the new time into the per-element property values as well as the
                     // field. It relies on the element count not having changed since evaluation,
                     // because the index comes from Intervals.
-                    CmpProp[] cd = propertyValues[BorderValuesID].Value as CmpProp[]; // BorderValues.Length can not have been changed (and therefore the element has shape)
-                    cd[dragInterval].Value = newTime;
+                    CmpProp[] valueProps = propertyValues[BorderValuesID].Value as CmpProp[]; // BorderValues.Length can not have been changed (and therefore the element has shape)
+                    valueProps[dragInterval].Value = newTime;
                 }
                 else
                 {
                     // Keeps the pointer at least 2 pixels right of the fixed left border, so the
                     // divisor below never reaches zero or changes sign.
-                    if (x <= inteval.fromPx + 2)
+                    if (x <= interval.fromPx + 2)
                         return;
                     // Mirror of the left-border formula, anchored at fromTime and fromPx. The
                     // ratio (fromPx - dragPoint) / (fromPx - x) scales the interval's length,
                     // taken as a negative number of days, so newTime ends up after fromTime.
-                    DateTime newTime = inteval.fromTime.AddDays(-(double)(inteval.fromPx - dragPoint) / (inteval.fromPx - x) * (inteval.fromTime - dragToTime).TotalDays);
-                    if (newTime <= inteval.fromTime.AddDays(minTimeInterval))
+                    DateTime newTime = interval.fromTime.AddDays(-(double)(interval.fromPx - dragPoint) / (interval.fromPx - x) * (interval.fromTime - dragToTime).TotalDays);
+                    if (newTime <= interval.fromTime.AddDays(minTimeInterval))
                         return;
 
                     if (dragInterval < Intervals.Length - 1)  // no right border
@@ -818,8 +818,8 @@ namespace TimeScale
                     }
                     borderValues[dragInterval + 1] = newTime;
 
-                    CmpProp[] cd = propertyValues[BorderValuesID].Value as CmpProp[]; // BorderValues.Length can not have been changed (and therefore the element has shape)
-                    cd[dragInterval + 1].Value = newTime;
+                    CmpProp[] valueProps = propertyValues[BorderValuesID].Value as CmpProp[]; // BorderValues.Length can not have been changed (and therefore the element has shape)
+                    valueProps[dragInterval + 1].Value = newTime;
                 }
             }
             catch (Exception)
@@ -829,7 +829,7 @@ namespace TimeScale
             // on the neighbour above only lets the minimum-width checks see current values before
             // the rebuild.
             CreateIntervals();
-            ((VisComponent)canvas).GuiInstance.Invalidate(new Rectangle(RelativeX(left), RelativeY(top), PhyS(width) + 2, PhyS(height) + 1));
+            canvas.GuiInstance.Invalidate(new Rectangle(RelativeX(left), RelativeY(top), PhyS(width) + 2, PhyS(height) + 1));
             // Resets the reference point, presumably dragPoint, so the next MouseMove scales
             // relative to this position rather than the original press.
             updateMouseVariables(e);
@@ -894,8 +894,8 @@ namespace TimeScale
             // rectangles.
             if (oldX == indiX)
                 return;
-            ((VisComponent)canvas).GuiInstance.Invalidate(new Rectangle(RelativeX(oldX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
-            ((VisComponent)canvas).GuiInstance.Invalidate(new Rectangle(RelativeX(indiX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
+            canvas.GuiInstance.Invalidate(new Rectangle(RelativeX(oldX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
+            canvas.GuiInstance.Invalidate(new Rectangle(RelativeX(indiX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
         }
 
         /// <summary>Initiate a drag</summary>
@@ -923,7 +923,7 @@ namespace TimeScale
                 ExecuteHandler("BordersChanged");
             }
             Moving = Move.NotMoving;
-            ((VisComponent)canvas).GuiInstance.Capture = false;
+            canvas.GuiInstance.Capture = false;
         }
         #endregion
 
@@ -936,7 +936,7 @@ namespace TimeScale
             // holder is stored, and MouseLeave gives focus back.
             oldKeyFocus = GetKeyFocus(this);
             SetKeyFocus();
-            ((VisComponent)canvas).GuiInstance.Cursor = Cursors.NoMoveHoriz;
+            canvas.GuiInstance.Cursor = Cursors.NoMoveHoriz;
             indiX = -1;
             ExecuteHandler("MouseEnter");
         }
@@ -947,14 +947,14 @@ namespace TimeScale
         /// </summary>
         public override void MouseLeave(object sender, EventArgs e)
         {
-            ((VisComponent)canvas).GuiInstance.Cursor = Cursors.Arrow;
-            ((VisComponent)canvas).GuiInstance.Capture = false;
+            canvas.GuiInstance.Cursor = Cursors.Arrow;
+            canvas.GuiInstance.Capture = false;
             // Any drag in progress ends when the pointer leaves, without raising BordersChanged.
             Moving = Move.NotMoving;
             if (oldKeyFocus != null)
                 oldKeyFocus.SetKeyFocus();
 
-            ((VisComponent)Canvas).GuiInstance.Invalidate(new Rectangle(RelativeX(indiX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
+            Canvas.GuiInstance.Invalidate(new Rectangle(RelativeX(indiX), RelativeY(top + indiTop), PhyS(indiWidth), PhyS(indiHeight)));
             dragType = DragType.None;
             indiX = -1;
             ExecuteHandler("MouseLeave");
@@ -997,7 +997,7 @@ namespace TimeScale
                         return;
                 CreateIntervals();
                 dragType = DragType.None;
-                ((VisComponent)canvas).GuiInstance.Invalidate(new Rectangle(RelativeX(left), RelativeY(top), PhyS(width) + 2, PhyS(height) + 1));
+                canvas.GuiInstance.Invalidate(new Rectangle(RelativeX(left), RelativeY(top), PhyS(width) + 2, PhyS(height) + 1));
                 ExecuteHandler("BordersChanged");
             }
             else
@@ -1027,9 +1027,9 @@ namespace TimeScale
 
             for (int i = 0; i < Intervals.Length;  i++)
             {
-                Interval inteval = Intervals[i];
+                Interval interval = Intervals[i];
                 //Draw background color
-                Rectangle r = new Rectangle(RelativeX(inteval.fromPx), RelativeY(top), inteval.toPx - inteval.fromPx + 1, PhyS(height));
+                Rectangle r = new Rectangle(RelativeX(interval.fromPx), RelativeY(top), interval.toPx - interval.fromPx + 1, PhyS(height));
 
                 Brush backBrush;
                 if (i < backColors.Length)
@@ -1039,40 +1039,40 @@ namespace TimeScale
                 e.Graphics.FillRectangle(backBrush, r);
                 backBrush.Dispose();
 
-                if (inteval.intervalType.TopLabel != null)
+                if (interval.intervalType.TopLabel != null)
                 {
                     // The last tag in each list only closes the label space of the one before it.
                     // It is not drawn, and labels get the width between neighbouring tags.
-                    for (int p = 0; p < inteval.topTags.Count - 1; p++)
+                    for (int p = 0; p < interval.topTags.Count - 1; p++)
                     {
-                        Tag tag = (Tag)(inteval.topTags[p]);
+                        Tag tag = interval.topTags[p];
                         e.Graphics.DrawLine(largeTagPen, RelativeX(tag.pixel), RelativeY(top), RelativeX(tag.pixel), RelativeY(top + topHeight));
-                        int xx = inteval.topTags[p + 1].pixel - tag.pixel + 1;
+                        int labelWidth = interval.topTags[p + 1].pixel - tag.pixel + 1;
                         // Labels are skipped where the neighbouring tags do not leave a positive
                         // width.
-                        if (xx > 0)
-                            e.Graphics.DrawString(tag.dt.ToString(inteval.intervalType.TopLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + 2), xx, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
+                        if (labelWidth > 0)
+                            e.Graphics.DrawString(tag.dt.ToString(interval.intervalType.TopLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + 2), labelWidth, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
                     }
                 }
 
-                for (int p = 0; p < inteval.largeTags.Count - 1; p++)
+                for (int p = 0; p < interval.largeTags.Count - 1; p++)
                 {
-                    Tag tag = (Tag)(inteval.largeTags[p]);
+                    Tag tag = interval.largeTags[p];
                     e.Graphics.DrawLine(largeTagPen, RelativeX(tag.pixel), RelativeY(top + topHeight), RelativeX(tag.pixel), RelativeY(top + height));
-                    int xx = inteval.largeTags[p + 1].pixel - tag.pixel + 1;
-                    if (xx > 0)
-                        e.Graphics.DrawString(tag.dt.ToString(inteval.intervalType.LargeTagLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + topHeight + 2), xx, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
+                    int labelWidth = interval.largeTags[p + 1].pixel - tag.pixel + 1;
+                    if (labelWidth > 0)
+                        e.Graphics.DrawString(tag.dt.ToString(interval.intervalType.LargeTagLabel), labelFont, ribbonTagBrush, new Rectangle(RelativeX(tag.pixel + 1), RelativeY(top + topHeight + 2), labelWidth, largeHeight), new StringFormat(StringFormatFlags.NoWrap));
                 }
 
-                foreach (Tag tag in inteval.smallTags)
+                foreach (Tag tag in interval.smallTags)
                     e.Graphics.DrawLine(smallTagPen, RelativeX(tag.pixel), RelativeY(top + topHeight + largeHeight), RelativeX(tag.pixel), RelativeY(top + height));
             }
             e.Graphics.DrawLine(smallTagPen, RelativeX(left), RelativeY(top + topHeight), RelativeX(left + width), RelativeY(top + topHeight));
             // Inner borders are drawn last, 3 pixels wide, so they cover the tick marks.
             for (int i = 0; i < Intervals.Length - 1; i++)
             {
-                Interval inteval = Intervals[i];
-                e.Graphics.DrawLine(borderPen, RelativeX(inteval.toPx), RelativeY(top), RelativeX(inteval.toPx), RelativeY(top + height));
+                Interval interval = Intervals[i];
+                e.Graphics.DrawLine(borderPen, RelativeX(interval.toPx), RelativeY(top), RelativeX(interval.toPx), RelativeY(top + height));
             }
             borderPen.Dispose();
             largeTagPen.Dispose();
@@ -1084,9 +1084,9 @@ namespace TimeScale
             {
                 // Half the frame weight, rounded up, shifts the rectangle outward so the pen
                 // stroke sits outside the ribbon.
-                int j = (borderWeight + 1) / 2;
+                int halfWeight = (borderWeight + 1) / 2;
                 using (Pen framePen = new Pen(borderColor, bweight))
-                    e.Graphics.DrawRectangle(framePen, RelativeX(left) - j, RelativeY(top) - j, PhyS(width) + bweight, PhyS(height) + bweight);
+                    e.Graphics.DrawRectangle(framePen, RelativeX(left) - halfWeight, RelativeY(top) - halfWeight, PhyS(width) + bweight, PhyS(height) + bweight);
             }
 
             // The arrow indicator is drawn only while a drag side is selected.
