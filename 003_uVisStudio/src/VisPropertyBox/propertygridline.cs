@@ -460,9 +460,9 @@ namespace uVisStudio.VisPropertyBox
 
     private bool insertSuggestion(object sender, Key e)
     {
-      int som = 0;
-      int westdistance = 0;
-      string tok = "";
+      int cutLength = 0;
+      int wordRestLength = 0;
+      string newFormula = "";
       string prefix = "";
       NameItem suggestionItem = (NameItem)autoListbox.SelectedItem;
       if (suggestionItem == null) return false;
@@ -470,8 +470,8 @@ namespace uVisStudio.VisPropertyBox
 
       if (Property is TypeProperty)
       {
-        tok = suggestionItem.Name;
-        SetRichTextFormula(tok, Property.TemplateProperty, -1);
+        newFormula = suggestionItem.Name;
+        SetRichTextFormula(newFormula, Property.TemplateProperty, -1);
       }
       else
       {
@@ -488,7 +488,7 @@ namespace uVisStudio.VisPropertyBox
         {
           if (pi.dot.next.EOF)
           {
-            som += pi.dot.val.Length;
+            cutLength += pi.dot.val.Length;
             prefix = insertDotOperator;
           }
           else
@@ -496,34 +496,34 @@ namespace uVisStudio.VisPropertyBox
         }
 
         prefix += spaceCurLa + (suggestionItem.PrefixNeeded ? suggestionItem.Prefix + suggestionItem.Name : suggestionItem.Name);
-        // som counts the trailing characters of the rebuilt chain that the suggestion replaces.
-        // Example: chain text "Foo.ba" with the cut token "ba" and no space gives som 2, so "Foo."
+        // cutLength counts the trailing characters of the rebuilt chain that the suggestion replaces.
+        // Example: chain text "Foo.ba" with the cut token "ba" and no space gives cutLength 2, so "Foo."
         // remains and "bar" is appended to give "Foo.bar".
         if (pi.la.cutToken)
-          som += pi.la.val.Length + pi.la.space.Length;
-        tok = Parser.GetFormulaFromTokens(startChainBeforeCursor);
-        var cursorpos = tok.Length;
-        if (som > 0)
-          tok = tok.Remove(tok.Length - som);
+          cutLength += pi.la.val.Length + pi.la.space.Length;
+        newFormula = Parser.GetFormulaFromTokens(startChainBeforeCursor);
+        var cursorpos = newFormula.Length;
+        if (cutLength > 0)
+          newFormula = newFormula.Remove(newFormula.Length - cutLength);
 
-        tok += prefix;
+        newFormula += prefix;
         // Caret offset for SetRichTextFormula, counted from the paragraph start plus one.
         // Continuing the example: 6 - 2 + 3 + 1 = 8, just behind "bar".
-        cursorpos = cursorpos - som + prefix.Length + 1;
+        cursorpos = cursorpos - cutLength + prefix.Length + 1;
         // The rest of the identifier after the caret is dropped so the suggestion replaces the
         // whole word. With "rX + 1" after the caret, "rX" is skipped and " + 1" is appended. Only
         // the first character must be a letter; after that, digits and '_' also count.
         if (formulaAfterCursor.Length > 0 && Char.IsLetter(formulaAfterCursor[0]))
-          westdistance = 1;
+          wordRestLength = 1;
         char ch;
-        while (westdistance > 0 && westdistance < formulaAfterCursor.Length && (Char.IsLetterOrDigit(ch = formulaAfterCursor[westdistance]) || ch == '_'))
-          westdistance++;
-        tok += formulaAfterCursor.Substring(westdistance, formulaAfterCursor.Length - westdistance).TrimEnd();
+        while (wordRestLength > 0 && wordRestLength < formulaAfterCursor.Length && (Char.IsLetterOrDigit(ch = formulaAfterCursor[wordRestLength]) || ch == '_'))
+          wordRestLength++;
+        newFormula += formulaAfterCursor.Substring(wordRestLength, formulaAfterCursor.Length - wordRestLength).TrimEnd();
         popup.IsOpen = false;
-        SetRichTextFormula(tok, Property.TemplateProperty, cursorpos);
+        SetRichTextFormula(newFormula, Property.TemplateProperty, cursorpos);
         // The popup is reopened on the new text so the next level of suggestions, such as members
         // after the inserted name, shows at once.
-        ShowPopup(tok);
+        ShowPopup(newFormula);
         formulaEditor.Focus();
       }
       return true;
