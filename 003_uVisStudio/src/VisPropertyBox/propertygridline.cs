@@ -589,7 +589,7 @@ namespace uVisStudio.VisPropertyBox
 
     private void BuildSuggestions()
     {
-      string oldInstanceValue;
+      string oldFormula;
       if (Property is TypeProperty)
       {
         if (Property.Template is FormTemplate)
@@ -621,21 +621,21 @@ namespace uVisStudio.VisPropertyBox
         ErrorLog.ClearAllErrors(Property.Template.FormTpl.Name);
 
         // in a TplPropery, Name is the property name, stored ComponentClass name in another attribute
-        oldInstanceValue = Property.TemplateProperty.Formula;
+        oldFormula = Property.TemplateProperty.Formula;
         if (VisEngine.CreateOrSetTemplateProperty(
               Property.Template, Property.TemplateProperty.Name, formulaBeforeCursor) == null) return;
         Parser p = new Parser(Property.Template,
                               new StringReader(formulaBeforeCursor), Property.TemplateProperty,
                               true);
-        TplProperty tChar = Property.TemplateProperty;
+        TplProperty tplProp = Property.TemplateProperty;
         Error error = null;
         try
         {
-          p.Formula(tChar);
+          p.Formula(tplProp);
         }
         catch (CutException) { }
         pi = Parser.pi;
-        error = ErrorLog.GetError(tChar);
+        error = ErrorLog.GetError(tplProp);
         if (error != null)
         {
           // With a parse error the path state is widened so operators and tokens after lists or
@@ -654,7 +654,7 @@ namespace uVisStudio.VisPropertyBox
         possibleEntities = VisIntelliSense.GetSuggestions(pi, Property.Template, Property.TemplateProperty, formulaBeforeCursor);
 
         // restore old value of template property => necessary if errors occured during CreateOrSetTemplateProperty or GetSuggestions
-        VisEngine.CreateOrSetTemplateProperty(Property.Template, Property.TemplateProperty.Name, oldInstanceValue);
+        VisEngine.CreateOrSetTemplateProperty(Property.Template, Property.TemplateProperty.Name, oldFormula);
 
 
         // The categories list is static and shared by every line, so its items must be cleared
@@ -748,29 +748,29 @@ namespace uVisStudio.VisPropertyBox
           cat = categories.Count;
           categories.Add(new PopupCategory(s.category.ToLower()));
         }
-        string tok = "";
-        string prefixWithoutTablePrefix = "";
+        string prefix = "";
+        string shownName = "";
         if (s.tblPrefix == null || !tablePrefixDiff)
         {
-          tok = s.prefix;
+          prefix = s.prefix;
           // When an identifier is complete and no dot has been typed, the dot operator goes into
           // the shown name instead of the prefix.
           if (pi.ident != null && !pi.ident.cutToken && pi.dot == null)
-            prefixWithoutTablePrefix = s.dotOperator;
+            shownName = s.dotOperator;
           else
-            tok += s.dotOperator;
-          prefixWithoutTablePrefix += s.name;
+            prefix += s.dotOperator;
+          shownName += s.name;
         }
         else
         {
-          tok = s.prefix + ".";
-          prefixWithoutTablePrefix = s.tblPrefix + s.dotOperator + s.name;
+          prefix = s.prefix + ".";
+          shownName = s.tblPrefix + s.dotOperator + s.name;
         }
         // Explanations starting with "(" look like parameter lists, so the full name is put in
         // front of them.
-        string displayText = s.longExplanation != null && s.longExplanation.StartsWith("(") ? prefixWithoutTablePrefix : "";
+        string displayText = s.longExplanation != null && s.longExplanation.StartsWith("(") ? shownName : "";
         NameItem nameItem = new NameItem(
-          null, s.dotOperator, tok, !noDiffInFirst, prefixWithoutTablePrefix, true, displayText + s.longExplanation, s.shortExplanation, s.position);
+          null, s.dotOperator, prefix, !noDiffInFirst, shownName, true, displayText + s.longExplanation, s.shortExplanation, s.position);
         categories[cat].nameItems.Add(nameItem);
       }
     }
