@@ -226,7 +226,7 @@ namespace uVisStudio.VisPropertyBox
       {
         var carPos = formulaEditor.CaretPosition;
         if (carPos != null)
-          cursorPos = (int)carPos.DocumentStart.GetOffsetToPosition(carPos) - 1;
+          cursorPos = carPos.DocumentStart.GetOffsetToPosition(carPos) - 1;
       }
       FlowDocument doc = new FlowDocument();
       Paragraph parag = new Paragraph();
@@ -239,11 +239,11 @@ namespace uVisStudio.VisPropertyBox
 
       Paragraph para = (Paragraph)formulaEditor.Document.Blocks.FirstBlock;
       TextPointer tp = para.ContentStart;
-      TextPointer caretpos = tp.GetPositionAtOffset((int)cursorPos);
+      TextPointer caretpos = tp.GetPositionAtOffset(cursorPos);
       // An offset beyond the new text, for example after the formula got shorter, puts the caret
       // at the end instead.
       if (caretpos != null)
-        formulaEditor.CaretPosition = tp.GetPositionAtOffset((int)cursorPos);
+        formulaEditor.CaretPosition = tp.GetPositionAtOffset(cursorPos);
       else
         formulaEditor.CaretPosition = formulaEditor.Document.ContentEnd;
     }
@@ -583,7 +583,6 @@ namespace uVisStudio.VisPropertyBox
       // end-of-formula token; such errors get no highlight and are skipped by HighlightErrors.
       if (startTP == null || endTP == null)
         return null;
-      string text = new TextRange(startTP, endTP).Text;
       return new TextRange(startTP, endTP);
     }
 
