@@ -200,7 +200,7 @@ namespace uVisStudio.VisDatamap
             StudioBase.datamap = this;
             this.MouseMove += new MouseEventHandler(CanvasMouseMove);
             this.MouseLeftButtonUp += new MouseButtonEventHandler(CanvasMouseUp);
-            OpenFileCommand.MapFileOpened += new EventHandler(RenameFileOpened);
+            OpenFileCommand.MapFileOpened += new EventHandler(MapFileOpened);
             selectedRelation = null;
             // Gives the user a final chance to save an unsaved layout when the application closes.
             this.Dispatcher.ShutdownStarted += Dispatcher_ShutdownStarted;
@@ -217,7 +217,7 @@ namespace uVisStudio.VisDatamap
         /// <summary>
         /// Eventhandler invoked by OpenFileCommand
         /// </summary>
-        private void RenameFileOpened(object sender, EventArgs e)
+        private void MapFileOpened(object sender, EventArgs e)
         {
             // Order matters: the boxes are built with default positions, drawn once so each box
             // gets its connection points, and then any saved layout overwrites positions and
@@ -253,7 +253,7 @@ namespace uVisStudio.VisDatamap
             borderDictionary.Clear();
             // Boxes indexed by table name so relations can find both ends. A duplicate table name
             // would throw in Add.
-            Dictionary<string, BoxEntity> nonditem = new Dictionary<string, BoxEntity>();
+            Dictionary<string, BoxEntity> boxesByName = new Dictionary<string, BoxEntity>();
             if (VisEngine.DataMaps[0] == null) return;
             List<string> tables = VisEngine.DataMaps[0].getTableNames();
             if (tables == null) return;
@@ -288,7 +288,7 @@ namespace uVisStudio.VisDatamap
                 // Rows are 100 units apart. Taller expanded boxes can overlap the next row until
                 // the user moves them.
                 BoxEntity b = new BoxEntity(name, primaryKey, left, 5 + top * 100, 150, height_expanded, height_collapsed, fields);
-                nonditem.Add(b.Name, b);
+                boxesByName.Add(b.Name, b);
 
                 left = left + 200;
                 if (left > max_width)
@@ -304,13 +304,13 @@ namespace uVisStudio.VisDatamap
             {
                 // Every ordered pair, including a table with itself, is checked. Only the first
                 // relationship between a pair becomes a connector.
-                BoxEntity be = nonditem[tableName];
+                BoxEntity be = boxesByName[tableName];
                 foreach (string otherTable in tables)
                 {
                     if (VisEngine.DataMaps[0].GetRelations(tableName, otherTable).Count > 0)
                     {
                         Relationship r = VisEngine.DataMaps[0].GetRelations(tableName, otherTable)[0];
-                        BoxEntity other = nonditem[otherTable];
+                        BoxEntity other = boxesByName[otherTable];
                         if (r.Cardinality == CardinalityType.onemany)
                         {
                             // The other table is the source and the current table the sink. The
