@@ -841,8 +841,7 @@ namespace uVisStudio.VisDatamap
                 relativeControlPosition = Mouse.GetPosition(border);
             }
             // Calls the BoxEntity handler, which hides/reveals fields
-            DateTime time = DateTime.Now;  
-            ((BoxEntity)((Border)sender).Tag).MouseDoubleClick(time);
+            boxEntity.MouseDoubleClick(DateTime.Now);
         }
 
 
