@@ -226,7 +226,7 @@ namespace uVisStudio.VisPropertyBox
       {
         var carPos = formulaEditor.CaretPosition;
         if (carPos != null)
-          cursorPos = (int)carPos.DocumentStart.GetOffsetToPosition(carPos) - 1;
+          cursorPos = carPos.DocumentStart.GetOffsetToPosition(carPos) - 1;
       }
       FlowDocument doc = new FlowDocument();
       Paragraph parag = new Paragraph();
@@ -239,11 +239,11 @@ namespace uVisStudio.VisPropertyBox
 
       Paragraph para = (Paragraph)formulaEditor.Document.Blocks.FirstBlock;
       TextPointer tp = para.ContentStart;
-      TextPointer caretpos = tp.GetPositionAtOffset((int)cursorPos);
+      TextPointer caretpos = tp.GetPositionAtOffset(cursorPos);
       // An offset beyond the new text, for example after the formula got shorter, puts the caret
       // at the end instead.
       if (caretpos != null)
-        formulaEditor.CaretPosition = tp.GetPositionAtOffset((int)cursorPos);
+        formulaEditor.CaretPosition = tp.GetPositionAtOffset(cursorPos);
       else
         formulaEditor.CaretPosition = formulaEditor.Document.ContentEnd;
     }
@@ -460,9 +460,9 @@ namespace uVisStudio.VisPropertyBox
 
     private bool insertSuggestion(object sender, Key e)
     {
-      int som = 0;
-      int westdistance = 0;
-      string tok = "";
+      int cutLength = 0;
+      int wordRestLength = 0;
+      string newFormula = "";
       string prefix = "";
       NameItem suggestionItem = (NameItem)autoListbox.SelectedItem;
       if (suggestionItem == null) return false;
@@ -470,8 +470,8 @@ namespace uVisStudio.VisPropertyBox
 
       if (Property is TypeProperty)
       {
-        tok = suggestionItem.Name;
-        SetRichTextFormula(tok, Property.TemplateProperty, -1);
+        newFormula = suggestionItem.Name;
+        SetRichTextFormula(newFormula, Property.TemplateProperty, -1);
       }
       else
       {
@@ -488,7 +488,7 @@ namespace uVisStudio.VisPropertyBox
         {
           if (pi.dot.next.EOF)
           {
-            som += pi.dot.val.Length;
+            cutLength += pi.dot.val.Length;
             prefix = insertDotOperator;
           }
           else
@@ -496,34 +496,34 @@ namespace uVisStudio.VisPropertyBox
         }
 
         prefix += spaceCurLa + (suggestionItem.PrefixNeeded ? suggestionItem.Prefix + suggestionItem.Name : suggestionItem.Name);
-        // som counts the trailing characters of the rebuilt chain that the suggestion replaces.
-        // Example: chain text "Foo.ba" with the cut token "ba" and no space gives som 2, so "Foo."
+        // cutLength counts the trailing characters of the rebuilt chain that the suggestion replaces.
+        // Example: chain text "Foo.ba" with the cut token "ba" and no space gives cutLength 2, so "Foo."
         // remains and "bar" is appended to give "Foo.bar".
         if (pi.la.cutToken)
-          som += pi.la.val.Length + pi.la.space.Length;
-        tok = Parser.GetFormulaFromTokens(startChainBeforeCursor);
-        var cursorpos = tok.Length;
-        if (som > 0)
-          tok = tok.Remove(tok.Length - som);
+          cutLength += pi.la.val.Length + pi.la.space.Length;
+        newFormula = Parser.GetFormulaFromTokens(startChainBeforeCursor);
+        var cursorpos = newFormula.Length;
+        if (cutLength > 0)
+          newFormula = newFormula.Remove(newFormula.Length - cutLength);
 
-        tok += prefix;
+        newFormula += prefix;
         // Caret offset for SetRichTextFormula, counted from the paragraph start plus one.
         // Continuing the example: 6 - 2 + 3 + 1 = 8, just behind "bar".
-        cursorpos = cursorpos - som + prefix.Length + 1;
+        cursorpos = cursorpos - cutLength + prefix.Length + 1;
         // The rest of the identifier after the caret is dropped so the suggestion replaces the
         // whole word. With "rX + 1" after the caret, "rX" is skipped and " + 1" is appended. Only
         // the first character must be a letter; after that, digits and '_' also count.
         if (formulaAfterCursor.Length > 0 && Char.IsLetter(formulaAfterCursor[0]))
-          westdistance = 1;
+          wordRestLength = 1;
         char ch;
-        while (westdistance > 0 && westdistance < formulaAfterCursor.Length && (Char.IsLetterOrDigit(ch = formulaAfterCursor[westdistance]) || ch == '_'))
-          westdistance++;
-        tok += formulaAfterCursor.Substring(westdistance, formulaAfterCursor.Length - westdistance).TrimEnd();
+        while (wordRestLength > 0 && wordRestLength < formulaAfterCursor.Length && (Char.IsLetterOrDigit(ch = formulaAfterCursor[wordRestLength]) || ch == '_'))
+          wordRestLength++;
+        newFormula += formulaAfterCursor.Substring(wordRestLength, formulaAfterCursor.Length - wordRestLength).TrimEnd();
         popup.IsOpen = false;
-        SetRichTextFormula(tok, Property.TemplateProperty, cursorpos);
+        SetRichTextFormula(newFormula, Property.TemplateProperty, cursorpos);
         // The popup is reopened on the new text so the next level of suggestions, such as members
         // after the inserted name, shows at once.
-        ShowPopup(tok);
+        ShowPopup(newFormula);
         formulaEditor.Focus();
       }
       return true;
@@ -583,13 +583,12 @@ namespace uVisStudio.VisPropertyBox
       // end-of-formula token; such errors get no highlight and are skipped by HighlightErrors.
       if (startTP == null || endTP == null)
         return null;
-      string text = new TextRange(startTP, endTP).Text;
       return new TextRange(startTP, endTP);
     }
 
     private void BuildSuggestions()
     {
-      string oldInstanceValue;
+      string oldFormula;
       if (Property is TypeProperty)
       {
         if (Property.Template is FormTemplate)
@@ -621,21 +620,21 @@ namespace uVisStudio.VisPropertyBox
         ErrorLog.ClearAllErrors(Property.Template.FormTpl.Name);
 
         // in a TplPropery, Name is the property name, stored ComponentClass name in another attribute
-        oldInstanceValue = Property.TemplateProperty.Formula;
+        oldFormula = Property.TemplateProperty.Formula;
         if (VisEngine.CreateOrSetTemplateProperty(
               Property.Template, Property.TemplateProperty.Name, formulaBeforeCursor) == null) return;
         Parser p = new Parser(Property.Template,
                               new StringReader(formulaBeforeCursor), Property.TemplateProperty,
                               true);
-        TplProperty tChar = Property.TemplateProperty;
+        TplProperty tplProp = Property.TemplateProperty;
         Error error = null;
         try
         {
-          p.Formula(tChar);
+          p.Formula(tplProp);
         }
         catch (CutException) { }
         pi = Parser.pi;
-        error = ErrorLog.GetError(tChar);
+        error = ErrorLog.GetError(tplProp);
         if (error != null)
         {
           // With a parse error the path state is widened so operators and tokens after lists or
@@ -654,7 +653,7 @@ namespace uVisStudio.VisPropertyBox
         possibleEntities = VisIntelliSense.GetSuggestions(pi, Property.Template, Property.TemplateProperty, formulaBeforeCursor);
 
         // restore old value of template property => necessary if errors occured during CreateOrSetTemplateProperty or GetSuggestions
-        VisEngine.CreateOrSetTemplateProperty(Property.Template, Property.TemplateProperty.Name, oldInstanceValue);
+        VisEngine.CreateOrSetTemplateProperty(Property.Template, Property.TemplateProperty.Name, oldFormula);
 
 
         // The categories list is static and shared by every line, so its items must be cleared
@@ -748,29 +747,29 @@ namespace uVisStudio.VisPropertyBox
           cat = categories.Count;
           categories.Add(new PopupCategory(s.category.ToLower()));
         }
-        string tok = "";
-        string prefixWithoutTablePrefix = "";
+        string prefix = "";
+        string shownName = "";
         if (s.tblPrefix == null || !tablePrefixDiff)
         {
-          tok = s.prefix;
+          prefix = s.prefix;
           // When an identifier is complete and no dot has been typed, the dot operator goes into
           // the shown name instead of the prefix.
           if (pi.ident != null && !pi.ident.cutToken && pi.dot == null)
-            prefixWithoutTablePrefix = s.dotOperator;
+            shownName = s.dotOperator;
           else
-            tok += s.dotOperator;
-          prefixWithoutTablePrefix += s.name;
+            prefix += s.dotOperator;
+          shownName += s.name;
         }
         else
         {
-          tok = s.prefix + ".";
-          prefixWithoutTablePrefix = s.tblPrefix + s.dotOperator + s.name;
+          prefix = s.prefix + ".";
+          shownName = s.tblPrefix + s.dotOperator + s.name;
         }
         // Explanations starting with "(" look like parameter lists, so the full name is put in
         // front of them.
-        string displayText = s.longExplanation != null && s.longExplanation.StartsWith("(") ? prefixWithoutTablePrefix : "";
+        string displayText = s.longExplanation != null && s.longExplanation.StartsWith("(") ? shownName : "";
         NameItem nameItem = new NameItem(
-          null, s.dotOperator, tok, !noDiffInFirst, prefixWithoutTablePrefix, true, displayText + s.longExplanation, s.shortExplanation, s.position);
+          null, s.dotOperator, prefix, !noDiffInFirst, shownName, true, displayText + s.longExplanation, s.shortExplanation, s.position);
         categories[cat].nameItems.Add(nameItem);
       }
     }
