@@ -27,7 +27,7 @@ namespace VisTool
 			// DATA_TYPE must be present and numeric; a null or non-numeric value makes int.Parse
 			// throw.
 			int columnType = int.Parse(schema["DATA_TYPE"]?.ToString() ?? "");
-			ColumnType = (OleDbType)table.map.getOleDb(columnType);
+			ColumnType = table.map.getOleDb(columnType);
 		}
 
 		public String ReadableType

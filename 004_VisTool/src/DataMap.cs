@@ -25,13 +25,11 @@ namespace VisTool
 		private Array typeArray = Enum.GetValues(typeof(OleDbType));
 		public Dictionary<string, Dictionary<string, string>> TableRelationDict = new Dictionary<string, Dictionary<string, string>>();
 
-		public Object getOleDb(int value)
+		public OleDbType getOleDb(int value)
 		{
-			OleDbType o;
 			// Casts the provider's DATA_TYPE code straight to OleDbType, so an unknown code
 			// becomes an unnamed enum value.
-			o = (OleDbType)value;
-			return o;
+			return (OleDbType)value;
 		}
 
 		public string ConnectionString
@@ -52,7 +50,7 @@ namespace VisTool
 					{
 						string dataPath = VisEngine.ApplicationDirectory + mdbName + ".mdb";
 						if (File.Exists(dataPath))
-							_connectionString = (_connectionString).Replace(mdbName + ".mdb", dataPath);
+							_connectionString = _connectionString.Replace(mdbName + ".mdb", dataPath);
 					}
 				}
 

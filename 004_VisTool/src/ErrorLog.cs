@@ -78,8 +78,7 @@ namespace VisTool
                     if (te.t == t && te.error.ErrorMessage == errorMessage) return;
                 addTokenError = true;
                 tokstring = t.val;
-                Token cTk = tplProp.startChain;
-                ComputeTokenPosition(t, cTk, ref line, ref col, ref pos);
+                ComputeTokenPosition(t, tplProp.startChain, ref line, ref col, ref pos);
            }
 
             VisEngine.ErrorCount++;

@@ -104,8 +104,7 @@ namespace VisTool
             Token = true;
             tokenName = t.val;
 
-            var tokenStart = tplProp.startChain;
-            ComputeTokenPosition(t, tokenStart, ref line, ref col, ref pos);
+            ComputeTokenPosition(t, tplProp.startChain, ref line, ref col, ref pos);
          }
 
          VisEngine.ErrorCount++;

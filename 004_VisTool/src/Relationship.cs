@@ -30,8 +30,6 @@ namespace VisTool
 			this.Cardinality = cardinality;
 			this.JoinSnippet = joinSnippet;
 
-			this.JoinSnippet = joinSnippet;
-
 			// Both tables must already be in the map, because getTable throws otherwise. The
 			// relationship registers itself on the source table.
 			this.FromTable = map.getTable(fromTableName);

@@ -31,8 +31,7 @@ namespace VisTool
         {
             // The lookup is case-insensitive over public static fields only, so properties such as
             // Zoom2 are not found. Null means no such variable.
-            FieldInfo fi = typeof(SystemItems).GetField(varName, BindingFlags.Static | BindingFlags.Public | BindingFlags.IgnoreCase);
-            return fi;
+            return typeof(SystemItems).GetField(varName, BindingFlags.Static | BindingFlags.Public | BindingFlags.IgnoreCase);
         }
 
         /// <summary> The current zoom factor. A negative zoom factor is reset to 1. The zoom factor expands or shrinks other controls and their spacing. </summary>
@@ -241,7 +240,7 @@ namespace VisTool
                 // Example: 1900-01-01 12:00 gives 2.5.
                 return (((DateTime)s - new DateTime(1899, 12, 30, 0, 0, 0)).TotalDays);
             }
-            else return (double?)Convert.ToDouble(s);
+            else return Convert.ToDouble(s);
         }
 
         [VisSystemAtt(VisSystemAtt.ItemType.SystemMethod, SQL = true, LongHelp = "(s) Convert x (string or number), to DateTime.",
@@ -1048,8 +1047,7 @@ ShortHelp = "(n) A string with the octal value of n.", Position = 141)]
             FormTemplate ft = t.FormTpl;
             // Dirty means at least one template is registered in the form. A created row alone
             // registers nothing.
-            bool ans = ft.DirtyDataTemplates.Count > 0;
-            return ans;
+            return ft.DirtyDataTemplates.Count > 0;
         }
 
         [VisSystemAtt(VisSystemAtt.ItemType.Statement, ShortHelp = "(c) Cancel the changes in c's rows that have not yet been committed to the database.\nIf c is a Form, cancel changes in all its templates.", Position = -11)]

@@ -161,7 +161,7 @@ namespace VisTool
 			if (row != null && Keys != null && Keys.Count > 0)
 			{
 				string deleteCMD;
-				deleteCMD = deleteCMD = "DELETE FROM " + Name + " ";
+				deleteCMD = "DELETE FROM " + Name + " ";
 				string whereClause = " WHERE ";
 				List<object> parameters = new List<object>();
 				int i = 0;
