@@ -84,11 +84,11 @@ namespace VisTool
             VisEngine.ErrorCount++;
             // The counter rises even after the cap. The 51st error is replaced by a single stop
             // notice, and every later one returns without being recorded.
-            if (VisEngine.ErrorCount > 50)
+            if (VisEngine.ErrorCount > VisEngine.MaxErrors)
             {
                 if (VisEngine.MaxErrorReported) return;
                 VisEngine.MaxErrorReported = true;
-                errorMessage = "Reported more than " + 50.ToString() + " errors. Stopped reporting.";
+                errorMessage = "Reported more than " + VisEngine.MaxErrors.ToString() + " errors. Stopped reporting.";
             }
             Error er = new Error(mode, priority, formName, templateName, propertyName, errorMessage, tpl, tplProp, t, Index);
             Errors.Add(er);

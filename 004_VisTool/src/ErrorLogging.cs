@@ -110,11 +110,11 @@ namespace VisTool
          VisEngine.ErrorCount++;
          // Past 50 errors, one entry with a notice replaces the message, and later calls return
          // early until a Clear method resets MaxErrorReported.
-         if (VisEngine.ErrorCount > 50)
+         if (VisEngine.ErrorCount > VisEngine.MaxErrors)
          {
             if (VisEngine.MaxErrorReported) return;
             VisEngine.MaxErrorReported = true;
-            errorMessage = "Reported more than " + 50 + " errors. Stopped reporting.";
+            errorMessage = "Reported more than " + VisEngine.MaxErrors + " errors. Stopped reporting.";
          }
 
          Error newErr = new Error(mode, priority, frmName, tplName, propName, errorMessage, tpl, tplProp, t, Index);
