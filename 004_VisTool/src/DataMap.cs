@@ -43,9 +43,9 @@ namespace VisTool
 				_connectionString = value;
 				// A bare "Data Source=name.mdb" that is not an existing file is resolved against
 				// the application directory; loadSchema runs on every assignment.
-				if (regexRows.IsMatch(value))
+				if (regexMdbName.IsMatch(value))
 				{
-					string mdbName = regexRows.Match(value).Groups["matched"].Value;
+					string mdbName = regexMdbName.Match(value).Groups["matched"].Value;
 					if (!String.IsNullOrEmpty(mdbName) && !File.Exists(mdbName)) // if this isn't an absolute path
 					{
 						string dataPath = VisEngine.ApplicationDirectory + mdbName + ".mdb";
@@ -62,7 +62,7 @@ namespace VisTool
 		/// Captures only a simple name made of word characters before ".mdb"; paths with slashes or
 		/// dots do not match.
 		/// </summary>
-		private static Regex regexRows =
+		private static Regex regexMdbName =
 			new Regex("Data\\s+Source\\s*=\\s*(?<matched>[_\\w\\d]+)\\.mdb",
 			RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
@@ -374,16 +374,16 @@ namespace VisTool
 
 		public Dictionary<string, List<string>> getColumnNames()
 		{
-			Dictionary<string, List<string>> column = null;
+			Dictionary<string, List<string>> columnNames = null;
 			if (tables != null)
 			{
-				column = new Dictionary<string, List<string>>();
+				columnNames = new Dictionary<string, List<string>>();
 				foreach (Table table in tables.Values)
 					if (table.getColumns() != null)
-						column.Add(table.Name, table.getColumns());
+						columnNames.Add(table.Name, table.getColumns());
 			}
 
-			return column;
+			return columnNames;
 		}
 
 		/// <summary>
