@@ -61,8 +61,8 @@ public class TplProperty
 public class TplPropValue:TplProperty
 	{
 	public ValueInfo PropInfo;
-	public TplPropValue(Template tpl,string name,Type propValueType,PropertyKind propType):
-	  base(tpl,name,propValueType,propType)
+	public TplPropValue(Template tpl,string name,Type propValueType,PropertyKind propKind):
+	  base(tpl,name,propValueType,propKind)
 		{
 		}
 	public virtual void SetValue(VisComponent ctrl,object o,CmpProp prop)
@@ -81,8 +81,8 @@ public class TplPropValue:TplProperty
 
 public class TplPropDesigner:TplProperty
 	{
-	public TplPropDesigner(Template tpl,string name,Type propValueType,PropertyKind propType):
-	  base(tpl,name,propValueType,propType)
+	public TplPropDesigner(Template tpl,string name,Type propValueType,PropertyKind propKind):
+	  base(tpl,name,propValueType,propKind)
 		{
 		}
 	public object EvalAndSet(VisComponent ctrl)
