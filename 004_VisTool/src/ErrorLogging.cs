@@ -81,7 +81,7 @@ namespace VisTool
       static public void Log(ErrorMode mode, Priority priority, Template tpl,
                              TplProperty tplProp, String errorMessage, Token t, int Index)
       {
-         bool Token = false;
+         bool addTokenError = false;
          String frmName = "Frm?", tplName = "Template?", propName = "Property?", tokenName = "Token?";
          int line = 1, col = 1, pos = 0;
 
@@ -101,7 +101,7 @@ namespace VisTool
             // ErrorCount is raised, so repeats are not counted.
             foreach (TokenError te in tplProp.tokenErrors)
                if (te.t == t && te.error.ErrorMessage == errorMessage) return; // no need for duplicate message
-            Token = true;
+            addTokenError = true;
             tokenName = t.val;
 
             ComputeTokenPosition(t, tplProp.startChain, ref line, ref col, ref pos);
@@ -120,7 +120,7 @@ namespace VisTool
          Error newErr = new Error(mode, priority, frmName, tplName, propName, errorMessage, tpl, tplProp, t, Index);
          Errors.Add(newErr);
          // This token link is what the duplicate check above and ClearRuntimeErrors work through.
-         if (Token) tplProp.tokenErrors.Add(new TokenError(newErr, t));
+         if (addTokenError) tplProp.tokenErrors.Add(new TokenError(newErr, t));
 
          // The index appears in brackets only for runtime errors with Index 0 or above.
          String title = frmName + "." + tplName + ((ErrorMode.RunTime == mode && Index >= 0) ? "[" + Index + "]" : "") + "! " + propName +
