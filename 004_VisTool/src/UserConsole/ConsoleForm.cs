@@ -91,12 +91,12 @@ namespace VisTool.UserConsole
             Registry.SetValue(GlobalRegistry, RegistryGlobalArgs, WriteGlobalArg(args));
 
 
-            bool result;
-            // The named event is shared by every launch in the user session; result is false when
+            bool createdNew;
+            // The named event is shared by every launch in the user session; createdNew is false when
             // it already exists, meaning another copy is running. AutoReset lets each Set wake
             // exactly one wait in the running copy.
-            ProgramStarted = new EventWaitHandle(false, EventResetMode.AutoReset, "VisToolStartEvent", out result);
-            if (!result)
+            ProgramStarted = new EventWaitHandle(false, EventResetMode.AutoReset, "VisToolStartEvent", out createdNew);
+            if (!createdNew)
             {
                 // Wakes the running copy, which re-reads the arguments this launch just wrote to
                 // the registry and reloads the map. The write must come before this Set.
@@ -233,11 +233,11 @@ namespace VisTool.UserConsole
             hotKeyRefresh = new SystemHotKey();
             hotKeyClose = new SystemHotKey();
 
-            hotKeyRefresh.OnHotkey += delegate(int inc)
+            hotKeyRefresh.OnHotkey += delegate(int hotKeyID)
                 {
                     btnRefresh_Click(null, null);
                 };
-            hotKeyClose.OnHotkey += delegate(int inc)
+            hotKeyClose.OnHotkey += delegate(int hotKeyID)
                 {
                     Close();
                 };
