@@ -25,13 +25,11 @@ namespace VisTool
 		private Array typeArray = Enum.GetValues(typeof(OleDbType));
 		public Dictionary<string, Dictionary<string, string>> TableRelationDict = new Dictionary<string, Dictionary<string, string>>();
 
-		public Object getOleDb(int value)
+		public OleDbType getOleDb(int value)
 		{
-			OleDbType o;
 			// Casts the provider's DATA_TYPE code straight to OleDbType, so an unknown code
 			// becomes an unnamed enum value.
-			o = (OleDbType)value;
-			return o;
+			return (OleDbType)value;
 		}
 
 		public string ConnectionString
@@ -45,14 +43,14 @@ namespace VisTool
 				_connectionString = value;
 				// A bare "Data Source=name.mdb" that is not an existing file is resolved against
 				// the application directory; loadSchema runs on every assignment.
-				if (regexRows.IsMatch(value))
+				if (regexMdbName.IsMatch(value))
 				{
-					string mdbName = regexRows.Match(value).Groups["matched"].Value;
+					string mdbName = regexMdbName.Match(value).Groups["matched"].Value;
 					if (!String.IsNullOrEmpty(mdbName) && !File.Exists(mdbName)) // if this isn't an absolute path
 					{
 						string dataPath = VisEngine.ApplicationDirectory + mdbName + ".mdb";
 						if (File.Exists(dataPath))
-							_connectionString = (_connectionString).Replace(mdbName + ".mdb", dataPath);
+							_connectionString = _connectionString.Replace(mdbName + ".mdb", dataPath);
 					}
 				}
 
@@ -64,7 +62,7 @@ namespace VisTool
 		/// Captures only a simple name made of word characters before ".mdb"; paths with slashes or
 		/// dots do not match.
 		/// </summary>
-		private static Regex regexRows =
+		private static Regex regexMdbName =
 			new Regex("Data\\s+Source\\s*=\\s*(?<matched>[_\\w\\d]+)\\.mdb",
 			RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
@@ -376,16 +374,16 @@ namespace VisTool
 
 		public Dictionary<string, List<string>> getColumnNames()
 		{
-			Dictionary<string, List<string>> column = null;
+			Dictionary<string, List<string>> columnNames = null;
 			if (tables != null)
 			{
-				column = new Dictionary<string, List<string>>();
+				columnNames = new Dictionary<string, List<string>>();
 				foreach (Table table in tables.Values)
 					if (table.getColumns() != null)
-						column.Add(table.Name, table.getColumns());
+						columnNames.Add(table.Name, table.getColumns());
 			}
 
-			return column;
+			return columnNames;
 		}
 
 		/// <summary>

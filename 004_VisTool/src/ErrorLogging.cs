@@ -81,7 +81,7 @@ namespace VisTool
       static public void Log(ErrorMode mode, Priority priority, Template tpl,
                              TplProperty tplProp, String errorMessage, Token t, int Index)
       {
-         bool Token = false;
+         bool addTokenError = false;
          String frmName = "Frm?", tplName = "Template?", propName = "Property?", tokenName = "Token?";
          int line = 1, col = 1, pos = 0;
 
@@ -101,27 +101,26 @@ namespace VisTool
             // ErrorCount is raised, so repeats are not counted.
             foreach (TokenError te in tplProp.tokenErrors)
                if (te.t == t && te.error.ErrorMessage == errorMessage) return; // no need for duplicate message
-            Token = true;
+            addTokenError = true;
             tokenName = t.val;
 
-            var tokenStart = tplProp.startChain;
-            ComputeTokenPosition(t, tokenStart, ref line, ref col, ref pos);
+            ComputeTokenPosition(t, tplProp.startChain, ref line, ref col, ref pos);
          }
 
          VisEngine.ErrorCount++;
          // Past 50 errors, one entry with a notice replaces the message, and later calls return
          // early until a Clear method resets MaxErrorReported.
-         if (VisEngine.ErrorCount > 50)
+         if (VisEngine.ErrorCount > VisEngine.MaxErrors)
          {
             if (VisEngine.MaxErrorReported) return;
             VisEngine.MaxErrorReported = true;
-            errorMessage = "Reported more than " + 50 + " errors. Stopped reporting.";
+            errorMessage = "Reported more than " + VisEngine.MaxErrors + " errors. Stopped reporting.";
          }
 
          Error newErr = new Error(mode, priority, frmName, tplName, propName, errorMessage, tpl, tplProp, t, Index);
          Errors.Add(newErr);
          // This token link is what the duplicate check above and ClearRuntimeErrors work through.
-         if (Token) tplProp.tokenErrors.Add(new TokenError(newErr, t));
+         if (addTokenError) tplProp.tokenErrors.Add(new TokenError(newErr, t));
 
          // The index appears in brackets only for runtime errors with Index 0 or above.
          String title = frmName + "." + tplName + ((ErrorMode.RunTime == mode && Index >= 0) ? "[" + Index + "]" : "") + "! " + propName +
