@@ -86,7 +86,7 @@ namespace uVisStudio
             else
             {
                 //create a user controll
-                FormTemplate tplForm = ((VisComponent)container).tpl.FormTpl;
+                FormTemplate tplForm = container.tpl.FormTpl;
 
                 //generate a template name for the new component
                 string newCmpName = uVisStudio.VisDesigner.HookState.CreateTemplateName(tplForm, (componentInfo.Type.Name));
@@ -109,7 +109,7 @@ namespace uVisStudio
                     if (Att.DefaultFormula == null || Att.ReadOnly)
                         continue;
 
-                    string valueFormula = Att.DefaultFormula.ToString();
+                    string valueFormula = Att.DefaultFormula;
                     if (String.IsNullOrEmpty(valueFormula))
                         continue;
 
@@ -118,7 +118,7 @@ namespace uVisStudio
 
                 //Set position and size
                 //--------------------------------------------------------
-                System.Windows.Forms.ScrollableControl ctrl = ((VisComponent)container).GuiInstance as System.Windows.Forms.ScrollableControl;
+                System.Windows.Forms.ScrollableControl ctrl = container.GuiInstance as System.Windows.Forms.ScrollableControl;
                 // The drawn point is relative to the visible area, so the scroll offsets are added
                 // to get the position in the scrolled content.
                 VisComponent.SetTopFormula(componentInfo, tpl, tpl, VisComponent.LogS(relativePoint.Y + ctrl.VerticalScroll.Value), 0);
@@ -329,7 +329,7 @@ namespace uVisStudio
             // Only the first copy that has an instance is selected; the rest are left unselected.
             for (int i = 0; i < newTransactions.Count; i++)
             {
-                Template tpl = (Template)newTransactions[i].tpl;
+                Template tpl = newTransactions[i].tpl;
                 if (tpl.RowBundle.Instances.Count < 1)
                     continue;
 

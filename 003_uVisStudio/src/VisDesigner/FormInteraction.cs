@@ -57,7 +57,7 @@ namespace uVisStudio.VisDesigner
         private void FormsClosing(object sender, FormClosingEventArgs e)
         {
             Form form = ((Form)sender);
-            FormTemplate template = ((VisComponent)((VisForm)form.Tag)).tpl.FormTpl;
+            FormTemplate template = ((VisForm)form.Tag).tpl.FormTpl;
             
             // If any selection sits on the closing form, all selections are cleared, not only that
             // form's; the loop stops at the first match because the collection is changed.
@@ -98,7 +98,7 @@ namespace uVisStudio.VisDesigner
             if (container != null)
             {
                 // use this system method to calcluate coordinates
-                Point c = ((VisComponent)container).GuiInstance.PointToClient(p);
+                Point c = container.GuiInstance.PointToClient(p);
 
                 // Notify controller of dropped VisComponent
                 controller.TemplateDropped(data, container, c);

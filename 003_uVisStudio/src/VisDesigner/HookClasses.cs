@@ -662,7 +662,7 @@ namespace uVisStudio.VisDesigner
             oldFormulas = new String[n];
             for (int i = 0; i < n; i++)
             {
-                oldFormulas[i] = ((VisTool.TplProperty)tpl.valPropArray[i]).Formula;
+                oldFormulas[i] = tpl.valPropArray[i].Formula;
             }
         }
     }
@@ -695,7 +695,7 @@ namespace uVisStudio.VisDesigner
             oldFormulas = new String[n];
             for (int i = 0; i < n; i++)
             {
-                oldFormulas[i] = ((VisTool.TplProperty)tpl.valPropArray[i]).Formula;
+                oldFormulas[i] = tpl.valPropArray[i].Formula;
             }
         }
     }

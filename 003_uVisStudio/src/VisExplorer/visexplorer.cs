@@ -271,8 +271,8 @@ namespace uVisStudio.VisExplorer
             System.Windows.Forms.Screen screen = System.Windows.Forms.Screen.PrimaryScreen;
             int screenHeight = screen.Bounds.Height;
             int screenWidth = screen.Bounds.Width;
-            renameDialog.Left = ((double)screenWidth - renameDialog.Width) / 2;
-            renameDialog.Top = ((double)screenHeight - renameDialog.Height) / 2;
+            renameDialog.Left = (screenWidth - renameDialog.Width) / 2;
+            renameDialog.Top = (screenHeight - renameDialog.Height) / 2;
 
             renameDialog.ResizeMode = ResizeMode.NoResize;
 
