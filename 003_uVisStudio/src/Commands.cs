@@ -226,8 +226,7 @@ namespace uVisStudio
             }
             
             // Assumes a non-empty list; an empty list throws here after the loop does nothing.
-            Template _tpl = templates[0];
-            UndoManager.Refresh(_tpl);
+            UndoManager.Refresh(templates[0]);
             VisPropertyBox.PropertyBoxManager.UpdateAllGrids(true);
             StudioBase.Explorer.UpdateExplorer();
             return true;

@@ -66,9 +66,7 @@ namespace uVisStudio
         public static Form FindForm(this VisComponent cmp)
         {
             VisForm vForm = cmp.Form();
-            object guiInstance = vForm.GuiInstance;
-            Form form = guiInstance as Form;
-            return form;
+            return vForm.GuiInstance as Form;
         }
 
         /// <summary>

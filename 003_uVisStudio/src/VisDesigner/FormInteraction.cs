@@ -142,11 +142,8 @@ namespace uVisStudio.VisDesigner
             // Get category at 0 because it only has the main category
             Category category = propertyGrid.Categories[0]; // The category MainVisForm. Only one category
 
-            PropertyGridLine line;
-
-            foreach (PropertyGridLine kvp in category.Properties)
+            foreach (PropertyGridLine line in category.Properties)
             {
-                line = kvp;
                 if (line.Property.TemplateProperty.Name == "Top") // Check in the dictionary if the name is "Top"
                     line.instanceValue.Text = form.Top.ToString(); // Put the value in the textbox
                 if (line.Property.TemplateProperty.Name == "Left") // Check in the dictionary if the name is "Left"

@@ -41,8 +41,7 @@ namespace uVisStudio.VisExplorer
 
             // The text before "|" is shown to the user; the patterns after it are separated by
             // semicolons. Both extensions appear in one entry.
-            string filter = "All(*.vism; *.vis)| *.vism; *.vis";
-            openFileDialog.Filter = filter;
+            openFileDialog.Filter = "All(*.vism; *.vis)| *.vism; *.vis";
 
             // Restores the process's current directory after the dialog closes.
             openFileDialog.RestoreDirectory = true;

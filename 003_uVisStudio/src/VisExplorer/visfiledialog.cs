@@ -25,8 +25,7 @@ namespace uVisStudio.VisExplorer
             // Only OK updates the directory box; cancelling leaves it as it was.
             if (diagDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                string dir = diagDialog.SelectedPath;
-                directoryTextBox.Text = dir;
+                directoryTextBox.Text = diagDialog.SelectedPath;
             }
         }
 
