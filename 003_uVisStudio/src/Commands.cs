@@ -81,7 +81,7 @@ namespace uVisStudio
                 //Opens the written file with uVis, so it will internally know about it.
                 tpl = VisEngine.OpenForm(newFrmName, null, out tplCount);
                 //Get the GUI instance from the uVis window template, so you can execute functions on it in uVisStudio, for example "Show"
-                System.Windows.Forms.Form template = tpl.RowBundle.Instances[0].cmp.GuiInstance as System.Windows.Forms.Form;
+                System.Windows.Forms.Form form = tpl.RowBundle.Instances[0].cmp.GuiInstance as System.Windows.Forms.Form;
             }
             else
             {
@@ -820,17 +820,17 @@ namespace uVisStudio
             if (template == null)
                 return false;
 
-            PropInfo tplInfo;
-            tplProp = TplProperty.GetTemplateProperty(template, newName, out tplInfo);
+            PropInfo propInfo;
+            tplProp = TplProperty.GetTemplateProperty(template, newName, out propInfo);
 
             return ChangeName(tplProp, newName, oldName);
         }
 
-        private bool ChangeName(TplProperty property, string key, string value)
+        private bool ChangeName(TplProperty property, string oldName, string newName)
         {
             Template tpl = property.tpl;
 
-            if( VisEngine.RenameTemplateProperty(tpl, property, value))
+            if( VisEngine.RenameTemplateProperty(tpl, property, newName))
             {
                 UndoManager.Refresh(tpl);
                 VisPropertyBox.PropertyBoxManager.UpdateAllGrids(true);
@@ -913,12 +913,12 @@ namespace uVisStudio
     public class ChangeTemplateTypeCommand : ICommand
     {
         private Template template;
-        private string oldValue;
+        private string oldType;
         private string newType;
-        public ChangeTemplateTypeCommand(Template property, string oldType, string newType)
+        public ChangeTemplateTypeCommand(Template template, string oldType, string newType)
         {
-            this.template = property;
-            this.oldValue = oldType;
+            this.template = template;
+            this.oldType = oldType;
             this.newType = newType;
         }
 
@@ -936,7 +936,7 @@ namespace uVisStudio
             template = template.LookUp();
             if (template == null)
                 return false;
-            return ChangeTemplateType(template, oldValue);
+            return ChangeTemplateType(template, oldType);
         }
 
         private bool ChangeTemplateType(Template template, string value)
@@ -1061,9 +1061,9 @@ namespace uVisStudio
             // frm1 and the copy is frm1_copy.vis.
             name = name.Remove(name.Length - 4);
 
-            string next = name + "_copy.vis";
+            string copyName = name + "_copy.vis";
 
-            newFile = VisEngine.ApplicationDirectory + "\\" + next;
+            newFile = VisEngine.ApplicationDirectory + "\\" + copyName;
 
             // Throws if a copy with that name already exists in the application directory.
             System.IO.File.Copy(file, newFile);
