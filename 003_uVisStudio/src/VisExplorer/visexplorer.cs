@@ -50,8 +50,8 @@ namespace uVisStudio.VisExplorer
             treeView.NodeMouseDoubleClick += FileViewNodeMouseDoubleClick;
             treeView.NodeMouseDoubleClick += TemplateViewNodeMouseDoubleClick;
             // KeyPress is used, not KeyDown, so Enter arrives as the character '\r'.
-            treeView.KeyPress += FileViewKeyDown;
-            treeView.KeyPress += TemplateViewKeyDown;
+            treeView.KeyPress += FileViewKeyPress;
+            treeView.KeyPress += TemplateViewKeyPress;
 
             contextMenu = new System.Windows.Forms.ContextMenu();
             contextMenu.Popup += ContextMenuPopup;
@@ -204,7 +204,7 @@ namespace uVisStudio.VisExplorer
             contextMenu.MenuItems.Add(deleteItem);
         }
 
-        private void FileViewKeyDown(object sender, System.Windows.Forms.KeyPressEventArgs e)
+        private void FileViewKeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
         {
             if (e.KeyChar == '\r')
             {
@@ -219,7 +219,7 @@ namespace uVisStudio.VisExplorer
             }
         }
 
-        private void TemplateViewKeyDown(object sender, System.Windows.Forms.KeyPressEventArgs e)
+        private void TemplateViewKeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
         {
             if (e.KeyChar == '\r')
             {
