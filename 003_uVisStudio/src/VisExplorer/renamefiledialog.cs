@@ -42,15 +42,15 @@ namespace uVisStudio.VisExplorer
         private void Rename()
         {
             int count = 0;
-            VisTool.FormTemplate formtmp = null;
-            string form = null;
+            VisTool.FormTemplate formTemplate = null;
+            string formName = null;
             // A form's name is the file name without its four-character ".vis" suffix: "Main.vis"
             // gives "Main". A template found for that name means the form is open and cannot be
             // renamed here.
             if (fileNameWithExtension.EndsWith(".vis", StringComparison.InvariantCultureIgnoreCase))
             {
-                form = fileNameWithExtension.Remove(fileNameWithExtension.Length - 4);
-                formtmp = VisTool.VisEngine.GetFormTemplate(form, ref count);
+                formName = fileNameWithExtension.Remove(fileNameWithExtension.Length - 4);
+                formTemplate = VisTool.VisEngine.GetFormTemplate(formName, ref count);
             }
             string newFileName = textBox.Text.Trim();
             // This comparison is exact and case-sensitive, so "main.vis" against "Main.vis" counts
@@ -58,7 +58,7 @@ namespace uVisStudio.VisExplorer
             if (fileNameWithExtension == newFileName)
                 return;
 
-            if (formtmp != null)
+            if (formTemplate != null)
                 MessageBox.Show("Cannot rename the form here while it is open.\r\nEdit the form name in the property grid.");
             else
             {
@@ -66,13 +66,13 @@ namespace uVisStudio.VisExplorer
                 // Order .vis" becomes "Order.vis".
                 if (newFileName.EndsWith(".vis", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    string form1 = newFileName.Remove(newFileName.Length - 4).Trim();
-                    if (!VisTool.Parser.IsIdent(form1))
+                    string newFormName = newFileName.Remove(newFileName.Length - 4).Trim();
+                    if (!VisTool.Parser.IsIdent(newFormName))
                     {
-                        MessageBox.Show(form1 + " is not an identifier");
+                        MessageBox.Show(newFormName + " is not an identifier");
                         return;
                     }
-                    newFileName = form1 + ".vis";
+                    newFileName = newFormName + ".vis";
                 }
                 controller.RenameFile(fileNameWithExtension, newFileName);
             }
