@@ -114,9 +114,9 @@ namespace uVisStudio
         {
             // Only one template per form name is saved; copy starts at 0 and is passed by ref to
             // GetFormTemplate.
-            foreach (KeyValuePair<string, List<FormTemplate>> pare in VisEngine.Forms)
+            foreach (KeyValuePair<string, List<FormTemplate>> pair in VisEngine.Forms)
             {
-                string formName = pare.Key;
+                string formName = pair.Key;
                 int copy = 0;
                 FormTemplate formTemplate = VisEngine.GetFormTemplate(formName, ref copy);
                 if (formTemplate != null)
