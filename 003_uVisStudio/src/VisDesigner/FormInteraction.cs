@@ -72,12 +72,12 @@ namespace uVisStudio.VisDesigner
 
             // Counts the open copies of this template, this closing form included; when more than
             // one is open the others still show it, so no save prompt.
-            int i = 0;
+            int openCopies = 0;
             foreach (FormTemplate clone in template.clones)
             {
-                if (clone != null && clone.open) i++;
+                if (clone != null && clone.open) openCopies++;
             }
-            if (i > 1) return;
+            if (openCopies > 1) return;
             // Cancels the close when SaveFile returns true.
             if (controller.SaveFile(template, true)) e.Cancel = true; // Show AvalonDock window in Controller class when you click save in this pop up
         }
