@@ -81,12 +81,12 @@ namespace uVisStudio
                 //Opens the written file with uVis, so it will internally know about it.
                 tpl = VisEngine.OpenForm(newFrmName, null, out tplCount);
                 //Get the GUI instance from the uVis window template, so you can execute functions on it in uVisStudio, for example "Show"
-                System.Windows.Forms.Form template = tpl.RowBundle.Instances[0].cmp.GuiInstance as System.Windows.Forms.Form;
+                System.Windows.Forms.Form form = tpl.RowBundle.Instances[0].cmp.GuiInstance as System.Windows.Forms.Form;
             }
             else
             {
                 //create a user controll
-                FormTemplate tplForm = ((VisComponent)container).tpl.FormTpl;
+                FormTemplate tplForm = container.tpl.FormTpl;
 
                 //generate a template name for the new component
                 string newCmpName = uVisStudio.VisDesigner.HookState.CreateTemplateName(tplForm, (componentInfo.Type.Name));
@@ -109,7 +109,7 @@ namespace uVisStudio
                     if (Att.DefaultFormula == null || Att.ReadOnly)
                         continue;
 
-                    string valueFormula = Att.DefaultFormula.ToString();
+                    string valueFormula = Att.DefaultFormula;
                     if (String.IsNullOrEmpty(valueFormula))
                         continue;
 
@@ -118,7 +118,7 @@ namespace uVisStudio
 
                 //Set position and size
                 //--------------------------------------------------------
-                System.Windows.Forms.ScrollableControl ctrl = ((VisComponent)container).GuiInstance as System.Windows.Forms.ScrollableControl;
+                System.Windows.Forms.ScrollableControl ctrl = container.GuiInstance as System.Windows.Forms.ScrollableControl;
                 // The drawn point is relative to the visible area, so the scroll offsets are added
                 // to get the position in the scrolled content.
                 VisComponent.SetTopFormula(componentInfo, tpl, tpl, VisComponent.LogS(relativePoint.Y + ctrl.VerticalScroll.Value), 0);
@@ -226,8 +226,7 @@ namespace uVisStudio
             }
             
             // Assumes a non-empty list; an empty list throws here after the loop does nothing.
-            Template _tpl = templates[0];
-            UndoManager.Refresh(_tpl);
+            UndoManager.Refresh(templates[0]);
             VisPropertyBox.PropertyBoxManager.UpdateAllGrids(true);
             StudioBase.Explorer.UpdateExplorer();
             return true;
@@ -329,7 +328,7 @@ namespace uVisStudio
             // Only the first copy that has an instance is selected; the rest are left unselected.
             for (int i = 0; i < newTransactions.Count; i++)
             {
-                Template tpl = (Template)newTransactions[i].tpl;
+                Template tpl = newTransactions[i].tpl;
                 if (tpl.RowBundle.Instances.Count < 1)
                     continue;
 
@@ -821,17 +820,17 @@ namespace uVisStudio
             if (template == null)
                 return false;
 
-            PropInfo tplInfo;
-            tplProp = TplProperty.GetTemplateProperty(template, newName, out tplInfo);
+            PropInfo propInfo;
+            tplProp = TplProperty.GetTemplateProperty(template, newName, out propInfo);
 
             return ChangeName(tplProp, newName, oldName);
         }
 
-        private bool ChangeName(TplProperty property, string key, string value)
+        private bool ChangeName(TplProperty property, string oldName, string newName)
         {
             Template tpl = property.tpl;
 
-            if( VisEngine.RenameTemplateProperty(tpl, property, value))
+            if( VisEngine.RenameTemplateProperty(tpl, property, newName))
             {
                 UndoManager.Refresh(tpl);
                 VisPropertyBox.PropertyBoxManager.UpdateAllGrids(true);
@@ -914,12 +913,12 @@ namespace uVisStudio
     public class ChangeTemplateTypeCommand : ICommand
     {
         private Template template;
-        private string oldValue;
+        private string oldType;
         private string newType;
-        public ChangeTemplateTypeCommand(Template property, string oldType, string newType)
+        public ChangeTemplateTypeCommand(Template template, string oldType, string newType)
         {
-            this.template = property;
-            this.oldValue = oldType;
+            this.template = template;
+            this.oldType = oldType;
             this.newType = newType;
         }
 
@@ -937,7 +936,7 @@ namespace uVisStudio
             template = template.LookUp();
             if (template == null)
                 return false;
-            return ChangeTemplateType(template, oldValue);
+            return ChangeTemplateType(template, oldType);
         }
 
         private bool ChangeTemplateType(Template template, string value)
@@ -1062,9 +1061,9 @@ namespace uVisStudio
             // frm1 and the copy is frm1_copy.vis.
             name = name.Remove(name.Length - 4);
 
-            string next = name + "_copy.vis";
+            string copyName = name + "_copy.vis";
 
-            newFile = VisEngine.ApplicationDirectory + "\\" + next;
+            newFile = VisEngine.ApplicationDirectory + "\\" + copyName;
 
             // Throws if a copy with that name already exists in the application directory.
             System.IO.File.Copy(file, newFile);

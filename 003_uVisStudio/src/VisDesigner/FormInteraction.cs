@@ -57,7 +57,7 @@ namespace uVisStudio.VisDesigner
         private void FormsClosing(object sender, FormClosingEventArgs e)
         {
             Form form = ((Form)sender);
-            FormTemplate template = ((VisComponent)((VisForm)form.Tag)).tpl.FormTpl;
+            FormTemplate template = ((VisForm)form.Tag).tpl.FormTpl;
             
             // If any selection sits on the closing form, all selections are cleared, not only that
             // form's; the loop stops at the first match because the collection is changed.
@@ -72,12 +72,12 @@ namespace uVisStudio.VisDesigner
 
             // Counts the open copies of this template, this closing form included; when more than
             // one is open the others still show it, so no save prompt.
-            int i = 0;
+            int openCopies = 0;
             foreach (FormTemplate clone in template.clones)
             {
-                if (clone != null && clone.open) i++;
+                if (clone != null && clone.open) openCopies++;
             }
-            if (i > 1) return;
+            if (openCopies > 1) return;
             // Cancels the close when SaveFile returns true.
             if (controller.SaveFile(template, true)) e.Cancel = true; // Show AvalonDock window in Controller class when you click save in this pop up
         }
@@ -98,7 +98,7 @@ namespace uVisStudio.VisDesigner
             if (container != null)
             {
                 // use this system method to calcluate coordinates
-                Point c = ((VisComponent)container).GuiInstance.PointToClient(p);
+                Point c = container.GuiInstance.PointToClient(p);
 
                 // Notify controller of dropped VisComponent
                 controller.TemplateDropped(data, container, c);
@@ -142,11 +142,8 @@ namespace uVisStudio.VisDesigner
             // Get category at 0 because it only has the main category
             Category category = propertyGrid.Categories[0]; // The category MainVisForm. Only one category
 
-            PropertyGridLine line;
-
-            foreach (PropertyGridLine kvp in category.Properties)
+            foreach (PropertyGridLine line in category.Properties)
             {
-                line = kvp;
                 if (line.Property.TemplateProperty.Name == "Top") // Check in the dictionary if the name is "Top"
                     line.instanceValue.Text = form.Top.ToString(); // Put the value in the textbox
                 if (line.Property.TemplateProperty.Name == "Left") // Check in the dictionary if the name is "Left"
