@@ -271,7 +271,6 @@ public class GraphPoint:VisComponent {
     if (!visible) return;
     e.Graphics.SmoothingMode = 
          System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-    PointF[] lstPts = new PointF[2];
     GraphicsPath gp = new GraphicsPath();
     Pen pnLine = new Pen (lineColor);
     Brush br = new SolidBrush (pointColor);
@@ -307,7 +306,7 @@ public class GraphPoint:VisComponent {
       // The ellipse is centred on hPos/vPos, scaled to physical size.
       gp.AddEllipse (new RectangleF 
           (RelativeX (hPos) - size/2, RelativeY(vPos) - size/2, 
-           size, (float)size));
+           size, size));
       e.Graphics.DrawPath(pnLine, gp);
       e.Graphics.FillPath(br, gp);
       }

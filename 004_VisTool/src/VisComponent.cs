@@ -293,8 +293,7 @@ namespace VisTool
         {
             try
             {
-                int val2 = (val == null ? Default : Convert.ToInt32(val));
-                return val2;
+                return (val == null ? Default : Convert.ToInt32(val));
             }
             catch (Exception)
             {
@@ -1212,7 +1211,7 @@ that refer to me through their staff property. Select the Last in the bundle")]
                         catch (Exception x)
                         {
                             Token errToken = VisEngine.curExprToken;
-                            ErrorLog.Log(ErrorMode.RunTime, Priority.Error, savTpl, (TplProperty)tplEvent, x.Message, errToken, Index());
+                            ErrorLog.Log(ErrorMode.RunTime, Priority.Error, savTpl, tplEvent, x.Message, errToken, Index());
                             break;
                         }
                     }

@@ -651,20 +651,20 @@ namespace TimeScale
         [VisPropAtt(VisPropAtt.PropertyType.Method, null, ShowInitially = false, ShortHelp = "(dt) Pixel position for DateTime dt, e.g. Left: HPos(now()+10)")]
         public int HPos(object time)
         {   UpdateTimeScale(0);
-            if (VisEngine.ExitNow != null) return (int) 5;
+            if (VisEngine.ExitNow != null) return 5;
             DateTime dt = DateTime.Now;
             // A value that cannot be converted maps to Left rather than failing.
             try {dt = Convert.ToDateTime (time);}
                 catch 
-                {return (int) this.left;}
-            if (IntervalCount < 1) return (int) left;
+                {return this.left;}
+            if (IntervalCount < 1) return left;
             // A time before the first border is extrapolated with the first interval's scale. A
             // time after the last border is extrapolated with the last interval's scale.
             for (int i = 0; i < IntervalCount; i++)
             {   if (dt < Intervals[i].toTime)
-                    return (int) Intervals[i].TimeToPixel(dt);
+                    return Intervals[i].TimeToPixel(dt);
                 }
-            return (int) Intervals[IntervalCount - 1].TimeToPixel(dt);
+            return Intervals[IntervalCount - 1].TimeToPixel(dt);
             }
 
         [VisPropAtt(VisPropAtt.PropertyType.Method, null, ShowInitially = false, ShortHelp = "(x) DateTime corresponding to pixel position X on the Canvas.")]
