@@ -33,7 +33,7 @@ using static SystemItems;
 			get {return tpl.Name; }
 		}
 		[VisPropAtt(VisPropAtt.PropertyType.Property, "\"abc\"", Position=0, LongHelp="My text. When an & is present, the following character is shown with underline and works as a shortcut key.\r\nWhen activated, it \"clicks\" me.", ReadOnly=false, ShowInitially=true, ShortHelp="My text. When an & is present, the following character works as a shortcut key.")]
-		public new 	string Text {
+		public string Text {
 			get { CmpProp prop = propertyValues[TextID];
 				// Re-evaluates on every read until the property is overridden; the setter then
 				// marks it updated and refreshes the control.
