@@ -24,7 +24,7 @@ namespace VisTool {
         }
         public static void ReflectDLLs() {
             Stopwatch stopwatch = new Stopwatch();
-            int count1 = 0;
+            int memberCount = 0;
             stopwatch.Start();
                 
             Assembly targetAssembly = Assembly.GetExecutingAssembly();
@@ -34,7 +34,7 @@ namespace VisTool {
                 // components and system items are still catalogued.
                 try {
                     if (t.IsSubclassOf(typeof(VisComponent))) {
-                        CreateComponentInfo(t, ref count1);
+                        CreateComponentInfo(t, ref memberCount);
                     }
                     else if (t == typeof(SystemItems)) {
 
@@ -43,14 +43,14 @@ namespace VisTool {
                             // Methods without VisSystemAtt are not exposed to scripts.
                             object[] attrs = methInfo.GetCustomAttributes(typeof(VisSystemAtt), true);
                             if(attrs.Length != 0) {
-                                SystemMethodInfo info1 = new SystemMethodInfo(methInfo, (VisSystemAtt)attrs[0]);
+                                SystemMethodInfo info = new SystemMethodInfo(methInfo, (VisSystemAtt)attrs[0]);
                                 // A duplicate, for example an overload of the same name, is only
                                 // logged; the first method found stays.
                                 if(VisEngine.SystemMethodByName.ContainsKey(methInfo.Name)) {
                                     System.Diagnostics.Debug.Print("System method " + methInfo.Name + " exists twice");
                                 }
                                 else
-                                    VisEngine.SystemMethodByName.Add(methInfo.Name, info1);
+                                    VisEngine.SystemMethodByName.Add(methInfo.Name, info);
                             }
                             else { 
                             }
@@ -59,10 +59,10 @@ namespace VisTool {
                         foreach(FieldInfo fieldInfo in t.GetFields()) {
                             object[] attrs = fieldInfo.GetCustomAttributes(typeof(VisSystemAtt), true);
                             if(attrs.Length != 0) {
-                                SystemFieldInfo info1 = new SystemFieldInfo(fieldInfo, (VisSystemAtt)attrs[0]);
+                                SystemFieldInfo info = new SystemFieldInfo(fieldInfo, (VisSystemAtt)attrs[0]);
                                 // Unlike methods, a duplicate field name throws here, and the
                                 // fields after it are skipped.
-                                VisEngine.SystemFieldByName.Add(fieldInfo.Name, info1);
+                                VisEngine.SystemFieldByName.Add(fieldInfo.Name, info);
                             }
                             else { 
                             }
@@ -75,9 +75,9 @@ namespace VisTool {
                 }
             }
             stopwatch.Stop();
-            Debug.Print("ReflectDLLs: " + stopwatch.ElapsedMilliseconds+ " ms. Items: "+count1);
+            Debug.Print("ReflectDLLs: " + stopwatch.ElapsedMilliseconds+ " ms. Items: "+memberCount);
         }
-        static ComponentInfo CreateComponentInfo(Type type, ref int count1) {
+        static ComponentInfo CreateComponentInfo(Type type, ref int memberCount) {
             ComponentInfo compInfo;
             // A type may already be registered because catalogue of a derived class recursed into
             // it earlier; registering it again would make Add throw.
@@ -91,7 +91,7 @@ namespace VisTool {
                 // The base class is catalogued first, recursively, so its tables exist to be
                 // copied and its indices come before the derived class's.
                 if(!VisEngine.ComponentByName.TryGetValue(baseType.Name, out ComponentInfo baseInfo))
-                    baseInfo = CreateComponentInfo(baseType, ref count1);
+                    baseInfo = CreateComponentInfo(baseType, ref memberCount);
                 // The base tables are copied entry by entry, so a derived class never changes its
                 // base's dictionaries, though the info objects themselves are shared.
                 foreach(KeyValuePair<string, PropInfo> item in baseInfo.PropertyByName)
@@ -118,31 +118,31 @@ namespace VisTool {
                 // The index is the current count of value properties, so inherited ones keep
                 // 0..n-1 and new ones continue from n; an override found below keeps the base's
                 // index instead.
-                ValueInfo info1 = new ValueInfo(propInfo, propAtt, compInfo.ValuePropertyByName.Count);
+                ValueInfo info = new ValueInfo(propInfo, propAtt, compInfo.ValuePropertyByName.Count);
                 if(compInfo.ValuePropertyByName.TryGetValue(propInfo.Name, out ValueInfo formerInfo)) {
                     // An overriding property reuses its base slot so the index stays the same
                     // across the class hierarchy; only the metadata is replaced.
-                    info1.propIndex = formerInfo.propIndex;
-                    compInfo.ValuePropertyByName[propInfo.Name] = info1;         // replace
+                    info.propIndex = formerInfo.propIndex;
+                    compInfo.ValuePropertyByName[propInfo.Name] = info;         // replace
                     // PropertyByName must be replaced too, otherwise it would still point at the
                     // base class's ValueInfo.
-                    compInfo.PropertyByName[propInfo.Name] = info1;         // replace
+                    compInfo.PropertyByName[propInfo.Name] = info;         // replace
                 }
                 else {
-                    compInfo.PropertyByName.Add(propInfo.Name, info1);      // first occurrence
-                    compInfo.ValuePropertyByName.Add(propInfo.Name, info1); // first occurrence
+                    compInfo.PropertyByName.Add(propInfo.Name, info);      // first occurrence
+                    compInfo.ValuePropertyByName.Add(propInfo.Name, info); // first occurrence
                 }
                 // Set ID properties
-                FieldInfo field1 = type.GetField(propInfo.Name + "ID", BindingFlags.Static | BindingFlags.Public);
-                if(field1 != null) {// set <propName>ID equal to propIndex
+                FieldInfo idField = type.GetField(propInfo.Name + "ID", BindingFlags.Static | BindingFlags.Public);
+                if(idField != null) {// set <propName>ID equal to propIndex
                     // A public static field named <propName>ID receives the index, e.g. a property
                     // at index 3 sets its ID field to 3; static field values are shared, so a
                     // derived class that redeclares the field gets its own.
-                    field1.SetValue(type, info1.propIndex);
+                    idField.SetValue(type, info.propIndex);
                 }
-                // count1 counts catalogued members of all types and is only used in the timing
+                // memberCount counts catalogued members of all types and is only used in the timing
                 // message.
-                count1++;
+                memberCount++;
             }
 
             // Functions
@@ -159,22 +159,22 @@ namespace VisTool {
                     if(!compInfo.EventByName.ContainsKey(method.Name)) {
                         // Event and function indices come from their own counts, so they overlap
                         // with value property indices and are only unique within one dictionary.
-                        EvtInfo info1 = new EvtInfo(method, propAtt, compInfo.EventByName.Count);
-                        compInfo.PropertyByName.Add(method.Name, info1);
-                        compInfo.EventByName.Add(method.Name, info1);
+                        EvtInfo info = new EvtInfo(method, propAtt, compInfo.EventByName.Count);
+                        compInfo.PropertyByName.Add(method.Name, info);
+                        compInfo.EventByName.Add(method.Name, info);
                     }
                 }
                 else {
                     if(!compInfo.FunctionByName.ContainsKey(method.Name)) {
-                        FunctInfo info1 = new FunctInfo(method, propAtt, compInfo.FunctionByName.Count);
+                        FunctInfo info = new FunctInfo(method, propAtt, compInfo.FunctionByName.Count);
                         // Add throws if a value property, event or function already uses this
                         // name, ignoring case, and the exception reaches the per-type catch in
                         // ReflectDLLs.
-                        compInfo.PropertyByName.Add(info1.Name, info1);
-                        compInfo.FunctionByName.Add(info1.Name, info1);
+                        compInfo.PropertyByName.Add(info.Name, info);
+                        compInfo.FunctionByName.Add(info.Name, info);
                     }
                 }
-                count1++;
+                memberCount++;
             }
             // Registration comes last, so a type appears in ComponentByName only once all its
             // members are collected.
