@@ -222,20 +222,20 @@ namespace VisTool
         {
             if (canvas == null)
                 return (int)((double)y * SystemItems.Zoom2 + 0.5);
-            ScrollableControl m_panel = canvas.GuiInstance as ScrollableControl;
-            if (m_panel == null)
+            ScrollableControl panel = canvas.GuiInstance as ScrollableControl;
+            if (panel == null)
                 return (int)((double)y * SystemItems.Zoom2 + 0.5);
-            return (int)((double)y * SystemItems.Zoom2 + 0.5) - m_panel.VerticalScroll.Value;
+            return (int)((double)y * SystemItems.Zoom2 + 0.5) - panel.VerticalScroll.Value;
         }
 
         public int RelativeX(int x)
         {
             if (canvas == null)
                 return (int)((double)x * SystemItems.Zoom2 + 0.5);
-            ScrollableControl m_panel = canvas.GuiInstance as ScrollableControl;
-            if (m_panel == null)
+            ScrollableControl panel = canvas.GuiInstance as ScrollableControl;
+            if (panel == null)
                 return (int)((double)x * SystemItems.Zoom2 + 0.5);
-            return (int)((double)x * SystemItems.Zoom2 + 0.5) - m_panel.HorizontalScroll.Value;
+            return (int)((double)x * SystemItems.Zoom2 + 0.5) - panel.HorizontalScroll.Value;
         }
 
         public static int PhyS(int s)
@@ -252,20 +252,20 @@ namespace VisTool
         {
             if (canvas == null)
                 return (int)((double)y / SystemItems.Zoom2);
-            ScrollableControl m_panel = canvas.GuiInstance as ScrollableControl;
-            if (m_panel == null)
+            ScrollableControl panel = canvas.GuiInstance as ScrollableControl;
+            if (panel == null)
                 return (int)((double)y / SystemItems.Zoom2 + 0.5);
-            return (int)((double)(y + m_panel.VerticalScroll.Value) / SystemItems.Zoom2 + 0.5);
+            return (int)((double)(y + panel.VerticalScroll.Value) / SystemItems.Zoom2 + 0.5);
         }
 
         public int LogicalX(int x)
         {
             if (canvas == null)
                 return (int)((double)x / SystemItems.Zoom2);
-            ScrollableControl m_panel = canvas.GuiInstance as ScrollableControl;
-            if (m_panel == null)
+            ScrollableControl panel = canvas.GuiInstance as ScrollableControl;
+            if (panel == null)
                 return (int)((double)x / SystemItems.Zoom2);
-            return (int)((double)(x + m_panel.HorizontalScroll.Value) / SystemItems.Zoom2 + 0.5);
+            return (int)((double)(x + panel.HorizontalScroll.Value) / SystemItems.Zoom2 + 0.5);
         }
 
         public Point PointToScreen(Point point)
@@ -1171,7 +1171,7 @@ that refer to me through their staff property. Select the Last in the bundle")]
         #region Handler methods
         public void ExecuteHandler(string handlerName, bool DefaultHandled)
         {
-            Template savTpl = tpl;
+            Template cmpTpl = tpl;
             if (tpl.FormTpl.updating)
                 return;
             CmpProp savCmpProp = VisEngine.curCmpProp;
@@ -1183,19 +1183,19 @@ that refer to me through their staff property. Select the Last in the bundle")]
             for (VisComponent nextCmp = this; nextCmp != null; nextCmp = nextCmp.canvas)
             {
                 VisEngine.curCmp = nextCmp;
-                savTpl = VisEngine.curCmp.tpl;
+                cmpTpl = VisEngine.curCmp.tpl;
                 EvtInfo evtInfo = null;
-                if (savTpl.Info.EventByName.TryGetValue(handlerName, out evtInfo))
+                if (cmpTpl.Info.EventByName.TryGetValue(handlerName, out evtInfo))
                 {
-                    TplPropEvent tplEvent = savTpl.evtPropArray[evtInfo.propIndex];
+                    TplPropEvent tplEvent = cmpTpl.evtPropArray[evtInfo.propIndex];
                     if (tplEvent.expr != null)
                     {
                         try
                         {
-                            VisEngine.curTemplate = savTpl;
-                            VisEngine.curTplProp = savTpl.evtPropArray[evtInfo.propIndex];//only for debugging                            
-                            tplEvent.expr.Eval(VisEngine.curCmp, savTpl);
-                            savTpl = tpl;// tpl can now have been changed
+                            VisEngine.curTemplate = cmpTpl;
+                            VisEngine.curTplProp = cmpTpl.evtPropArray[evtInfo.propIndex];//only for debugging                            
+                            tplEvent.expr.Eval(VisEngine.curCmp, cmpTpl);
+                            cmpTpl = tpl;// tpl can now have been changed
                             if (SystemItems.Handled || DefaultHandled)
                             {
                                 break;
@@ -1211,7 +1211,7 @@ that refer to me through their staff property. Select the Last in the bundle")]
                         catch (Exception x)
                         {
                             Token errToken = VisEngine.curExprToken;
-                            ErrorLog.Log(ErrorMode.RunTime, Priority.Error, savTpl, tplEvent, x.Message, errToken, Index());
+                            ErrorLog.Log(ErrorMode.RunTime, Priority.Error, cmpTpl, tplEvent, x.Message, errToken, Index());
                             break;
                         }
                     }
