@@ -76,8 +76,8 @@ public class Textbox : VisComponent {
 		}
 		using Bitmap bitmap= new Bitmap(1,1);
 		using Graphics G= Graphics.FromImage(bitmap);
-		using StringFormat glowSF= new StringFormat();
-        if (!WordWrap) glowSF.FormatFlags= StringFormatFlags.NoWrap;
+		using StringFormat measureFormat= new StringFormat();
+        if (!WordWrap) measureFormat.FormatFlags= StringFormatFlags.NoWrap;
 		String S= Text;
 		// The text waits for a value not computed yet, so it is measured once it is computed.
 		if (VisEngine.ExitNow!=null) return;
@@ -90,7 +90,7 @@ public class Textbox : VisComponent {
 			// When the Width getter triggers this, Width is set back to Old, because it is an
 			// input here and not a result.
 			if (sourceID==WidthID) P.state=State.Old;
-			SizeF size= G.MeasureString(S,font,PhyS(base.Width-4),glowSF);
+			SizeF size= G.MeasureString(S,font,PhyS(base.Width-4),measureFormat);
 			TextHeight= size.Height / SystemItems.Zoom2;
 			TextWidth= size.Width / SystemItems.Zoom2;
 			if (AutoSize) {
@@ -100,7 +100,7 @@ public class Textbox : VisComponent {
 		} else {
 			// Without wrap, 32000 is used as a practically unlimited width, so the line is
 			// measured at its full length.
-			SizeF size= G.MeasureString(S,font,32000,glowSF);
+			SizeF size= G.MeasureString(S,font,32000,measureFormat);
 			TextHeight= size.Height / SystemItems.Zoom2;
 			TextWidth= size.Width / SystemItems.Zoom2;
 			if (AutoSize) {

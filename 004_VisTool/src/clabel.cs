@@ -22,11 +22,11 @@ float fontSize = 8.2f;
 /// The native label's font is scaled by Zoom2 so text matches the zoomed layout from the start.
 /// </summary>
 public cLabel( int targetCount, DataRow row, Template tpl) : base( targetCount, row, tpl){
-  System.Windows.Forms.Label cLabel = new System.Windows.Forms.Label();
-  cLabel.TabStop = false;
-  Font f = cLabel.Font;
-  cLabel.Font = new Font( f.FontFamily, f.SizeInPoints * SystemItems.Zoom2);
-  GuiInstance = cLabel;
+  System.Windows.Forms.Label label = new System.Windows.Forms.Label();
+  label.TabStop = false;
+  Font f = label.Font;
+  label.Font = new Font( f.FontFamily, f.SizeInPoints * SystemItems.Zoom2);
+  GuiInstance = label;
   GuiInstance.Tag = this; //allowes us to easily move from the low level GUI to the high level Visual component
   AttachControlEvents( GuiInstance);
 }
