@@ -484,8 +484,8 @@ public class Tree:VisComponent
 		level++;
 		BundleRef lastRef;
 		TplProperty tplProp=null; /* Find property */
-		int count=0; /* Index of the find that is not in Exclude */
-		int excludeCount=0;
+		int findIndex=0; /* Index of the find that is not in Exclude */
+		int includedCount=0;
 		bool found=false;
 		for(int i=0;i<cmp.tpl.findProperties.Count;i++)
 			{
@@ -501,14 +501,14 @@ public class Tree:VisComponent
 				}
 			if(!found)
 				{
-				excludeCount++;
+				includedCount++;
 				tplProp=tplProperty;
-				count=i;
+				findIndex=i;
 				}
 			}// for each find prop
 		// Several Find properties that are not excluded are logged; the last of them is still
 		// used.
-		if(excludeCount>1)
+		if(includedCount>1)
 			{
 			string reference="";
 			for(int i=0;i<cmp.tpl.findProperties.Count;i++)
@@ -540,9 +540,9 @@ public class Tree:VisComponent
 			return false;
 		if(cmp.childBundles==null)
 			return false;
-		// count is the index of the chosen Find property, assumed to match the index in
+		// findIndex is the index of the chosen Find property, assumed to match the index in
 		// childBundles.
-		bundle=cmp.childBundles[count];
+		bundle=cmp.childBundles[findIndex];
 		if(bundle==null)
 			return false;
 		return bundle.Instances.Count>0;
