@@ -58,20 +58,20 @@ namespace VisTool
                     if (xpositions.Length != ypositions.Length)
                         ErrorLog.Log(ErrorMode.RunTime, Priority.Error, VisEngine.curTemplate, "Xpositions", "There are " + ypositions.Length + " Ypositions and " + xpositions.Length + " Xpositions. Must be the same.", null, Index());
                 }
-                int s, e;
+                int step, pos;
 
                 // The first element is absolute, with a default of 30; later elements are
                 // increments, with a default of 10.
-                xpositions[0] = s = toInt32(objs[0], 30);
+                xpositions[0] = step = toInt32(objs[0], 30);
                 // left and right track the running sum, e.g. 40, 10, 10 visits 40, 50, 60, giving
                 // left 40 and right 60.
-                e = s; right = s; left = s;
+                pos = step; right = step; left = step;
                 for (int i = 1; i < xpositions.Length; i++)
                 {
-                    xpositions[i] = s = toInt32(objs[i], 10);
-                    e += s;
-                    if (left > e) left = e;
-                    if (right < e) right = e;
+                    xpositions[i] = step = toInt32(objs[i], 10);
+                    pos += step;
+                    if (left > pos) left = pos;
+                    if (right < pos) right = pos;
                 }
                 // Writes the bounds through the setters so the common layout properties reflect
                 // the polygon's extent.
@@ -110,18 +110,18 @@ namespace VisTool
                     if (xpositions.Length != ypositions.Length)
                         ErrorLog.Log(ErrorMode.RunTime, Priority.Error, VisEngine.curTemplate, "Xpositions", "There are " + ypositions.Length + " Ypositions and " + xpositions.Length + " Xpositions. Must be the same.", null, Index());
                 }
-                int s, e;
+                int step, pos;
 
                 // The same scheme as X, e.g. 30, 15, -15 visits 30, 45, 30, giving top 30, bottom
                 // 45 and height 15.
-                ypositions[0] = s = toInt32(objs[0], 30);
-                e = s; bottom = s; top = s;
+                ypositions[0] = step = toInt32(objs[0], 30);
+                pos = step; bottom = step; top = step;
                 for (int i = 1; i < ypositions.Length; i++)
                 {
-                    ypositions[i] = s = toInt32(objs[i], 15);
-                    e += s;
-                    if (top > e) top = e;
-                    if (bottom < e) bottom = e;
+                    ypositions[i] = step = toInt32(objs[i], 15);
+                    pos += step;
+                    if (top > pos) top = pos;
+                    if (bottom < pos) bottom = pos;
                 }
                 Top = top;
                 Height = bottom - top;
