@@ -32,13 +32,13 @@ public class GraphPoint:VisComponent {
      : base (targetCount, row, tpl) { 
      // Root may only be empty or a Find formula. Any other formula is logged as an error and
      // dropped, so Root falls back to Rows.
-     TplProperty Expr = tpl.valPropArray[RootID];
-     if (Expr.expr == null || Expr.expr is FindExpr) return;
+     TplProperty rootProp = tpl.valPropArray[RootID];
+     if (rootProp.expr == null || rootProp.expr is FindExpr) return;
      ErrorLog.Log
-        (ErrorMode.RunTime, Priority.Error, VisEngine.curTemplate, Expr,
+        (ErrorMode.RunTime, Priority.Error, VisEngine.curTemplate, rootProp,
          "Root must be empty or a Find formula",
-         Expr.startChain, Index());
-     Expr.expr = null;
+         rootProp.startChain, Index());
+     rootProp.expr = null;
      }
 
   /// <summary>

@@ -86,7 +86,7 @@ public string FileName {
     CmpProp x = propertyValues[ HeightID];
     if ( x.state >= State.Updated) return height;
     // The value 100 is a placeholder returned while evaluation is being aborted.
-    string hei = FileName; if ( VisEngine.ExitNow != null) return 100;
+    string name = FileName; if ( VisEngine.ExitNow != null) return 100;
     return base.Height;
   } set { base.Height = value;}
 }
@@ -99,7 +99,7 @@ override public int Width {
   get {
     CmpProp x = propertyValues[ WidthID];
     if ( x.state >= State.Updated) return width;
-    string hei = FileName; if ( VisEngine.ExitNow != null) return 100;
+    string name = FileName; if ( VisEngine.ExitNow != null) return 100;
     return base.Width;
   } set { base.Width = value;}
 }
