@@ -60,9 +60,9 @@ namespace PanelGrid
             int oldPanelHeight = panelGrid.height;
             top = top + addToHeight;
             // Runtime heights and the stored RowHeights property must be updated together.
-            int height = (panelGrid.rowHeights[iRow] += addToHeight);
-            CmpProp[] a = panelGrid.propertyValues[PanelGrid.RowHeightsID].Value as CmpProp[];
-            a[iRow].Value = height;
+            int rowHeight = (panelGrid.rowHeights[iRow] += addToHeight);
+            CmpProp[] heightProps = panelGrid.propertyValues[PanelGrid.RowHeightsID].Value as CmpProp[];
+            heightProps[iRow].Value = rowHeight;
             panelGrid.heightsUpdated = false;
             panelGrid.ComponentUpdated();
             // Repaint the larger of the old and new heights so a shrinking grid is fully cleared.

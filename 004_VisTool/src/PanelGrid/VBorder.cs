@@ -60,9 +60,9 @@ namespace PanelGrid
             Left = Left + addToWidth;
             // Keeps the grid's runtime widths and the stored ColumnWidths property in step; both
             // must change together.
-            int width = (panelGrid.columnWidths[iColumn] += addToWidth);
-            CmpProp[] a = panelGrid.propertyValues[PanelGrid.ColumnWidthsID].Value as CmpProp[];
-            a[iColumn].Value = width;
+            int columnWidth = (panelGrid.columnWidths[iColumn] += addToWidth);
+            CmpProp[] widthProps = panelGrid.propertyValues[PanelGrid.ColumnWidthsID].Value as CmpProp[];
+            widthProps[iColumn].Value = columnWidth;
             panelGrid.widthsUpdated = false;
             panelGrid.ComponentUpdated();
             // Repaint the larger of the old and new widths so a shrinking grid leaves no stale

@@ -13,13 +13,13 @@ namespace TimeScale
         public UnitType tUnit; 
         public string LargeTagLabel;
         public string TopLabel;
-        public IntervalType(double maxDaysPerPixel, 
+        public IntervalType(double minPxPerDay, 
                      /* Small units */ UnitType sUnit, int sUnitCount, int sUnitRepeat, 
                      /* Large units*/ UnitType lUnit, int lUnitCount, int lUnitRepeat, 
                      /* Top units */ UnitType tUnit,
                      string LargeTagLabel, string TopLabel)
         {  
-            this.minPxPerDay = maxDaysPerPixel;
+            this.minPxPerDay = minPxPerDay;
             this.sUnit = sUnit; this.sUnitCount = sUnitCount; this.sUnitRepeat = sUnitRepeat; 
             this.lUnit = lUnit; this.lUnitCount = lUnitCount; this.lUnitRepeat = lUnitRepeat;
             this.tUnit = tUnit;
@@ -233,10 +233,10 @@ namespace TimeScale
             Left = LogicalX(e.X)-3;
             int interborderpixels = LogicalX(e.X) - timeScale.left;
             timeScale.borderPixels[interval+1] = interborderpixels;
-            CmpProp[] myval = timeScale.propertyValues[HTimeScale.BorderPixelsID].Value as CmpProp[];
+            CmpProp[] pixelProps = timeScale.propertyValues[HTimeScale.BorderPixelsID].Value as CmpProp[];
             // Writes the new position back into the shared property array, so it survives the
             // CreateIntervals call below.
-            myval[interval + 1].Value = interborderpixels;
+            pixelProps[interval + 1].Value = interborderpixels;
             timeScale.CreateIntervals();
             // The invalidated area covers the whole scale plus half a border on each side, so
             // border lines at the edges repaint too.
