@@ -32,13 +32,13 @@ public class GraphPoint:VisComponent {
      : base (targetCount, row, tpl) { 
      // Root may only be empty or a Find formula. Any other formula is logged as an error and
      // dropped, so Root falls back to Rows.
-     TplProperty Expr = tpl.valPropArray[RootID];
-     if (Expr.expr == null || Expr.expr is FindExpr) return;
+     TplProperty rootProp = tpl.valPropArray[RootID];
+     if (rootProp.expr == null || rootProp.expr is FindExpr) return;
      ErrorLog.Log
-        (ErrorMode.RunTime, Priority.Error, VisEngine.curTemplate, Expr,
+        (ErrorMode.RunTime, Priority.Error, VisEngine.curTemplate, rootProp,
          "Root must be empty or a Find formula",
-         Expr.startChain, Index());
-     Expr.expr = null;
+         rootProp.startChain, Index());
+     rootProp.expr = null;
      }
 
   /// <summary>
@@ -271,7 +271,6 @@ public class GraphPoint:VisComponent {
     if (!visible) return;
     e.Graphics.SmoothingMode = 
          System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-    PointF[] lstPts = new PointF[2];
     GraphicsPath gp = new GraphicsPath();
     Pen pnLine = new Pen (lineColor);
     Brush br = new SolidBrush (pointColor);
@@ -307,7 +306,7 @@ public class GraphPoint:VisComponent {
       // The ellipse is centred on hPos/vPos, scaled to physical size.
       gp.AddEllipse (new RectangleF 
           (RelativeX (hPos) - size/2, RelativeY(vPos) - size/2, 
-           size, (float)size));
+           size, size));
       e.Graphics.DrawPath(pnLine, gp);
       e.Graphics.FillPath(br, gp);
       }
