@@ -1699,12 +1699,12 @@ namespace VisTool
                     // After "!", templates and properties are tried before fields. After "." or at
                     // the start, fields are tried first. This order decides which one wins when a
                     // field and a property share a name.
-                    if (IsDot(pi.dot, "!")) return IsSystemFunction() || IsB() || IsA() || IsC() || IsEnum() || isSystemVariable();
-                    return IsSystemFunction() || IsA() || IsB() || IsC() || IsEnum() || isSystemVariable();
+                    if (IsDot(pi.dot, "!")) return IsSystemFunction() || IsTemplateOrProperty() || IsFieldOrAggregate() || WarnIfTableName() || IsEnum() || isSystemVariable();
+                    return IsSystemFunction() || IsFieldOrAggregate() || IsTemplateOrProperty() || WarnIfTableName() || IsEnum() || isSystemVariable();
 
                 case PathState.Control:
-                    if (IsDot(pi.dot, "!")) return IsB() || IsA();
-                    return IsA() || IsB();
+                    if (IsDot(pi.dot, "!")) return IsTemplateOrProperty() || IsFieldOrAggregate();
+                    return IsFieldOrAggregate() || IsTemplateOrProperty();
 
                 case PathState.Property:
                     if (IsDot(pi.dot, ".", "!") && IsIndirect()) return true; break;
@@ -1773,14 +1773,14 @@ namespace VisTool
 
         #region HandleName
 
-        private bool IsA()
+        private bool IsFieldOrAggregate()
         {
             if (IsField()) { pi.state = PathState.Field; return true; }
             if (IsAggregate()) { pi.state = PathState.Aggregate; return true; }
             return false;
         }
 
-        private bool IsB()
+        private bool IsTemplateOrProperty()
         {
             if (IsTemplate()) { pi.state = PathState.Control; return true; }
 
@@ -1794,7 +1794,7 @@ namespace VisTool
         /// A bare table name is never accepted. It only produces a warning pointing to the Rows
         /// property.
         /// </summary>
-        private bool IsC()
+        private bool WarnIfTableName()
         {
             if (IsTableName(pi.ident.val) != null) error("Use the Rows property to access tables", token, true);
             return false;
