@@ -2561,33 +2561,33 @@ namespace VisTool
                 }
                 else
                 {
-                    string s0 = token.val.ToUpper();
-                    string s1 = token.val;
+                    string modeKey = token.val.ToUpper();
+                    string modeName = token.val;
                     float zoom;
                     if (!VismExpect(":"))
                     {
-                        ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a colon", la);
+                        ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a colon", la);
                         goto Return;
                     }
-                    switch (s0)
+                    switch (modeKey)
                     {
                         case "LIMITEDROWS":
                             if (!VismExpect(TkKind.Ident))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", la); goto Return;
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", la); goto Return;
                             }
                             if (token.val.ToUpper() == "TRUE") VisEngine.LimitedRows = true;
                             else if (token.val.ToUpper() == "FALSE") VisEngine.LimitedRows = false;
-                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", token); goto Return; }
+                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", token); goto Return; }
 
                             if (!VismExpect(","))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a comma", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a comma", la);
                                 goto Return;
                             }
                             if (!VismExpect(TkKind.Long))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a number", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a number", la);
                                 goto Return;
                             }
                             // The sign is dropped, so -50 is read as 50 rows.
@@ -2597,7 +2597,7 @@ namespace VisTool
                         case "INTERACTIONMODE":
                             if (!VismExpect(TkKind.Ident))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"AsDesigner\", \"AsEndUser\", ...", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"AsDesigner\", \"AsEndUser\", ...", la);
                                 goto Return;
                             }
 
@@ -2610,27 +2610,27 @@ namespace VisTool
                             else if (token.val.ToUpper() == VisEngine.interactionMode.DesignWithControl.ToString().ToUpper())
                                 VisEngine.InteractionMode = VisEngine.interactionMode.DesignWithControl;
 
-                            else ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"AsDesigner\", \"AsEndUser\", ...", token);
+                            else ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"AsDesigner\", \"AsEndUser\", ...", token);
                             break;
 
                         case "SIMULATEDTIME":
                             if (!VismExpect(TkKind.Ident))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", la);
                                 goto Return;
                             }
                             if (token.val.ToUpper() == "TRUE") VisEngine.simulatedTime = true;
                             else if (token.val.ToUpper() == "FALSE") VisEngine.simulatedTime = false;
-                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", token); goto Return; }
+                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", token); goto Return; }
 
                             if (!VismExpect(","))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a comma", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a comma", la);
                                 goto Return;
                             }
                             if (!VismExpect(TkKind.Time))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a datetime of the form: #28-02-2011 14:38:00#", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a datetime of the form: #28-02-2011 14:38:00#", la);
                                 goto Return;
                             }
                             VisEngine.simulatedDateTime = (DateTime)token.obj;
@@ -2641,40 +2641,40 @@ namespace VisTool
                             if (la.kind == TkKind.EOL) break;
                             if (!VismExpect(","))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a comma", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a comma", la);
                                 goto Return;
                             }
                             if (la.kind == TkKind.Long) VisEngine.simulatedTimeIncrement = (int)(la.obj);
                             else if (la.kind == TkKind.Double) VisEngine.simulatedTimeIncrement = (double)(la.obj);
-                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a number", la); goto Return; }
+                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a number", la); goto Return; }
                             Get();
 
                             break;
                         case "SIMULATEDUPDATE":
                             if (!VismExpect(TkKind.Ident))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", la);
                                 goto Return;
                             }
                             if (token.val.ToUpper() == "TRUE") VisEngine.simulatedUpdate = true;
                             else if (token.val.ToUpper() == "FALSE") VisEngine.simulatedUpdate = false;
-                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", token); goto Return; }
+                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", token); goto Return; }
                             break;
 
                         case "ZOOM":
                             // Zoom must be written with a decimal point (e.g. 1.0), because a Long
                             // token is rejected. Values of 0 or below are ignored.
-                            if (!VismExpect(TkKind.Double)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a number", la); goto Return; }
+                            if (!VismExpect(TkKind.Double)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a number", la); goto Return; }
                             zoom = (float)(double)(token.obj);
                             if (zoom > 0)
                                 SystemItems.Zoom = zoom;
                             break;
 
                         case "SCREENSIZE":
-                            if (!VismExpect(TkKind.Long)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a number", la); goto Return; }
+                            if (!VismExpect(TkKind.Long)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a number", la); goto Return; }
                             VisEngine.screenWidth = (int)(token.obj);
-                            if (!VismExpect(",")) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a comma", la); goto Return; }
-                            if (!VismExpect(TkKind.Long)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a number", la); goto Return; }
+                            if (!VismExpect(",")) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a comma", la); goto Return; }
+                            if (!VismExpect(TkKind.Long)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a number", la); goto Return; }
                             VisEngine.screenHeight = (int)(token.obj);
 
                             break;
@@ -2684,23 +2684,23 @@ namespace VisTool
                             if (VismExpect(TkKind.Ident))
                             {
                                 VisEngine.startUpForm = token.val;
-                                if (!(la.kind == TkKind.EOL)) ErrorLog.Log(ErrorMode.CompileTime, Priority.Warning, VisEngine.MapFile, s1, null, "Expected the name of a form followed by end-of-line", la);
+                                if (!(la.kind == TkKind.EOL)) ErrorLog.Log(ErrorMode.CompileTime, Priority.Warning, VisEngine.MapFile, modeName, null, "Expected the name of a form followed by end-of-line", la);
                             }
                             else
-                                if (VismExpect(TkKind.String)) ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Write the form name without quotes", la);
-                                else ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected the name of a form followed by end-of-line", la);
+                                if (VismExpect(TkKind.String)) ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Write the form name without quotes", la);
+                                else ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected the name of a form followed by end-of-line", la);
                             // StartUpForm always skips the rest of the line, so it never reaches
                             // the end-of-line check below.
                             goto Return;
                         default:
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a mode name, e.g. \"LimitedRows\", \"InteractionMode\", ...", token);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a mode name, e.g. \"LimitedRows\", \"InteractionMode\", ...", token);
                                 goto Return;
                             }
                     }
                     if (VismExpect(TkKind.EOL)) continue;
                     {
-                        ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected end-of-line", la);
+                        ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected end-of-line", la);
                         goto Return;
                     }
                 }
