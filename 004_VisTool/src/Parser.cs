@@ -3177,7 +3177,7 @@ namespace VisTool
         /// </summary>
         private void ReadVisFile()
         {
-            string s10 = null;
+            string headerText = null;
             tplProp = tpl.valPropArray[VisComponent.NameID];
             tplProp.Formula = frmName.TrimEnd();
 
@@ -3204,7 +3204,7 @@ namespace VisTool
                     string error = null;
                     Token newStartChain = la;
 
-                    StartOut(la); s10 = token.space.Trim();
+                    StartOut(la); headerText = token.space.Trim();
                     #region Header
                     PropInfo p;
                     if (la.kind != TkKind.Ident)
@@ -3243,10 +3243,10 @@ namespace VisTool
                         // Clashing names get a suffix. For example, "lblA" becomes "lblA_1", then
                         // "lblA_2".
                         int j = 0;
-                        string s0 = tplName;
+                        string baseName = tplName;
                         while (frm.Templates.ContainsKey(tplName) || TplProperty.GetTemplateProperty(frm, tplName, out p) != null)
                         {
-                            tplName = s0 + "_" + ++j;
+                            tplName = baseName + "_" + ++j;
                         }
                     }
 
@@ -3264,7 +3264,7 @@ namespace VisTool
                         VisEngine.CreateOrSetTemplatePropertyNoLock(tpl, "BackColor", "Color.Yellow");
                         VisEngine.CreateOrSetTemplatePropertyNoLock(tpl, "Text", "\"" + newStartChain.val + " ?\"");
                     }
-                    tpl.Comment = s10;
+                    tpl.Comment = headerText;
 
                     if (error != null)
                     {
@@ -3279,7 +3279,7 @@ namespace VisTool
                         newStartChain.val = tplName;
                         token.space = " ' Was: ";
                         token.val = bOut.ToString().Trim();
-                        s10 = tplName + " ' Was: " + bOut.ToString().Trim();
+                        headerText = tplName + " ' Was: " + bOut.ToString().Trim();
                     }
                     else
                     {
@@ -3293,11 +3293,11 @@ namespace VisTool
                         while (!(la.kind == TkKind.EOL)) Get();
                         Get();
 
-                        s10 = bOut.ToString();
+                        headerText = bOut.ToString();
                     }
 
                     tplProp = tpl.valPropArray[VisComponent.NameID];
-                    tplProp.Formula = s10.Trim();
+                    tplProp.Formula = headerText.Trim();
                     tplProp.startChain = newStartChain;
                     // The token points to itself, so this template's header chain ends here and
                     // does not run into the next line.
@@ -3336,8 +3336,8 @@ namespace VisTool
                 string error = null;
                 Token propStart = la;
                 StartOut(la);
-                TplProperty temp;
-                string s90;
+                TplProperty prop;
+                string formulaText;
                 if (la.kind != TkKind.Ident)
                 {
                     error = "Expects property name";
@@ -3354,7 +3354,7 @@ namespace VisTool
                     {
                         Get();
 
-                        temp = TplProperty.GetTemplateProperty(tplOrFrm, propName, out p);
+                        prop = TplProperty.GetTemplateProperty(tplOrFrm, propName, out p);
 
                         // Name, Index and Last cannot be set here, and Form is not valid on the
                         // form itself.
@@ -3362,7 +3362,7 @@ namespace VisTool
                         else if (propName.ToUpper() == "INDEX") { error = "Index is read-only"; }
                         else if (propName.ToUpper() == "LAST") { error = "Last is read-only"; }
                         else if (tplOrFrm == frm && propName.ToUpper() == "FORM") { error = "The Form name is not a property. It is the form's file name"; }
-                        else if (temp != null && (temp.Formula != null || p == null))
+                        else if (prop != null && (prop.Formula != null || p == null))
                         {
                             string s = "";
                             if (propName == "BackColor" || propName == "Text") s = " (maybe to indicate an error)";
@@ -3382,22 +3382,22 @@ namespace VisTool
                         backup = "ErrorProperty_" + ++j;
                     }
                     propName = backup;
-                    temp = VisEngine.CreateOrSetTemplatePropertyNoLock(tplOrFrm, propName, null);
+                    prop = VisEngine.CreateOrSetTemplatePropertyNoLock(tplOrFrm, propName, null);
 
                     while (!(la.kind == TkKind.EOL)) Get();
                     Get();
-                    temp.startChain = propStart = token;
+                    prop.startChain = propStart = token;
                     token.space = " ' Was: ";
                     token.val = bOut.ToString().Trim();
                     token.lines = 0;
-                    s90 = " ' Was: " + bOut.ToString().Trim();
+                    formulaText = " ' Was: " + bOut.ToString().Trim();
 
                     this.error(error, token);
                 }
                 else
                 {
-                    temp = VisEngine.CreateOrSetTemplatePropertyNoLock(tplOrFrm, propName, null);
-                    temp.startChain = propStart = la;
+                    prop = VisEngine.CreateOrSetTemplatePropertyNoLock(tplOrFrm, propName, null);
+                    prop.startChain = propStart = la;
                     StartOut(la);
 
                     // One space after the colon is dropped. This keeps "Width: 100" and
@@ -3412,12 +3412,12 @@ namespace VisTool
 
                     // Find properties are marked while the file is read, so they are known before
                     // any formula is compiled.
-                    if (temp.startChain.val.ToUpper() == "FIND") temp.findProp = true;
+                    if (prop.startChain.val.ToUpper() == "FIND") prop.findProp = true;
                     Get();
 
-                    s90 = bOut.ToString();
+                    formulaText = bOut.ToString();
                 }
-                temp.Formula = s90.TrimEnd();
+                prop.Formula = formulaText.TrimEnd();
 
                 token.next = token;
                 token.EOF = true;
