@@ -950,8 +950,8 @@ namespace VisTool
 
             for (int i = 0; i < parInfo.Length; i++)
             {
-                Type sys = parInfo[i].ParameterType;
-                if (sys == typeof(object[]) || sys == typeof(Expression[]))
+                Type paramType = parInfo[i].ParameterType;
+                if (paramType == typeof(object[]) || paramType == typeof(Expression[]))
                 {
                     List<Expression> pe = new List<Expression>();
                     // If the params parameter receives no arguments, the ParamArrayExpr is empty.
@@ -1097,7 +1097,7 @@ namespace VisTool
             }
             if (La.val == "@")
             {
-                bool temp = pi.inTailExpr;
+                bool inTail = pi.inTailExpr;
 
                 // The SQL text up to the @ is saved. The injected operand is then evaluated on the
                 // client and spliced into the SQL.
@@ -1114,7 +1114,7 @@ namespace VisTool
                 Primary(out t);
                 e = new SQL_inject(t);
 
-                pi.inTailExpr = temp;
+                pi.inTailExpr = inTail;
                 if (pi.inTailExpr)
                 {
                     tail = new SQLConcatExpr(tail, e);
@@ -1339,7 +1339,7 @@ namespace VisTool
             }
             else if (La.val == "@")
             {
-                bool temp = pi.inTailExpr;
+                bool inTail = pi.inTailExpr;
 
                 if (pi.inTailExpr)
                 {
@@ -1354,7 +1354,7 @@ namespace VisTool
                 Primary(out t);
                 e = new SQL_inject(t);
 
-                pi.inTailExpr = temp;
+                pi.inTailExpr = inTail;
                 if (pi.inTailExpr)
                 {
                     tail = new SQLConcatExpr(tail, e);
@@ -1558,7 +1558,7 @@ namespace VisTool
                             pi.state = PathState.Not;
                             queryTailExpr(ref t);
 
-                            PathState go = pi.state;
+                            PathState psTemp = pi.state;
                             pi.state = PathState.AscDesc;
                             if ((La.keyType & KeyType.AscDesc) > 0)
                             {
@@ -1567,7 +1567,7 @@ namespace VisTool
                                 // becomes "Name DESC".
                                 t = new SQLConcatExpr(t, new Constant<string>(" " + token.val, token));
                             }
-                            pi.state = go;
+                            pi.state = psTemp;
 
                             while (La.val == ",")
                             {
@@ -1611,7 +1611,7 @@ namespace VisTool
         /// </summary>
         private Expression queryTailExpr(ref Expression tailElement)
         {
-            bool temp = pi.inTailExpr;
+            bool inTail = pi.inTailExpr;
 
             // startSnippet marks where the next raw SQL text begins. Path and @ move it past each
             // part evaluated on the client.
@@ -1628,7 +1628,7 @@ namespace VisTool
 
             tailElement = tail;
             if (formulaError) tailElement = null;
-            pi.inTailExpr = temp;
+            pi.inTailExpr = inTail;
 
             return e;
         }
@@ -2151,31 +2151,31 @@ namespace VisTool
 
             }
 
-            string s1 = firstDot.val;
+            string arrow = firstDot.val;
             CardinalityType c = relation.Cardinality;
             Operator jType = Operator.LJ;
             bool allreadyLeftJoin = true;
 
-            switch (s1)
+            switch (arrow)
             {
                 case "-<"://manyJoinInner:
-                    if (c != CardinalityType.onemany) s1 = ">-";
+                    if (c != CardinalityType.onemany) arrow = ">-";
                     break;
                 case "=<"://oneJoinInner:
-                    if (c != CardinalityType.onemany) s1 = ">=";
+                    if (c != CardinalityType.onemany) arrow = ">=";
                     jType = Operator.IJ;
                     allreadyLeftJoin = false;
                     break;
                 case ">-"://oneJoinLeft
-                    if (c != CardinalityType.manyone) s1 = "-<";
+                    if (c != CardinalityType.manyone) arrow = "-<";
                     break;
                 case ">="://manyJoinLeft
-                    if (c != CardinalityType.manyone) s1 = "=<";
+                    if (c != CardinalityType.manyone) arrow = "=<";
                     jType = Operator.IJ;
                     allreadyLeftJoin = false;
                     break;
             }
-            firstDot.val = s1;
+            firstDot.val = arrow;
 
             Expression oldjcExpr = null;
 
@@ -2922,16 +2922,16 @@ namespace VisTool
                 return;
             }
 
-            string s1 = "";
+            string cardinalityText = "";
             // The cardinality is read by joining tokens without spaces, so "1 : m" also reads as
             // "1:m". The comparison is case-sensitive, so "1:M" is rejected.
             while (la.val != "," && la.kind != TkKind.EOL)
             {
                 Get();
-                s1 += token.val;
+                cardinalityText += token.val;
             }
 
-            switch (s1)
+            switch (cardinalityText)
             {
                 // "one" and "many" describe the far side: "one" means many-to-one and "many" means
                 // one-to-many.
