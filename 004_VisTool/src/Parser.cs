@@ -672,7 +672,7 @@ namespace VisTool
                 Expression elseExpr = null;
                 // opTok keeps the Default keyword's token, so a later error can point to its
                 // position.
-                Token opTok = la; opTok = la;
+                Token opTok = la;
                 Get();
                 Statement(ref elseExpr, tplProp);
                 stmt = new DefaultExpr(stmt, elseExpr, opTok);
@@ -982,7 +982,6 @@ namespace VisTool
                 error("Too many parameters. Expects " + parInfo.Length.ToString() + " parameters.", la);
                 throw new LoggedException();
             }
-            theParams = paramList;
             pi.leftNode = new FunctionCallExpr(pi.leftNode, targetMethod, paramList, SQLsupport, opTok);
         }
 
@@ -2454,7 +2453,6 @@ namespace VisTool
         /// </summary>
         private Table IsTableName(string tableName)
         {
-            string strTemp = tableName.ToUpperInvariant();
             Table t = null;
             VisEngine.DataMaps[0].Tables.TryGetValue(tableName, out t);
             return t;
@@ -3652,7 +3650,7 @@ namespace VisTool
                 catch
                 {
                     if (t.kind == TkKind.Double) t.obj = 1.0;
-                    else t.obj = (int)1;
+                    else t.obj = 1;
                     t.error = "Not a number";
                 }
             }
