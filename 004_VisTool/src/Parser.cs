@@ -3913,53 +3913,52 @@ namespace VisTool
         /// </summary>
         string ExpectText()
         {
-            string result = "";
             switch (pi.state)
             {
                 case PathState.Init:
-                    return result + "Expects an operand (field, property, 123, \"abc\") or a unary operator (Init, -, Not)";
+                    return "Expects an operand (field, property, 123, \"abc\") or a unary operator (Init, -, Not)";
                 case PathState.Not:
-                    return result + "Expects an operand (field, property, 123, \"abc\") or a unary operator (-, Not)";
+                    return "Expects an operand (field, property, 123, \"abc\") or a unary operator (-, Not)";
                 case PathState.Unary:
-                    return result + "Expects an operand (field, property, 123, \"abc\") or - ";
+                    return "Expects an operand (field, property, 123, \"abc\") or - ";
                 case PathState.ExpectPrimary:
-                    return result + "Expects  an operand, e.g. field, property, 123, \"abc\"";
+                    return "Expects  an operand, e.g. field, property, 123, \"abc\"";
                 case PathState.Unknown:
-                    if (!pi.inTailExpr && tplProp.Name.ToUpper() == "ROWS") return result + "Expects a table or \"Main\"";
-                    return result + "Expects a field, property, table, function, etc.";
+                    if (!pi.inTailExpr && tplProp.Name.ToUpper() == "ROWS") return "Expects a table or \"Main\"";
+                    return "Expects a field, property, table, function, etc.";
                 case PathState.Forms:
-                    return result + "Expects a Form name (a short file name)";
+                    return "Expects a Form name (a short file name)";
                 case PathState.Control:
-                    if (!pi.inTailExpr && tplProp.Name.ToUpper() == "ROWS") return result + "Expects a relation name";
-                    return result + "Expects a field, property, relation, function or [ ]";
+                    if (!pi.inTailExpr && tplProp.Name.ToUpper() == "ROWS") return "Expects a relation name";
+                    return "Expects a field, property, relation, function or [ ]";
                 case PathState.Property:
-                    return result + "Expects [ ], property, or an operator, e.g. =, +, &, And" + Bracket();
+                    return "Expects [ ], property, or an operator, e.g. =, +, &, And" + Bracket();
                 case PathState.Function:
-                    return result + "Expects ( )";
+                    return "Expects ( )";
                 case PathState.Map:
-                    return result + "Expects a table";
+                    return "Expects a table";
                 case PathState.RecordSet:
-                    return result + "Expects a relation name or Where, Group By . . .";
+                    return "Expects a relation name or Where, Group By . . .";
                 case PathState.Record:
                     return "Expects a field name or relation";
                 case PathState.Field:
-                    return result + "Expects an operator, e.g. =, +, &, And" + Bracket();
+                    return "Expects an operator, e.g. =, +, &, And" + Bracket();
                 case PathState.Aggregate:
-                    return result + "Expects (field)";
+                    return "Expects (field)";
                 case PathState.Templates:
-                    return result + "Expects a Form name";
+                    return "Expects a Form name";
                 case PathState.FormTpl:
-                    return result + "Expects a property name or template name";
+                    return "Expects a property name or template name";
                 case PathState.Template:
-                    return result + "Expects a property name";
+                    return "Expects a property name";
                 case PathState.System:
-                    return result + "Expects a function, e.g. Refresh or Sin";
+                    return "Expects a function, e.g. Refresh or Sin";
                 case PathState.Value:
-                    return result + "Expects an operator, e.g. =, +, &, And" + Bracket();
+                    return "Expects an operator, e.g. =, +, &, And" + Bracket();
                 case PathState.ExpectSymbol:
                     return "Expects " + VisIntelliSense.expectedSymbol;
                 default:
-                    return result + "Unexpected symbol";
+                    return "Unexpected symbol";
             }
         }
 
