@@ -712,7 +712,7 @@ namespace VisTool
 
             bool inTail = pi.inTailExpr;
             Template storeTpl = pi.Tpl;
-            string frmTpl = pi.foreignForm;
+            string foreignForm = pi.foreignForm;
 
             if (IsLoopVariable(ref result))
             {
@@ -859,7 +859,7 @@ namespace VisTool
 
             pi.Tpl = storeTpl;
             pi.RowTpl = storeTpl.RowTpl;
-            pi.foreignForm = frmTpl;
+            pi.foreignForm = foreignForm;
             pi.inTailExpr = inTail;
         }
 
@@ -3149,15 +3149,15 @@ namespace VisTool
         }
 
         /// <summary>Opens the Vis file and reads all templates into VisEngine's Form["frmName"].Template["TplName"]</summary>
-        static public FormTemplate OpenVisFile(string frmName1)
+        static public FormTemplate OpenVisFile(string formName)
         {
             Directory.SetCurrentDirectory(VisEngine.ApplicationDirectory);
-            if (!IsFormName(ref frmName1)) return null;
+            if (!IsFormName(ref formName)) return null;
 
-            using (StreamReader r = new StreamReader(frmName1 + ".vis"))
+            using (StreamReader r = new StreamReader(formName + ".vis"))
             {
                 Parser p = new Parser(r, false);
-                tplName = frmName = frmName1;
+                tplName = frmName = formName;
                 p.tpl = p.frm = new FormTemplate(frmName);
                 p.tplProp = null;
                 p.ReadVisFile();
