@@ -672,7 +672,7 @@ namespace VisTool
                 Expression elseExpr = null;
                 // opTok keeps the Default keyword's token, so a later error can point to its
                 // position.
-                Token opTok = la; opTok = la;
+                Token opTok = la;
                 Get();
                 Statement(ref elseExpr, tplProp);
                 stmt = new DefaultExpr(stmt, elseExpr, opTok);
@@ -712,7 +712,7 @@ namespace VisTool
 
             bool inTail = pi.inTailExpr;
             Template storeTpl = pi.Tpl;
-            string frmTpl = pi.foreignForm;
+            string foreignForm = pi.foreignForm;
 
             if (IsLoopVariable(ref result))
             {
@@ -859,7 +859,7 @@ namespace VisTool
 
             pi.Tpl = storeTpl;
             pi.RowTpl = storeTpl.RowTpl;
-            pi.foreignForm = frmTpl;
+            pi.foreignForm = foreignForm;
             pi.inTailExpr = inTail;
         }
 
@@ -950,8 +950,8 @@ namespace VisTool
 
             for (int i = 0; i < parInfo.Length; i++)
             {
-                Type sys = parInfo[i].ParameterType;
-                if (sys == typeof(object[]) || sys == typeof(Expression[]))
+                Type paramType = parInfo[i].ParameterType;
+                if (paramType == typeof(object[]) || paramType == typeof(Expression[]))
                 {
                     List<Expression> pe = new List<Expression>();
                     // If the params parameter receives no arguments, the ParamArrayExpr is empty.
@@ -982,7 +982,6 @@ namespace VisTool
                 error("Too many parameters. Expects " + parInfo.Length.ToString() + " parameters.", la);
                 throw new LoggedException();
             }
-            theParams = paramList;
             pi.leftNode = new FunctionCallExpr(pi.leftNode, targetMethod, paramList, SQLsupport, opTok);
         }
 
@@ -1097,7 +1096,7 @@ namespace VisTool
             }
             if (La.val == "@")
             {
-                bool temp = pi.inTailExpr;
+                bool inTail = pi.inTailExpr;
 
                 // The SQL text up to the @ is saved. The injected operand is then evaluated on the
                 // client and spliced into the SQL.
@@ -1114,7 +1113,7 @@ namespace VisTool
                 Primary(out t);
                 e = new SQL_inject(t);
 
-                pi.inTailExpr = temp;
+                pi.inTailExpr = inTail;
                 if (pi.inTailExpr)
                 {
                     tail = new SQLConcatExpr(tail, e);
@@ -1339,7 +1338,7 @@ namespace VisTool
             }
             else if (La.val == "@")
             {
-                bool temp = pi.inTailExpr;
+                bool inTail = pi.inTailExpr;
 
                 if (pi.inTailExpr)
                 {
@@ -1354,7 +1353,7 @@ namespace VisTool
                 Primary(out t);
                 e = new SQL_inject(t);
 
-                pi.inTailExpr = temp;
+                pi.inTailExpr = inTail;
                 if (pi.inTailExpr)
                 {
                     tail = new SQLConcatExpr(tail, e);
@@ -1558,7 +1557,7 @@ namespace VisTool
                             pi.state = PathState.Not;
                             queryTailExpr(ref t);
 
-                            PathState go = pi.state;
+                            PathState psTemp = pi.state;
                             pi.state = PathState.AscDesc;
                             if ((La.keyType & KeyType.AscDesc) > 0)
                             {
@@ -1567,7 +1566,7 @@ namespace VisTool
                                 // becomes "Name DESC".
                                 t = new SQLConcatExpr(t, new Constant<string>(" " + token.val, token));
                             }
-                            pi.state = go;
+                            pi.state = psTemp;
 
                             while (La.val == ",")
                             {
@@ -1611,7 +1610,7 @@ namespace VisTool
         /// </summary>
         private Expression queryTailExpr(ref Expression tailElement)
         {
-            bool temp = pi.inTailExpr;
+            bool inTail = pi.inTailExpr;
 
             // startSnippet marks where the next raw SQL text begins. Path and @ move it past each
             // part evaluated on the client.
@@ -1628,7 +1627,7 @@ namespace VisTool
 
             tailElement = tail;
             if (formulaError) tailElement = null;
-            pi.inTailExpr = temp;
+            pi.inTailExpr = inTail;
 
             return e;
         }
@@ -1699,12 +1698,12 @@ namespace VisTool
                     // After "!", templates and properties are tried before fields. After "." or at
                     // the start, fields are tried first. This order decides which one wins when a
                     // field and a property share a name.
-                    if (IsDot(pi.dot, "!")) return IsSystemFunction() || IsB() || IsA() || IsC() || IsEnum() || isSystemVariable();
-                    return IsSystemFunction() || IsA() || IsB() || IsC() || IsEnum() || isSystemVariable();
+                    if (IsDot(pi.dot, "!")) return IsSystemFunction() || IsTemplateOrProperty() || IsFieldOrAggregate() || WarnIfTableName() || IsEnum() || isSystemVariable();
+                    return IsSystemFunction() || IsFieldOrAggregate() || IsTemplateOrProperty() || WarnIfTableName() || IsEnum() || isSystemVariable();
 
                 case PathState.Control:
-                    if (IsDot(pi.dot, "!")) return IsB() || IsA();
-                    return IsA() || IsB();
+                    if (IsDot(pi.dot, "!")) return IsTemplateOrProperty() || IsFieldOrAggregate();
+                    return IsFieldOrAggregate() || IsTemplateOrProperty();
 
                 case PathState.Property:
                     if (IsDot(pi.dot, ".", "!") && IsIndirect()) return true; break;
@@ -1773,14 +1772,14 @@ namespace VisTool
 
         #region HandleName
 
-        private bool IsA()
+        private bool IsFieldOrAggregate()
         {
             if (IsField()) { pi.state = PathState.Field; return true; }
             if (IsAggregate()) { pi.state = PathState.Aggregate; return true; }
             return false;
         }
 
-        private bool IsB()
+        private bool IsTemplateOrProperty()
         {
             if (IsTemplate()) { pi.state = PathState.Control; return true; }
 
@@ -1794,7 +1793,7 @@ namespace VisTool
         /// A bare table name is never accepted. It only produces a warning pointing to the Rows
         /// property.
         /// </summary>
-        private bool IsC()
+        private bool WarnIfTableName()
         {
             if (IsTableName(pi.ident.val) != null) error("Use the Rows property to access tables", token, true);
             return false;
@@ -2151,31 +2150,31 @@ namespace VisTool
 
             }
 
-            string s1 = firstDot.val;
+            string arrow = firstDot.val;
             CardinalityType c = relation.Cardinality;
             Operator jType = Operator.LJ;
             bool allreadyLeftJoin = true;
 
-            switch (s1)
+            switch (arrow)
             {
                 case "-<"://manyJoinInner:
-                    if (c != CardinalityType.onemany) s1 = ">-";
+                    if (c != CardinalityType.onemany) arrow = ">-";
                     break;
                 case "=<"://oneJoinInner:
-                    if (c != CardinalityType.onemany) s1 = ">=";
+                    if (c != CardinalityType.onemany) arrow = ">=";
                     jType = Operator.IJ;
                     allreadyLeftJoin = false;
                     break;
                 case ">-"://oneJoinLeft
-                    if (c != CardinalityType.manyone) s1 = "-<";
+                    if (c != CardinalityType.manyone) arrow = "-<";
                     break;
                 case ">="://manyJoinLeft
-                    if (c != CardinalityType.manyone) s1 = "=<";
+                    if (c != CardinalityType.manyone) arrow = "=<";
                     jType = Operator.IJ;
                     allreadyLeftJoin = false;
                     break;
             }
-            firstDot.val = s1;
+            firstDot.val = arrow;
 
             Expression oldjcExpr = null;
 
@@ -2454,7 +2453,6 @@ namespace VisTool
         /// </summary>
         private Table IsTableName(string tableName)
         {
-            string strTemp = tableName.ToUpperInvariant();
             Table t = null;
             VisEngine.DataMaps[0].Tables.TryGetValue(tableName, out t);
             return t;
@@ -2561,33 +2559,33 @@ namespace VisTool
                 }
                 else
                 {
-                    string s0 = token.val.ToUpper();
-                    string s1 = token.val;
+                    string modeKey = token.val.ToUpper();
+                    string modeName = token.val;
                     float zoom;
                     if (!VismExpect(":"))
                     {
-                        ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a colon", la);
+                        ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a colon", la);
                         goto Return;
                     }
-                    switch (s0)
+                    switch (modeKey)
                     {
                         case "LIMITEDROWS":
                             if (!VismExpect(TkKind.Ident))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", la); goto Return;
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", la); goto Return;
                             }
                             if (token.val.ToUpper() == "TRUE") VisEngine.LimitedRows = true;
                             else if (token.val.ToUpper() == "FALSE") VisEngine.LimitedRows = false;
-                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", token); goto Return; }
+                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", token); goto Return; }
 
                             if (!VismExpect(","))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a comma", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a comma", la);
                                 goto Return;
                             }
                             if (!VismExpect(TkKind.Long))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a number", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a number", la);
                                 goto Return;
                             }
                             // The sign is dropped, so -50 is read as 50 rows.
@@ -2597,7 +2595,7 @@ namespace VisTool
                         case "INTERACTIONMODE":
                             if (!VismExpect(TkKind.Ident))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"AsDesigner\", \"AsEndUser\", ...", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"AsDesigner\", \"AsEndUser\", ...", la);
                                 goto Return;
                             }
 
@@ -2610,27 +2608,27 @@ namespace VisTool
                             else if (token.val.ToUpper() == VisEngine.interactionMode.DesignWithControl.ToString().ToUpper())
                                 VisEngine.InteractionMode = VisEngine.interactionMode.DesignWithControl;
 
-                            else ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"AsDesigner\", \"AsEndUser\", ...", token);
+                            else ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"AsDesigner\", \"AsEndUser\", ...", token);
                             break;
 
                         case "SIMULATEDTIME":
                             if (!VismExpect(TkKind.Ident))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", la);
                                 goto Return;
                             }
                             if (token.val.ToUpper() == "TRUE") VisEngine.simulatedTime = true;
                             else if (token.val.ToUpper() == "FALSE") VisEngine.simulatedTime = false;
-                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", token); goto Return; }
+                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", token); goto Return; }
 
                             if (!VismExpect(","))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a comma", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a comma", la);
                                 goto Return;
                             }
                             if (!VismExpect(TkKind.Time))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a datetime of the form: #28-02-2011 14:38:00#", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a datetime of the form: #28-02-2011 14:38:00#", la);
                                 goto Return;
                             }
                             VisEngine.simulatedDateTime = (DateTime)token.obj;
@@ -2641,40 +2639,40 @@ namespace VisTool
                             if (la.kind == TkKind.EOL) break;
                             if (!VismExpect(","))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a comma", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a comma", la);
                                 goto Return;
                             }
                             if (la.kind == TkKind.Long) VisEngine.simulatedTimeIncrement = (int)(la.obj);
                             else if (la.kind == TkKind.Double) VisEngine.simulatedTimeIncrement = (double)(la.obj);
-                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a number", la); goto Return; }
+                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a number", la); goto Return; }
                             Get();
 
                             break;
                         case "SIMULATEDUPDATE":
                             if (!VismExpect(TkKind.Ident))
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", la);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", la);
                                 goto Return;
                             }
                             if (token.val.ToUpper() == "TRUE") VisEngine.simulatedUpdate = true;
                             else if (token.val.ToUpper() == "FALSE") VisEngine.simulatedUpdate = false;
-                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected \"true\" or \"false\"", token); goto Return; }
+                            else { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected \"true\" or \"false\"", token); goto Return; }
                             break;
 
                         case "ZOOM":
                             // Zoom must be written with a decimal point (e.g. 1.0), because a Long
                             // token is rejected. Values of 0 or below are ignored.
-                            if (!VismExpect(TkKind.Double)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a number", la); goto Return; }
+                            if (!VismExpect(TkKind.Double)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a number", la); goto Return; }
                             zoom = (float)(double)(token.obj);
                             if (zoom > 0)
                                 SystemItems.Zoom = zoom;
                             break;
 
                         case "SCREENSIZE":
-                            if (!VismExpect(TkKind.Long)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a number", la); goto Return; }
+                            if (!VismExpect(TkKind.Long)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a number", la); goto Return; }
                             VisEngine.screenWidth = (int)(token.obj);
-                            if (!VismExpect(",")) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a comma", la); goto Return; }
-                            if (!VismExpect(TkKind.Long)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a number", la); goto Return; }
+                            if (!VismExpect(",")) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a comma", la); goto Return; }
+                            if (!VismExpect(TkKind.Long)) { ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a number", la); goto Return; }
                             VisEngine.screenHeight = (int)(token.obj);
 
                             break;
@@ -2684,23 +2682,23 @@ namespace VisTool
                             if (VismExpect(TkKind.Ident))
                             {
                                 VisEngine.startUpForm = token.val;
-                                if (!(la.kind == TkKind.EOL)) ErrorLog.Log(ErrorMode.CompileTime, Priority.Warning, VisEngine.MapFile, s1, null, "Expected the name of a form followed by end-of-line", la);
+                                if (!(la.kind == TkKind.EOL)) ErrorLog.Log(ErrorMode.CompileTime, Priority.Warning, VisEngine.MapFile, modeName, null, "Expected the name of a form followed by end-of-line", la);
                             }
                             else
-                                if (VismExpect(TkKind.String)) ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Write the form name without quotes", la);
-                                else ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected the name of a form followed by end-of-line", la);
+                                if (VismExpect(TkKind.String)) ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Write the form name without quotes", la);
+                                else ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected the name of a form followed by end-of-line", la);
                             // StartUpForm always skips the rest of the line, so it never reaches
                             // the end-of-line check below.
                             goto Return;
                         default:
                             {
-                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected a mode name, e.g. \"LimitedRows\", \"InteractionMode\", ...", token);
+                                ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected a mode name, e.g. \"LimitedRows\", \"InteractionMode\", ...", token);
                                 goto Return;
                             }
                     }
                     if (VismExpect(TkKind.EOL)) continue;
                     {
-                        ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, s1, null, "Expected end-of-line", la);
+                        ErrorLog.Log(ErrorMode.CompileTime, Priority.Error, VisEngine.MapFile, modeName, null, "Expected end-of-line", la);
                         goto Return;
                     }
                 }
@@ -2922,16 +2920,16 @@ namespace VisTool
                 return;
             }
 
-            string s1 = "";
+            string cardinalityText = "";
             // The cardinality is read by joining tokens without spaces, so "1 : m" also reads as
             // "1:m". The comparison is case-sensitive, so "1:M" is rejected.
             while (la.val != "," && la.kind != TkKind.EOL)
             {
                 Get();
-                s1 += token.val;
+                cardinalityText += token.val;
             }
 
-            switch (s1)
+            switch (cardinalityText)
             {
                 // "one" and "many" describe the far side: "one" means many-to-one and "many" means
                 // one-to-many.
@@ -3151,15 +3149,15 @@ namespace VisTool
         }
 
         /// <summary>Opens the Vis file and reads all templates into VisEngine's Form["frmName"].Template["TplName"]</summary>
-        static public FormTemplate OpenVisFile(string frmName1)
+        static public FormTemplate OpenVisFile(string formName)
         {
             Directory.SetCurrentDirectory(VisEngine.ApplicationDirectory);
-            if (!IsFormName(ref frmName1)) return null;
+            if (!IsFormName(ref formName)) return null;
 
-            using (StreamReader r = new StreamReader(frmName1 + ".vis"))
+            using (StreamReader r = new StreamReader(formName + ".vis"))
             {
                 Parser p = new Parser(r, false);
-                tplName = frmName = frmName1;
+                tplName = frmName = formName;
                 p.tpl = p.frm = new FormTemplate(frmName);
                 p.tplProp = null;
                 p.ReadVisFile();
@@ -3177,7 +3175,7 @@ namespace VisTool
         /// </summary>
         private void ReadVisFile()
         {
-            string s10 = null;
+            string headerText = null;
             tplProp = tpl.valPropArray[VisComponent.NameID];
             tplProp.Formula = frmName.TrimEnd();
 
@@ -3204,7 +3202,7 @@ namespace VisTool
                     string error = null;
                     Token newStartChain = la;
 
-                    StartOut(la); s10 = token.space.Trim();
+                    StartOut(la); headerText = token.space.Trim();
                     #region Header
                     PropInfo p;
                     if (la.kind != TkKind.Ident)
@@ -3243,10 +3241,10 @@ namespace VisTool
                         // Clashing names get a suffix. For example, "lblA" becomes "lblA_1", then
                         // "lblA_2".
                         int j = 0;
-                        string s0 = tplName;
+                        string baseName = tplName;
                         while (frm.Templates.ContainsKey(tplName) || TplProperty.GetTemplateProperty(frm, tplName, out p) != null)
                         {
-                            tplName = s0 + "_" + ++j;
+                            tplName = baseName + "_" + ++j;
                         }
                     }
 
@@ -3264,7 +3262,7 @@ namespace VisTool
                         VisEngine.CreateOrSetTemplatePropertyNoLock(tpl, "BackColor", "Color.Yellow");
                         VisEngine.CreateOrSetTemplatePropertyNoLock(tpl, "Text", "\"" + newStartChain.val + " ?\"");
                     }
-                    tpl.Comment = s10;
+                    tpl.Comment = headerText;
 
                     if (error != null)
                     {
@@ -3279,7 +3277,7 @@ namespace VisTool
                         newStartChain.val = tplName;
                         token.space = " ' Was: ";
                         token.val = bOut.ToString().Trim();
-                        s10 = tplName + " ' Was: " + bOut.ToString().Trim();
+                        headerText = tplName + " ' Was: " + bOut.ToString().Trim();
                     }
                     else
                     {
@@ -3293,11 +3291,11 @@ namespace VisTool
                         while (!(la.kind == TkKind.EOL)) Get();
                         Get();
 
-                        s10 = bOut.ToString();
+                        headerText = bOut.ToString();
                     }
 
                     tplProp = tpl.valPropArray[VisComponent.NameID];
-                    tplProp.Formula = s10.Trim();
+                    tplProp.Formula = headerText.Trim();
                     tplProp.startChain = newStartChain;
                     // The token points to itself, so this template's header chain ends here and
                     // does not run into the next line.
@@ -3336,8 +3334,8 @@ namespace VisTool
                 string error = null;
                 Token propStart = la;
                 StartOut(la);
-                TplProperty temp;
-                string s90;
+                TplProperty prop;
+                string formulaText;
                 if (la.kind != TkKind.Ident)
                 {
                     error = "Expects property name";
@@ -3354,7 +3352,7 @@ namespace VisTool
                     {
                         Get();
 
-                        temp = TplProperty.GetTemplateProperty(tplOrFrm, propName, out p);
+                        prop = TplProperty.GetTemplateProperty(tplOrFrm, propName, out p);
 
                         // Name, Index and Last cannot be set here, and Form is not valid on the
                         // form itself.
@@ -3362,7 +3360,7 @@ namespace VisTool
                         else if (propName.ToUpper() == "INDEX") { error = "Index is read-only"; }
                         else if (propName.ToUpper() == "LAST") { error = "Last is read-only"; }
                         else if (tplOrFrm == frm && propName.ToUpper() == "FORM") { error = "The Form name is not a property. It is the form's file name"; }
-                        else if (temp != null && (temp.Formula != null || p == null))
+                        else if (prop != null && (prop.Formula != null || p == null))
                         {
                             string s = "";
                             if (propName == "BackColor" || propName == "Text") s = " (maybe to indicate an error)";
@@ -3382,22 +3380,22 @@ namespace VisTool
                         backup = "ErrorProperty_" + ++j;
                     }
                     propName = backup;
-                    temp = VisEngine.CreateOrSetTemplatePropertyNoLock(tplOrFrm, propName, null);
+                    prop = VisEngine.CreateOrSetTemplatePropertyNoLock(tplOrFrm, propName, null);
 
                     while (!(la.kind == TkKind.EOL)) Get();
                     Get();
-                    temp.startChain = propStart = token;
+                    prop.startChain = propStart = token;
                     token.space = " ' Was: ";
                     token.val = bOut.ToString().Trim();
                     token.lines = 0;
-                    s90 = " ' Was: " + bOut.ToString().Trim();
+                    formulaText = " ' Was: " + bOut.ToString().Trim();
 
                     this.error(error, token);
                 }
                 else
                 {
-                    temp = VisEngine.CreateOrSetTemplatePropertyNoLock(tplOrFrm, propName, null);
-                    temp.startChain = propStart = la;
+                    prop = VisEngine.CreateOrSetTemplatePropertyNoLock(tplOrFrm, propName, null);
+                    prop.startChain = propStart = la;
                     StartOut(la);
 
                     // One space after the colon is dropped. This keeps "Width: 100" and
@@ -3412,12 +3410,12 @@ namespace VisTool
 
                     // Find properties are marked while the file is read, so they are known before
                     // any formula is compiled.
-                    if (temp.startChain.val.ToUpper() == "FIND") temp.findProp = true;
+                    if (prop.startChain.val.ToUpper() == "FIND") prop.findProp = true;
                     Get();
 
-                    s90 = bOut.ToString();
+                    formulaText = bOut.ToString();
                 }
-                temp.Formula = s90.TrimEnd();
+                prop.Formula = formulaText.TrimEnd();
 
                 token.next = token;
                 token.EOF = true;
@@ -3652,7 +3650,7 @@ namespace VisTool
                 catch
                 {
                     if (t.kind == TkKind.Double) t.obj = 1.0;
-                    else t.obj = (int)1;
+                    else t.obj = 1;
                     t.error = "Not a number";
                 }
             }
@@ -3915,53 +3913,52 @@ namespace VisTool
         /// </summary>
         string ExpectText()
         {
-            string result = "";
             switch (pi.state)
             {
                 case PathState.Init:
-                    return result + "Expects an operand (field, property, 123, \"abc\") or a unary operator (Init, -, Not)";
+                    return "Expects an operand (field, property, 123, \"abc\") or a unary operator (Init, -, Not)";
                 case PathState.Not:
-                    return result + "Expects an operand (field, property, 123, \"abc\") or a unary operator (-, Not)";
+                    return "Expects an operand (field, property, 123, \"abc\") or a unary operator (-, Not)";
                 case PathState.Unary:
-                    return result + "Expects an operand (field, property, 123, \"abc\") or - ";
+                    return "Expects an operand (field, property, 123, \"abc\") or - ";
                 case PathState.ExpectPrimary:
-                    return result + "Expects  an operand, e.g. field, property, 123, \"abc\"";
+                    return "Expects  an operand, e.g. field, property, 123, \"abc\"";
                 case PathState.Unknown:
-                    if (!pi.inTailExpr && tplProp.Name.ToUpper() == "ROWS") return result + "Expects a table or \"Main\"";
-                    return result + "Expects a field, property, table, function, etc.";
+                    if (!pi.inTailExpr && tplProp.Name.ToUpper() == "ROWS") return "Expects a table or \"Main\"";
+                    return "Expects a field, property, table, function, etc.";
                 case PathState.Forms:
-                    return result + "Expects a Form name (a short file name)";
+                    return "Expects a Form name (a short file name)";
                 case PathState.Control:
-                    if (!pi.inTailExpr && tplProp.Name.ToUpper() == "ROWS") return result + "Expects a relation name";
-                    return result + "Expects a field, property, relation, function or [ ]";
+                    if (!pi.inTailExpr && tplProp.Name.ToUpper() == "ROWS") return "Expects a relation name";
+                    return "Expects a field, property, relation, function or [ ]";
                 case PathState.Property:
-                    return result + "Expects [ ], property, or an operator, e.g. =, +, &, And" + Bracket();
+                    return "Expects [ ], property, or an operator, e.g. =, +, &, And" + Bracket();
                 case PathState.Function:
-                    return result + "Expects ( )";
+                    return "Expects ( )";
                 case PathState.Map:
-                    return result + "Expects a table";
+                    return "Expects a table";
                 case PathState.RecordSet:
-                    return result + "Expects a relation name or Where, Group By . . .";
+                    return "Expects a relation name or Where, Group By . . .";
                 case PathState.Record:
                     return "Expects a field name or relation";
                 case PathState.Field:
-                    return result + "Expects an operator, e.g. =, +, &, And" + Bracket();
+                    return "Expects an operator, e.g. =, +, &, And" + Bracket();
                 case PathState.Aggregate:
-                    return result + "Expects (field)";
+                    return "Expects (field)";
                 case PathState.Templates:
-                    return result + "Expects a Form name";
+                    return "Expects a Form name";
                 case PathState.FormTpl:
-                    return result + "Expects a property name or template name";
+                    return "Expects a property name or template name";
                 case PathState.Template:
-                    return result + "Expects a property name";
+                    return "Expects a property name";
                 case PathState.System:
-                    return result + "Expects a function, e.g. Refresh or Sin";
+                    return "Expects a function, e.g. Refresh or Sin";
                 case PathState.Value:
-                    return result + "Expects an operator, e.g. =, +, &, And" + Bracket();
+                    return "Expects an operator, e.g. =, +, &, And" + Bracket();
                 case PathState.ExpectSymbol:
                     return "Expects " + VisIntelliSense.expectedSymbol;
                 default:
-                    return result + "Unexpected symbol";
+                    return "Unexpected symbol";
             }
         }
 
