@@ -25,7 +25,7 @@ namespace VisTool
 
         public override object Eval(VisComponent context, Template tpl)
         {
-            object targetObj = leftSideExpr == null ? (object)context : (object)leftSideExpr.Eval(context, tpl);
+            object targetObj = leftSideExpr == null ? context : leftSideExpr.Eval(context, tpl);
             if (VisEngine.ExitNow != null) return null;
             VisEngine.curExprToken = token;
 

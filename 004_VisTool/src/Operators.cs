@@ -259,7 +259,7 @@ namespace VisTool
 
         public override object Eval(VisComponent context, Template tpl)
         {
-            object targetCtrl = leftSideExpr == null ? (object)context : (object)leftSideExpr.Eval(context, tpl);
+            object targetCtrl = leftSideExpr == null ? context : leftSideExpr.Eval(context, tpl);
             if (VisEngine.ExitNow != null) return null;
             VisEngine.curExprToken = token;
             VisComponent targetCmp = VisComponent.GetComp(targetCtrl);
@@ -283,7 +283,7 @@ namespace VisTool
         public override bool Assign(VisComponent context, Template tpl, object r, out object setValue)
         {
             setValue = null;
-            object targetCtrl = leftSideExpr == null ? (object)context : (object)leftSideExpr.Eval(context, tpl);
+            object targetCtrl = leftSideExpr == null ? context : leftSideExpr.Eval(context, tpl);
             if (VisEngine.ExitNow != null) return false;
             VisEngine.curExprToken = token;
             VisComponent targetCmp = VisComponent.GetComp(targetCtrl);
@@ -325,7 +325,7 @@ namespace VisTool
 
         public override object Eval(VisComponent context, Template tpl)
         {
-            object targetCtrl = leftSideExpr == null ? (object)context : (object)leftSideExpr.Eval(context, tpl);
+            object targetCtrl = leftSideExpr == null ? context : leftSideExpr.Eval(context, tpl);
             if (VisEngine.ExitNow != null) return null;
             VisEngine.curExprToken = token;
             VisComponent targetCmp = VisComponent.GetComp(targetCtrl);
@@ -344,7 +344,7 @@ namespace VisTool
         public override bool Assign(VisComponent context, Template tpl, object r, out object setValue)
         {
             // As in Eval, the target goes through GetComp, and a paused left side stops here.
-            object targetCtrl = leftSideExpr == null ? (object)context : (object)leftSideExpr.Eval(context, tpl);
+            object targetCtrl = leftSideExpr == null ? context : leftSideExpr.Eval(context, tpl);
             setValue = null;
             if (VisEngine.ExitNow != null) return false;
             VisComponent targetCmp = VisComponent.GetComp(targetCtrl);
@@ -381,8 +381,7 @@ namespace VisTool
             // checked again.
             bRef.find.EvalAndOrder(context, tpl);
             if (VisEngine.ExitNow != null) return null;
-            BundleRef res = new BundleRef(bRef.bundle, true, bRef.index , bRef.orderKeys, bRef.find);
-            return res;
+            return new BundleRef(bRef.bundle, true, bRef.index , bRef.orderKeys, bRef.find);
         }
     } // class
 

@@ -325,7 +325,7 @@ namespace VisTool
                OleDb.OleDbCommand cmd = new OleDb.OleDbCommand(sql, VisEngine.DataMaps[0].Connection);
                adapter.SelectCommand = cmd;
 
-               long n = adapter.Fill(dataSet, Name);
+               adapter.Fill(dataSet, Name);
             }
 
             RecordSet = dataSet.Tables[Name];

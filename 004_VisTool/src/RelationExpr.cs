@@ -40,9 +40,7 @@ namespace VisTool
                strJoin += "LEFT "; break;
          }
 
-         string strRel = rel.JoinSnippet;
-         
-         strJoin += strRel;
+         strJoin += rel.JoinSnippet;
          
          return new StringBuilder(strJoin);
 		}

@@ -405,7 +405,7 @@ namespace VisTool
                             // Reading the property through its reflected getter is what makes the
                             // value get calculated. The value itself is not needed here.
                             PropertyInfo pi = tplValue.PropInfo.PropertySetter;
-                            object vl = pi.GetValue(curCmp, null);
+                            pi.GetValue(curCmp, null);
                         }
                     }
                     else if (curTplProp is TplPropDesigner)  // doesn't put Names and References in list when set
@@ -415,15 +415,14 @@ namespace VisTool
                         if (curCmpProp.state < State.Updated)
                         {
                             //  VALUE CALCULATION
-                            var obj = tplPropEx.EvalAndSet(curCmp);
+                            tplPropEx.EvalAndSet(curCmp);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
                     curCmpProp.state = State.Updated;
-                    Token tk1 = curExprToken;
-                    ErrorLog.Log(ErrorMode.RunTime, Priority.Error, curTplProp.tpl, curTplProp, ex.Message, tk1,
+                    ErrorLog.Log(ErrorMode.RunTime, Priority.Error, curTplProp.tpl, curTplProp, ex.Message, curExprToken,
                         curCmp == null ? -1 : curCmp.Index());
                     return;  // cannot have put anything on the stack
                 }
@@ -1634,7 +1633,6 @@ namespace VisTool
         public static TplProperty GetProperty(string frmName, string tplName, string propName)
         {
             Template tpl = null;
-            TplProperty tplProperty = null;
             PropInfo pi;
             int cloneID = -1;
             FormTemplate frm = GetFormTemplate(frmName, ref cloneID);
@@ -1643,8 +1641,7 @@ namespace VisTool
 
             if (tplName == null || propName == null || !frm.Templates.TryGetValue(tplName, out tpl) || tpl.Ignore)
                 return null;
-            tplProperty = TplProperty.GetTemplateProperty(tpl, propName, out pi);
-            return tplProperty;
+            return TplProperty.GetTemplateProperty(tpl, propName, out pi);
         }
 
         /// <summary>
