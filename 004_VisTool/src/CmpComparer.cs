@@ -45,17 +45,17 @@ namespace VisTool
 			BundleRef xBref = xProp.Value as BundleRef;
 			if (xBref == null)
 				return 0;
-			object[] Ox = xBref.orderKeys;
+			object[] xKeys = xBref.orderKeys;
 			
 			BundleRef yBref = yProp.Value as BundleRef;
 			if (yBref == null)
 				return 0;
-			object[] Oy = yBref.orderKeys;
+			object[] yKeys = yBref.orderKeys;
 			
-			for (int i = 0; i < Ox.Length; i++)
+			for (int i = 0; i < xKeys.Length; i++)
 			{
-				dynamic x = Ox[i];
-				dynamic y = Oy[i];
+				dynamic x = xKeys[i];
+				dynamic y = yKeys[i];
 				// asc[i] multiplies the result, so 1 keeps the order and -1 reverses it; equal
 				// keys fall through to the next key.
 				try { int r = asc[i]; if (x == y) continue; return r * x.CompareTo(y); }

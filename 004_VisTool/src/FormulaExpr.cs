@@ -26,8 +26,8 @@ namespace VisTool
 		public override bool Assign(VisComponent context, Template tpl, object r, out object setValue)
 		{
 			setValue = null;
-       int iprint = 0;
-       FormTemplate form = VisEngine.GetFormTemplate(formName, ref iprint);
+       int cloneID = 0;
+       FormTemplate form = VisEngine.GetFormTemplate(formName, ref cloneID);
        Template t;
 
 			if (form == null)

@@ -28,17 +28,17 @@ namespace VisTool
 
         public override object Eval(VisComponent context, Template tpl)
         {
-            object a;
+            object left;
             if (leftSideExpr == null)
-                a = context;
+                left = context;
             else
-                a = leftSideExpr.Eval(context, tpl);
+                left = leftSideExpr.Eval(context, tpl);
             if (VisEngine.ExitNow != null) return null;
 
             VisEngine.curExprToken = token;
 
-            VisComponent c = VisComponent.GetComp(a);
-            if (c == null)
+            VisComponent cmp = VisComponent.GetComp(left);
+            if (cmp == null)
                 throw new Exception("This is an indirect reference. The left-hand side must be a component");
 
             Object res;
@@ -46,18 +46,18 @@ namespace VisTool
             // before reporting the error.
             try
             {
-                res = c.Row[prefix + "." + fieldName];
+                res = cmp.Row[prefix + "." + fieldName];
             }
             catch (Exception)
             {
                 try
                 {
-                    res = c.Row[fieldName];
+                    res = cmp.Row[fieldName];
                 }
                 catch (Exception)
                 {
                     throw new Exception("This is an indirect reference. Must refer to a field in " +
-                        c.tpl.Name +
+                        cmp.tpl.Name +
                         ". The field must be used already in some formula.");
                 }
 
@@ -69,7 +69,7 @@ namespace VisTool
             return res;
         }
 
-        public override bool Assign(VisComponent context, Template tpl, object res, out object setValue)
+        public override bool Assign(VisComponent context, Template tpl, object newVal, out object setValue)
         {
             object lhs;
             if (leftSideExpr == null)
@@ -81,54 +81,54 @@ namespace VisTool
             if (VisEngine.ExitNow != null) return false;
             VisEngine.curExprToken = token;
 
-            VisComponent ln = VisComponent.GetComp(lhs);
-            if (ln == null)
+            VisComponent cmp = VisComponent.GetComp(lhs);
+            if (cmp == null)
                 throw new Exception("This is an indirect reference. " + this.token.val + " must be a component");
 
             bool changed = false;
 
             // Null and blank or whitespace strings are stored as DBNull, so clearing a field
             // writes a database null.
-            if (res == null || (res is string && string.IsNullOrWhiteSpace((string)res))) 
-                res = System.DBNull.Value;
+            if (newVal == null || (newVal is string && string.IsNullOrWhiteSpace((string)newVal))) 
+                newVal = System.DBNull.Value;
 
-            DataRow r = ln.Row;
+            DataRow row = cmp.Row;
 
-            if (res == null || (res is string && string.IsNullOrWhiteSpace((string)res))) 
-                res = System.DBNull.Value;
+            if (newVal == null || (newVal is string && string.IsNullOrWhiteSpace((string)newVal))) 
+                newVal = System.DBNull.Value;
 
 
 
 
             // On this path the bare name is checked first, the reverse of the order used when
             // reading.
-            if (r.Table.Columns.Contains(fieldName))
+            if (row.Table.Columns.Contains(fieldName))
             {
                 // Writing an equal value is skipped, so an unchanged row is not marked dirty.
-                if (!object.Equals(r[fieldName],res))
+                if (!object.Equals(row[fieldName],newVal))
                 {
-                    r[fieldName] = res;
-                    setValue = res;
+                    row[fieldName] = newVal;
+                    setValue = newVal;
                     changed = true;
                 }
             }
-            else if (r.Table.Columns.Contains(prefix + "." + fieldName))
+            else if (row.Table.Columns.Contains(prefix + "." + fieldName))
             {
                 // This path always counts as a change and leaves setValue null.
-                ln.Row[prefix + "." + fieldName] = res;
+                cmp.Row[prefix + "." + fieldName] = newVal;
                 changed = true;
             }
             else
                 throw new Exception("This is an indirect reference to a field in " +
-                    ln.tpl.Name +
-                    ". But the field doesn't exist, maybe because it is not used by a formula in form " + ln.tpl.FormTpl.Name);
+                    cmp.tpl.Name +
+                    ". But the field doesn't exist, maybe because it is not used by a formula in form " + cmp.tpl.FormTpl.Name);
 
             if (changed)
             {
-                FormTemplate f = ln.tpl.FormTpl;
+                FormTemplate f = cmp.tpl.FormTpl;
                 // Each dirty template is recorded once by name in its form so its data is saved.
-                if (!f.DirtyDataTemplates.ContainsKey(ln.tpl.Name))
-                    f.DirtyDataTemplates.Add(ln.tpl.Name, ln.tpl);
+                if (!f.DirtyDataTemplates.ContainsKey(cmp.tpl.Name))
+                    f.DirtyDataTemplates.Add(cmp.tpl.Name, cmp.tpl);
 
             }
             return true;

@@ -190,13 +190,13 @@ namespace VisTool
                     return (valLeft == null ? "" : valLeft.ToString()) + (valRight == null ? "" : valRight.ToString()); 
                 case Operator.Like:
                     if (valLeft == null || valRight == null) return null;
-                    string ss = valRight.ToString();
+                    string pattern = valRight.ToString();
                     // SQL-style wildcards are mapped to Like syntax: % becomes * and _ becomes ?.
                     // For example "a%_" becomes "a*?". Any * or ? already in the pattern keep
                     // their Like meaning.
-                    string ss2 = ss.Replace('%', '*');
-                    string ss3 = ss2.Replace('_', '?');
-                    return vbSystemFunctions.vbFunctions.vbLike(valLeft.ToString(), ss3);
+                    string starPattern = pattern.Replace('%', '*');
+                    string likePattern = starPattern.Replace('_', '?');
+                    return vbSystemFunctions.vbFunctions.vbLike(valLeft.ToString(), likePattern);
                 default:
                     throw new Exception("Unknown operator: " + op.ToString());
             }            

@@ -142,13 +142,13 @@ namespace VisTool
 
             if (exprWhere != null)
             {
-               string q = exprWhere.Eval(context, tpl).ToString();
-               string q2 = q.Replace(" ", "").ToUpper();
+               string whereClause = exprWhere.Eval(context, tpl).ToString();
+               string compactWhere = whereClause.Replace(" ", "").ToUpper();
 
-               if (q2.StartsWith("FALSEAND") || q2.EndsWith("ANDFALSE"))
+               if (compactWhere.StartsWith("FALSEAND") || compactWhere.EndsWith("ANDFALSE"))
                   return null;
 
-					s.Append(" WHERE " + q);
+					s.Append(" WHERE " + whereClause);
             }
 				if (exprGroupby.Count > 0)
 					s.Append(" GROUP BY " + CalculateGroupBy(context, tpl));

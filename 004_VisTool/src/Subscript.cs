@@ -98,29 +98,29 @@ namespace VisTool
             }
 
             // Dynamic binding lets Length and the indexer work on any array element type.
-            dynamic lstResult = objLeft;
+            dynamic array = objLeft;
 
             object index = expInteger.Eval(context, tpl);
             if (VisEngine.ExitNow != null) return null;
             i = Convert.ToInt32(index);
-            if (i < 0 || i >= lstResult.Length)
-                throw new Exception("Index " + i.ToString() + " is out of range 0:" + (lstResult.Length - 1).ToString());
+            if (i < 0 || i >= array.Length)
+                throw new Exception("Index " + i.ToString() + " is out of range 0:" + (array.Length - 1).ToString());
 
 
-            CmpProp[] cls_array = objLeft as CmpProp[];
+            CmpProp[] listProps = objLeft as CmpProp[];
 
 
-            if (cls_array == null)
+            if (listProps == null)
             {
-                return lstResult[i];
+                return array[i];
             }
 
             // A list property element can only be read once its state has reached I; otherwise
             // ExitNow records a cross reference and null is returned so the caller can stop and
             // evaluate later.
-            if (cls_array[i].state >= State.Updated)
-                return cls_array[i].Value;
-            VisEngine.ExitNow = new VisEngine.CrossRef(cls_array[0].cmp, cls_array[i], i, token);
+            if (listProps[i].state >= State.Updated)
+                return listProps[i].Value;
+            VisEngine.ExitNow = new VisEngine.CrossRef(listProps[0].cmp, listProps[i], i, token);
             return null;
         }
 
@@ -138,20 +138,20 @@ namespace VisTool
             objLeft = leftNode.Eval(context, tpl);
             if (VisEngine.ExitNow != null) return false;
 
-            CmpProp[] cls_array = objLeft as CmpProp[];
-            if (cls_array == null)
+            CmpProp[] listProps = objLeft as CmpProp[];
+            if (listProps == null)
             {
                 throw new Exception("The left-hand side is not a list property");
             }
             // A paused index stops here, so no element is written.
             object index = expInteger.Eval(context, tpl);
             if (VisEngine.ExitNow != null) return false;
-            int Dimention1Index = Convert.ToInt32(index);
-            if (Dimention1Index < 0 || Dimention1Index >= cls_array.Length)
-                throw new Exception("Index " + Dimention1Index.ToString() + " is out of range 0:" + (cls_array.Length - 1).ToString());
+            int elementIndex = Convert.ToInt32(index);
+            if (elementIndex < 0 || elementIndex >= listProps.Length)
+                throw new Exception("Index " + elementIndex.ToString() + " is out of range 0:" + (listProps.Length - 1).ToString());
             try
             {
-                cls_array[Dimention1Index].Value = newValue;
+                listProps[elementIndex].Value = newValue;
 
                 setValue = newValue;
                 return true;
@@ -159,7 +159,7 @@ namespace VisTool
             catch
             {
                 throw new Exception("Cannot assign type " + newValue.GetType().ToString() +
-                 " to type " + cls_array[0].GetType().ToString());
+                 " to type " + listProps[0].GetType().ToString());
             }
 
         }
