@@ -124,12 +124,12 @@ namespace VisTool
         public override object Eval(VisComponent context, Template tpl)
         {
 
-            var temp1 = leftNode.Eval(context, tpl) as VisComponent;
+            var cmp = leftNode.Eval(context, tpl) as VisComponent;
             // A non-component left side yields null instead of failing; targetCount must be a
             // valid index into FindRefs.
-            if (temp1 == null) return null;
+            if (cmp == null) return null;
 
-            return temp1.FindRefs[targetCount];
+            return cmp.FindRefs[targetCount];
 
         }
     }
@@ -149,9 +149,7 @@ namespace VisTool
         }
         public override object Eval(VisComponent context, Template tpl)
         {
-            var targetbundle = context.Bundle.Parent;
-
-            return targetbundle;
+            return context.Bundle.Parent;
 
         }
     }
@@ -178,16 +176,14 @@ namespace VisTool
         {
             VisEngine.curComponent = context;
 
-            var bundle = (leftNodeInst.Eval(context, tpl) as VisComponent);
+            var cmp = (leftNodeInst.Eval(context, tpl) as VisComponent);
             // Instances are created first so the Parent of the bundle is populated before it is
             // read.
-            if (!bundle.Bundle.template.Updated)
+            if (!cmp.Bundle.template.Updated)
             {
-                VisEngine.CreateInstances(bundle.Bundle.template);
+                VisEngine.CreateInstances(cmp.Bundle.template);
             }
-            var targetInstance = bundle.Bundle.Parent;
-
-            return targetInstance;
+            return cmp.Bundle.Parent;
 
 
         }
@@ -294,39 +290,39 @@ namespace VisTool
 
             VisEngine.curExprToken = this.token;
 
-            var temp1 = leftNode.Eval(context, tpl) as MethodObject;
+            var methodObj = leftNode.Eval(context, tpl) as MethodObject;
 
-            if (temp1 == null)
+            if (methodObj == null)
             {
                 ErrorLogging.Log(ErrorMode.RunTime, Priority.Error, tpl, VisEngine.curTplProp,
                     "There is no component to carry out the function", this.token, 0);
                 return null;
             }
 
-            var method = temp1.Method;
+            var method = methodObj.Method;
             var paramInfo = method.GetParameters();
 
             // Parameters are matched by position. More actual parameters than the method declares
             // throws an index error, and fewer makes Invoke fail on the count.
             object[] objArray = new object[this.actualParams.Count];
-            for (int count = 0; count < this.actualParams.Count; count++)
+            for (int i = 0; i < this.actualParams.Count; i++)
             {
 
-                var t = paramInfo[count].ParameterType;
+                var t = paramInfo[i].ParameterType;
                 // Methods declaring Expression or Expression[] receive the unevaluated nodes so
                 // they can evaluate them lazily or in their own context; all other parameters are
                 // evaluated here first.
                 if (t == typeof(Expression[]))
                 {
-                    objArray[count] = (this.actualParams[count] as ParamArrayExpr).exprArray;
+                    objArray[i] = (this.actualParams[i] as ParamArrayExpr).exprArray;
                 }
                 else if (t == typeof(Expression))
                 {
-                    objArray[count] = this.actualParams[count];
+                    objArray[i] = this.actualParams[i];
                 }
                 else
                 {
-                    objArray[count] = this.actualParams[count].Eval(context, tpl);
+                    objArray[i] = this.actualParams[i].Eval(context, tpl);
                 }
 
                 // Evaluating a parameter can overwrite these static fields, so they are restored
@@ -343,7 +339,7 @@ namespace VisTool
             try
             {
 
-                return method.Invoke(temp1.Instance, objArray);
+                return method.Invoke(methodObj.Instance, objArray);
             }
             catch (Exception ex)
             {
@@ -401,9 +397,9 @@ namespace VisTool
             }
             // The lookup uses the relation id built by ControlJoin; only the first parent row is
             // used.
-            DataRow[] childRows = visCtl.Row.GetParentRows(ADOrelationID);
-            if (childRows == null || childRows.Length == 0) return null;
-            row = childRows[0];
+            DataRow[] parentRows = visCtl.Row.GetParentRows(ADOrelationID);
+            if (parentRows == null || parentRows.Length == 0) return null;
+            row = parentRows[0];
             // The exposed value is taken to be the last column of the joined table.
             return row[row.Table.Columns.Count - 1];
 
@@ -470,14 +466,14 @@ namespace VisTool
 
                 // True until the first key field is written, so commas go only between field
                 // names.
-                bool flag = true;
+                bool firstField = true;
                 foreach (Field f in relationShip.FromKeyFields)
                 {
-                    if (!flag)
+                    if (!firstField)
                     {
                         strBuilder.Append(", ");
                     }
-                    else flag = false;
+                    else firstField = false;
                     strBuilder.Append(f.prefix + "." + f.fieldName);
                 }
 
@@ -508,12 +504,12 @@ namespace VisTool
                     
                     if (regexNestedQuery.IsMatch(sql))
                     {
-                        var genArray = regexNestedQuery.Matches(sql)
+                        var generations = regexNestedQuery.Matches(sql)
                                                     .OfType<Match>()
                                                         .Select(s => Convert.ToInt32(s.Groups["generation"].Value));
-                        int genName = genArray.Max();
+                        int maxGeneration = generations.Max();
 
-                        parentName = "parent" + (genName + 1);
+                        parentName = "parent" + (maxGeneration + 1);
                     }
 
                     strBuilder.Append(sql);
