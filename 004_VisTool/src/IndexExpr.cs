@@ -19,19 +19,19 @@ namespace VisTool
 			
 			VisComponent vcmp = context;
 			BundleRef bref = null;
-			object exp = context;
+			object leftVal = context;
 			// A bundle reference set by the engine takes priority over the context component.
 			if (VisEngine.leftBundleRef != null)
 				bref = VisEngine.leftBundleRef;
 			
 			if (leftNode != null)
 			{
-				exp = leftNode.Eval(context, tpl);
+				leftVal = leftNode.Eval(context, tpl);
 				// Stops with 0 once the engine has flagged an exit.
 				if (VisEngine.ExitNow!=null)
 					return 0;
-				vcmp = exp as VisComponent;
-				bref = exp as BundleRef;
+				vcmp = leftVal as VisComponent;
+				bref = leftVal as BundleRef;
 			}
 			
 			if (bref != null) 

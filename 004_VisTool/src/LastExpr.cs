@@ -18,17 +18,17 @@ namespace VisTool
 			
 			VisComponent vcmp = context;
 			BundleRef bref = null;
-			object exp = context;
+			object leftVal = context;
 			if (VisEngine.leftBundleRef != null)
 				bref = VisEngine.leftBundleRef;
 			
 			if (leftNode != null)
 			{
-				exp = leftNode.Eval(context, tpl);
+				leftVal = leftNode.Eval(context, tpl);
 				if (VisEngine.ExitNow!=null)
 					return 0;
-				vcmp = exp as VisComponent;
-				bref = exp as BundleRef;
+				vcmp = leftVal as VisComponent;
+				bref = leftVal as BundleRef;
 			}
 			
 			if (bref != null)

@@ -153,17 +153,17 @@ namespace VisTool
             FileInfo[] foundFiles = di.GetFiles("*.vis");
             for (int i = 0; i < foundFiles.Length; i++)
             {
-                string fName = foundFiles[i].Name;
+                string fileName = foundFiles[i].Name;
                 if (foundFiles[i].Extension.ToUpper() != ".VIS") continue;
-                List<FormTemplate> tmpList = null;
+                List<FormTemplate> clones = null;
                 // The last four characters removed are the ".vis" extension.
-                string fn = fName.Remove(fName.Length - 4);
+                string formName = fileName.Remove(fileName.Length - 4);
                 // During a rename, the new file name takes over the clone list kept under the old
                 // name, so open clones are not lost.
-                if (Forms.TryGetValue(fn == newName ? oldName : fn, out tmpList))
-                    newForms.Add(fn, tmpList);
+                if (Forms.TryGetValue(formName == newName ? oldName : formName, out clones))
+                    newForms.Add(formName, clones);
                 else
-                    newForms.Add(fn, new List<FormTemplate>(5));
+                    newForms.Add(formName, new List<FormTemplate>(5));
             }
             Forms = newForms;
             SortedForms = Enumerable.ToList<KeyValuePair<string, List<FormTemplate>>>(newForms);
@@ -566,11 +566,11 @@ namespace VisTool
 
             foreach (KeyValuePair<string, TplPropDesigner> kv in oldTpl.DesignProperties)
             {
-                TplPropDesigner tplProp1 = kv.Value;
-                TplPropDesigner tplProp = new TplPropDesigner(newTpl, tplProp1.Name, typeof(object), PropertyKind.Designer);
+                TplPropDesigner oldProp = kv.Value;
+                TplPropDesigner tplProp = new TplPropDesigner(newTpl, oldProp.Name, typeof(object), PropertyKind.Designer);
                 tplProp.cmpPropIndex = newTpl.DesignProperties.Count;
-                tplProp.Formula = tplProp1.Formula;
-                newTpl.DesignProperties.Add(tplProp1.Name, tplProp);
+                tplProp.Formula = oldProp.Formula;
+                newTpl.DesignProperties.Add(oldProp.Name, tplProp);
             }
             newTpl.Name = oldTpl.Name;
             newTpl.Comment = oldTpl.Comment;
@@ -1202,8 +1202,8 @@ namespace VisTool
                 CreateOrSetTemplatePropertyNoLock(newTpl, evPropTpl.Name, evPropTpl.Formula);
             foreach (KeyValuePair<string, TplPropDesigner> kv in tpl.DesignProperties)
             {
-                TplPropDesigner plProp = kv.Value;
-                CreateOrSetTemplatePropertyNoLock(newTpl, plProp.Name, plProp.Formula);
+                TplPropDesigner designProp = kv.Value;
+                CreateOrSetTemplatePropertyNoLock(newTpl, designProp.Name, designProp.Formula);
             }
 
             newFrm.isDirty = true;

@@ -90,8 +90,7 @@ namespace VisTool
             StringFormat format = new StringFormat();
             FontFamily family = new FontFamily("Tahoma");
             Font font = new Font(family, 10f, FontStyle.Regular);
-            string text = "A";
-            SizeF size = g.MeasureString(text, font, 1000, format);
+            SizeF size = g.MeasureString("A", font, 1000, format);
             Debug.Print("A 10 point A has this pixel size: Width: " + size.Width.ToString(codeCulture) + ", height: " + size.Height.ToString(codeCulture));
             font.Dispose();
             family.Dispose();
